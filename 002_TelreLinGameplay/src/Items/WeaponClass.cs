@@ -1,0 +1,37 @@
+namespace TelreLin.Gameplay.Items;
+
+/// <summary>Instruction to <see cref="AnimationController"/> which animation type to use at a frame.</summary>
+public enum WeaponClass : byte
+{
+    /// <summary>
+    /// Values follow declaration order and must fit a byte; append new classes after
+    /// NewAnimationSet7 to keep stored values.
+    /// </summary>
+    Default,
+    ThrustFast,
+    ThrustMedium,
+    ThrustSlow,
+    CrushFast,
+    CrushMedium,
+    CrushSlow,
+    SlashFast,
+    SlashMedium,
+    SlashSlow,
+    ThrowFast,
+    ThrowMedium,
+    ThrowSlow,
+    Unarmed,
+    Handgun,
+    Rifle,
+    Machinegun,
+    Heavy,
+    Staff,
+    NewAnimationSet0, // rolling
+    NewAnimationSet1, // kick
+    NewAnimationSet2, // dropkick
+    NewAnimationSet3, // melee slice
+    NewAnimationSet4, // melee punch
+    NewAnimationSet5,
+    NewAnimationSet6,
+    NewAnimationSet7
+}

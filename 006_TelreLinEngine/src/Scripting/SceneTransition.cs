@@ -1,0 +1,10 @@
+using Microsoft.Xna.Framework;
+using TelreLin.Gameplay.Serialization;
+using TelreLin.Resources;
+
+namespace TelreLin.Engine.Scripting;
+
+/// <summary>
+/// A scene transition: its kind, time and direction.
+/// </summary>
+public sealed record SceneTransition(ScriptTransition Kind, float Time, bool Out);

@@ -1,0 +1,10 @@
+using System.Numerics;
+using TelreLin.Gameplay.Serialization;
+using TelreLin.Resources;
+
+namespace TelreLin.Engine.Scripting;
+
+/// <summary>
+/// A screen fade: whether it fades in, its colour, time and override flag.
+/// </summary>
+public sealed record ScreenFade(bool In, Vector4 Color, float Time, bool Override);
