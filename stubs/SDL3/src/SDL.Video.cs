@@ -1,0 +1,102 @@
+// A stand-in for SDL3-CS, the C# binding of SDL3: the window, its surface and the cursor, bound to
+// the native SDL3.
+using System.Runtime.InteropServices;
+
+namespace SDL3;
+
+public static unsafe partial class SDL
+{
+    /// <summary>The state and kind of a window, as SDL's 64-bit <c>SDL_WindowFlags</c>.</summary>
+    [Flags]
+    public enum SDL_WindowFlags : ulong
+    {
+        /// <summary>The window fills its display.</summary>
+        SDL_WINDOW_FULLSCREEN = 0x1,
+        /// <summary>The window is not shown.</summary>
+        SDL_WINDOW_HIDDEN = 0x8,
+        /// <summary>The user may resize the window.</summary>
+        SDL_WINDOW_RESIZABLE = 0x20,
+        /// <summary>The window has the keyboard focus.</summary>
+        SDL_WINDOW_INPUT_FOCUS = 0x200,
+    }
+
+    /// <summary>The layout of a surface's pixels.</summary>
+    public enum SDL_PixelFormat : uint
+    {
+        /// <summary>32 bits, red in the high byte: bytes A, B, G, R in little-endian memory.</summary>
+        SDL_PIXELFORMAT_RGBA8888 = 0x16462004,
+        /// <summary>32 bits, alpha in the high byte: bytes R, G, B, A in little-endian memory.</summary>
+        SDL_PIXELFORMAT_ABGR8888 = 0x16762004,
+    }
+
+    /// <summary>How a scaled blit samples its source.</summary>
+    public enum SDL_ScaleMode
+    {
+        /// <summary>The nearest pixel.</summary>
+        SDL_SCALEMODE_NEAREST = 0,
+        /// <summary>Linear filtering.</summary>
+        SDL_SCALEMODE_LINEAR = 1,
+    }
+
+    /// <summary>Creates a window (shown unless <see cref="SDL_WindowFlags.SDL_WINDOW_HIDDEN"/> is given).</summary>
+    /// <returns>the window, or zero on failure (<see cref="SDL_GetError"/> says why)</returns>
+    [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial IntPtr SDL_CreateWindow(string title, int w, int h, SDL_WindowFlags flags);
+
+    /// <summary>Closes a window and frees its surface.</summary>
+    [LibraryImport(Library)]
+    public static partial void SDL_DestroyWindow(IntPtr window);
+
+    /// <summary>Sets a window's caption.</summary>
+    [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static partial bool SDL_SetWindowTitle(IntPtr window, string title);
+
+    /// <summary>Sets the size of a window's client area.</summary>
+    [LibraryImport(Library)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static partial bool SDL_SetWindowSize(IntPtr window, int w, int h);
+
+    /// <summary>Puts a window into fullscreen or takes it out.</summary>
+    [LibraryImport(Library)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static partial bool SDL_SetWindowFullscreen(IntPtr window, [MarshalAs(UnmanagedType.U1)] bool fullscreen);
+
+    /// <summary>A window's current state.</summary>
+    [LibraryImport(Library)]
+    public static partial SDL_WindowFlags SDL_GetWindowFlags(IntPtr window);
+
+    /// <summary>The surface that stands for a window's client area in software drawing.</summary>
+    /// <returns>the surface (the window owns it), or zero on failure</returns>
+    [LibraryImport(Library)]
+    public static partial IntPtr SDL_GetWindowSurface(IntPtr window);
+
+    /// <summary>Shows what was drawn into the window's surface.</summary>
+    [LibraryImport(Library)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static partial bool SDL_UpdateWindowSurface(IntPtr window);
+
+    /// <summary>A surface over pixels the caller owns and keeps alive (nothing is copied).</summary>
+    /// <returns>the surface, or zero on failure</returns>
+    [LibraryImport(Library)]
+    public static partial IntPtr SDL_CreateSurfaceFrom(int width, int height, SDL_PixelFormat format, IntPtr pixels, int pitch);
+
+    /// <summary>Frees a surface made by <see cref="SDL_CreateSurfaceFrom"/>.</summary>
+    [LibraryImport(Library)]
+    public static partial void SDL_DestroySurface(IntPtr surface);
+
+    /// <summary>Copies one surface onto another, converting and scaling; zero rectangles mean the whole surface.</summary>
+    [LibraryImport(Library)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static partial bool SDL_BlitSurfaceScaled(IntPtr src, IntPtr srcrect, IntPtr dst, IntPtr dstrect, SDL_ScaleMode scaleMode);
+
+    /// <summary>Shows the mouse cursor.</summary>
+    [LibraryImport(Library)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static partial bool SDL_ShowCursor();
+
+    /// <summary>Hides the mouse cursor.</summary>
+    [LibraryImport(Library)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static partial bool SDL_HideCursor();
+}
