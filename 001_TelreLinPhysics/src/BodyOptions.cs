@@ -27,5 +27,13 @@ public enum BodyOptions
 	/// <summary>
 	/// Create a static body: it will not move.
 	/// </summary>
-	Static = 1 << 4
+	Static = 1 << 4,
+
+	/// <summary>
+	/// Create a kinematic body: moved only by its set velocity and position, it pushes others.
+	/// </summary>
+	Kinematic = 1 << 5,
+
+	/// <summary>The world's gravity does not pull the body.</summary>
+	DisableGravity = 1 << 6
 }

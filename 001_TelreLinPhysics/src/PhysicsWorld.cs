@@ -225,6 +225,8 @@ public sealed class PhysicsWorld : IDisposable
 		body.EnableCcd = options.HasFlag(BodyOptions.Fast);
 		if (options.HasFlag(BodyOptions.NeverSleeps)) body.DeactivationTime = NeverDeactivate;
 		if (options.HasFlag(BodyOptions.Undamped)) body.Damping = (0, 0);
+		if (options.HasFlag(BodyOptions.DisableGravity)) body.AffectedByGravity = false;
+		if (options.HasFlag(BodyOptions.Kinematic)) body.MotionType = MotionType.Kinematic;
 		// Set last, after the mass has been set from a dynamic body.
 		if (options.HasFlag(BodyOptions.Static)) body.MotionType = MotionType.Static;
 
@@ -392,6 +394,7 @@ sealed class SegmentQuery
 		if (proxy is RigidBodyShape shape)
 		{
 			if (ignored != null && shape.RigidBody == ignored) return false;
+			if (shape.RigidBody.Tag is PhysicsBody { IsSuspended: true }) return false;
 			if (levelOnly && shape.RigidBody.Tag is not StaticMesh { IsLevel: true }) return false;
 		}
 		else return false;

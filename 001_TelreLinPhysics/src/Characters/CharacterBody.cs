@@ -540,6 +540,29 @@ public sealed class CharacterBody
         staged.Clear();
     }
 
+    /// <summary>
+    /// Ends the step: takes what this step's contacts recorded (ground ice, liquid, impacts,
+    /// knock-downs and touches) into the body's state and the report, and the pushes staged
+    /// during the step into the next one.
+    /// </summary>
+    public CharacterReport AfterStep()
+    {
+        // A ground contact this step reset the timer; only then is the ice of the ground known anew.
+        if (sinceGround == 0) IsOnIce = iceThisStep;
+        IsInWater = liquidDepth.HasValue;
+        WaterDepth = MathF.Max(liquidDepth ?? 0, 0);
+        LiquidMaterial = liquidDepth.HasValue ? liquidMaterial : null;
+
+        var report = impactSpeed is null && !knockedDownSelf && knockedDown.Count == 0 && touched.Count == 0
+            ? CharacterReport.Quiet
+            : new CharacterReport(impactSpeed, knockedDownSelf, [.. knockedDown], [.. touched]);
+        (impactSpeed, knockedDownSelf, liquidDepth, iceThisStep) = (null, false, null, false);
+        knockedDown.Clear();
+        touched.Clear();
+        TakeStagedPushes();
+        return report;
+    }
+
     private void TakeStagedPushes()
     {
         foreach (var (velocity, liftOff) in staged)

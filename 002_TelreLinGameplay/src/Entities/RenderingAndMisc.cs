@@ -75,7 +75,7 @@ public sealed class FrogTongue : Entity
         End = end;
         Orientation = Matrix4x4.CreateWorld(Start, direction, Vector3.UnitY);
         lastPosition = Start;
-        Body = world.AddBody(new SphereShape(TipRadius), Start, Mass, BodyOptions.DisableDeactivation);
+        Body = world.AddBody(new SphereShape(TipRadius), Start, Mass, BodyOptions.NeverSleeps);
         Body.Friction = 0.8f;
         Body.Restitution = 0.333f;
         Body.Tag = this;

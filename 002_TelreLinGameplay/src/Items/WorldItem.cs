@@ -80,7 +80,7 @@ public sealed class WorldItem : Entity
         // against that surface.
 
         if (from is { } origin
-            && world.CastSegment(origin, lastPosition, null, props: true) is { } thrown)
+            && world.CastSegment(origin, lastPosition, null, levelOnly: false) is { } thrown)
             lastPosition = thrown.Position + thrown.Normal * ((Vector3.Dot(Vector3.Abs(thrown.Normal), size)) / 2);
 
         // lastPosition is already seated: on a floor with normal (0,1,0), a box of size (2,1,2)

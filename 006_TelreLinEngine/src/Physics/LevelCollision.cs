@@ -90,7 +90,7 @@ public static class LevelCollision
             liquid.Vertices,
             triangles,
             friction: LiquidFriction,
-            attachable: true,
+            isLevel: true,
             surface: liquid);
         // The owner is set on the returned mesh after it is added.
         mesh.Owner = liquid;
