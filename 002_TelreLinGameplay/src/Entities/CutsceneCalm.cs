@@ -41,7 +41,7 @@ public static class CutsceneCalm
                     whirlwind.Kill();
                     break;
 
-                case Barrier barrier:
+                case Spells.Effects.Barrier barrier:
                     barrier.Kill();
                     break;
 

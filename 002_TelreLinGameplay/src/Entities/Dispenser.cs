@@ -257,7 +257,7 @@ public sealed class Dispenser : Entity
 
                 // It is sent to attack.
 
-                creature.Mind?.Give(new GiveOrderSpec(Order.Attack));
+                creature.Mind?.Give(new GiveOrderSpec(Order.Attack), false);
 
                 creature.GoToAnimation("spawn", 0.001f);
             }

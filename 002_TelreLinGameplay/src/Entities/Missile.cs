@@ -352,7 +352,7 @@ public sealed class Missile : Entity
 
         Steer(dt);
 
-        var later = new EventContext(EventTrigger.Always | EventTrigger.Moving, slowest: 0f, hitPoints: 0, elements: Elements.None, timeAlive: TimeAlive);
+        var later = new EventContext(EventTrigger.Always | EventTrigger.Moving, Threshold: 0f, HitPoints: 0, Elements: Elements.None, Time: TimeAlive);
         if (collided)
         {
             // The first frame of a pause only.

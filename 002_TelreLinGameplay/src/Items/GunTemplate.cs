@@ -1,6 +1,3 @@
-using TelreLin.Gameplay.Assets;
-using TelreLin.Gameplay.Events;
-
 namespace TelreLin.Gameplay.Items;
 
 /// <summary>

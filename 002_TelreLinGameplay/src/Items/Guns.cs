@@ -181,7 +181,7 @@ public static class Guns
         {
             // The segment now ends at the wall, so entities behind it are never hit. Any entity
             // found lies in front, which is why it wins over the world hit below.
-            shot.Delta *= world.Fraction;
+            shot = shot with { Delta = shot.Delta * world.Fraction };
         }
 
         (Entity? target, Vector3 impact) = Nearest(owner, shot, range, ignored);
@@ -266,8 +266,8 @@ public static class Guns
             foreach (Entity entity in manager.Query(
                 shot.At(0.5f),
                 MathF.Max(0f, range) * 0.5f,
-                includeCharacters: true,
-                includeItems: false))
+                ignoreProtected: false,
+                ignoreY: false))
             {
                 if (entity == ignored || !entity.IsDamageable
                     || !entity.SegmentIntersect(shot, ShotRadius, out Vector3 at))

@@ -125,7 +125,7 @@ public static class Melee
         float reach = item.Template.MeleeRange;
         // This is only a broad query: with a melee range of 2 it looks 7 units out, and
         // SegmentIntersect makes the exact test.
-        foreach (Entity entity in manager.Query(item.Tip, reach + Reach, livingOnly: true))
+        foreach (Entity entity in manager.Query(item.Tip, reach + Reach))
         {
             // The hit-list check keeps a multi-hit blade from striking one entity again in later
             // frames of the same swing.

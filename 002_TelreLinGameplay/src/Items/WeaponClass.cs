@@ -33,5 +33,14 @@ public enum WeaponClass : byte
     NewAnimationSet4, // melee punch
     NewAnimationSet5,
     NewAnimationSet6,
-    NewAnimationSet7
+    NewAnimationSet7,
+
+    /// <summary>Any gun the player can pick up and keep firing: flamers, rocket launchers and the like.</summary>
+    RangedWeaponry,
+
+    /// <summary>The <see cref="Handgun"/> class by the name the gun rules use.</summary>
+    Pistol = Handgun,
+
+    /// <summary>The <see cref="Rifle"/> class, the long gun that fires spreads of shot.</summary>
+    Shotgun = Rifle,
 }

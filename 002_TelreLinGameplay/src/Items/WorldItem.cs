@@ -124,6 +124,7 @@ public sealed class WorldItem : Entity
     /// </summary>
     public bool IsPinned
     {
+        get => pinned is not null;
         set
         {
             // The pin holds the body's place at the moment it is set; unpinning clears it and
@@ -282,7 +283,7 @@ public sealed class WorldItem : Entity
 
         // Anything that put it through a wall is backed out to the last place it was at.
 
-        if (world.CastSegment(lastPosition, Body.Position, Body, props: true) is not null)
+        if (world.CastSegment(lastPosition, Body.Position, Body, levelOnly: false) is not null)
         {
             // The segment from the last accepted place to the new one ignores the item's own body;
             // velocity is cleared so it does not push through again.

@@ -181,7 +181,7 @@ namespace TelreLin.Gameplay.Spells
                 result |= entity.Damage(damage.Select(d =>
                 {
                     DamageEntry scaled = d;
-                    scaled.Magnitude = d.Magnitude * share;
+                    scaled = scaled with { Magnitude = d.Magnitude * share };
                     return scaled;
                 }).ToList(), owner, origin);
             }
@@ -376,7 +376,7 @@ namespace TelreLin.Gameplay.Spells
                 result |= entity.Damage(damage.Select(d =>
                 {
                     DamageEntry scaled = d;
-                    scaled.Magnitude = d.Magnitude * scale;
+                    scaled = scaled with { Magnitude = d.Magnitude * scale };
                     return scaled;
                 }).ToList(), owner, at);
             }

@@ -62,5 +62,16 @@ public enum MagickType
     GreaseSplash,
     EtherealClone,
     InflictBleedDamage,
-    InflictPoisonDamage
+    InflictPoisonDamage,
+
+    /// <summary>
+    /// The lower bound of the player magicks, which lie strictly between it and <see cref="Laser"/>
+    /// (a book holds only those): it is <see cref="None"/>.
+    /// </summary>
+    ForceControl = None,
+
+    /// <summary>
+    /// The upper bound of the player magicks: it is <see cref="NrOfMagicks"/>, past the last one.
+    /// </summary>
+    Laser = NrOfMagicks
 }

@@ -29,7 +29,7 @@ public sealed class LightningEffect : SpellEffect
     {
         FromStaff = false;
         Begin(caster, CastType.Force);
-        PlaySounds(caster, SpellType.Lightning, CastType.Force, looping: false);
+        PlaySounds(caster, SpellType.Lightning, CastType.Force, playOut: true);
     }
 
     protected override void Weapon(Character caster)
@@ -42,7 +42,7 @@ public sealed class LightningEffect : SpellEffect
     {
         FromStaff = false;
         Begin(caster, CastType.Area);
-        PlaySounds(caster, SpellType.Lightning, CastType.Area, looping: false);
+        PlaySounds(caster, SpellType.Lightning, CastType.Area, playOut: true);
     }
 
     protected override void Self(Character caster)
@@ -53,7 +53,7 @@ public sealed class LightningEffect : SpellEffect
 
     void Begin(Character caster, CastType cast)
     {
-        var strike = LightningRules.For(Spell, cast);
+        var strike = LightningRules.For(Spell, cast, caster.Statuses.Has(StatusEffects.Wet) && !caster.HasPassiveAbility(Items.PassiveAbility.WetLightning));
         range = caster.Modify(Modified.SpellRange, strike.Range);
         allAround = strike.Pattern == LightningPattern.Circle;
         // One second's worth of bolts: 4 per second gives 4 bolts 0.25 s apart.
@@ -65,7 +65,7 @@ public sealed class LightningEffect : SpellEffect
         damage = SpellDamage.For(Spell, SpellType.Lightning, cast == CastType.Weapon ? CastType.Force : cast)
             .Select(d =>
             {
-                d.Magnitude *= strike.MagnitudeScale;
+                d = d with { Magnitude = d.Magnitude * strike.MagnitudeScale };
                 return d;
             })
             .ToList();

@@ -8,7 +8,6 @@ using TelreLin.Gameplay.Buffs;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Items;
-using TelreLin.Gameplay.Magick;
 using TelreLin.Gameplay.Entities;
 
 namespace TelreLin.Gameplay.Spells.Effects;
@@ -233,7 +232,7 @@ public sealed class ProjectileEffect : SpellEffect
 
             var segment = new Segment(caster.Position, caster.Body.Facing * Length);
             // A query around the segment's midpoint with radius Length / 2 covers the whole blade.
-            foreach (var e in manager.Query(segment.At(.5f), Length / 2, includeShields: true, includeImmortal: false))
+            foreach (var e in manager.Query(segment.At(.5f), Length / 2))
             {
                 if (!ReferenceEquals(e, caster) && e.IsDamageable && e.SegmentIntersect(segment, 1f, out var at))
                 {

@@ -31,7 +31,7 @@ public static class ShieldChain
     {
         var path = new Segment(position, probe - position);
         // Dead shields never block, and only shields that are entities are tested.
-        if (manager.Shields.OfType<Entity>().Any(shield => !shield.IsDead && shield.SegmentIntersect(path)))
+        if (manager.Shields.OfType<Entity>().Any(shield => !shield.IsDead && shield.SegmentIntersect(path, 0f)))
             return null;
         // The shield check comes first, so a blocked path gives null even over solid ground.
         return Ground(world, probe, ProbeDown);

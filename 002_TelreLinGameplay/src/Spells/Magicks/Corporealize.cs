@@ -21,7 +21,7 @@ public sealed class Corporealize : Magick
         {
             // The caster is not excluded, so it is made corporeal too.
             foreach (Character character in level.Query(caster.Position, Range, false, false).OfType<Character>())
-                character.Ethereal(false);
+                character.Ethereal(false, 1f, 1f);
         }
         return true;
     }

@@ -37,7 +37,7 @@ public sealed class Amalgameddon : Magick
             // Any similar body inside the range is the pair.
             if (bodies.FirstOrDefault(c => !ReferenceEquals(c, first) && c.Template.Id == first.Template.Id) is { } second)
             {
-                manager.Add(new Amalgamation(first, second));
+                manager.Add(new Amalgamation(first, second, caster));
 
                 return true;
             }
@@ -79,8 +79,9 @@ public sealed class Amalgamation : Entity, IMagickEffect
     private float life;
     private float ttl = Lifetime;
 
-    internal Amalgamation(Character first, Character second)
+    internal Amalgamation(Character first, Character second, Character owner)
     {
+        Owner = owner;
         this.first = first;
         this.second = second;
 
@@ -88,6 +89,9 @@ public sealed class Amalgamation : Entity, IMagickEffect
         first.Body.Body.AffectedByGravity = false;
         second.Body.Body.AffectedByGravity = false;
     }
+
+    /// <summary>The caster who brought the two together.</summary>
+    public Character Owner { get; }
 
     public override Vector3 Position => first.Position;
     public override float Radius => first.Radius;

@@ -58,6 +58,9 @@ public sealed class GreaseSpray : Entity, IMagickEffect
 
     public Character Caster { get; }
 
+    /// <summary>The caster, whose magick this is.</summary>
+    public Character Owner => Caster;
+
     public override Vector3 Position => Caster.Position;
     public override float Radius => Reach;
     /// <summary>
@@ -245,7 +248,7 @@ public sealed class GreaseField : Entity
         List<GreaseField> others = manager.Entities.OfType<GreaseField>().Where(f => !ReferenceEquals(f, this) && !f.IsDead).ToList();
         if (others.Count >= MostFields)
             others[0].Kill();
-        manager.RaiseCue(this, new DecalCue(Decal, position, Vector3.UnitY, Vector3.UnitX));
+        manager.RaiseCue(this, new DecalCue(Decal, position, Vector3.UnitY, Vector3.UnitX, FieldRadius));
     }
 
     protected internal override void OnRemoved()

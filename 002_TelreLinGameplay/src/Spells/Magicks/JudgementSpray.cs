@@ -1,7 +1,6 @@
 using TelreLin.Gameplay.Animation;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Entities;
-using TelreLin.Gameplay.Simulation;
 
 namespace TelreLin.Gameplay.Spells.Magicks;
 

@@ -60,6 +60,9 @@ public sealed class MeteorShowerEffect : Entity, IMagickEffect
 
     public Character Caster { get; }
 
+    /// <summary>The caster, whose magick this is.</summary>
+    public Character Owner => Caster;
+
     // The centre follows the caster.
     public override Vector3 Position => Caster.Position;
     public override float Radius => Spread;

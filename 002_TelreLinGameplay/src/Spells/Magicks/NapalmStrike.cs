@@ -65,6 +65,9 @@ public sealed class NapalmStrike : Entity, IMagickEffect
 
     public Character Caster { get; }
 
+    /// <summary>The caster, whose magick this is.</summary>
+    public Character Owner => Caster;
+
     public override Vector3 Position => _target;
     public override float Radius => BlastRadius;
     public bool IsPassing => _passing;
@@ -105,7 +108,7 @@ public sealed class NapalmStrike : Entity, IMagickEffect
             _passing = true;
             _timer = Pass;
             Manager?.RaiseCue(this, new CameraShakeCue(_target, 0.5f, Pass));
-            Manager?.RaiseCue(this, new SoundCue(PlaneSound, 512, emitter: _target, direction: _line));
+            Manager?.RaiseCue(this, new SoundCue(PlaneSound, 512, Position: _target, Facing: _line));
             return;
         }
 
@@ -132,7 +135,7 @@ public sealed class NapalmStrike : Entity, IMagickEffect
         if (landing is not { } hit) return;
 
         manager.RaiseCue(this, new WorldEffectCue(BombEffect, hit.Position, Vector3.UnitY));
-        manager.RaiseCue(this, new SoundCue(BombSound, 512, emitter: hit.Position, direction: Vector3.UnitY));
+        manager.RaiseCue(this, new SoundCue(BombSound, 512, Position: hit.Position, Facing: Vector3.UnitY));
         manager.RaiseCue(this, new CameraShakeCue(hit.Position, 0.25f, 0.5f));
 
         // Each bomb leaves a burning patch of grease.

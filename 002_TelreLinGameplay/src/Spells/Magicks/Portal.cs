@@ -264,7 +264,7 @@ public sealed class PortalGate : Entity
             return;
         }
 
-        foreach (Entity entity in manager.Query(this.position, this.Radius + 2, includeDead: false, includeDisabled: false)
+        foreach (Entity entity in manager.Query(this.position, this.Radius + 2)
                      .Where(this.Touches).ToList())
         {
             // Touch restarts the 0.1 s wait even when it refuses, so an entity lingering in a gate

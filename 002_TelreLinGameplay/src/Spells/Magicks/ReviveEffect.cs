@@ -4,7 +4,6 @@ using System.Numerics;
 using TelreLin.Gameplay.Animation;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Entities;
-using TelreLin.Gameplay.Simulation;
 using TelreLin.Physics;
 
 namespace TelreLin.Gameplay.Spells.Magicks;
@@ -43,6 +42,12 @@ public sealed class ReviveEffect : Entity, IMagickEffect
     }
 
     public Player Player { get; }
+
+    /// <summary>
+    /// The avatar being raised. A revive is only made for a player whose avatar lies dead (see
+    /// <see cref="Revive.CanRise"/>), and the rise swaps in the new body, so there is always one.
+    /// </summary>
+    public Character Owner => Player.Avatar!;
 
     public override Vector3 Position => position;
     public override float Radius => 1f;

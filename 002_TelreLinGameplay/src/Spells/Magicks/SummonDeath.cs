@@ -49,7 +49,7 @@ public sealed class SummonDeath : Magick
         }
 
         Sound(caster, Cry);
-        manager.Add(new Reaper(caster.World, victim, from));
+        manager.Add(new Reaper(caster.World, victim, from, caster));
         return true;
     }
 
@@ -87,7 +87,7 @@ public sealed class SummonDeath : Magick
     /// </summary>
     public static Character? Victim(EntityManager manager, Character caster)
     {
-        List<Entity> around = manager.Query(caster.Position, SearchRadius, includeDead: false, includeDisabled: false).ToList();
+        List<Entity> around = manager.Query(caster.Position, SearchRadius).ToList();
         if (around.Count == 0)
         {
             return null;
@@ -191,8 +191,9 @@ public sealed class Reaper : Entity, IMagickEffect
     /// <summary>Captured when he joins the level, so the clock can be restored on removal.</summary>
     private EntityManager? level;
 
-    internal Reaper(PhysicsWorld world, Character target, Vector3 from)
+    internal Reaper(PhysicsWorld world, Character target, Vector3 from, Character owner)
     {
+        Owner = owner;
         this.world = world;
         this.target = target;
 
@@ -209,6 +210,9 @@ public sealed class Reaper : Entity, IMagickEffect
         // 1.2 × (0.396 + 0.25) ≈ 0.775, about 0.88 m.
         this.rangeSquared = HoverHeight * (.396f + target.Radius * target.Radius);
     }
+
+    /// <summary>Who summoned him.</summary>
+    public Character Owner { get; }
 
     /// <summary>Who he has been sent for.</summary>
     public Character Target => this.target;
@@ -430,7 +434,7 @@ public sealed class Reaper : Entity, IMagickEffect
                                  this.position, this.facing));
             }
 
-            foreach (Character character in manager.Query(this.position, 3, includeDead: false, includeDisabled: false)
+            foreach (Character character in manager.Query(this.position, 3)
                                                    .OfType<Character>()
                                                    .Where(this.InBlade)
                                                    .ToList())

@@ -145,6 +145,6 @@ public sealed class ElementalEgg(PhysicsWorld world, Vector3 ground, Vector3 fac
             "data/characters/elemental_" + _hatch.ToString().ToLowerInvariant(), _ground, Facing);
         if (creature is null) return;
         creature.SpawnAnimation = "special0"; // the hatching
-        creature.ChangeState(Characters.States.CharacterStates.Ressurection);
+        creature.ChangeState(CharacterStates.Ressurection);
     }
 }

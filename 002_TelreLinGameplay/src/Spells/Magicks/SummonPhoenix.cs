@@ -74,6 +74,9 @@ public sealed class PhoenixDescent : Entity, IMagickEffect
         new(AttackProperties.Knockdown, Elements.Fire, 400f, 2f),
     ];
 
+    /// <summary>The caster, whose magick this is.</summary>
+    public Character Owner => _caster;
+
     public override Vector3 Position => _spot;
     public override float Radius => BlastRadius;
     public override bool IsDead => _done;
@@ -96,7 +99,7 @@ public sealed class PhoenixDescent : Entity, IMagickEffect
 
         manager.RaiseCue(this, new CameraShakeCue(point, 1f, 1f));
         manager.RaiseCue(this, new WorldEffectCue(BlastEffect, point, Vector3.UnitX));
-        manager.RaiseCue(this, new SoundCue(BlastSound, 16, emitter: point, direction: Vector3.UnitX));
+        manager.RaiseCue(this, new SoundCue(BlastSound, 16, Position: point, Facing: Vector3.UnitX));
 
         Rebirth(manager);
     }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Numerics;
 using TelreLin.Gameplay.Animation;
+using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Liquids;
 using TelreLin.Gameplay.Navigation;
@@ -54,6 +55,8 @@ public sealed class TimeWarpEffect : Entity, IMagickEffect
     internal TimeWarpEffect(Character caster) => Caster = caster;
 
     public Character Caster { get; }
+    /// <summary>The caster, who slowed the clock.</summary>
+    public Character Owner => Caster;
     public override Vector3 Position => Caster.Position;
     public override float Radius => 0;
     public override bool IsDead => ttl <= 0;

@@ -34,6 +34,9 @@ public sealed class UndeadRising : Entity, IMagickEffect
         _spot = spot;
     }
 
+    /// <summary>The caster, whose magick this is.</summary>
+    public Character Owner => _caster;
+
     public override Vector3 Position => _spot;
     public override float Radius => Spread;
     public override bool IsDead => _ttl <= 0f;

@@ -45,6 +45,9 @@ public sealed class Weather : Entity, IMagickEffect
     }
 
     public Character Caster { get; private set; }
+
+    /// <summary>The caster who raised the weather last.</summary>
+    public Character Owner => Caster;
     public Elements Element { get; }
     public bool IsStorm => !float.IsNaN(boltTimer);
 
