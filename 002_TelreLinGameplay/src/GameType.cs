@@ -11,4 +11,10 @@ public enum GameType
     Versus = 4,
     Mythos = 8,
     StoryChallenge = 22,
+
+    /// <summary>A lone level played by one player, outside any campaign.</summary>
+    SinglePlayer = 32,
+
+    /// <summary>Versus where each player fights for himself.</summary>
+    Deathmatch = 64,
 }

@@ -2,13 +2,6 @@ using TelreLin.Gameplay.AI.Fuzzy;
 
 namespace TelreLin.Gameplay.AI;
 
-/// <summary>A template ability used by AI — without runtime state (cooldown counters).</summary>
-public abstract record AbilityTemplate(
-    float               Cooldown,
-    AbilityTarget       Target,
-    FuzzyExpression     Desire,
-    IReadOnlyList<string> Animations);
-
 /// <summary>Melee weapon ability template.</summary>
 public sealed record MeleeAbility(
     float               Cooldown,

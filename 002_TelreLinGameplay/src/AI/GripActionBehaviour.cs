@@ -37,7 +37,7 @@ public sealed class GripActionBehaviour(GripActionAbility template, int index) :
     protected override bool Act(Agent agent)
     {
         if (Confuse)
-            agent.Owner.PlayAttack(Pick(agent), dropCarriedCharacter: false);
+            agent.Owner.PlayAttack(Pick(agent), allowRotate: false);
         else
             agent.Owner.DamageGripped(Pick(agent));
 

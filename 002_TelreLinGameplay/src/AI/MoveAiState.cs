@@ -7,6 +7,7 @@ using TelreLin.Gameplay.AI.Fuzzy;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Navigation;
 using TelreLin.Gameplay.Spells.Effects;
+using Barrier = TelreLin.Gameplay.Spells.Effects.Barrier;
 
 namespace TelreLin.Gameplay.AI;
 

@@ -65,13 +65,13 @@ public sealed class PickUpBehaviour(GripAbility template, int index) : NpcAbilit
             if (!engaging)
                 owner.DropAnimation = Grip.DropAnimation;
             // This picks the hold at index 1, or index 0 when there is only one animation.
-            owner.PlayAttack(animations[Math.Min(1, animations.Count - 1)], dropCarriedCharacter: false);
+            owner.PlayAttack(animations[Math.Min(1, animations.Count - 1)], allowRotate: false);
             return true;
         }
 
         // Set before the lift is played.
         owner.DropAnimation = Grip.DropAnimation;
-        owner.PlayAttack(animations[0], dropCarriedCharacter: false);
+        owner.PlayAttack(animations[0], allowRotate: false);
 
         // The second animation is what the grip does while held.
         if (animations.Count > 1)

@@ -48,7 +48,7 @@ public sealed class ThrowGripBehaviour(ThrowGripAbility template, int index) : N
         if (owner.GrippedCharacter is not { } victim)
             return false;
 
-        owner.PlayAttack(Pick(agent), dropCarriedCharacter: false);
+        owner.PlayAttack(Pick(agent), allowRotate: false);
 
         // The toss itself: the victim's impact damage, and the range the
         // release is aimed at.

@@ -3,9 +3,6 @@ using TelreLin.Gameplay.Spells;
 
 namespace TelreLin.Gameplay.Animation;
 
-/// <summary>One surfaced, typed side-effect of an animation, ready to play.</summary>
-public abstract record AnimationCue;
-
 /// <summary>Animation sound-stop cue (StopSoundEvent).</summary>
 public sealed record SoundStopCue(string Cue) : AnimationCue;
 

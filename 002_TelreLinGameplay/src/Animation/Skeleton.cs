@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace TelreLin.Gameplay.Animation;
 
 /// <summary>A character's rig: its bones, looked up by name.</summary>
@@ -70,6 +72,26 @@ public sealed class Skeleton
             }
             // Entries past Bones.Count are left untouched.
             poses[i] = pose;
+        }
+    }
+
+    /// <summary>
+    /// Places the sampled poses in the world: each bone's frame is its pose on top of its parent's,
+    /// the first bone's on top of <paramref name="root"/>; the skinning matrix then takes a vertex
+    /// from the bind pose to that frame.
+    /// </summary>
+    public void Place(ReadOnlySpan<BonePose> poses, Matrix4x4 root, Span<Matrix4x4> placed, Span<Matrix4x4> skinned)
+    {
+        ArgumentOutOfRangeException.ThrowIfLessThan(poses.Length, Bones.Count);
+        ArgumentOutOfRangeException.ThrowIfLessThan(placed.Length, Bones.Count);
+        ArgumentOutOfRangeException.ThrowIfLessThan(skinned.Length, Bones.Count);
+        // Parents come first (the constructor checks it), so one forward pass sees every parent
+        // placed before its children.
+        for (int i = 0; i < Bones.Count; i++)
+        {
+            int parent = Bones[i].Parent;
+            placed[i] = poses[i].ToMatrix() * (parent < 0 ? root : placed[parent]);
+            skinned[i] = Bones[i].InverseBindPose * placed[i];
         }
     }
 

@@ -4,19 +4,6 @@ using TelreLin.Gameplay.Characters;
 
 namespace TelreLin.Gameplay.Buffs;
 
-/// <summary>Which entities an <see cref="Aura" /> applies its buff to.</summary>
-public enum AuraTarget
-{
-    /// <summary>Only the caster.</summary>
-    Self,
-
-    /// <summary>Everyone around the caster, friend and foe alike.</summary>
-    Everyone,
-
-    /// <summary>Only those factions are affected.</summary>
-    Faction
-}
-
 /// <summary>
 ///     A buff the entity <em>emits</em> rather than <em>wears</em>: it reaches those within
 ///     <see cref="Radius" /> that <see cref="Target" /> selects.

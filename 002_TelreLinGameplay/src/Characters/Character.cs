@@ -834,7 +834,7 @@ public sealed class Character : Entity
         // to the last attacker.
         if (report.ImpactSpeed is {} speedDrop
             && ImpactDamage.For(speedDrop) is {} hurt)
-            Damage(new(
+            Damage(new DamageEntry(
                 hurt.Item2
                     ? AttackProperties.Damage | AttackProperties.Knockdown
                     : AttackProperties.Damage,
@@ -902,6 +902,8 @@ public sealed class Character : Entity
 
     private void Afterlife(float dt)
     {
+        // A player's avatar counts its time dead, so revive raises the longest-dead one first.
+        Player?.AgeDeath(dt);
         // While the character waits to rise, the corpse timer stands still.
         if (!float.IsNaN(undieTimer) && !IsOverkilled)
         {
@@ -1044,7 +1046,8 @@ public sealed class Character : Entity
     /// <summary>Takes the item out of a hand; null if the hand was empty.</summary>
     public Item? Unequip(int slot)
     {
-        if (equipment[CheckSlot(slot)].Item is {} leaving) Items.Guns.Stop(this, leaving);
+        var leaving = equipment[CheckSlot(slot)].Item;
+        if (leaving is not null) Items.Guns.Stop(this, leaving);
         equipment[slot] = EquipmentSlot.Empty;
         EquipmentChanged();
         return leaving;

@@ -8,5 +8,9 @@ public enum GripType : byte
     /// <summary>Main solver influences target.</summary>
     Ride,
     /// <summary>Own solver is the main influence.</summary>
-    Hold
+    Hold,
+    /// <summary>Fixed to the gripper's grip bone and carried with it.</summary>
+    Bind,
+    /// <summary>No grip kind: losing such a grip on the ground just drops.</summary>
+    None
 }

@@ -30,4 +30,22 @@ public enum DamageResult
 
     /// <summary><see cref="Killed"/> with <see cref="Character.HitPoints"/> left.</summary>
     OverKilled = 1 << 11,
+
+    /// <summary>The hit left the target at or below zero hit points.</summary>
+    Dead = 1 << 12,
+
+    /// <summary><see cref="Dead"/> and torn apart (frozen, or overkilled with blood and gore on).</summary>
+    Gibbed = 1 << 13,
+
+    /// <summary>A piercing hit that still cost health through the defences.</summary>
+    PiercedShield = 1 << 14,
+
+    /// <summary>A held shield turned the hit; only its status part got through.</summary>
+    Blocked = 1 << 15,
+
+    /// <summary>Armour took the whole hit.</summary>
+    Absorbed = 1 << 16,
+
+    /// <summary>The target took no health from the hit.</summary>
+    Immune = 1 << 17,
 }

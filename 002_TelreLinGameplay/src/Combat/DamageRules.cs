@@ -109,7 +109,7 @@ public static class DamageRules
 		(Elements.Cold, StatusEffects.Frozen),
 		(Elements.Water, StatusEffects.Wet),
 		(Elements.Poison, StatusEffects.Poisoned),
-		(Elements.Life, StatusEffects.Blinded),
+		(Elements.Life, StatusEffects.Healing),
 		(Elements.Steam, StatusEffects.Wet),
 	];
 

@@ -12,5 +12,12 @@ public enum StatusOutcome
     Added,
 
     /// <summary>The <see cref="StatusEffects"/> was previously active and it was removed.</summary>
-    Removed
+    Removed,
+
+    /// <summary>The status took hold: the same report as <see cref="Added"/>.</summary>
+    Applied = Added,
+
+    /// <summary>The arriving status was spent on those it met (it took none of its own hold):
+    /// reported as <see cref="Removed"/>.</summary>
+    Refused = Removed
 }

@@ -415,7 +415,7 @@ public sealed class StatusSet
             if (this.Has(StatusEffects.Wet) && !defences.ForbidsStatus(Elements.Ice))
             {
                 this.Remove(StatusEffects.Wet | StatusEffects.Cold);
-                this.Slots[StatusEffect.Index(StatusEffects.Frozen)] = StatusEffect.Create(StatusEffects.Frozen, 0f, 1f, repeating: false);
+                this.Slots[StatusEffect.Index(StatusEffects.Frozen)] = StatusEffect.Create(StatusEffects.Frozen, 0f, 1f, expires: false);
                 return (true, false, true);
             }
 

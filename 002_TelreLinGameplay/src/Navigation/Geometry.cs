@@ -190,6 +190,12 @@ public readonly record struct NavRef(ushort Mesh, ushort Triangle)
 {
     public const ushort Level = ushort.MaxValue;
 
+    /// <summary>
+    /// The triangle index that means "none": the parent of a search's start, and the neighbour
+    /// across an open edge (the same value as <see cref="NavTriangle.None"/>).
+    /// </summary>
+    public const ushort NoParent = NavTriangle.None;
+
     /// <summary>The mesh and triangle packed into one number.</summary>
     public uint Key => ((uint)Mesh << 16) | Triangle;
 

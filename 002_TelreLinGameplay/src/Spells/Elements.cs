@@ -21,6 +21,9 @@ public enum Elements
     Steam = 1 << 9,
     Poison = 1 << 10,
 
+    /// <summary>A bit no element uses; a gib by it alone leaves the body where it fell.</summary>
+    Unimplemented1 = 1 << 11,
+
     /// <summary>
     /// All is 0xFFFF, covering bits 0 to 15, well beyond Poison at bit 10.
     /// </summary>

@@ -74,6 +74,20 @@ public sealed class Gunfire : AnimationAction
 /// </summary>
 public sealed class SpawnMissile : AnimationAction
 {
+    public SpawnMissile(float start, float end, int slot, Vector3? velocity, bool itemAligned)
+        : base(start, end)
+    {
+        if (slot is < 0 or >= 8)
+        {
+            throw new ArgumentOutOfRangeException(nameof(slot), slot, "not a slot");
+        }
+
+        Slot = slot;
+        // No velocity means the projectile keeps its own launch.
+        Velocity = velocity is { } given ? Finite(given, nameof(velocity)) : null;
+        ItemAligned = itemAligned;
+    }
+
     public int Slot { get; }
 
     public Vector3? Velocity { get; }

@@ -33,6 +33,14 @@ public sealed class Move : AnimationAction
 /// </remarks>
 public sealed class Jump : AnimationAction
 {
+    public Jump(float start, float end, float elevation, float? minRange, float? maxRange) : base(start, end)
+    {
+        Elevation = Finite(elevation, nameof(elevation));
+        // An unset bound stays unset; a set one must be a number the clamp can use.
+        MinRange = minRange is { } min ? Finite(min, nameof(minRange)) : null;
+        MaxRange = maxRange is { } max ? Finite(max, nameof(maxRange)) : null;
+    }
+
     public float Elevation { get; }
     public float? MinRange { get; }
     public float? MaxRange { get; }
@@ -276,7 +284,7 @@ public sealed class Grip : AnimationAction
         int bodyBone = Type != default ? target.Skeleton?.IndexOf(targetBone) ?? -1 : bone;
         if (owner.GripCharacter(target, Type, bodyBone, Tolerance) && finishOnGrip)
         {
-            owner.ChangeState(Characters.States.CharacterStates.Gripping);
+            owner.ChangeState(CharacterStates.Gripping);
         }
     }
 }

@@ -1,5 +1,3 @@
-using TelreLin.Gameplay.Characters.Mind.Motions;
-
 namespace TelreLin.Gameplay.Characters.States;
 
 internal sealed class AlarmState : CharacterState
@@ -8,7 +6,7 @@ internal sealed class AlarmState : CharacterState
     /// A sound alert plays spec_alert0; any other alert plays spec_alert1.
     /// </summary>
     protected internal override void Enter(Character character)
-        => character.GoToAnimation(character.Alert == AlertType.Sound ? "spec_alert0" : "spec_alert1", 0.2f);
+        => character.GoToAnimation(character.Alert == AlertMode.Discover ? "spec_alert0" : "spec_alert1", 0.2f);
 
     protected internal override CharacterState? Update(Character character, float _)
     {
