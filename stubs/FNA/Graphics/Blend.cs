@@ -1,0 +1,45 @@
+// A stand-in for FNA (the XNA 4.0 framework): only the members the project calls.
+namespace Microsoft.Xna.Framework.Graphics;
+
+/// <summary>The factors a blend state multiplies source and destination by.</summary>
+public enum Blend
+{
+    /// <summary>1.</summary>
+    One,
+
+    /// <summary>0.</summary>
+    Zero,
+
+    /// <summary>The source colour.</summary>
+    SourceColor,
+
+    /// <summary>1 - the source colour.</summary>
+    InverseSourceColor,
+
+    /// <summary>The source alpha.</summary>
+    SourceAlpha,
+
+    /// <summary>1 - the source alpha.</summary>
+    InverseSourceAlpha,
+
+    /// <summary>The destination colour.</summary>
+    DestinationColor,
+
+    /// <summary>1 - the destination colour.</summary>
+    InverseDestinationColor,
+
+    /// <summary>The destination alpha.</summary>
+    DestinationAlpha,
+
+    /// <summary>1 - the destination alpha.</summary>
+    InverseDestinationAlpha,
+
+    /// <summary>The device's blend factor.</summary>
+    BlendFactor,
+
+    /// <summary>1 - the blend factor.</summary>
+    InverseBlendFactor,
+
+    /// <summary>min(source alpha, 1 - destination alpha).</summary>
+    SourceAlphaSaturation,
+}

@@ -1,0 +1,28 @@
+// A stand-in for FNA (the XNA 4.0 framework): only the members the project calls.
+namespace Microsoft.Xna.Framework.Graphics;
+
+/// <summary>One pass of a technique: the shaders and states a draw runs with.</summary>
+public sealed class EffectPass
+{
+    private readonly Effect effect;
+
+    internal EffectPass(Effect effect, string name)
+    {
+        this.effect = effect;
+        Name = name;
+    }
+
+    /// <summary>The pass's name.</summary>
+    public string Name { get; }
+
+    /// <summary>
+    /// Makes the pass current for the next draws: the effect first brings its derived values up to date
+    /// (as BasicEffect does with its matrices), then the device takes the pass.
+    /// </summary>
+    public void Apply()
+    {
+        effect.ThrowIfDisposed();
+        effect.OnApply();
+        effect.GraphicsDevice!.CurrentPass = this;
+    }
+}

@@ -1,0 +1,21 @@
+// A stand-in for FNA (the XNA 4.0 framework): only the members the project calls.
+namespace Microsoft.Xna.Framework.Graphics;
+
+/// <summary>The order a SpriteBatch draws its sprites in.</summary>
+public enum SpriteSortMode
+{
+    /// <summary>In the order given, at End.</summary>
+    Deferred,
+
+    /// <summary>At once, as each is drawn.</summary>
+    Immediate,
+
+    /// <summary>Sorted by texture, at End.</summary>
+    Texture,
+
+    /// <summary>Sorted by depth, back first, at End.</summary>
+    BackToFront,
+
+    /// <summary>Sorted by depth, front first, at End.</summary>
+    FrontToBack,
+}
