@@ -23,10 +23,9 @@ public static unsafe partial class SDL
     /// <summary>The layout of a surface's pixels.</summary>
     public enum SDL_PixelFormat : uint
     {
-        /// <summary>32 bits, red in the high byte: bytes A, B, G, R in little-endian memory.</summary>
-        SDL_PIXELFORMAT_RGBA8888 = 0x16462004,
-        /// <summary>32 bits, alpha in the high byte: bytes R, G, B, A in little-endian memory.</summary>
-        SDL_PIXELFORMAT_ABGR8888 = 0x16762004,
+        /// <summary>32 bits with red in the low byte and the high byte unused: bytes R, G, B, x in
+        /// little-endian memory, so XNA's colours show as they are, with their alpha ignored.</summary>
+        SDL_PIXELFORMAT_XBGR8888 = 0x16561804,
     }
 
     /// <summary>How a scaled blit samples its source.</summary>
