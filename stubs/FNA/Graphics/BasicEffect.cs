@@ -87,7 +87,7 @@ public class BasicEffect : Effect
         Parameters["ShaderIndex"]!.SetValue(shaderIndex);
     }
 
-    private static Matrix Transpose(Matrix m) => System.Numerics.Matrix4x4.Transpose(m);
+    private static Matrix Transpose(Matrix m) => Matrix.From(System.Numerics.Matrix4x4.Transpose(m.ToNumerics()));
 
     private static List<EffectParameter> DeclaredParameters()
     {

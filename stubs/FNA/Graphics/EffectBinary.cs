@@ -68,7 +68,8 @@ internal sealed class EffectBinary
         {
             int type = (int)Next(ref at), value = (int)Next(ref at);
             at += 4; // flags
-            at += 8 * (int)Next(ref at);
+            int annotations = (int)Next(ref at);
+            at += 8 * annotations;
             int typeAt = type;
             Shape shape = ReadShape(ref typeAt);
             if (shape.Exposed)
@@ -77,8 +78,8 @@ internal sealed class EffectBinary
         for (int t = 0; t < techniqueCount; t++)
         {
             string name = Name((int)Next(ref at));
-            int annotations = (int)Next(ref at), passCount = (int)Next(ref at);
-            at += 8 * annotations;
+            int techniqueAnnotations = (int)Next(ref at), passCount = (int)Next(ref at);
+            at += 8 * techniqueAnnotations;
             var passes = new List<string>();
             for (int p = 0; p < passCount; p++)
             {
@@ -113,7 +114,7 @@ internal sealed class EffectBinary
     {
         uint type = Next(ref at), cls = Next(ref at);
         string name = Name((int)Next(ref at)), semantic = Name((int)Next(ref at));
-        int elements = (int)Next(ref at), rows = 1, columns = 1;
+        int elements = (int)Next(ref at), rows = 0, columns = 0;
         var members = new List<Shape>();
         if (cls <= ClassMatrixColumns)
         {
@@ -155,7 +156,10 @@ internal sealed class EffectBinary
                 case ClassObject:
                     // Samplers keep a state count and four words per state; other objects an object index.
                     if (shape.Type is >= TypeSampler and <= TypeSamplerCube)
-                        at += 16 * (int)Next(ref at);
+                    {
+                        int states = (int)Next(ref at);
+                        at += 16 * states;
+                    }
                     else
                         at += 4;
                     break;

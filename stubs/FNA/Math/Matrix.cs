@@ -93,48 +93,48 @@ public struct Matrix : IEquatable<Matrix>
     }
 
     /// <summary>The determinant.</summary>
-    public readonly float Determinant() => ((Numerics.Matrix4x4)this).GetDeterminant();
+    public readonly float Determinant() => ToNumerics().GetDeterminant();
 
     /// <summary>The inverse (NaN values for a singular matrix, with no exception, as XNA gives).</summary>
     public static Matrix Invert(Matrix matrix)
     {
-        Numerics.Matrix4x4.Invert(matrix, out Numerics.Matrix4x4 inverse);
-        return inverse;
+        Numerics.Matrix4x4.Invert(matrix.ToNumerics(), out Numerics.Matrix4x4 inverse);
+        return From(inverse);
     }
 
     /// <summary>Element-wise linear interpolation.</summary>
-    public static Matrix Lerp(Matrix a, Matrix b, float amount) => Numerics.Matrix4x4.Lerp(a, b, amount);
+    public static Matrix Lerp(Matrix a, Matrix b, float amount) => From(Numerics.Matrix4x4.Lerp(a.ToNumerics(), b.ToNumerics(), amount));
 
     /// <summary>A translation.</summary>
-    public static Matrix CreateTranslation(Vector3 position) => Numerics.Matrix4x4.CreateTranslation(position);
+    public static Matrix CreateTranslation(Vector3 position) => From(Numerics.Matrix4x4.CreateTranslation(position.ToNumerics()));
 
     /// <summary>A translation.</summary>
-    public static Matrix CreateTranslation(float x, float y, float z) => Numerics.Matrix4x4.CreateTranslation(x, y, z);
+    public static Matrix CreateTranslation(float x, float y, float z) => From(Numerics.Matrix4x4.CreateTranslation(x, y, z));
 
     /// <summary>A uniform scale.</summary>
-    public static Matrix CreateScale(float scale) => Numerics.Matrix4x4.CreateScale(scale);
+    public static Matrix CreateScale(float scale) => From(Numerics.Matrix4x4.CreateScale(scale));
 
     /// <summary>A scale per axis.</summary>
-    public static Matrix CreateScale(float x, float y, float z) => Numerics.Matrix4x4.CreateScale(x, y, z);
+    public static Matrix CreateScale(float x, float y, float z) => From(Numerics.Matrix4x4.CreateScale(x, y, z));
 
     /// <summary>A scale per axis.</summary>
-    public static Matrix CreateScale(Vector3 scales) => Numerics.Matrix4x4.CreateScale(scales);
+    public static Matrix CreateScale(Vector3 scales) => From(Numerics.Matrix4x4.CreateScale(scales.ToNumerics()));
 
     /// <summary>A rotation about X (counter-clockwise looking down the axis toward the origin).</summary>
-    public static Matrix CreateRotationX(float radians) => Numerics.Matrix4x4.CreateRotationX(radians);
+    public static Matrix CreateRotationX(float radians) => From(Numerics.Matrix4x4.CreateRotationX(radians));
 
     /// <summary>A rotation about Y.</summary>
-    public static Matrix CreateRotationY(float radians) => Numerics.Matrix4x4.CreateRotationY(radians);
+    public static Matrix CreateRotationY(float radians) => From(Numerics.Matrix4x4.CreateRotationY(radians));
 
     /// <summary>A rotation of <paramref name="angle"/> radians about an axis.</summary>
-    public static Matrix CreateFromAxisAngle(Vector3 axis, float angle) => Numerics.Matrix4x4.CreateFromAxisAngle(axis, angle);
+    public static Matrix CreateFromAxisAngle(Vector3 axis, float angle) => From(Numerics.Matrix4x4.CreateFromAxisAngle(axis.ToNumerics(), angle));
 
     /// <summary>The rotation a quaternion describes.</summary>
-    public static Matrix CreateFromQuaternion(Quaternion quaternion) => Numerics.Matrix4x4.CreateFromQuaternion(quaternion);
+    public static Matrix CreateFromQuaternion(Quaternion quaternion) => From(Numerics.Matrix4x4.CreateFromQuaternion(quaternion.ToNumerics()));
 
     /// <summary>A right-handed view matrix looking from <paramref name="cameraPosition"/> at <paramref name="cameraTarget"/>.</summary>
     public static Matrix CreateLookAt(Vector3 cameraPosition, Vector3 cameraTarget, Vector3 cameraUpVector) =>
-        Numerics.Matrix4x4.CreateLookAt(cameraPosition, cameraTarget, cameraUpVector);
+        From(Numerics.Matrix4x4.CreateLookAt(cameraPosition.ToNumerics(), cameraTarget.ToNumerics(), cameraUpVector.ToNumerics()));
 
     /// <summary>
     /// A right-handed perspective projection with depth mapped to [0, 1]; throws for a field of view outside
@@ -142,16 +142,16 @@ public struct Matrix : IEquatable<Matrix>
     /// </summary>
     public static Matrix CreatePerspectiveFieldOfView(float fieldOfView, float aspectRatio, float nearPlaneDistance,
         float farPlaneDistance) =>
-        Numerics.Matrix4x4.CreatePerspectiveFieldOfView(fieldOfView, aspectRatio, nearPlaneDistance, farPlaneDistance);
+        From(Numerics.Matrix4x4.CreatePerspectiveFieldOfView(fieldOfView, aspectRatio, nearPlaneDistance, farPlaneDistance));
 
     /// <summary>A right-handed orthographic projection of a box given by its sides.</summary>
     public static Matrix CreateOrthographicOffCenter(float left, float right, float bottom, float top,
         float zNearPlane, float zFarPlane) =>
-        Numerics.Matrix4x4.CreateOrthographicOffCenter(left, right, bottom, top, zNearPlane, zFarPlane);
+        From(Numerics.Matrix4x4.CreateOrthographicOffCenter(left, right, bottom, top, zNearPlane, zFarPlane));
 
     /// <summary>A world matrix at <paramref name="position"/> facing <paramref name="forward"/> with <paramref name="up"/> as up.</summary>
     public static Matrix CreateWorld(Vector3 position, Vector3 forward, Vector3 up) =>
-        Numerics.Matrix4x4.CreateWorld(position, forward, up);
+        From(Numerics.Matrix4x4.CreateWorld(position.ToNumerics(), forward.ToNumerics(), up.ToNumerics()));
 
     /// <summary>
     /// A billboard at <paramref name="objectPosition"/> that turns only about <paramref name="rotateAxis"/> to face
@@ -190,19 +190,19 @@ public struct Matrix : IEquatable<Matrix>
     }
 
     /// <summary>The product: first <paramref name="a"/>, then <paramref name="b"/> (row vectors).</summary>
-    public static Matrix operator *(Matrix a, Matrix b) => Numerics.Matrix4x4.Multiply(a, b);
+    public static Matrix operator *(Matrix a, Matrix b) => From(Numerics.Matrix4x4.Multiply(a.ToNumerics(), b.ToNumerics()));
 
     /// <summary>Exact equality of all sixteen values.</summary>
-    public static bool operator ==(Matrix a, Matrix b) => (Numerics.Matrix4x4)a == (Numerics.Matrix4x4)b;
+    public static bool operator ==(Matrix a, Matrix b) => a.ToNumerics() == b.ToNumerics();
 
     /// <summary>Any value differs.</summary>
     public static bool operator !=(Matrix a, Matrix b) => !(a == b);
 
     /// <summary>The same matrix as System.Numerics holds it (same layout and convention).</summary>
-    public static implicit operator Numerics.Matrix4x4(Matrix value) => Unsafe.As<Matrix, Numerics.Matrix4x4>(ref value);
+    internal readonly Numerics.Matrix4x4 ToNumerics() => Unsafe.As<Matrix, Numerics.Matrix4x4>(ref Unsafe.AsRef(in this));
 
     /// <summary>A System.Numerics matrix as XNA's (same layout and convention).</summary>
-    public static implicit operator Matrix(Numerics.Matrix4x4 value) => Unsafe.As<Numerics.Matrix4x4, Matrix>(ref value);
+    internal static Matrix From(Numerics.Matrix4x4 value) => Unsafe.As<Numerics.Matrix4x4, Matrix>(ref value);
 
     /// <inheritdoc/>
     public readonly bool Equals(Matrix other) => this == other;
@@ -211,7 +211,7 @@ public struct Matrix : IEquatable<Matrix>
     public override readonly bool Equals(object? obj) => obj is Matrix other && this == other;
 
     /// <inheritdoc/>
-    public override readonly int GetHashCode() => ((Numerics.Matrix4x4)this).GetHashCode();
+    public override readonly int GetHashCode() => ToNumerics().GetHashCode();
 
     /// <summary>XNA's text form, row by row.</summary>
     public override readonly string ToString() =>

@@ -32,16 +32,16 @@ public struct Quaternion : IEquatable<Quaternion>
     public readonly float LengthSquared() => X * X + Y * Y + Z * Z + W * W;
 
     /// <summary>The quaternion scaled to unit length.</summary>
-    public static Quaternion Normalize(Quaternion value) => System.Numerics.Quaternion.Normalize(value);
+    public static Quaternion Normalize(Quaternion value) => From(System.Numerics.Quaternion.Normalize(value.ToNumerics()));
 
     /// <summary>The inverse rotation (conjugate over squared length).</summary>
-    public static Quaternion Inverse(Quaternion value) => System.Numerics.Quaternion.Inverse(value);
+    public static Quaternion Inverse(Quaternion value) => From(System.Numerics.Quaternion.Inverse(value.ToNumerics()));
 
     /// <summary>
     /// XNA's Lerp: a straight blend that takes the shorter way round (it flips the second quaternion
     /// when the dot product is negative), then normalizes.
     /// </summary>
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float amount) => System.Numerics.Quaternion.Lerp(a, b, amount);
+    public static Quaternion Lerp(Quaternion a, Quaternion b, float amount) => From(System.Numerics.Quaternion.Lerp(a.ToNumerics(), b.ToNumerics(), amount));
 
     /// <summary>Exact component equality.</summary>
     public static bool operator ==(Quaternion a, Quaternion b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
@@ -49,11 +49,11 @@ public struct Quaternion : IEquatable<Quaternion>
     /// <summary>Any component differs.</summary>
     public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
-    /// <summary>The same quaternion as System.Numerics gives it.</summary>
-    public static implicit operator System.Numerics.Quaternion(Quaternion value) => new(value.X, value.Y, value.Z, value.W);
+    /// <summary>The same quaternion as System.Numerics holds it; the stand-in lets System.Numerics do its math.</summary>
+    internal readonly System.Numerics.Quaternion ToNumerics() => new(X, Y, Z, W);
 
     /// <summary>A System.Numerics quaternion as XNA's.</summary>
-    public static implicit operator Quaternion(System.Numerics.Quaternion value) => new(value.X, value.Y, value.Z, value.W);
+    internal static Quaternion From(System.Numerics.Quaternion value) => new(value.X, value.Y, value.Z, value.W);
 
     /// <inheritdoc/>
     public readonly bool Equals(Quaternion other) => this == other;

@@ -72,12 +72,6 @@ public struct Vector2 : IEquatable<Vector2>
     /// <summary>Any component differs.</summary>
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
-    /// <summary>The same vector as System.Numerics gives it, for code that mixes the two.</summary>
-    public static implicit operator System.Numerics.Vector2(Vector2 value) => new(value.X, value.Y);
-
-    /// <summary>A System.Numerics vector as XNA's, for code that mixes the two.</summary>
-    public static implicit operator Vector2(System.Numerics.Vector2 value) => new(value.X, value.Y);
-
     /// <inheritdoc/>
     public readonly bool Equals(Vector2 other) => this == other;
 

@@ -117,7 +117,7 @@ public struct Vector3 : IEquatable<Vector3>
 
     /// <summary>The vector rotated by a quaternion.</summary>
     public static Vector3 Transform(Vector3 value, Quaternion rotation) =>
-        System.Numerics.Vector3.Transform(value, (System.Numerics.Quaternion)rotation);
+        From(System.Numerics.Vector3.Transform(value.ToNumerics(), rotation.ToNumerics()));
 
     /// <summary>Transforms every point of <paramref name="source"/> into <paramref name="destination"/>.</summary>
     public static void Transform(Vector3[] source, ref Matrix matrix, Vector3[] destination)
@@ -165,11 +165,11 @@ public struct Vector3 : IEquatable<Vector3>
     /// <summary>Any component differs.</summary>
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
-    /// <summary>The same vector as System.Numerics gives it, for code that mixes the two.</summary>
-    public static implicit operator System.Numerics.Vector3(Vector3 value) => new(value.X, value.Y, value.Z);
+    /// <summary>The same vector as System.Numerics holds it; the stand-in lets System.Numerics do its math.</summary>
+    internal readonly System.Numerics.Vector3 ToNumerics() => new(X, Y, Z);
 
-    /// <summary>A System.Numerics vector as XNA's, for code that mixes the two.</summary>
-    public static implicit operator Vector3(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
+    /// <summary>A System.Numerics vector as XNA's.</summary>
+    internal static Vector3 From(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
 
     /// <inheritdoc/>
     public readonly bool Equals(Vector3 other) => this == other;

@@ -106,12 +106,6 @@ public struct Vector4 : IEquatable<Vector4>
     /// <summary>Any component differs.</summary>
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
 
-    /// <summary>The same vector as System.Numerics gives it, for code that mixes the two.</summary>
-    public static implicit operator System.Numerics.Vector4(Vector4 value) => new(value.X, value.Y, value.Z, value.W);
-
-    /// <summary>A System.Numerics vector as XNA's, for code that mixes the two.</summary>
-    public static implicit operator Vector4(System.Numerics.Vector4 value) => new(value.X, value.Y, value.Z, value.W);
-
     /// <inheritdoc/>
     public readonly bool Equals(Vector4 other) => this == other;
 
