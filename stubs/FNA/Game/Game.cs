@@ -37,6 +37,13 @@ public class Game : IDisposable
     public Game()
     {
         Window = new GameWindow(Assembly.GetEntryAssembly()?.GetName().Name ?? "Game");
+        // As FNA does, SDL's video starts with the game, so that the display's real modes are known
+        // to the constructors that follow; without a display this waits for Run to say so.
+        if (SDL.SDL_InitSubSystem(SDL.SDL_InitFlags.SDL_INIT_VIDEO))
+        {
+            videoStarted = true;
+            SdlDisplay.TellAdapter();
+        }
     }
 
     /// <summary>The game's window (open while <see cref="Run"/> runs).</summary>
@@ -169,8 +176,16 @@ public class Game : IDisposable
     /// <summary>Whether a frame may be drawn now; false skips <see cref="Draw"/> and <see cref="EndDraw"/>.</summary>
     protected virtual bool BeginDraw() => GraphicsDevice is not null && Window.Handle != IntPtr.Zero;
 
-    /// <summary>Shows the drawn frame: the back buffer is presented in the window.</summary>
-    protected virtual void EndDraw() => Window.Present(GraphicsDevice);
+    /// <summary>Shows the drawn frame: the back buffer is presented in the window, on the display's
+    /// refresh when <see cref="GraphicsDeviceManager.SynchronizeWithVerticalRetrace"/> asks for it.</summary>
+    protected virtual void EndDraw()
+    {
+        Window.Present(GraphicsDevice);
+        if (GraphicsManager.SynchronizeWithVerticalRetrace)
+        {
+            Window.WaitForRefresh();
+        }
+    }
 
     /// <summary>Called when the loop has ended, before <see cref="UnloadContent"/>; raises <see cref="Exiting"/>.</summary>
     protected virtual void OnExiting(object sender, EventArgs args) => Exiting?.Invoke(sender, args);

@@ -1,4 +1,5 @@
 // A stand-in for FNA (the XNA 4.0 framework): the game's window, an SDL3 window.
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.Xna.Framework.Graphics;
 using SDL3;
@@ -14,6 +15,10 @@ public class GameWindow
     private string title;
     // Kept between frames so presenting does not allocate; resized with the back buffer.
     private Color[] pixels = [];
+    // Paces presents to the display's refresh when vertical sync is asked for.
+    private readonly Stopwatch refreshClock = new();
+    private TimeSpan refreshInterval;
+    private TimeSpan lastRefresh;
 
     /// <summary>Made by <see cref="Game"/> only, one per game, captioned <paramref name="title"/> until the game sets another.</summary>
     internal GameWindow(string title) => this.title = title;
@@ -51,6 +56,10 @@ public class GameWindow
         {
             throw new InvalidOperationException($"SDL could not open the game's window: {SDL.SDL_GetError()}");
         }
+
+        refreshInterval = SdlDisplay.RefreshInterval(Handle);
+        refreshClock.Restart();
+        lastRefresh = TimeSpan.Zero;
     }
 
     /// <summary>Whether the window has the keyboard focus now.</summary>
@@ -111,6 +120,25 @@ public class GameWindow
         }
 
         SDL.SDL_UpdateWindowSurface(Handle);
+    }
+
+    /// <summary>
+    /// Waits for the display's next refresh after the last one waited for, as a present with vertical
+    /// sync waits (a window surface has none of its own); a frame that came late does not wait.
+    /// </summary>
+    internal void WaitForRefresh()
+    {
+        TimeSpan next = lastRefresh + refreshInterval;
+        TimeSpan now = refreshClock.Elapsed;
+        if (now < next)
+        {
+            Thread.Sleep(next - now);
+            lastRefresh = next;
+        }
+        else
+        {
+            lastRefresh = now;
+        }
     }
 
     /// <summary>Closes the window, if it is open.</summary>

@@ -38,8 +38,8 @@ public class GraphicsDeviceManager : IDisposable
     /// <summary>Whether the window fills the screen.</summary>
     public bool IsFullScreen { get; set; }
 
-    /// <summary>Whether presenting should wait for the display's refresh (on by default). Kept for the
-    /// game to read back: the window surface this stand-in presents through has no vertical sync.</summary>
+    /// <summary>Whether presenting waits for the display's refresh (on by default), which paces a game
+    /// that is not on a fixed step to the display's rate.</summary>
     public bool SynchronizeWithVerticalRetrace { get; set; } = true;
 
     /// <summary>

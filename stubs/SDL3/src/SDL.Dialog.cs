@@ -32,8 +32,8 @@ public static unsafe partial class SDL
     }
 
     /// <summary>SDL_ShowOpenFolderDialog itself, which takes the callback as a function pointer.</summary>
-    [LibraryImport(Library, EntryPoint = "SDL_ShowOpenFolderDialog", StringMarshalling = StringMarshalling.Utf8)]
-    private static partial void ShowOpenFolderDialogNative(IntPtr callback, IntPtr userdata, IntPtr window,
-                                                           string? default_location,
+    [DllImport(Library, EntryPoint = "SDL_ShowOpenFolderDialog", CallingConvention = CallingConvention.Cdecl)]
+    private static extern void ShowOpenFolderDialogNative(IntPtr callback, IntPtr userdata, IntPtr window,
+                                                           [MarshalAs(UnmanagedType.LPUTF8Str)] string? default_location,
                                                            [MarshalAs(UnmanagedType.U1)] bool allow_many);
 }

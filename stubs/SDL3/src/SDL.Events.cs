@@ -187,12 +187,12 @@ public static unsafe partial class SDL
     }
 
     /// <summary>Gathers the pending input from the system into the event queue (also what keeps dialogs going).</summary>
-    [LibraryImport(Library)]
-    public static partial void SDL_PumpEvents();
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void SDL_PumpEvents();
 
     /// <summary>Takes the next event off the queue, pumping first.</summary>
     /// <returns>false when the queue is empty</returns>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_PollEvent(out SDL_Event @event);
+    public static extern bool SDL_PollEvent(out SDL_Event @event);
 }

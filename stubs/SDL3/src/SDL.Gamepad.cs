@@ -40,10 +40,10 @@ public static unsafe partial class SDL
     /// <summary>Opens a game pad, so that its events are sent.</summary>
     /// <param name="instance_id">the id an <see cref="SDL_EventType.SDL_EVENT_GAMEPAD_ADDED"/> event gave</param>
     /// <returns>the pad, or zero on failure</returns>
-    [LibraryImport(Library)]
-    public static partial IntPtr SDL_OpenGamepad(uint instance_id);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern IntPtr SDL_OpenGamepad(uint instance_id);
 
     /// <summary>Closes a game pad opened by <see cref="SDL_OpenGamepad"/>.</summary>
-    [LibraryImport(Library)]
-    public static partial void SDL_CloseGamepad(IntPtr gamepad);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void SDL_CloseGamepad(IntPtr gamepad);
 }

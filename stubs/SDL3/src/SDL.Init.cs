@@ -26,19 +26,19 @@ public static unsafe partial class SDL
 
     /// <summary>Starts the given subsystems (counted: each start needs its own quit).</summary>
     /// <returns>true on success; <see cref="SDL_GetError"/> says why not.</returns>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_InitSubSystem(SDL_InitFlags flags);
+    public static extern bool SDL_InitSubSystem(SDL_InitFlags flags);
 
     /// <summary>Stops the given subsystems once for each start.</summary>
-    [LibraryImport(Library)]
-    public static partial void SDL_QuitSubSystem(SDL_InitFlags flags);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void SDL_QuitSubSystem(SDL_InitFlags flags);
 
     /// <summary>Sets a configuration hint, read by SDL (and the libraries on it) when they start.</summary>
     /// <returns>true if the hint was set.</returns>
-    [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_SetHint(string name, string value);
+    public static extern bool SDL_SetHint([MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string value);
 
     /// <summary>The message of the last error SDL reported on this thread ("" when none).</summary>
     public static string SDL_GetError() => Marshal.PtrToStringUTF8(GetErrorNative()) ?? "";
@@ -47,6 +47,6 @@ public static unsafe partial class SDL
     /// SDL_GetError itself: the string it returns belongs to SDL, so it is read here and never
     /// freed (a <c>string</c> return would free it).
     /// </summary>
-    [LibraryImport(Library, EntryPoint = "SDL_GetError")]
-    private static partial IntPtr GetErrorNative();
+    [DllImport(Library, EntryPoint = "SDL_GetError", CallingConvention = CallingConvention.Cdecl)]
+    private static extern IntPtr GetErrorNative();
 }

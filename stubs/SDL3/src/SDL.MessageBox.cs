@@ -64,14 +64,14 @@ public static unsafe partial class SDL
     /// <param name="buttonid">set to the pressed button's <see cref="SDL_MessageBoxButtonData.buttonID"/>
     /// (-1 when the box was closed without a button)</param>
     /// <returns>true if the box was shown; <see cref="SDL_GetError"/> says why not.</returns>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_ShowMessageBox(ref SDL_MessageBoxData messageboxdata, ref int buttonid);
+    public static extern bool SDL_ShowMessageBox(ref SDL_MessageBoxData messageboxdata, ref int buttonid);
 
     /// <summary>Shows a message box with one OK button and waits until it is closed.</summary>
     /// <param name="window">the window it belongs to, or zero for none</param>
     /// <returns>true if the box was shown; <see cref="SDL_GetError"/> says why not.</returns>
-    [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_ShowSimpleMessageBox(SDL_MessageBoxFlags flags, string title, string message, IntPtr window);
+    public static extern bool SDL_ShowSimpleMessageBox(SDL_MessageBoxFlags flags, [MarshalAs(UnmanagedType.LPUTF8Str)] string title, [MarshalAs(UnmanagedType.LPUTF8Str)] string message, IntPtr window);
 }

@@ -39,63 +39,63 @@ public static unsafe partial class SDL
 
     /// <summary>Creates a window (shown unless <see cref="SDL_WindowFlags.SDL_WINDOW_HIDDEN"/> is given).</summary>
     /// <returns>the window, or zero on failure (<see cref="SDL_GetError"/> says why)</returns>
-    [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
-    public static partial IntPtr SDL_CreateWindow(string title, int w, int h, SDL_WindowFlags flags);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern IntPtr SDL_CreateWindow([MarshalAs(UnmanagedType.LPUTF8Str)] string title, int w, int h, SDL_WindowFlags flags);
 
     /// <summary>Closes a window and frees its surface.</summary>
-    [LibraryImport(Library)]
-    public static partial void SDL_DestroyWindow(IntPtr window);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void SDL_DestroyWindow(IntPtr window);
 
     /// <summary>Sets a window's caption.</summary>
-    [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_SetWindowTitle(IntPtr window, string title);
+    public static extern bool SDL_SetWindowTitle(IntPtr window, [MarshalAs(UnmanagedType.LPUTF8Str)] string title);
 
     /// <summary>Sets the size of a window's client area.</summary>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_SetWindowSize(IntPtr window, int w, int h);
+    public static extern bool SDL_SetWindowSize(IntPtr window, int w, int h);
 
     /// <summary>Puts a window into fullscreen or takes it out.</summary>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_SetWindowFullscreen(IntPtr window, [MarshalAs(UnmanagedType.U1)] bool fullscreen);
+    public static extern bool SDL_SetWindowFullscreen(IntPtr window, [MarshalAs(UnmanagedType.U1)] bool fullscreen);
 
     /// <summary>A window's current state.</summary>
-    [LibraryImport(Library)]
-    public static partial SDL_WindowFlags SDL_GetWindowFlags(IntPtr window);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern SDL_WindowFlags SDL_GetWindowFlags(IntPtr window);
 
     /// <summary>The surface that stands for a window's client area in software drawing.</summary>
     /// <returns>the surface (the window owns it), or zero on failure</returns>
-    [LibraryImport(Library)]
-    public static partial IntPtr SDL_GetWindowSurface(IntPtr window);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern IntPtr SDL_GetWindowSurface(IntPtr window);
 
     /// <summary>Shows what was drawn into the window's surface.</summary>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_UpdateWindowSurface(IntPtr window);
+    public static extern bool SDL_UpdateWindowSurface(IntPtr window);
 
     /// <summary>A surface over pixels the caller owns and keeps alive (nothing is copied).</summary>
     /// <returns>the surface, or zero on failure</returns>
-    [LibraryImport(Library)]
-    public static partial IntPtr SDL_CreateSurfaceFrom(int width, int height, SDL_PixelFormat format, IntPtr pixels, int pitch);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern IntPtr SDL_CreateSurfaceFrom(int width, int height, SDL_PixelFormat format, IntPtr pixels, int pitch);
 
     /// <summary>Frees a surface made by <see cref="SDL_CreateSurfaceFrom"/>.</summary>
-    [LibraryImport(Library)]
-    public static partial void SDL_DestroySurface(IntPtr surface);
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void SDL_DestroySurface(IntPtr surface);
 
     /// <summary>Copies one surface onto another, converting and scaling; zero rectangles mean the whole surface.</summary>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_BlitSurfaceScaled(IntPtr src, IntPtr srcrect, IntPtr dst, IntPtr dstrect, SDL_ScaleMode scaleMode);
+    public static extern bool SDL_BlitSurfaceScaled(IntPtr src, IntPtr srcrect, IntPtr dst, IntPtr dstrect, SDL_ScaleMode scaleMode);
 
     /// <summary>Shows the mouse cursor.</summary>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_ShowCursor();
+    public static extern bool SDL_ShowCursor();
 
     /// <summary>Hides the mouse cursor.</summary>
-    [LibraryImport(Library)]
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static partial bool SDL_HideCursor();
+    public static extern bool SDL_HideCursor();
 }
