@@ -17,4 +17,7 @@ public enum StatusEffects : short
     Greased = 1 << 6,
     Steamed = 1 << 7,
     Bleeding = 1 << 8,
+
+    /// <summary>Flesh hardened against blows; the HUD draws the bearer's health bar green.</summary>
+    HardenFlesh = 1 << 9,
 }

@@ -11,5 +11,8 @@ public enum ShieldShape
 
     /// <summary>The rectangular <see cref="Shield"/> for the <see cref="Level"/> file.</summary>
     /// <remarks>This is not a barrier.</remarks>
-    Wall
+    Wall,
+
+    /// <summary>A shield worn as a buff; its health bar stands above it.</summary>
+    Buff
 }
