@@ -251,9 +251,16 @@ public class Game : IDisposable
     }
 
     /// <summary>Empties SDL's event queue: closing the window exits, the focus sets <see cref="IsActive"/>,
-    /// and the input events go to the keyboard, mouse and pads.</summary>
+    /// and the input events go to the keyboard, mouse (told first how the window scales the back
+    /// buffer) and pads.</summary>
     private void PumpEvents()
     {
+        if (SDL.SDL_GetWindowSize(Window.Handle, out int width, out int height))
+        {
+            PresentationParameters screen = GraphicsDevice.PresentationParameters;
+            Mouse.SetScale(width, height, screen.BackBufferWidth, screen.BackBufferHeight);
+        }
+
         while (SDL.SDL_PollEvent(out SDL.SDL_Event e))
         {
             switch ((SDL.SDL_EventType)e.type)

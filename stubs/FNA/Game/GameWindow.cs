@@ -74,8 +74,10 @@ public class GameWindow
             return;
         }
 
-        SDL.SDL_SetWindowFullscreen(Handle, fullScreen);
+        // The windowed size first: SDL keeps it for a fullscreen window and gives it back on leaving
+        // fullscreen.
         SDL.SDL_SetWindowSize(Handle, width, height);
+        SDL.SDL_SetWindowFullscreen(Handle, fullScreen);
     }
 
     /// <summary>

@@ -16,6 +16,8 @@ public static class Mouse
     private static MouseState state;
     // The wheel's total in notches, kept as a float because touchpads turn it in fractions.
     private static float wheel;
+    // Back-buffer pixels per window coordinate; 1 while the window is the back buffer's size.
+    private static float scaleX = 1, scaleY = 1;
 
     /// <summary>The pointer and buttons now, as the window last heard from SDL.</summary>
     public static MouseState GetState()
@@ -23,6 +25,19 @@ public static class Mouse
         lock (Gate)
         {
             return state;
+        }
+    }
+
+    /// <summary>
+    /// Sets the sizes of the window and of the back buffer it shows, so that positions are given in
+    /// back-buffer pixels, as the game draws, also when the window shows it scaled (fullscreen).
+    /// </summary>
+    internal static void SetScale(int windowWidth, int windowHeight, int backBufferWidth, int backBufferHeight)
+    {
+        lock (Gate)
+        {
+            scaleX = windowWidth > 0 ? (float)backBufferWidth / windowWidth : 1;
+            scaleY = windowHeight > 0 ? (float)backBufferHeight / windowHeight : 1;
         }
     }
 
@@ -35,14 +50,14 @@ public static class Mouse
             switch ((SDL.SDL_EventType)e.type)
             {
                 case SDL.SDL_EventType.SDL_EVENT_MOUSE_MOTION:
-                    state = new MouseState((int)e.motion.x, (int)e.motion.y, s.ScrollWheelValue, s.LeftButton,
-                                           s.MiddleButton, s.RightButton, s.XButton1, s.XButton2);
+                    state = new MouseState((int)(e.motion.x * scaleX), (int)(e.motion.y * scaleY), s.ScrollWheelValue,
+                                           s.LeftButton, s.MiddleButton, s.RightButton, s.XButton1, s.XButton2);
                     break;
                 case SDL.SDL_EventType.SDL_EVENT_MOUSE_BUTTON_DOWN:
                 case SDL.SDL_EventType.SDL_EVENT_MOUSE_BUTTON_UP:
                     ButtonState pressed = e.button.down != 0 ? ButtonState.Pressed : ButtonState.Released;
                     // SDL numbers the buttons 1 left, 2 middle, 3 right, 4 and 5 the side buttons.
-                    state = new MouseState((int)e.button.x, (int)e.button.y, s.ScrollWheelValue,
+                    state = new MouseState((int)(e.button.x * scaleX), (int)(e.button.y * scaleY), s.ScrollWheelValue,
                                            e.button.button == 1 ? pressed : s.LeftButton,
                                            e.button.button == 2 ? pressed : s.MiddleButton,
                                            e.button.button == 3 ? pressed : s.RightButton,

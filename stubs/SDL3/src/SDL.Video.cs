@@ -56,6 +56,11 @@ public static unsafe partial class SDL
     [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_SetWindowSize(IntPtr window, int w, int h);
 
+    /// <summary>The size of a window's client area, in screen coordinates.</summary>
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static extern bool SDL_GetWindowSize(IntPtr window, out int w, out int h);
+
     /// <summary>Puts a window into fullscreen or takes it out.</summary>
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.U1)]
