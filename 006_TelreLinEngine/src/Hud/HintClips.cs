@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using TelreLin.Engine.Input;
 using TelreLin.Engine.Scripting;
 using TelreLin.Gameplay.Spells;
@@ -411,7 +412,7 @@ public sealed class MagickHint
     }
 
     /// The magick name's text key — `#magick_` and the `MagickType` name lower-cased
-    public static string NameKey( MagickType magick ) => magick == MagickType.Performance ? "#magick_performance" : "#magick_" + magick.ToString().ToLowerInvariant();
+    public static string NameKey( MagickType magick ) => magick == MagickType.PerformanceEnchantment ? "#magick_performance" : "#magick_" + magick.ToString().ToLowerInvariant();
 }
 
 /// One queue element's icon: its element, and its placement, scale and colour

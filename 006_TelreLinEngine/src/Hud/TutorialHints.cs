@@ -95,10 +95,10 @@ public sealed class TutorialHints
     /// </summary>
     /// <remarks>
     /// <see langword="null"/> for <see cref="Elements.None"/>, for
-    /// <see cref="Elements.Anything"/> and for two or more elements at once.
+    /// <see cref="Elements.All"/> and for two or more elements at once.
     /// </remarks>
     public static string ElementKey(Elements element) =>
-        element != Elements.None && element != Elements.Anything &&
+        element != Elements.None && element != Elements.All &&
         (element & (element - 1)) == 0
             ? "#element_" + element.ToString().ToLowerInvariant()
             : null;

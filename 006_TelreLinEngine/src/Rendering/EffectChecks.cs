@@ -12,7 +12,7 @@ internal static class EffectChecks
     /// Every missing name is collected before throwing, so one error lists them all. An empty name
     /// list never throws.
     /// </summary>
-    public static void Require(GameEffect effect, IEnumerable<string> names)
+    public static void Require(GameEffect effect, params IEnumerable<string> names)
     {
         FnaEffectParameters parameters = new FnaEffectParameters(effect.Effect);
         string[] missing = names.Where(name => !parameters.Contains(name)).ToArray();

@@ -122,6 +122,155 @@ public sealed class GpuLevel : IDisposable
     }
 
     /// <summary>
+    /// Reads a level model, or a plain model, and uploads it: its batches, the textures they name,
+    /// the sky map and, for a level, its lights, animated parts, placed effects and camera mesh.
+    /// Files are read on the calling thread; every GPU object is made on <paramref name="gpu"/>'s
+    /// thread, and a failure there releases what was already made.
+    /// </summary>
+    /// <param name="loader">Where the model and its textures are read from.</param>
+    /// <param name="asset">The model's asset name, which its texture paths resolve against.</param>
+    /// <param name="gpu">The graphics thread's queue.</param>
+    /// <param name="sky">The scene's sky map, or null for none.</param>
+    /// <param name="prepare">Applied to every batch before upload, to fit a shader's inputs.</param>
+    /// <remarks>
+    /// A texture that cannot be read is left out with a warning, and its batches draw untextured;
+    /// a model that cannot be read fails the load.
+    /// </remarks>
+    public static async Task<GpuLevel> Load(ContentLoader loader, string asset, RenderQueue<GraphicsDevice> gpu,
+        SkyMapSettings? sky = null, Func<LevelBatch, LevelBatch>? prepare = null)
+    {
+        ArgumentNullException.ThrowIfNull(loader);
+        ArgumentNullException.ThrowIfNull(asset);
+        ArgumentNullException.ThrowIfNull(gpu);
+
+        var file = loader.Load(asset);
+        var level = file.Root as LevelModelContent;
+        // A level brings its static geometry, its liquids and its parts' meshes; anything else
+        // must be a model, which ForModel checks.
+        IEnumerable<LevelBatch> read = level is null
+            ? ModelMeshes.ForModel(file.Root, file.SharedResources)
+            : LevelGeometry.Batches(level.Geometry)
+                .Concat(LevelLiquids.Batches(level.Liquids))
+                .Concat(LevelParts.Batches(level.AnimatedParts, file.SharedResources));
+        var prepared = (prepare is null ? read : read.Select(prepare)).ToArray();
+
+        // Each texture is read once, however many batches name it, under the key TextureFor looks
+        // it up by.
+        var warnings = new List<string>();
+        var images = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        foreach (var reference in prepared.SelectMany(References))
+        {
+            var key = ContentFileSystem.Combine(asset, reference.Path);
+            if (key is null)
+            {
+                warnings.Add($"{asset}: texture {reference.Path} is outside the content");
+                continue;
+            }
+
+            if (images.ContainsKey(key))
+            {
+                continue;
+            }
+
+            try
+            {
+                var image = loader.LoadReference(asset, reference).Root;
+                if (image is Texture2DContent or TextureCubeContent)
+                {
+                    images[key] = image;
+                }
+                else
+                {
+                    warnings.Add($"{asset}: {reference.Path} is not a texture");
+                }
+            }
+            catch (Exception e) when (e is IOException or InvalidDataException)
+            {
+                warnings.Add($"{asset}: texture {reference.Path}: {e.Message}");
+            }
+        }
+
+        // The sky is a scene setting rather than part of the model, read by its own path; it joins
+        // the shared textures, so the level disposes it with them.
+        string? skyKey = null;
+        if (sky is not null)
+        {
+            skyKey = ContentFileSystem.Normalize(sky.Texture);
+            try
+            {
+                if (skyKey is null)
+                {
+                    warnings.Add($"sky map {sky.Texture} is outside the content");
+                }
+                else if (!images.ContainsKey(skyKey))
+                {
+                    if (loader.Load(skyKey).Root is Texture2DContent picture)
+                    {
+                        images[skyKey] = picture;
+                    }
+                    else
+                    {
+                        warnings.Add($"sky map {sky.Texture} is not a picture");
+                    }
+                }
+            }
+            catch (Exception e) when (e is IOException or InvalidDataException)
+            {
+                warnings.Add($"sky map {sky.Texture}: {e.Message}");
+            }
+        }
+
+        var textureTasks = images.ToDictionary(
+            pair => pair.Key,
+            pair => gpu.Enqueue(device => CreateTexture(device, pair.Value)),
+            StringComparer.OrdinalIgnoreCase);
+        Task<GpuBatch>[] batchTasks = [];
+        try
+        {
+            var textures = new Dictionary<string, Texture>(StringComparer.OrdinalIgnoreCase);
+            foreach (var (key, task) in textureTasks)
+            {
+                textures[key] = await task.ConfigureAwait(false);
+            }
+
+            // A batch's diffuse is one of the shared textures, looked up as TextureFor would.
+            batchTasks = prepared.Select(batch =>
+            {
+                var key = batch.DiffuseTexture is { } diffuse ? ContentFileSystem.Combine(asset, diffuse.Path) : null;
+                var texture = key is not null ? textures.GetValueOrDefault(key) as Texture2D : null;
+                return gpu.Enqueue(device => CreateBatch(device, batch, texture));
+            }).ToArray();
+            var batches = await Task.WhenAll(batchTasks).ConfigureAwait(false);
+            var skyMap = skyKey is not null ? textures.GetValueOrDefault(skyKey) as Texture2D : null;
+
+            var lights = level?.Lights ?? [];
+            var parts = level?.AnimatedParts ?? [];
+            return new GpuLevel(asset, batches, textures, LevelGeometry.FramingBounds(prepared), warnings,
+                SceneLighting.Sun(lights), SceneLighting.PointLights(lights), SceneLighting.SpotLights(lights),
+                skyMap, sky?.Color ?? Vector3.One)
+            {
+                PartUnrests = LevelParts.Rests(parts).Select(Unrest).ToArray(),
+                PartLights = level is null ? [] : PartLight.Of(level),
+                // The level's own effects stand where placed; its parts' ride at their rests.
+                Effects = level is null
+                    ? []
+                    : [.. level.Effects.Select(e => PlacedEffect.At(e, Matrix.Identity)), .. LevelParts.Effects(parts)],
+                CameraMesh = level?.CameraMesh is { } mesh ? new CameraMesh(mesh) : null,
+            };
+        }
+        catch
+        {
+            // Whatever the graphics thread made before the failure has no owner but this load, so
+            // every upload is let finish before the ones that succeeded are released.
+            await Task.WhenAll(textureTasks.Values.Concat<Task>(batchTasks))
+                .ContinueWith(_ => { }, TaskScheduler.Default).ConfigureAwait(false);
+            Release(gpu, textureTasks.Values);
+            Release(gpu, batchTasks);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// The matrix that undoes a part's pose onto its rest — the identity where the rest
     /// is not finite or would not invert.
     /// </summary>

@@ -145,7 +145,7 @@ public sealed partial class GuiPass
 		var (text, wrapWidth, height2) = Laid(font, hint);
 
 		// A demonstration widens the frame to hold its strip of keys.
-		var gap = tutorial.Clip != HintClip.None;
+		var gap = tutorial.Clip != HintAnimations.None;
 		// A demonstration adds 128 to the frame's width.
 		var size = new Point(wrapWidth + (gap ? 128 : 0), height2);
 		var centre = HintCentre(tutorial.Position, size, width, height);

@@ -49,20 +49,20 @@ public static class LevelLiquids
             };
             var vertexElements = VertexLayouts.Basic(liquid.Declaration);
             var batch = new LevelBatch(
-                Vertices: liquid.VertexBuffer.Data,
+                VertexData: liquid.VertexBuffer.Data,
                 Stride: liquid.VertexStride,
-                NumVertices: liquid.NumVertices,
+                VertexCount: liquid.NumVertices,
                 Declaration: liquid.Declaration,
-                Indices: liquid.IndexBuffer.Data,
-                Indices32: !liquid.IndexBuffer.Is16Bit,
+                IndexData: liquid.IndexBuffer.Data,
+                Is16BitIndices: liquid.IndexBuffer.Is16Bit,
                 StartIndex: 0,
-                Primitives: liquid.PrimitiveCount,
+                PrimitiveCount: liquid.PrimitiveCount,
                 Bounds: Bounds(liquid),
-                Texture: reflection,
-                Tint: tint,
-                Alpha: false,
-                UseTexcoord: vertexElements.Any(e => e.VertexElementUsage == VertexElementUsage.TextureCoordinate),
-                UseNormal: vertexElements.Any(e => e.VertexElementUsage == VertexElementUsage.Normal))
+                DiffuseTexture: reflection,
+                DiffuseColor: tint,
+                Additive: false,
+                HasUv: vertexElements.Any(e => e.VertexElementUsage == VertexElementUsage.TextureCoordinate),
+                HasNormal: vertexElements.Any(e => e.VertexElementUsage == VertexElementUsage.Normal))
             {
                 Material = liquid.Effect,
                 Liquid = liquid.Declaration.Elements.Any(e =>

@@ -250,8 +250,8 @@ public sealed class MenuPass : IDisposable
 
     // Files are read on the caller's thread, and only the GPU objects are made inside the queue's
     // run.
-    var effect = await GameEffect.Load(shaders, "GuiText", gpu).ConfigureAwait(false);
-    return await gpu.Run(device => Build(device, effect, paper, sheet, fonts)).ConfigureAwait(false);
+    var effect = await shaders.Load("GuiText").ConfigureAwait(false);
+    return await gpu.Enqueue(device => Build(device, effect, paper, sheet, fonts)).ConfigureAwait(false);
   }
 
   private static MenuPass Build(

@@ -8,7 +8,7 @@ using Microsoft.Xna.Framework;
 /// The volume is scaled first, then moved: with Radius 2 at (10,0,0), the unit point (1,0,0) lands
 /// at (12,0,0).
 /// </summary>
-public sealed record PointLighting(
+public sealed partial record PointLighting(
     Vector3 Position, float Radius, Vector3 Diffuse, Vector3 Ambient, float Specular, int ShadowMapSize = 0)
 {
     /// <summary>

@@ -15,11 +15,9 @@ public sealed record DirectionalLighting(
     int ShadowMapSize = 0);
 
 /// <summary>A level point light. Same ownership rule as <see cref="DirectionalLighting"/>.</summary>
-public sealed record PointLighting(
-    Vector3 Position, float Range, Vector3 Diffuse, Vector3 Ambient, float Specular,
-    int ShadowMapSize = 0)
+public sealed partial record PointLighting
 {
-    public BoundingSphere Bounds => new(Position, Range);
+    public BoundingSphere Bounds => new(Position, Radius);
 }
 
 /// <summary>A level spot light. <paramref name="Direction"/> is toward the target.</summary>

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using TelreLin.Content.XnAnimation;
 using TelreLin.Content.Xna;
-using TelreLin.Engine.Content;
 using TelreLin.Engine.Threading;
 
 namespace TelreLin.Engine.Rendering;
