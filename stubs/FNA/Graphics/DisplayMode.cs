@@ -21,9 +21,6 @@ public sealed class DisplayMode
     /// <summary>The pixel format.</summary>
     public SurfaceFormat Format { get; }
 
-    /// <summary>Width over height.</summary>
-    public float AspectRatio => (float)Width / Height;
-
     /// <summary>XNA's text form.</summary>
     public override string ToString() => $"{{Width:{Width} Height:{Height} Format:{Format}}}";
 }

@@ -16,9 +16,6 @@ public class PresentationParameters
     /// <summary>The back buffer's depth (and stencil) buffer.</summary>
     public DepthFormat DepthStencilFormat { get; set; } = DepthFormat.None;
 
-    /// <summary>Samples per pixel (0 without multisampling).</summary>
-    public int MultiSampleCount { get; set; }
-
     /// <summary>Whether frames wait for the screen's refresh.</summary>
     public PresentInterval PresentationInterval { get; set; } = PresentInterval.Default;
 
@@ -27,9 +24,6 @@ public class PresentationParameters
 
     /// <summary>The native window the device presents to (the SDL window), or zero when there is none.</summary>
     public IntPtr DeviceWindowHandle { get; set; }
-
-    /// <summary>The back buffer's area: (0, 0, width, height).</summary>
-    public Rectangle Bounds => new(0, 0, BackBufferWidth, BackBufferHeight);
 
     /// <summary>A copy, so that a device keeps values its caller may change afterwards.</summary>
     public PresentationParameters Clone() => (PresentationParameters)MemberwiseClone();

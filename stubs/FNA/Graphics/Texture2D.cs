@@ -34,9 +34,6 @@ public class Texture2D : Texture
     /// <summary>The height of the top level in pixels.</summary>
     public int Height { get; }
 
-    /// <summary>The top level's area: (0, 0, Width, Height).</summary>
-    public Rectangle Bounds => new(0, 0, Width, Height);
-
     /// <summary>Fills the whole top level; the data must hold exactly its bytes.</summary>
     public void SetData<T>(T[] data) where T : struct => SetData(0, null, data, 0, data?.Length ?? 0);
 

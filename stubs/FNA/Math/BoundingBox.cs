@@ -4,9 +4,6 @@ namespace Microsoft.Xna.Framework;
 /// <summary>XNA's axis-aligned box, given by its lowest and highest corners.</summary>
 public struct BoundingBox : IEquatable<BoundingBox>
 {
-    /// <summary>The number of corners GetCorners gives.</summary>
-    public const int CornerCount = 8;
-
     /// <summary>The lowest corner.</summary>
     public Vector3 Min;
 

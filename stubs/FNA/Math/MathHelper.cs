@@ -10,20 +10,11 @@ public static class MathHelper
     /// <summary>2π as a float: a full turn in radians.</summary>
     public const float TwoPi = MathF.PI * 2f;
 
-    /// <summary>π/2 as a float: a quarter turn in radians.</summary>
-    public const float PiOver2 = MathF.PI / 2f;
-
-    /// <summary>π/4 as a float: an eighth of a turn in radians.</summary>
-    public const float PiOver4 = MathF.PI / 4f;
-
     /// <summary>Linear interpolation from <paramref name="value1"/> to <paramref name="value2"/> by <paramref name="amount"/>.</summary>
     public static float Lerp(float value1, float value2, float amount) => value1 + (value2 - value1) * amount;
 
     /// <summary>Degrees to radians.</summary>
     public static float ToRadians(float degrees) => degrees * (MathF.PI / 180f);
-
-    /// <summary>Radians to degrees.</summary>
-    public static float ToDegrees(float radians) => radians * (180f / MathF.PI);
 
     /// <summary>Clamps <paramref name="value"/> into [min, max], as XNA does (max wins when min &gt; max).</summary>
     public static float Clamp(float value, float min, float max)

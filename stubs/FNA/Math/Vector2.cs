@@ -36,9 +36,6 @@ public struct Vector2 : IEquatable<Vector2>
     /// <summary>The Euclidean length.</summary>
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
 
-    /// <summary>The squared length (no square root).</summary>
-    public readonly float LengthSquared() => X * X + Y * Y;
-
     /// <summary>The vector scaled to unit length (NaN for a zero vector, as XNA gives).</summary>
     public static Vector2 Normalize(Vector2 value) => value / value.Length();
 

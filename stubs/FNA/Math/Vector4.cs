@@ -61,30 +61,12 @@ public struct Vector4 : IEquatable<Vector4>
         W = w;
     }
 
-    /// <summary>The Euclidean length.</summary>
-    public readonly float Length() => MathF.Sqrt(X * X + Y * Y + Z * Z + W * W);
-
-    /// <summary>The squared length.</summary>
-    public readonly float LengthSquared() => X * X + Y * Y + Z * Z + W * W;
-
     /// <summary>The vector transformed by a matrix (row vector on the left).</summary>
     public static Vector4 Transform(Vector4 vector, Matrix matrix) =>
         new(vector.X * matrix.M11 + vector.Y * matrix.M21 + vector.Z * matrix.M31 + vector.W * matrix.M41,
             vector.X * matrix.M12 + vector.Y * matrix.M22 + vector.Z * matrix.M32 + vector.W * matrix.M42,
             vector.X * matrix.M13 + vector.Y * matrix.M23 + vector.Z * matrix.M33 + vector.W * matrix.M43,
             vector.X * matrix.M14 + vector.Y * matrix.M24 + vector.Z * matrix.M34 + vector.W * matrix.M44);
-
-    /// <summary>Linear interpolation between two vectors.</summary>
-    public static Vector4 Lerp(Vector4 a, Vector4 b, float amount) => a + (b - a) * amount;
-
-    /// <summary>Component-wise sum.</summary>
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
-
-    /// <summary>Component-wise difference.</summary>
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
-
-    /// <summary>Negation.</summary>
-    public static Vector4 operator -(Vector4 value) => new(-value.X, -value.Y, -value.Z, -value.W);
 
     /// <summary>Component-wise product.</summary>
     public static Vector4 operator *(Vector4 a, Vector4 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z, a.W * b.W);
@@ -95,10 +77,6 @@ public struct Vector4 : IEquatable<Vector4>
 
     /// <summary>Scaling by a factor.</summary>
     public static Vector4 operator *(float scale, Vector4 value) => value * scale;
-
-    /// <summary>Division by a scalar.</summary>
-    public static Vector4 operator /(Vector4 value, float divider) =>
-        new(value.X / divider, value.Y / divider, value.Z / divider, value.W / divider);
 
     /// <summary>Exact component equality.</summary>
     public static bool operator ==(Vector4 a, Vector4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
