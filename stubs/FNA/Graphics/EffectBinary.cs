@@ -223,6 +223,6 @@ internal sealed class EffectBinary
             return string.Empty;
         ReadOnlySpan<byte> bytes = data.AsSpan(start + at + 4, length);
         int end = bytes.IndexOf((byte)0);
-        return Encoding.ASCII.GetString(end < 0 ? bytes : bytes[..end]);
+        return Encoding.Latin1.GetString(end < 0 ? bytes : bytes[..end]);
     }
 }

@@ -41,8 +41,14 @@ internal sealed class Surface
     /// <summary>Sets every pixel to <paramref name="pixel"/> (one pixel of the format).</summary>
     public void Fill(ReadOnlySpan<byte> pixel)
     {
-        for (int at = 0; at + pixel.Length <= Data.Length; at += pixel.Length)
-            pixel.CopyTo(Data.AsSpan(at));
+        // The common 4- and 8-byte pixels fill as whole words; a clear happens several times a frame.
+        if (pixel.Length == 4)
+            MemoryMarshal.Cast<byte, uint>(Data.AsSpan()).Fill(MemoryMarshal.Read<uint>(pixel));
+        else if (pixel.Length == 8)
+            MemoryMarshal.Cast<byte, ulong>(Data.AsSpan()).Fill(MemoryMarshal.Read<ulong>(pixel));
+        else
+            for (int at = 0; at + pixel.Length <= Data.Length; at += pixel.Length)
+                pixel.CopyTo(Data.AsSpan(at));
     }
 
     /// <summary>The bytes of elements [start, start + count) of <paramref name="data"/>, range-checked.</summary>
