@@ -19,4 +19,6 @@ public enum Order
     Wander,
     /// <summary>Move around without <see cref="Limit"/>.</summary>
     Panic,
+    /// <summary>Go to the order's target area (the level scripts' default reaction).</summary>
+    Goto,
 }

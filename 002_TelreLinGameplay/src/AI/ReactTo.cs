@@ -13,4 +13,7 @@ public enum ReactTo
 
     /// <summary>React to aggro of nearby characters.</summary>
     Proximity = 0x2,
+
+    /// <summary>React to characters weaker than oneself (the level scripts' clone wizards).</summary>
+    WeakerThan = 0x4,
 }

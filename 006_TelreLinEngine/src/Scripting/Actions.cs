@@ -4,7 +4,6 @@ using System.Numerics;
 using TelreLin.Content;
 using TelreLin.Content.Levels;
 using TelreLin.Content.Magicka;
-using TelreLin.Engine.Integration;
 using TelreLin.Gameplay;
 using TelreLin.Gameplay.AI;
 using TelreLin.Gameplay.Characters;

@@ -4,16 +4,12 @@ using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Items;
-using TelreLin.Gameplay.Magicks;
 using TelreLin.Gameplay.Props;
 using TelreLin.Gameplay.Spells;
 using TelreLin.Gameplay.Spells.Magicks;
-using TelreLin.Gameplay.Status;
 using TelreLin.Physics;
 using TelreLin.Physics.Characters;
 using System.Numerics;
-using Camera = TelreLin.Gameplay.Camera;
-using Effects = TelreLin.Gameplay.Effects;
 
 namespace TelreLin.Engine.Scripting;
 

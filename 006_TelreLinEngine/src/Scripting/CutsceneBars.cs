@@ -1,9 +1,7 @@
 using TelreLin.Content.Levels;
 using TelreLin.Content.Magicka;
-using TelreLin.Gameplay.Effects;
 using System;
 using System.Numerics;
-using Camera = TelreLin.Gameplay.Camera;
 
 namespace TelreLin.Engine.Scripting;
 

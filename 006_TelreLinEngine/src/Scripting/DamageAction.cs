@@ -1,15 +1,12 @@
 using TelreLin.Content.Levels;
-using TelreLin.Content.Magicka;
 using TelreLin.Gameplay;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Items;
-using TelreLin.Gameplay.Magicks;
 using TelreLin.Gameplay.Props;
 using TelreLin.Gameplay.Spells;
 using TelreLin.Gameplay.Spells.Magicks;
-using TelreLin.Gameplay.Status;
 using TelreLin.Physics;
 using TelreLin.Physics.Characters;
 using System;
@@ -18,7 +15,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
-using Camera = TelreLin.Gameplay.Camera;
 
 namespace TelreLin.Engine.Scripting;
 
@@ -78,9 +74,9 @@ public sealed class DamageAction : ScriptAction
                 switch (attribute.Name.ToLowerInvariant())
                 {
                     case "attackproperty": properties = Enum.Parse<AttackProperties>(attribute.Value, true); break;
-                    // "physical" maps straight to Elements.Physical. Other names go through
+                    // "physical" maps straight to Elements.Earth, the element physical damage is dealt in. Other names go through
                     // case-insensitive Enum.Parse, which also takes numeric text.
-                    case "element": element = attribute.Value.Equals("physical", StringComparison.OrdinalIgnoreCase) ? Elements.Physical : Enum.Parse<Elements>(attribute.Value, true); break;
+                    case "element": element = attribute.Value.Equals("physical", StringComparison.OrdinalIgnoreCase) ? Elements.Earth : Enum.Parse<Elements>(attribute.Value, true); break;
                     case "amount": amount = float.Parse(attribute.Value, CultureInfo.InvariantCulture); break;
                     case "magnitude": magnitude = float.Parse(attribute.Value, CultureInfo.InvariantCulture); break;
                 }

@@ -3,12 +3,9 @@ using TelreLin.Content.Magicka;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Items;
-using TelreLin.Gameplay.Magicks;
 using TelreLin.Gameplay.Spells;
-using TelreLin.Gameplay.Status;
 using TelreLin.Physics.Characters;
 using System.Numerics;
-using Camera = TelreLin.Gameplay.Camera;
 
 namespace TelreLin.Engine.Scripting;
 

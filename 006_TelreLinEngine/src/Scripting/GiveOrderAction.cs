@@ -79,7 +79,7 @@ public sealed class GiveOrderAction : ScriptAction
                 return;
             Free(character);
             // The named target is given the order with force; area targets below are not.
-            mind.Give(spec, force: true);
+            mind.Give(spec, byName: true);
             return;
         }
         foreach (var c in ScriptTargets.InArea(this.Scene,
@@ -94,7 +94,7 @@ public sealed class GiveOrderAction : ScriptAction
             if (agent is null)
                 continue;
             Free(c);
-            agent.Give(spec, force: false);
+            agent.Give(spec, byName: false);
         }
     }
 

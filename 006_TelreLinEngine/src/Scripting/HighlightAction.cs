@@ -1,4 +1,3 @@
-using TelreLin.Gameplay.Level;
 using TelreLin.Gameplay.Props;
 
 namespace TelreLin.Engine.Scripting;

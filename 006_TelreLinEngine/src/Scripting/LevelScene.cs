@@ -5,7 +5,6 @@ using TelreLin.Gameplay;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Liquids;
 using TelreLin.Gameplay.Navigation;
-using TelreLin.Gameplay.Spawns;
 
 namespace TelreLin.Engine.Scripting;
 

@@ -250,7 +250,7 @@ public sealed class PlayedLevel
         (Game.DefaultAvatarSection, Game.UnequipWeaponsSection) = checkpoint.Sections;
         // Resume clears this again when it restores a save.
         Game.PlayerDiedInLevel = true;
-        requests.Enqueue(new SceneChangedRequest(was, target.Key, Keep: false));
+        requests.Enqueue(new SceneChangedRequest(was, target.Key, Kept: false));
         return true;
     }
 
@@ -519,7 +519,7 @@ public sealed class PlayedLevel
             {
                 foreach (Liquid lake in lakes)
                 {
-                    if (lake.Meets(from, to, wet: true, false, out _, out _))
+                    if (lake.Meets(from, to, skipLiquid: true, false, out _, out _))
                     {
                         return true;
                     }

@@ -77,7 +77,7 @@ public sealed class SceneEffects
     /// Register an effect spawned by a script. A stopped effect already under
     /// <paramref name="key"/> is replaced; an active one is kept.
     /// </summary>
-    public void Spawn(int key, string effect, Matrix4x4 at, float range)
+    public void Spawn(int key, string effect, Matrix4x4 at, float range = 0f)
         => Add(key, effect, at, range, null, replace: true);
 
     /// <summary>Restart the stopped effect under <paramref name="key"/>, if there is one; an

@@ -1,6 +1,4 @@
 using Microsoft.Xna.Framework;
-using TelreLin.Gameplay.Serialization;
-using TelreLin.Resources;
 
 namespace TelreLin.Engine.Scripting;
 

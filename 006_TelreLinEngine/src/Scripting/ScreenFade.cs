@@ -1,6 +1,4 @@
 using System.Numerics;
-using TelreLin.Gameplay.Serialization;
-using TelreLin.Resources;
 
 namespace TelreLin.Engine.Scripting;
 

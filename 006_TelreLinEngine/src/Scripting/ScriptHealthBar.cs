@@ -36,7 +36,7 @@ public sealed class ScriptHealthBar
         IsDone = false; ticking = false;
         (start, time, end) = type switch {
             GenericHealthBarTypes.TimerDecreasing =>
-                (duration, duration, 0),
+                (duration, duration, 0f),
             GenericHealthBarTypes.TimerIncreasing =>
                 (0, 0, duration),
             GenericHealthBarTypes.Counter =>

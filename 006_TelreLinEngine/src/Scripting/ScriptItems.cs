@@ -1,11 +1,8 @@
 using TelreLin.Content.Magicka;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Items;
-using TelreLin.Gameplay.Objectives;
 using System.Linq;
 using System.Numerics;
-using BodyState = TelreLin.Gameplay.Characters.BodyState;
-using Camera = TelreLin.Gameplay.Camera;
 
 namespace TelreLin.Engine.Scripting;
 

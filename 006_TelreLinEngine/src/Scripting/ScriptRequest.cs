@@ -4,10 +4,6 @@ using TelreLin.Content.Magicka;
 using TelreLin.Gameplay;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Entities;
-using TelreLin.Gameplay.FX;
-using TelreLin.Gameplay.Lua;
-using TelreLin.Gameplay.Players;
-using TelreLin.Gameplay.Weapons.Projectiles;
 
 namespace TelreLin.Engine.Scripting;
 
@@ -19,13 +15,14 @@ namespace TelreLin.Engine.Scripting;
 public abstract record ScriptRequest;
 
 /// <summary>
-/// Asks for a cue from a sound bank to be played.
+/// Asks for a cue from a sound bank to be played. Only the id, the bank and the cue are needed:
+/// without a volume the cue's own is used, and a sound given a place is heard from there.
 /// </summary>
 public sealed record PlaySoundRequest(
     int Id,
     SoundBanks Bank,
     string Cue,
-    float? Volume,
-    Vector3? At,
-    float Radius,
-    bool Apply3D) : ScriptRequest;
+    float? Volume = null,
+    Vector3? At = null,
+    float Radius = 0f,
+    bool Apply3D = true) : ScriptRequest;

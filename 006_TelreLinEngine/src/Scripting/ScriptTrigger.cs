@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TelreLin.Gameplay.Characters;
-using TelreLin.Gameplay.Serialization;
 
 namespace TelreLin.Engine.Scripting;
 

@@ -121,7 +121,7 @@ public sealed class RemoveDialogHintAction : ScriptAction
         var trigger = Scene.Game.Tutorial.Close();
         if (trigger is not (null or 0))
         {
-            Scene.ExecuteTrigger(trigger.Value);
+            Scene.ExecuteTrigger(trigger.Value, null);
         }
     }
 }

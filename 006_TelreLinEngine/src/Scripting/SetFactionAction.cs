@@ -5,17 +5,14 @@ using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Items;
-using TelreLin.Gameplay.Magicks;
 using TelreLin.Gameplay.Props;
 using TelreLin.Gameplay.Spells;
 using TelreLin.Gameplay.Spells.Magicks;
-using TelreLin.Gameplay.Status;
 using TelreLin.Physics;
 using TelreLin.Physics.Characters;
 using System;
 using System.Linq;
 using System.Numerics;
-using Camera = TelreLin.Gameplay.Camera;
 
 namespace TelreLin.Engine.Scripting;
 

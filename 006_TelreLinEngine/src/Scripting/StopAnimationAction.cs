@@ -1,4 +1,3 @@
-using TelreLin.Gameplay.Level;
 
 namespace TelreLin.Engine.Scripting;
 

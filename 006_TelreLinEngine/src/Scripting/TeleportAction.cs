@@ -1,8 +1,6 @@
 using TelreLin.Content.Levels;
 using TelreLin.Content.Magicka;
-using TelreLin.Gameplay.Effects;
 using System.Numerics;
-using Camera = TelreLin.Gameplay.Camera;
 
 namespace TelreLin.Engine.Scripting;
 
@@ -59,6 +57,6 @@ public sealed class TeleportAction : ScriptAction
         character.Body.Body.Velocity = Vector3.Zero;
         character.Body.Face(ScriptPlaces.Forward(transform));
         // The sound plays at the arrival point.
-        Scene.Stage.Request(new PlaySoundRequest(0, SoundBanks.Misc, Sound.Length > 0 ? Sound : DefaultSound, position: character.Body.Body.Position));
+        Scene.Stage.Request(new PlaySoundRequest(0, SoundBanks.Misc, Sound.Length > 0 ? Sound : DefaultSound, At: character.Body.Body.Position));
     }
 }

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using TelreLin.Gameplay;
-using TelreLin.Gameplay.Serialization;
 
 namespace TelreLin.Engine.Scripting;
 
