@@ -173,9 +173,13 @@ public sealed class EffectParameter
         return values;
     }
 
+    /// <summary>
+    /// Refuses a number for a texture or structure, as XNA does; on an array, a single value lands in the
+    /// first element, where FNA writes it.
+    /// </summary>
     private void Numeric()
     {
-        if (ParameterClass is EffectParameterClass.Object or EffectParameterClass.Struct || Elements.Count > 0)
-            throw new InvalidCastException($"{Name} does not hold a single {ParameterClass} value");
+        if (ParameterClass is EffectParameterClass.Object or EffectParameterClass.Struct)
+            throw new InvalidCastException($"{Name} is a {ParameterClass} parameter, not a number");
     }
 }
