@@ -1,3 +1,4 @@
+using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Liquids;
 using TelreLin.Physics;
@@ -56,7 +57,19 @@ public sealed class GameWorld : IDisposable
         // The bodies move after the entities have steered them.
         if (!IsPhysicsFrozen)
         {
+            // Each character's body takes its conditions and is driven for the step, and after it
+            // the character answers for what its contacts did.
+            var characters = Entities.Entities.OfType<Character>().Where(c => !c.Body.Body.IsRemoved).ToList();
+            foreach (Character character in characters)
+            {
+                character.PrepareStep();
+                character.Body.BeforeStep(step);
+            }
             Physics.Step(step);
+            foreach (Character character in characters)
+            {
+                character.ApplyPhysics(character.Body.AfterStep());
+            }
         }
         foreach (Liquid liquid in Liquids)
         {
