@@ -121,6 +121,14 @@ public sealed class PhysicsBody
 	/// <summary>The mass given when the body was added.</summary>
 	public float Mass => Body.Mass;
 
+	/// <summary>Gives the body a new mass, its inertia scaled to match.</summary>
+	public void SetMass(float mass)
+	{
+		world.ThrowIfStepping();
+		if (!(mass > 0) || !float.IsFinite(mass)) throw new ArgumentOutOfRangeException(nameof(mass), mass, "mass must be positive");
+		Body.SetMassInertia(mass);
+	}
+
 	/// <summary>How much the body resists sliding; contacts mix it with the other side's.</summary>
 	public float Friction
 	{
