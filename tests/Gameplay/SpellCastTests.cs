@@ -1,0 +1,78 @@
+using System.Numerics;
+using TelreLin.Gameplay.Spells;
+using TelreLin.Gameplay.Spells.Effects;
+using Xunit;
+
+namespace TelreLin.Tests.Gameplay;
+
+/// <summary>A spell cast from the queue: the effect it starts and what it does to the one in its way.</summary>
+public class SpellCastTests
+{
+    [Fact]
+    public void A_fire_spray_cast_from_the_queue_burns_the_goblin_in_front()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+        var goblin = level.Spawn(SpellLevel.Goblin, caster.Body.Facing * 3f);
+
+        caster.Conjure(Elements.Fire);
+        caster.Conjure(Elements.Fire);
+        // Choosing the cast turns the queue into the spell.
+        caster.CastType = CastType.Force;
+        caster.CastSpell(true);
+
+        Assert.IsType<SprayEffect>(caster.CurrentSpell);
+        Assert.Equal(0, caster.SpellQueue.Count);
+        level.Run(30);
+        Assert.True(goblin.HitPoints < goblin.MaxHitPoints);
+        Assert.True(caster.HitPoints == caster.MaxHitPoints);
+    }
+
+    [Fact]
+    public void A_rock_thrown_from_the_queue_strikes_the_goblin_in_front()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+        var goblin = level.Spawn(SpellLevel.Goblin, caster.Body.Facing * 6f);
+
+        caster.Conjure(Elements.Earth);
+        caster.SpellPower = 1f;
+        caster.CastType = CastType.Force;
+        caster.CastSpell(true);
+
+        Assert.IsType<ProjectileEffect>(caster.CurrentSpell);
+        level.Run(60);
+        Assert.True(goblin.HitPoints < goblin.MaxHitPoints);
+    }
+
+    [Fact]
+    public void A_spray_does_not_reach_past_its_range()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+        var goblin = level.Spawn(SpellLevel.Goblin, caster.Body.Facing * 40f);
+
+        caster.Conjure(Elements.Fire);
+        caster.CastType = CastType.Force;
+        caster.CastSpell(true);
+        level.Run(30);
+
+        Assert.Equal(goblin.MaxHitPoints, goblin.HitPoints);
+    }
+
+    [Fact]
+    public void An_empty_queue_casts_a_push_that_shoves_the_goblin_away()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+        var goblin = level.Spawn(SpellLevel.Goblin, caster.Body.Facing * 2f);
+
+        caster.SpellPower = 1f;
+        caster.CastType = CastType.Force;
+        caster.CastSpell(true);
+
+        Assert.IsType<PushEffect>(caster.CurrentSpell);
+        level.Run(20);
+        Assert.True(Vector3.Dot(goblin.Position, caster.Body.Facing) > 2.5f);
+    }
+}
