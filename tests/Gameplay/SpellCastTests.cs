@@ -46,6 +46,49 @@ public class SpellCastTests
     }
 
     [Fact]
+    public void An_arcane_beam_cast_from_the_queue_hurts_the_goblin_until_its_hold_runs_out()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+        var goblin = level.Spawn(SpellLevel.Goblin, caster.Body.Facing * 5f);
+
+        caster.Conjure(Elements.Arcane);
+        caster.CastType = CastType.Force;
+        caster.CastSpell(true);
+
+        var effect = Assert.IsType<BeamEffect>(caster.CurrentSpell);
+        var beam = effect.Beam;
+        Assert.NotNull(beam);
+        level.Run(60);
+        Assert.True(goblin.HitPoints < goblin.MaxHitPoints);
+
+        level.Run((int)(BeamEffect.HoldTime * 60f));
+        Assert.True(beam.IsDead);
+        Assert.False(effect.IsActive);
+    }
+
+    [Fact]
+    public void A_shield_blocks_what_crosses_its_shell_until_it_is_spent()
+    {
+        using var level = new SpellLevel();
+        var owner = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+        var sphere = new SpellShield(level.World.Physics, owner, ShieldShape.Sphere, new Vector3(0f, 0f, -5f),
+            -Vector3.UnitZ, 2f, 100f);
+        var wall = new SpellShield(level.World.Physics, owner, ShieldShape.Wall, new Vector3(10f, 0f, 0f),
+            -Vector3.UnitZ, ShieldRules.ShieldRadius, 100f);
+
+        Assert.True(sphere.Blocks(Vector3.Zero, new Vector3(0f, 0f, -10f), 0f, out var hit));
+        Assert.Equal(-3f, hit.Z, 3);
+        Assert.False(sphere.Blocks(Vector3.Zero, new Vector3(5f, 0f, 0f), 0f, out _));
+        Assert.True(wall.Blocks(new Vector3(5f, 0f, 0f), new Vector3(15f, 0f, 0f), 0f, out _));
+
+        // A spent shield lets everything through.
+        sphere.Damage(new TelreLin.Gameplay.Combat.DamageEntry(TelreLin.Gameplay.Combat.AttackProperties.Damage,
+            Elements.Arcane, 1000f, 1f), owner, Vector3.Zero);
+        Assert.False(sphere.Blocks(Vector3.Zero, new Vector3(0f, 0f, -10f), 0f, out _));
+    }
+
+    [Fact]
     public void A_spray_does_not_reach_past_its_range()
     {
         using var level = new SpellLevel();
