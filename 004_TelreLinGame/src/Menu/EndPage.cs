@@ -62,6 +62,6 @@ public sealed class EndPage : MenuPage
     {
         ArgumentNullException.ThrowIfNull(picture);
         picture.PageSprites.Add(new(MenuAtlas.EndBack, Rectangle.Empty,
-            new(Area.X, Area.Y), new(Area.Width, Area.Height)));
+            new(Area.X, Area.Y), new(Area.Width, Area.Height), Vector4.One));
     }
 }

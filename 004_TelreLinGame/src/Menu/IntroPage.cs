@@ -183,7 +183,7 @@ public sealed class IntroPage(TomeMenu menu, int slot, bool resume)
 
         // Slides 1 to 6 take Pictures 0 to 5.
         MenuSprite artwork = new(Pictures[shown - 1], PictureArea,
-            new(PictureArea.X, PictureArea.Y), new(PictureArea.Width, PictureArea.Height));
+            new(PictureArea.X, PictureArea.Y), new(PictureArea.Width, PictureArea.Height), Vector4.One);
         // Only slides 3 to 5 move. Slide 4, for one, grows from 852×652 at (426, 64) to 1704×1304
         // at the origin.
         picture.PagePaintings.Add(new(MenuAtlas.IntroBorder, PictureArea, artwork, Window(shown, progress)));

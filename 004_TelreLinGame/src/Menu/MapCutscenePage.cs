@@ -93,7 +93,7 @@ public sealed class MapCutscenePage : CutscenePage
         MenuSprite artwork = new(MenuAtlas.Map,
             new(0, 0, MapSize, MapSize),
             new(512 - offset.X * zoom, 512 - offset.Y * zoom),
-            new Vector2(MapSize) * zoom);
+            new Vector2(MapSize) * zoom, Vector4.One);
         picture.PagePaintings.Add(new(MenuAtlas.Terrain, new(0, 0, 1024, 1024), artwork));
 
         // There are no subtitles during the fade-out. They wrap 128 pixels short of the screen

@@ -33,6 +33,12 @@ public abstract class MenuPage
 	/// <summary>The same plate in the stock art, for every entry drawn by hand</summary>
 	public static readonly Rectangle BackPlateArt = new(1696, 48, 320, 96);
 
+	/// <summary>
+	/// The width of the page the entries are laid out across: the picture's own page size, so half
+	/// of it is the page's middle.
+	/// </summary>
+	public const float BookWidth = MenuPicture.PageSize;
+
 	protected MenuPage(TomeMenu menu) => Menu = menu ?? throw new ArgumentNullException(nameof(menu));
 
 	protected TomeMenu Menu { get; }
@@ -167,7 +173,7 @@ public abstract class MenuPage
 	/// while the picture's book isn't shown.
 	/// </summary>
 	protected static void Text(MenuPicture picture, string font, string text,
-		Vector2 at, Vector4 colour, TextAlignment alignment = TextAlignment.CENTERED, float scale = 1f, int wrap = 0)
+		Vector2 at, Vector4 colour, TextAlignment alignment = TextAlignment.Center, float scale = 1f, int wrap = 0)
 	{
 		// The shadow is added first, 2 pixels down and right, so the lit text lies over it.
 		if (colour.X > 1f && !picture.Book.Shown)
@@ -184,7 +190,7 @@ public abstract class MenuPage
 	protected void Title(MenuPicture picture, string key)
 	{
 		Text(picture, TitleFont, Menu.Text(key), new Vector2(512f, 72f),
-			Ink, TextAlignment.CENTERED);
+			Ink, TextAlignment.Center);
 	}
 
 	protected void BackArt(MenuPicture picture, int item) =>

@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using TelreLin.Engine;
 using TelreLin.Engine.Rendering;
+using TelreLin.Engine.Text;
 
 namespace TelreLin.Game.Menu;
 
@@ -110,11 +111,11 @@ public sealed class MessageBox
 			new Vector2(Parchment.Width, Parchment.Height), Vector4.One));
 		if (text.Length > 0)
 			picture.ScreenTexts.Add(new MenuText(MenuPage.BoxFont, text,
-				new Vector2(width / 2f, at.Y + 90f), TextAlignment.CENTERED,
+				new Vector2(width / 2f, at.Y + 90f), TextAlignment.Center,
 				MenuPage.Ink, 1f, TextWidth));
 		foreach ((int index, Rectangle area) in Rows(width, height, lineHeight))
 			picture.ScreenTexts.Add(new MenuText(optionFont, options[index],
-				new Vector2(width / 2f, area.Y), TextAlignment.CENTERED,
+				new Vector2(width / 2f, area.Y), TextAlignment.Center,
 				index == Selected ? MenuPage.Lit : MenuPage.Ink));
 	}
 }

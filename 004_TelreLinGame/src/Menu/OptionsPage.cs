@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using TelreLin.Engine.Rendering;
 
 namespace TelreLin.Game.Menu;
 

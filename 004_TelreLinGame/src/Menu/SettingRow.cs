@@ -6,7 +6,7 @@ namespace TelreLin.Game.Menu;
 public sealed record SettingRow(
 	string Label,
 	Func<GameSettings, string> Value,
-	Func<GameSettings, int, GameSettings> Turn,
+	Func<GameSettings, int, GameSettings>? Turn = null,
 	Action? Choose = null, string ValueFont = MenuPage.ItemFont)
 {
 	/// <summary>

@@ -58,7 +58,7 @@ public sealed class SettingsPage : MenuPage
             new("#menu_opt_game_02", s => page.OnOff(s.DamageNumbers), (s, _) => s with { DamageNumbers = !s.DamageNumbers }),
             new("#menu_opt_game_03", s => page.Menu.Text(s.HealthBars switch { HealthBarOption.Enemies => "#menu_opt_alt_03", HealthBarOption.Off => "#menu_opt_alt_02", _ => "#menu_opt_alt_01" }), (s, way) => s with { HealthBars = (HealthBarOption)Stepped((int)s.HealthBars, way, 3) }),
             new("#menu_opt_game_04", s => page.OnOff(s.SpellWheel), (s, _) => s with { SpellWheel = !s.SpellWheel }),
-            new("#menu_opt_game_05", s => LanguageName(s.Language), choose: page.ChooseLanguage, valueFont: "LanguageFont"),
+            new("#menu_opt_game_05", s => LanguageName(s.Language), Choose: page.ChooseLanguage, ValueFont: "LanguageFont"),
         ]);
 
     /// <summary>Sound settings.</summary>
@@ -72,7 +72,7 @@ public sealed class SettingsPage : MenuPage
     public static SettingsPage Graphics(TomeMenu menu) => new(menu, "#menu_opt_10", page =>
         [
             new("#menu_opt_gfx_01", s => page.OnOff(!s.Fullscreen), (s, _) => s with { Fullscreen = !s.Fullscreen }),
-            new("#menu_opt_gfx_02", s => s.Width is { } w && s.Height is { } h ? $"{w}x{h}" : "-", choose: page.ChooseResolution),
+            new("#menu_opt_gfx_02", s => s.Width is { } w && s.Height is { } h ? $"{w}x{h}" : "-", Choose: page.ChooseResolution),
             new("#menu_vsync", s => page.OnOff(s.VSync), (s, _) => s with { VSync = !s.VSync }),
             new("#om_interface_size", s => s.InterfaceSize is { } size ? size.ToString(CultureInfo.InvariantCulture) + " %" : page.Menu.Text("#om_auto"), (s, way) => s with { InterfaceSize = NextSize(s.InterfaceSize, way) }),
         ]);
@@ -113,7 +113,7 @@ public sealed class SettingsPage : MenuPage
             {
                 Menu.Host.Apply(Menu.Host.Settings with { Language = languages[picked] });
             }
-        }, valueFont: "LanguageFont");
+        }, font: "LanguageFont");
     }
 
     /// <summary>Asks which screen size to use, out of the sizes the host offers.</summary>

@@ -223,7 +223,7 @@ public sealed class TomeBook
 		// fades back over one second.
 		Settle();
 		camera.Start(leaving, loop: false);
-		camera.CrossFade(rest, 1f);
+		camera.CrossFade(rest, 1f, loop: false);
 		Place();
 	}
 
@@ -264,7 +264,7 @@ public sealed class TomeBook
 				cover.Start(open, loop: false);
 				left.Start(openLeft, loop: false);
 				right.Start(openRight, loop: false);
-				camera.CrossFade(rest, Settling);
+				camera.CrossFade(rest, Settling, loop: false);
 				events |= TomeBookEvents.Opening;
 			}
 		}

@@ -276,7 +276,7 @@ public sealed class TomeMenu(IMenuHost host)
 		// The version is drawn only over a shown book and never over a cutscene.
 		if (picture.Book.Shown && Version is { Length: > 0 } version && Page is not CutscenePage)
 		{
-			picture.ScreenTexts.Add(new MenuText("Maiandra14", version, new Vector2(16f, screen.Y - 16), TextAlignment.BottomLeft, Vector4.One));
+			picture.ScreenTexts.Add(new MenuText("Maiandra14", version, new Vector2(16f, screen.Y - 16), TextAlignment.Left, Vector4.One, FromBottom: true));
 		}
 
 		// The box comes last so it lies over the page, the sheets and the version.

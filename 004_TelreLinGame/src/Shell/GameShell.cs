@@ -7,8 +7,6 @@ using TelreLin.Engine.Rendering;
 using TelreLin.Engine.Scripting;
 using TelreLin.Engine.Text;
 using TelreLin.Engine.Threading;
-using TelreLin.Engine.Update;
-using TelreLin.Game.Gameplay;
 using TelreLin.Game.Install;
 using TelreLin.Game.Menu;
 using TelreLin.Game.Play;
@@ -143,7 +141,7 @@ public sealed class GameShell : ThreadedGame<ShellFrame>
         // be drawn.
         if (frame == null || view == null) { GraphicsDevice.Clear(Color.Black); return; }
         // Reapplied only when the frame's mode differs, so the device is not reset on every frame.
-        if (frame.Screen != applied) { applied = frame.Screen; SetScreen(applied); }
+        if (frame.Screen is { } screen && screen != applied) { applied = screen; SetScreen(applied); }
         // Returns the menu last loaded, or null, while a pass for another language may still be
         // loading.
         MenuPass drawn = Pass(frame.Language);

@@ -272,7 +272,7 @@ public sealed class ShellSimulation : ISimulation<ShellFrame>, IMenuHost
     {
         // Slots run 0 to 2; the exception names the chapter even when the slot is the one out of
         // range.
-        if (slot is < 0 or >= 3 || chapter is < 0 or >= Chapters.Count)
+        if (slot is < 0 or >= 3 || chapter < 0 || chapter >= Chapters.Count)
             throw new ArgumentOutOfRangeException(nameof(chapter),
                 $"no chapter {chapter} in slot {slot}");
         this.slot = slot;
@@ -448,7 +448,7 @@ public sealed class ShellSimulation : ISimulation<ShellFrame>, IMenuHost
         // With no ending in hand and every player dead, a Loss3 ending starts, marked as by death.
         if (ending is null && AllDead(play))
         {
-            ending = new LevelEnding(EndGameCondition.Loss3, 3f, Phony: false);
+            ending = new LevelEnding(EndGameCondition.Loss3, 3f, phony: false);
             byDeath = true;
         }
         else if (byDeath && ending is { Waiting: true } && !AllDead(play))
@@ -589,7 +589,7 @@ public sealed class ShellSimulation : ISimulation<ShellFrame>, IMenuHost
             return;
         }
         if (next is { } onward)
-            CutscenePages.Begin(menu, slot, onward, opening: true);
+            CutscenePages.Begin(menu, slot, onward, resume: true);
     }
 
     /// <summary>Keep the play's own time, when a level was actually played</summary>
@@ -681,7 +681,7 @@ public sealed class ShellSimulation : ISimulation<ShellFrame>, IMenuHost
             var scale = Math.Max(screen.Y, 1) / 720f;
             if (outcome.Word is { } word && outcome.WordAlpha > 0)
                 frame.Menu.ScreenTexts.Add(new MenuText("Stonecross50", strings.Get(word),
-                    new Vector2(screen.X / 2f, screen.Y / 2f - 30 * scale), TextAlignment.C,
+                    new Vector2(screen.X / 2f, screen.Y / 2f - 30 * scale), TextAlignment.Center,
                     new Vector4(1, 1, 1, outcome.WordAlpha), scale));
             frame.Menu.Cover = outcome.Cover;
         }
