@@ -45,7 +45,7 @@ public static class AiProfiles
     {
         ArgumentNullException.ThrowIfNull(a);
         (var cooldown, var target, var animations, var expression) =
-            (a.Cooldown, a.Target, a.Animations,
+            (a.Cooldown, (AbilityTarget)a.Target, a.Animations,
              a.Fuzzy is not null ? FuzzyExpression.Parse(a.Fuzzy) : null);
 
         return a switch
@@ -55,7 +55,7 @@ public static class AiProfiles
             Source.RangedAbility r => new RangedAbility(cooldown, target, expression, animations,
                 r.MinRange, r.MaxRange, r.Elevation, MathF.PI, r.Accuracy, r.Weapons),
             Source.CastSpellAbility c => new CastSpellAbility(cooldown, target, expression, animations,
-                c.MinRange, c.MaxRange, c.Arc, c.ChantSpeed, c.Power, c.CastType,
+                c.MinRange, c.MaxRange, c.Arc, c.ChantSpeed, c.Power, (CastType)c.CastType,
                 [.. c.Elements.Select(e => (Elements)e)]),
             Source.BlockAbility b => new BlockAbility(cooldown, target, expression, animations,
                 b.Arc, b.Shield),
@@ -71,17 +71,17 @@ public static class AiProfiles
             Source.RemoveStatusAbility => new RemoveStatusAbility(cooldown, target, expression, animations),
             Source.GripCharacterFromBehindAbility g => new GripAbility(cooldown, target, expression, animations,
                 g.MinRange, g.MaxRange, g.Angle, g.MaxWeight,
-                Animation: null, ApproachBehind: true, Reach: false),
+                DropAnimation: null, FromBehind: true, Zombie: false),
             Source.PickUpCharacterAbility p => new GripAbility(cooldown, target, expression, animations,
                 p.MinRange, p.MaxRange, p.Angle, p.MaxWeight,
-                p.DropAnimation, ApproachBehind: false, p.IsZombieGrip),
+                p.DropAnimation, FromBehind: false, p.IsZombieGrip),
             Source.ThrowGripAbility t => new ThrowGripAbility(cooldown, target, expression, animations,
                 t.MinRange, t.MaxRange, t.Elevation,
                 [.. t.Damages.Select(ItemTemplates.Damage)]),
             Source.DamageGripAbility => new GripActionAbility(cooldown, target, expression, animations,
-                IsConfuse: false),
+                Confuse: false),
             Source.ConfuseGripAbility => new GripActionAbility(cooldown, target, expression, animations,
-                IsConfuse: true),
+                Confuse: true),
             _ => throw new InvalidDataException($"an unknown ability {a.GetType().Name}")
         };
     }

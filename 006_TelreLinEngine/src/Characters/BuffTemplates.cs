@@ -31,7 +31,7 @@ public static class BuffTemplates
     private static Buff Make(BuffContent content)
     {
         ArgumentNullException.ThrowIfNull(content, nameof(content));
-        TelreLin.Gameplay.Buffs.BuffVisual visual = content.Visual;
+        TelreLin.Gameplay.Buffs.BuffVisual visual = (TelreLin.Gameplay.Buffs.BuffVisual)content.Visual;
         System.Numerics.Vector3 color = Numerics(content.Color);
         // A type pattern also matches subclasses, so the first matching arm wins. A derived
         // content type has to appear before its base.
@@ -63,8 +63,8 @@ public static class BuffTemplates
     {
         // Null content throws ArgumentNullException here, before any value is read.
         ArgumentNullException.ThrowIfNull(content, nameof(content));
-        TelreLin.Gameplay.Buffs.AuraTarget target = content.Target;
-        TelreLin.Gameplay.Buffs.BuffVisual visual = content.Visual;
+        TelreLin.Gameplay.Buffs.AuraTarget target = (TelreLin.Gameplay.Buffs.AuraTarget)content.Target;
+        TelreLin.Gameplay.Buffs.BuffVisual visual = (TelreLin.Gameplay.Buffs.BuffVisual)content.Visual;
         System.Numerics.Vector3 color = Numerics(content.Color);
         // The carried buff goes through Buff, so an invalid one fails before this aura is
         // validated. The faction cast copies the number across as is.

@@ -48,7 +48,7 @@ public static class CharacterAnimationActions
             FootstepAction => new Footstep(start, end),
             CameraShakeAction a => new CameraShake(start, end, a.Duration, a.Magnitude),
             WeaponVisibilityAction a => new WeaponVisibility(start, end, a.Weapon, a.Visible),
-            DealDamageAction a => new DealDamage(start, end, a.Weapon, a.Targets),
+            DealDamageAction a => new DealDamage(start, end, a.Weapon, (TelreLin.Gameplay.Items.DamageTargets)a.Targets),
             GunfireAction a => new Gunfire(start, end, a.Weapon, a.Accuracy),
             SpawnMissileAction a => new SpawnMissile(start, end, a.Weapon, ThrowVelocity(a),
                 a.ItemAligned),

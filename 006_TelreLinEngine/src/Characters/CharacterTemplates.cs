@@ -96,7 +96,7 @@ public static class CharacterTemplates
             speed, turnSpeed, resistances, regeneration, hitTolerance, knockdownTolerance,
             zapModifier, bleedRate, stunTime, undying, undieTime, undieHitPoints,
             ethereal, ghost, Equipment: null, scale, auras,
-            Decomposes: content.Gibs.Count > 0, content.Fearless, content.Uncharmable,
+            HasGibs: content.Gibs.Count > 0, content.Fearless, content.Uncharmable,
             content.Nonslippery, AiProfiles.From(content),
             content.CanSeeInvisible, content.MoveAnimations.Aggregate(default(NavMovement),
                 (all, m) => all | (NavMovement)m.Movement), s.MaxPanic)

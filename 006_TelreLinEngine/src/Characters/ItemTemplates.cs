@@ -239,7 +239,7 @@ public static partial class ItemTemplates
     };
 
     internal static DamageEntry Damage(DamageContent d) =>
-        new((AttackProperties)(int)(short)d.Attack, d.Elements, d.Amount, d.Magnitude);
+        new((TelreLin.Gameplay.Combat.AttackProperties)(int)(short)d.Attack, d.Elements, d.Amount, d.Magnitude);
 
     internal static ResistanceTable Resistances(IReadOnlyList<ResistanceContent> overrides) =>
         overrides.Aggregate(ResistanceTable.Neutral,

@@ -485,7 +485,7 @@ public sealed class DialogManager : IScriptDialogs
             // Cue ids count up from 1 and are stored positive. Requests use the negated id, which
             // matches StopCue and End.
             interact.Cues[message] = ++nextCue;
-            stage.Request(new PlaySoundRequest(-nextCue, line.Bank, line.Sound, Owner: speaker?.Position, FadeIn: speaker is not null));
+            stage.Request(new PlaySoundRequest(-nextCue, line.Bank, line.Sound, Volume: null, At: speaker?.Position, Radius: 0, Apply3D: speaker is not null));
         }
         if (interact.Definition.FocusOwner && speaker is { } focus)
         {
@@ -505,7 +505,7 @@ public sealed class DialogManager : IScriptDialogs
         // name null.
         int owner = anchor.Owner is { UniqueId: not 0 } marked ? marked.UniqueId : Name(definition);
         string? text = null;
-        box.Fill(Text(definition, line), strings.TryGetRaw(owner, ref text) ? text : null, MinSize(definition), definition.ForceOnScreen, anchor, line.Ttl);
+        box.Fill(Text(definition, line), strings.TryGetRaw(owner, out text) ? text : null, MinSize(definition), definition.ForceOnScreen, anchor, line.Ttl);
         return false;
     }
 
@@ -538,7 +538,7 @@ public sealed class DialogManager : IScriptDialogs
         if (interact.Cues[message] is not 0)
         {
             // A soft stop, unlike the hard stop in End.
-            stage.Request(new StopSoundRequest(-interact.Cues[message]));
+            stage.Request(new StopSoundRequest(-interact.Cues[message], Instant: false));
             interact.Cues[message] = 0;
         }
     }
@@ -550,7 +550,7 @@ public sealed class DialogManager : IScriptDialogs
         {
             if (interact.Cues[i] is not 0)
             {
-                stage.Request(new StopSoundRequest(-interact.Cues[i], HardStop: true));
+                stage.Request(new StopSoundRequest(-interact.Cues[i], Instant: true));
                 interact.Cues[i] = 0;
             }
         }

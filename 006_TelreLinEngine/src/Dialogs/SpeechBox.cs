@@ -27,7 +27,7 @@ public sealed class SpeechBox
     /// <summary>
     /// The minimum size of the box.
     /// </summary>
-    public (int X, int Y) MinSize { get; private set; }
+    public (int Width, int Height) MinSize { get; private set; }
 
     public bool IsGrowing { get; private set; }
 

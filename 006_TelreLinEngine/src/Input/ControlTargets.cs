@@ -31,7 +31,7 @@ public static class ControlTargets
     {
         ArgumentNullException.ThrowIfNull(avatar);
         // Every cast type is released, so no held cast carries on once control is taken away.
-        foreach (CastType cast in new[] { CastType.Primary, CastType.Area, CastType.Special, CastType.Defensive })
+        foreach (CastType cast in new[] { CastType.Force, CastType.Area, CastType.Self, CastType.Weapon })
         {
             avatar.ReleaseCast(cast);
         }
@@ -54,7 +54,7 @@ public static class ControlTargets
         if (near.OfType<Character>().FirstOrDefault(c =>
             c != avatar && !c.IsPlayer && !c.IsDead && c.Dialog != 0
             && (c.Factions & avatar.Factions) != 0
-            && c.SegmentIntersect(cursor.Ray))
+            && c.SegmentIntersect(cursor.Ray, 0f))
             is { } talker)
         {
             return talker;
@@ -63,7 +63,7 @@ public static class ControlTargets
         // are skipped.
         if (near.FirstOrDefault(e =>
             e is WorldItem { IsPickable: true, IsDead: false } or BookOfMagick { IsDead: false }
-            && e.SegmentIntersect(cursor.Ray))
+            && e.SegmentIntersect(cursor.Ray, 0f))
             is { } pickup)
         {
             return pickup;

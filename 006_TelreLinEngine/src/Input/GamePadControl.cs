@@ -100,7 +100,7 @@ public sealed class GamePadControl
             || pad.IsDown(ControllerFunction.Attack) && (avatar.IsWieldingGun || avatar.ItemIn(0)?.IsSpellCharged == true))
         {
             // The argument is whether the tutorial still allows Defensive casts.
-            avatar.Attack(!tutorial.DisabledCastTypes.Contains(CastType.Defensive));
+            avatar.Attack(!tutorial.DisabledCastTypes.Contains(CastType.Weapon));
         }
         else if (pad.IsReleased(ControllerFunction.Attack))
         {
@@ -124,14 +124,14 @@ public sealed class GamePadControl
         {
             // The tutorial's Special lock only applies while spells are queued; with an empty
             // queue Special is always pressed.
-            if (avatar.SpellQueue.Count == 0 || !tutorial.DisabledCastTypes.Contains(CastType.Special))
+            if (avatar.SpellQueue.Count == 0 || !tutorial.DisabledCastTypes.Contains(CastType.Self))
             {
-                avatar.PressCast(CastType.Special);
+                avatar.PressCast(CastType.Self);
             }
         }
         else if (pad.IsReleased(ControllerFunction.Special))
         {
-            avatar.ReleaseCast(CastType.Special);
+            avatar.ReleaseCast(CastType.Self);
         }
 
         // Recomputed every frame, so letting go of the wheel button turns the wheel off on the
@@ -157,7 +157,7 @@ public sealed class GamePadControl
 
         // Area before Primary means holding both keeps firing the area spell
         Cast(avatar, pad.IsDown(ControllerFunction.Cast_Area), CastType.Area, tutorial);
-        Cast(avatar, pad.IsDown(ControllerFunction.Cast_Force), CastType.Primary, tutorial);
+        Cast(avatar, pad.IsDown(ControllerFunction.Cast_Force), CastType.Force, tutorial);
 
         // Magick selection is a step from the current one
         int step = pad.IsPressed(ControllerFunction.Magick_Next) ? 1 : pad.IsPressed(ControllerFunction.Magick_Prev) ? -1 : 0;

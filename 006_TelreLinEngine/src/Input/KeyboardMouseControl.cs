@@ -3,7 +3,6 @@ using TelreLin.Gameplay;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Characters.States;
 using TelreLin.Gameplay.Spells;
-using TelreLin.Physics.Geometry;
 using Vec3 = System.Numerics.Vector3;
 
 namespace TelreLin.Engine.Input;
@@ -119,7 +118,7 @@ public sealed class KeyboardMouseControl
                 // Move attacks on the press. While held, it keeps attacking only with a gun or a
                 // spell-charged right hand. The argument is whether weapon casts are allowed.
                 if (input.IsPressed(move) || (input.IsDown(move) &&
-                    (avatar.IsWieldingGun || (avatar.ItemIn(Character.RightHand)?.IsSpellCharged ?? false))))
+                    (avatar.IsWieldingGun || (avatar.ItemIn(Character.WeaponSlot)?.IsSpellCharged ?? false))))
                     avatar.Attack(!tutorial.DisabledCastTypes.Contains(CastType.Weapon));
                 else if (input.IsReleased(move))
                     avatar.ReleaseAttack();
@@ -173,8 +172,8 @@ public sealed class KeyboardMouseControl
     /// </summary>
     private void Casts(Character avatar, ControlFrame input, Scripting.ScriptTutorial tutorial, bool area)
     {
-        var castPrimary = area ? CastType.Ground : CastType.Force;
-        var castSecondary = area ? CastType.Force : CastType.Ground;
+        var castPrimary = area ? CastType.Area : CastType.Force;
+        var castSecondary = area ? CastType.Force : CastType.Area;
         avatar.ReleaseCast(castSecondary);
         if (input.IsDown(bindings[KeyboardBindings.Cast]))
         {

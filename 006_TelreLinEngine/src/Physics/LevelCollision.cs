@@ -180,7 +180,7 @@ public static class LevelCollision
     /// liquid's own surface rather than a static mesh.
     /// </summary>
     private static bool IsLiquid(CollisionMaterial material) =>
-        material is CollisionMaterial.Water or CollisionMaterial.Swamp;
+        material is CollisionMaterial.Water or CollisionMaterial.Lava;
 
     private static Vector3[] Vertices(CollisionMeshContent mesh)
         => mesh.Vertices.Select(v => new Vector3(v.X, v.Y, v.Z)).ToArray();

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using TelreLin.Content;
+using TelreLin.Content.Magicka;
+
+namespace TelreLin.Engine.Audio;
+
+/// <summary>
+/// The names the game's sound list (<c>Audio/SoundList</c>) assigns its cues: a sound
+/// named anywhere in the content resolves here to the sound bank that holds it and its
+/// cue there.
+/// </summary>
+/// <remarks>
+/// Each entry of the list is written <c>Bank/cue</c>, the form the content uses for a
+/// sound with its bank, the bank being a <see cref="SoundBanks"/> name. The list is either
+/// a list of such entries, each naming its own cue, or a dictionary from a name to such
+/// an entry. Names compare without regard to case, as cue names do.
+/// </remarks>
+public sealed class SoundNames
+{
+    /// <summary>The asset the list is read from.</summary>
+    public const string Asset = "Audio/SoundList";
+
+    private readonly Dictionary<string, (SoundBanks Bank, string Cue)> sounds;
+
+    private SoundNames(Dictionary<string, (SoundBanks Bank, string Cue)> sounds) => this.sounds = sounds;
+
+    /// <summary>How many names the list assigns.</summary>
+    public int Count => sounds.Count;
+
+    /// <summary>
+    /// Reads the sound list through <paramref name="loader"/>.
+    /// </summary>
+    /// <exception cref="InvalidDataException">The asset is no sound list, or an entry names no bank.</exception>
+    public static SoundNames Load(ContentLoader loader)
+    {
+        ArgumentNullException.ThrowIfNull(loader);
+        return From(loader.Load(Asset).Root);
+    }
+
+    /// <summary>
+    /// The names of a sound list as its asset reads: a list of <c>Bank/cue</c> entries, or a
+    /// dictionary from names to them.
+    /// </summary>
+    /// <exception cref="InvalidDataException">It is neither, or an entry names no bank or no cue.</exception>
+    public static SoundNames From(object? list)
+    {
+        var sounds = new Dictionary<string, (SoundBanks Bank, string Cue)>(StringComparer.OrdinalIgnoreCase);
+        switch (list)
+        {
+            // A dictionary is enumerable too, so it is tried first.
+            case IEnumerable<KeyValuePair<string, object?>> named:
+                foreach ((string name, object? entry) in named)
+                {
+                    sounds[name] = Entry(entry as string ?? throw new InvalidDataException($"{Asset}: the sound {name} names no cue"));
+                }
+
+                break;
+            case IEnumerable<string> entries:
+                foreach (string entry in entries)
+                {
+                    var sound = Entry(entry);
+                    // A cue listed twice keeps the bank listed last.
+                    sounds[sound.Cue] = sound;
+                }
+
+                break;
+            default:
+                throw new InvalidDataException($"{Asset} is not a sound list ({list?.GetType().Name ?? "nothing"})");
+        }
+
+        return new SoundNames(sounds);
+    }
+
+    /// <summary>
+    /// The bank and cue that <paramref name="name"/> stands for; false when the list does not name it.
+    /// </summary>
+    public bool TryFind(string name, out (SoundBanks Bank, string Cue) sound)
+    {
+        ArgumentNullException.ThrowIfNull(name);
+        return sounds.TryGetValue(name, out sound);
+    }
+
+    /// <summary>One entry, <c>Bank/cue</c>.</summary>
+    private static (SoundBanks Bank, string Cue) Entry(string? entry)
+    {
+        string[] parts = entry?.Split('/') ?? [];
+        // IsDefined keeps a number, which TryParse also takes, from passing for a bank.
+        if (parts.Length != 2 || parts[1].Length == 0
+            || !Enum.TryParse(parts[0], ignoreCase: true, out SoundBanks bank) || !Enum.IsDefined(bank))
+        {
+            throw new InvalidDataException($"{Asset}: \"{entry}\" is not a bank and a cue");
+        }
+
+        return (bank, parts[1]);
+    }
+}
