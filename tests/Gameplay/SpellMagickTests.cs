@@ -52,6 +52,22 @@ public class SpellMagickTests
     }
 
     [Fact]
+    public void Judgement_spray_sends_its_shards_into_the_foe_and_spares_a_friend()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, System.Numerics.Vector3.Zero);
+        var goblin = level.Spawn(SpellLevel.Goblin, new System.Numerics.Vector3(6f, 0f, 0f));
+        var friend = level.Spawn(SpellLevel.Wizard, new System.Numerics.Vector3(-6f, 0f, 0f));
+
+        Assert.True(MagickEffects.For(MagickType.JudgementSpray).Execute(caster));
+        level.Run(120);
+
+        Assert.True(goblin.HitPoints < goblin.MaxHitPoints);
+        Assert.Equal(friend.MaxHitPoints, friend.HitPoints);
+        Assert.DoesNotContain(level.Manager.Entities, e => e is JudgementVolley);
+    }
+
+    [Fact]
     public void Time_warp_slows_the_level_and_a_second_one_fails_while_it_runs()
     {
         using var level = new SpellLevel();
