@@ -1,0 +1,122 @@
+using System.Numerics;
+using TelreLin.Gameplay.AI;
+using TelreLin.Gameplay.AI.Fuzzy;
+using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Combat;
+using TelreLin.Gameplay.Entities;
+using TelreLin.Gameplay.Spells;
+using TelreLin.Physics;
+using Xunit;
+
+namespace TelreLin.Tests.Gameplay;
+
+/// <summary>A goblin's mind weighing its abilities, written as the profiles' fuzzy formulas, against a wizard.</summary>
+public class AgentTests : IDisposable
+{
+    static readonly CharacterTemplate Wizard = new(
+        "wizard", Factions.Wizard, 100f, 1f, 0.5f, 80f, 4f, 10f, ResistanceTable.Neutral);
+
+    static readonly CharacterTemplate Goblin = Wizard with { Id = "goblin", Factions = Factions.Evil };
+
+    // Melee peaks at arm's length; the fire spell at range; the shock only against the wet.
+    static readonly AbilityTemplate[] Abilities =
+    [
+        new MeleeAbility(0, AbilityTarget.Enemy, FuzzyExpression.Parse("DistanceLinear(0, 4)"), ["attack_melee0"], 0, 2, 1, [], false),
+        new CastSpellAbility(0, AbilityTarget.Enemy, FuzzyExpression.Parse("DistanceLinear(2, 22)"), ["cast_force"],
+            2, 20, 1, 1, 1, CastType.Force, [Elements.Fire, Elements.Fire]),
+        new CastSpellAbility(0, AbilityTarget.Enemy, FuzzyExpression.Parse("3 * HasStatus(Wet) - 1"), ["cast_force"],
+            0, 20, 1, 1, 1, CastType.Force, [Elements.Lightning]),
+        new CastSpellAbility(0, AbilityTarget.Self, FuzzyExpression.Parse("0.5"), ["cast_self"],
+            0, 20, 1, 1, 1, CastType.Self, [Elements.Life]),
+    ];
+
+    readonly PhysicsWorld world = new();
+    readonly EntityManager manager = new();
+    readonly Character goblin, wizard;
+    readonly Agent agent;
+
+    public AgentTests()
+    {
+        goblin = new Character(Goblin, world, Vector3.Zero, 1, new Random(1));
+        wizard = new Character(Wizard, world, new Vector3(0, 0, -2), 1, new Random(1));
+        manager.Add(goblin);
+        manager.Add(wizard);
+        agent = new Agent(goblin, AiProfile.None with { AlertRadius = 30, DistanceWeight = 1, Abilities = Abilities });
+    }
+
+    public void Dispose() => world.Dispose();
+
+    NpcAbility Choose(Entity target)
+    {
+        var args = new FuzzyArguments(goblin, target, agent.AlertRadius);
+        Assert.True(agent.ChooseAbility(in args, out var ability) > 0);
+        return ability;
+    }
+
+    [Fact]
+    public void CloseEnemyIsStruckAndAFarOneIsShotAt()
+    {
+        Assert.IsType<MeleeBehaviour>(Choose(wizard));
+
+        wizard.Body.Body.Position = new Vector3(0, 0, -12);
+        var spell = Assert.IsType<CastSpellBehaviour>(Choose(wizard));
+        Assert.Equal([Elements.Fire, Elements.Fire], spell.Spell.Elements);
+    }
+
+    [Fact]
+    public void AWetEnemyDrawsTheShock()
+    {
+        wizard.Body.Body.Position = new Vector3(0, 0, -12);
+        wizard.Damage(new DamageEntry(AttackProperties.Status, Elements.Water, 0, 1), null, wizard.Position);
+        Assert.True(wizard.Statuses.Has(StatusEffects.Wet));
+
+        var spell = Assert.IsType<CastSpellBehaviour>(Choose(wizard));
+        Assert.Equal([Elements.Lightning], spell.Spell.Elements);
+    }
+
+    [Fact]
+    public void AnAbilityForItselfIsNotAimedAtAnEnemy()
+    {
+        // Weighed against itself, only the self cast suits.
+        var spell = Assert.IsType<CastSpellBehaviour>(Choose(goblin));
+        Assert.Equal(CastType.Self, spell.Spell.CastType);
+    }
+
+    [Fact]
+    public void TheEnemyIsChosenAsTargetWithItsAbility()
+    {
+        // A friendly goblin nearer than the wizard is passed over, and the wizard's worth (its
+        // nearness and the melee's 1) beats the goblin's own self cast (0.5).
+        manager.Add(new Character(Goblin, world, new Vector3(1, 0, 0), 1, new Random(2)));
+        manager.RebuildGrid();
+
+        Assert.True(agent.ChooseTarget(out var target, out var ability) > float.MinValue);
+        Assert.Same(wizard, target);
+        Assert.IsType<MeleeBehaviour>(ability);
+    }
+
+    [Fact]
+    public void AQueueNoAbilityMatchesIsRecoveredWithTheLastSpell()
+    {
+        wizard.Body.Body.Position = new Vector3(0, 0, -12);
+        manager.RebuildGrid();
+        Assert.True(agent.ChooseTarget(out _, out var ability) > 0);
+        Assert.IsType<CastSpellBehaviour>(ability);
+
+        // Earth is in no ability's word, so only the recovery fits: the last spell's cast, cut to
+        // what is queued.
+        goblin.Conjure(Elements.Earth);
+        var recovery = Assert.IsType<SpellRecovery>(Choose(wizard));
+        Assert.Equal([Elements.Earth], recovery.Spell.Elements);
+        Assert.Equal(CastType.Force, recovery.Spell.CastType);
+    }
+
+    [Fact]
+    public void FormulasReadTheirVariablesAndRefuseUnknownNames()
+    {
+        var args = new FuzzyArguments(goblin, wizard, 30);
+        Assert.Equal(0.75f, FuzzyExpression.Parse("(DistanceLinear(0, 8) + self.IsOnGround) / 2 - IsEthereal").Value(args), 3);
+        Assert.Throws<FormatException>(() => FuzzyExpression.Parse("Nearness(3)"));
+        Assert.Throws<FormatException>(() => FuzzyExpression.Parse("HasStatus(Sad)").Value(args));
+    }
+}
