@@ -112,6 +112,25 @@ public class AgentTests : IDisposable
     }
 
     [Fact]
+    public void AGripFromBehindTakesHoldOnlyAtTheTargetsBack()
+    {
+        var grip = NpcAbility.For(new GripAbility(0, AbilityTarget.Enemy, FuzzyExpression.Parse("1"), [],
+            0, 3, 1, 200, "", FromBehind: true, Zombie: false), 0);
+        Assert.IsType<GripFromBehindBehaviour>(grip);
+        agent.AddTarget(wizard, grip);
+
+        wizard.Body.Face(Vector3.UnitZ);
+        Assert.False(grip.Execute(agent));
+        Assert.False(wizard.IsGripped);
+
+        // Turned away, the wizard has no stumble clip to be ridden with, so he is held.
+        wizard.Body.Face(-Vector3.UnitZ);
+        Assert.True(grip.Execute(agent));
+        Assert.Same(wizard, goblin.GrippedCharacter);
+        Assert.Equal(GripType.Hold, goblin.GripType);
+    }
+
+    [Fact]
     public void FormulasReadTheirVariablesAndRefuseUnknownNames()
     {
         var args = new FuzzyArguments(goblin, wizard, 30);

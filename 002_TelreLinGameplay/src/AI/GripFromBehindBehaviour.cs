@@ -74,7 +74,7 @@ public sealed class GripFromBehindBehaviour(GripAbility template, int index) : N
 
     /// <summary>
     /// Plays the grip's animation when it has one (its grip action takes hold); without one the
-    /// agent climbs on at once, riding the victim.
+    /// agent climbs on at once, riding the victim, or holding it where it cannot stumble.
     /// </summary>
     protected override bool Act(Agent agent)
     {
@@ -88,6 +88,7 @@ public sealed class GripFromBehindBehaviour(GripAbility template, int index) : N
             return true;
         }
         // Bone -1 rides on the victim's root; a tolerance of 0 takes the least break-free tolerance.
-        return owner.GripCharacter(victim, GripType.Ride, -1, 0);
+        // A ride needs the victim's stumble clip, so a victim without one is held instead.
+        return owner.GripCharacter(victim, GripType.Ride, -1, 0) || owner.GripCharacter(victim, GripType.Hold, -1, 0);
     }
 }
