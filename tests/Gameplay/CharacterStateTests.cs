@@ -40,11 +40,12 @@ public class CharacterStateTests : IDisposable
 
     public void Dispose() => world.Dispose();
 
-    /// <summary>The level's frame: the body steps with the world, then the character reads the result and thinks.</summary>
+    /// <summary>The level's frame, as GameWorld.Tick runs it: the body steps with the world, then the character reads the result and thinks.</summary>
     void Run(int frames)
     {
         for (var i = 0; i < frames; i++)
         {
+            wizard.PrepareStep();
             wizard.Body.BeforeStep(Dt);
             world.Step(Dt);
             wizard.ApplyPhysics(wizard.Body.AfterStep());
