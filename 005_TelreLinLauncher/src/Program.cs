@@ -159,7 +159,7 @@ internal static class Program
 
         ContentLoader loader = new(files, XnbReaderRegistry.Magicka);
         // The whole level file is read into memory before it is parsed.
-        Level level = LevelReader.Read(new MemoryStream(files.ReadAllBytes(path)), path);
+        LevelDefinition level = LevelReader.Read(new MemoryStream(files.ReadAllBytes(path)), path);
         LevelPlay play = LevelPlay.Open(level, files, loader, "eng");
         using var audio = screenshot is null ? GameFiles.OpenAudio(files, "eng") : null;
         // Sound is attached only when both the audio and its names load. Otherwise the audio is

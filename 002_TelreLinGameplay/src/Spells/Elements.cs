@@ -24,6 +24,9 @@ public enum Elements
     /// <summary>A bit no element uses; a gib by it alone leaves the body where it fell.</summary>
     Unimplemented1 = 1 << 11,
 
+    /// <summary>Curing, which the element and barrier sounds are named after (ui_element_cure, spell_cure_barrier); no conjured element sets it.</summary>
+    Cure = 1 << 12,
+
     /// <summary>
     /// All is 0xFFFF, covering bits 0 to 15, well beyond Poison at bit 10.
     /// </summary>

@@ -205,7 +205,7 @@ public sealed class EffectDirector : IDisposable
     public void Unfollow(object key) => Stop(key ?? throw new ArgumentNullException(nameof(key)));
 
     /// <summary>Puts particles directly, for what a spell's own logic decides.</summary>
-    public void Spawn(ParticleSpawn particle) => channel.Commands.Enqueue(new EffectCommand(EffectCommandKind.Spawn, 0, null, default, particle));
+    public void Spawn(ParticleSpawn particle) => channel.Commands.Enqueue(new EffectCommand(EffectCommandKind.Particle, 0, null, default, particle));
 
     /// <summary>Puts every followed instance out.</summary>
     public void Clear()
@@ -331,12 +331,12 @@ public sealed class EffectDirector : IDisposable
         {
             // Each piece is checked on its own: at 512 entities, while physics is stepping, or for
             // a model with no shape, that piece is skipped and the rest are still tried.
-            if (world.Entities.Entities.Count >= 512 || world.Physics.IsStepping || gibShape(piece.Model) is not var (extents, centreY))
+            if (world.Entities.Entities.Count >= 512 || world.Physics.IsStepping || gibShape(piece.Model) is not (var extents, var centreY))
             {
                 continue;
             }
 
-            Vector3 velocity = Gib.Launch(random, gibs.Radius, piece.Mass, ref spin);
+            Vector3 velocity = Gib.Launch(random, gibs.Radius, piece.Mass, out spin);
             // 10 plus a value in [0, 1) times 10 gives a value from 10 up to but not including 20.
             var gib = new Gib(world.Physics, piece.Model, piece.Mass, piece.Scale, extents, centreY, gibs.Position, velocity, spin, 10 + (random.NextSingle() * 10), gibs.TrailEffect, gibs.Frozen);
             world.Entities.Add(gib);

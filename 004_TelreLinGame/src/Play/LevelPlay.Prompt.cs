@@ -89,8 +89,8 @@ namespace TelreLin.Game.Play
             var hovered = padded ? ControlTargets.Ahead(avatar2, scripts) as Character : Controls.Hovered as Character;
             if (hovered is null || (!padded && !input.HasValue)) return null;
             // A spoken reply carries its own icon.
-            var icon = dialogs.Run(hovered.Dialog)?.Peek?.Definition.IconText is { } spoken and not InteractType.NotDefined
-                ? spoken : InteractType.TalkDefault;
+            var icon = dialogs.Run(hovered.Dialog)?.Peek?.Definition.IconText is { } spoken and not InteractType.None
+                ? spoken : InteractType.Talk;
             string line = strings.Get(InteractKey(icon));
             if (!padded)
             {

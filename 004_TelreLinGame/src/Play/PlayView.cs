@@ -152,7 +152,7 @@ public sealed class PlayView : IDisposable {
         }
         // The cover is drawn here whenever no renderer is drawing a level, or the renderer does
         // not draw transitions itself.
-        if (!(level is not null && Deferred() is { DrawsTransitions: true })) DrawCover(device, frame.Cover);
+        if (!(level is not null && Deferred() is { DrawsTransitions: true })) DrawCover(device, frame.Cover ?? default);
     }
 
     /// <summary>
@@ -178,7 +178,7 @@ public sealed class PlayView : IDisposable {
             PostProcessing.For(settings), models.Instances(frame.Models), CharacterRimLight.For(settings),
             posed, frame.Spells, models.Get, frame.Gui,
             posed is not null && frame.Highlighted.Count == frame.Parts.Count ? frame.Highlighted : null,
-            frame.Transition,
+            frame.Transition ?? default,
             // the frozen liquids only while the shown model is the one the frame asks for
             string.Equals(frame.Model, shownModel, StringComparison.OrdinalIgnoreCase) ? frame.Liquids : null);
     }

@@ -15,6 +15,7 @@ using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Items;
 using TelreLin.Gameplay.Spells;
 using TelreLin.Gameplay.Spells.Effects;
+using Barrier = TelreLin.Gameplay.Spells.Effects.Barrier;
 
 namespace TelreLin.Game.Play;
 
@@ -293,7 +294,7 @@ public sealed class SoundDirector : IDisposable, IScriptSounds
             this.Sounds.ClearMusicFocus();
             SceneSettings? settings = current.Definition.Settings;
             // Without settings, the room falls back to Outside with a reverb mix of 0.
-            this.Sounds.SetRoom(settings?.RoomType ?? RoomType.Outside, settings?.ReverbMix ?? 0);
+            this.Sounds.SetRoom(settings?.RoomType ?? RoomType.None, settings?.ReverbMix ?? 0);
         }
     }
 
@@ -884,7 +885,7 @@ public sealed class SoundDirector : IDisposable, IScriptSounds
                 state.Statuses[i] = null;
                 // When a status ends, its loop stops. A steam hit plays unless the ending status
                 // is fire on a body that is not wet.
-                if (effect != StatusEffects.OnFire || character.Statuses.Has(StatusEffects.Wet))
+                if (effect != StatusEffects.Burning || character.Statuses.Has(StatusEffects.Wet))
                 {
                     this.Sounds.Play(SoundBanks.Life, "spell_steam_hit", at);
                 }
@@ -1012,7 +1013,7 @@ public sealed class SoundDirector : IDisposable, IScriptSounds
          "footstep_stone", "footstep_mud", "footstep_generic", "footstep_water", null];
     private static readonly (StatusEffects Effect, string Cue)[] StatusLoops =
     {
-        (StatusEffects.OnFire, "spell_fire_onfire"),
+        (StatusEffects.Burning, "spell_fire_onfire"),
         (StatusEffects.Wet,    "spell_water_drip"),
         (StatusEffects.Frozen, "spell_ice_frozen"),
     };

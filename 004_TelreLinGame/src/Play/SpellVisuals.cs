@@ -11,6 +11,7 @@ using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Items;
 using TelreLin.Gameplay.Spells;
 using TelreLin.Gameplay.Spells.Effects;
+using Barrier = TelreLin.Gameplay.Spells.Effects.Barrier;
 using Xna = Microsoft.Xna.Framework;
 
 namespace TelreLin.Game.Play;

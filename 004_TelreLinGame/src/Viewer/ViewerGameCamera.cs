@@ -25,7 +25,7 @@ public sealed record ViewerGameCamera(Vector3 Player, GameCamera Camera)
         // A null, non-positive, NaN or infinite magnification falls back to 1.
         var camera = (GameCamera.Initial with { Mesh = mesh }).WithDefaultMagnification(
             magnify is > 0 and var positive && float.IsFinite(positive) ? positive : 1)
-            .Release()
+            .Release(0f)
             .At(player);
         // A zero-time update applies the follow inputs once, so the first snapshot already tracks
         // the player.
