@@ -1,3 +1,5 @@
+using TelreLin.Content.Particles;
+
 namespace TelreLin.Engine.Scripting;
 
 /// <summary>

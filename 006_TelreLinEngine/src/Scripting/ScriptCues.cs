@@ -25,8 +25,7 @@ public static class ScriptCues
         {
             1 => (bank, parts[0]),
             // The bank's name must be one of the banks; "Music" and "music" are the same.
-            2 when Enum.TryParse(parts[0], ignoreCase: true, out SoundBanks named) && !int.TryParse(parts[0], out _)
-                => (named, parts[1]),
+            2 when Enum.TryParse(parts[0], ignoreCase: true, out SoundBanks named) => (named, parts[1]),
             _ => throw new InvalidDataException($"<{element} cue=\"{text}\">: expected [bank/]cue"),
         };
     }
