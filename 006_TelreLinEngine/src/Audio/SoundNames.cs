@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using TelreLin.Content;
 using TelreLin.Content.Magicka;
 
@@ -86,9 +87,10 @@ public sealed class SoundNames
     private static (SoundBanks Bank, string Cue) Entry(string? entry)
     {
         string[] parts = entry?.Split('/') ?? [];
-        // IsDefined keeps a number, which TryParse also takes, from passing for a bank.
+        // Only a bank's name counts: TryParse alone would also take a number for one.
         if (parts.Length != 2 || parts[1].Length == 0
-            || !Enum.TryParse(parts[0], ignoreCase: true, out SoundBanks bank) || !Enum.IsDefined(bank))
+            || !Enum.GetNames<SoundBanks>().Contains(parts[0], StringComparer.OrdinalIgnoreCase)
+            || !Enum.TryParse(parts[0], ignoreCase: true, out SoundBanks bank))
         {
             throw new InvalidDataException($"{Asset}: \"{entry}\" is not a bank and a cue");
         }

@@ -55,16 +55,29 @@ public sealed class XactAudio : IAudioBackend
     {
         ArgumentNullException.ThrowIfNull(files);
         ArgumentNullException.ThrowIfNull(language);
-        IReadOnlyList<string> chosen;
+        IEnumerable<string> listed;
         try
         {
-            chosen = Chosen(files.ListFiles(Folder, true), language, LanguagePack.Available(files));
+            listed = files.ListFiles(Folder, true);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             reason = $"no {Folder} folder ({error.Message})";
             return null;
         }
+
+        IEnumerable<string> languages;
+        try
+        {
+            languages = LanguagePack.Available(files);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            // Without language packs the only voices are those of the language asked for.
+            languages = [];
+        }
+
+        IReadOnlyList<string> chosen = Chosen(listed, language, languages);
 
         string? settings = chosen.FirstOrDefault(f => f.EndsWith(".xgs", StringComparison.OrdinalIgnoreCase));
         if (settings is null)
@@ -136,8 +149,10 @@ public sealed class XactAudio : IAudioBackend
         Dictionary<SoundBanks, nint> soundBanks = [];
         foreach (string path in chosen.Where(f => f.EndsWith(".xsb", StringComparison.OrdinalIgnoreCase)))
         {
-            // IsDefined keeps a numeric file name from passing for a bank.
-            if (!Enum.TryParse(Path.GetFileNameWithoutExtension(path), ignoreCase: true, out SoundBanks which) || !Enum.IsDefined(which))
+            // Only a bank's name counts: TryParse alone would also take a numeric file name.
+            string name = Path.GetFileNameWithoutExtension(path);
+            if (!Enum.GetNames<SoundBanks>().Contains(name, StringComparer.OrdinalIgnoreCase)
+                || !Enum.TryParse(name, ignoreCase: true, out SoundBanks which))
             {
                 problems.Add($"{path}: no bank of the game has this name");
                 continue;
@@ -214,7 +229,15 @@ public sealed class XactAudio : IAudioBackend
     }
 
     /// <inheritdoc/>
-    public bool IsLoaded(SoundBanks bank) => soundBanks.ContainsKey(bank);
+    public bool IsLoaded(SoundBanks bank) => Holding(bank).Any();
+
+    /// <summary>
+    /// The opened sound banks <paramref name="bank"/> names: its own, else each bank whose flag it
+    /// carries (a sound may name several banks it can be found in).
+    /// </summary>
+    private IEnumerable<nint> Holding(SoundBanks bank) => soundBanks.TryGetValue(bank, out nint own)
+        ? [own]
+        : soundBanks.Where(p => p.Key != 0 && bank.HasFlag(p.Key)).Select(p => p.Value);
 
     /// <inheritdoc/>
     public ISoundCue? GetCue(SoundBanks bank, string name)
@@ -222,19 +245,22 @@ public sealed class XactAudio : IAudioBackend
         ArgumentNullException.ThrowIfNull(name);
         lock (gate)
         {
-            if (disposed || !soundBanks.TryGetValue(bank, out nint soundBank))
+            if (disposed)
             {
                 return null;
             }
 
-            ushort index = FAudio.FACTSoundBank_GetCueIndex(soundBank, name);
-            if (index == FAudio.FACTINDEX_INVALID
-                || FAudio.FACTSoundBank_Prepare(soundBank, index, 0, 0, out nint cue) != 0 || cue == 0)
+            foreach (nint soundBank in Holding(bank))
             {
-                return null;
+                ushort index = FAudio.FACTSoundBank_GetCueIndex(soundBank, name);
+                if (index != FAudio.FACTINDEX_INVALID
+                    && FAudio.FACTSoundBank_Prepare(soundBank, index, 0, 0, out nint cue) == 0 && cue != 0)
+                {
+                    return new XactCue(this, cue, name);
+                }
             }
 
-            return new XactCue(this, cue, name);
+            return null;
         }
     }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using TelreLin.Content;
 using TelreLin.Content.XnAnimation;
 using TelreLin.Content.Xnb;
 using TelreLin.Gameplay.Animation;

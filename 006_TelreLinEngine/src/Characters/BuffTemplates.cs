@@ -101,9 +101,9 @@ public static class BuffTemplates
     /// </summary>
     private static Modified Kind(ModifierBuffKind kind) => kind switch
     {
-        ModifierBuffKind.Health => TelreLin.Gameplay.Buffs.Modified.Health,
-        ModifierBuffKind.Magicka => TelreLin.Gameplay.Buffs.Modified.Magicka,
-        ModifierBuffKind.MoveSpeed => TelreLin.Gameplay.Buffs.Modified.MoveSpeed,
+        ModifierBuffKind.Health => TelreLin.Gameplay.Buffs.Modified.HitPoints,
+        ModifierBuffKind.Magicka => TelreLin.Gameplay.Buffs.Modified.SpellTtl,
+        ModifierBuffKind.MoveSpeed => TelreLin.Gameplay.Buffs.Modified.SpellRange,
         _ => throw new InvalidDataException($"unknown modifier buff {kind}"),
     };
 

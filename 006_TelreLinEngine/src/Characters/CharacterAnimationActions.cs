@@ -104,7 +104,7 @@ public static class CharacterAnimationActions
         // and comma lists that name no single defined value. The cast carries the numeric value
         // across, so both enums must number their members alike.
         return Enum.TryParse(name, ignoreCase: true,
-                out TelreLin.Content.Magicka.StatusEffects status)
+                out TelreLin.Gameplay.Combat.StatusEffects status)
             && Enum.IsDefined(status)
             ? (TelreLin.Gameplay.Combat.StatusEffects)status
             : throw new System.IO.InvalidDataException($"unknown status effect '{name}'");

@@ -29,7 +29,7 @@ public static class LevelNavigation
         vertices.AddRange(content.Vertices.Select(v => new Vector3(v.X, v.Y, v.Z)));
         List<NavTriangle> triangles = [];
         // A missing neighbour is stored as ushort.MaxValue.
-        triangles.AddRange(content.Triangles.Select(t => new NavTriangle(t.A, t.B, t.C, t.NeighbourA ?? ushort.MaxValue, t.NeighbourB ?? ushort.MaxValue, t.NeighbourC ?? ushort.MaxValue, t.CostAB, t.CostBC, t.CostCA, t.Movement)));
+        triangles.AddRange(content.Triangles.Select(t => new NavTriangle(t.A, t.B, t.C, t.NeighbourA ?? ushort.MaxValue, t.NeighbourB ?? ushort.MaxValue, t.NeighbourC ?? ushort.MaxValue, t.CostAB, t.CostBC, t.CostCA, (NavMovement)t.Movement)));
         return new NavSurface(vertices, triangles);
     }
 
