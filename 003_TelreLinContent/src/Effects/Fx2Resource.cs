@@ -156,6 +156,8 @@ public sealed class Fx2Effect
     /// <summary>The blob's words, with bounds- and sanity-checks.</summary>
     ref struct BlobReader(ReadOnlySpan<byte> blob, int position)
     {
+        // A ref struct cannot capture a span parameter, so the span is kept in a field of its name.
+        private readonly ReadOnlySpan<byte> blob = blob;
         public int Position { readonly get; private set; } = position;
 
         public uint U32()

@@ -14,7 +14,7 @@ public sealed record SceneSettings(
     public static SceneSettings Default { get; } = new SceneSettings(
         Indoor: false,
         Magnify: null,
-        RoomType: RoomType.Stone,
+        RoomType: RoomType.StoneRoom,
         ReverbMix: 0f,
         Fog: null,
         Filter: new FilterSettings(1f, 1f, 1f),

@@ -87,13 +87,13 @@ internal static class StandardReaders
     /// Swapping two lines changes which bytes fill which field.
     /// </summary>
     private static BasicEffectContent ReadBasicEffect(XnbContentReader r) => new(
-        Material: r.ReadExternalReference(),
+        Texture: r.ReadExternalReference(),
         EmissiveColor: r.ReadVector3(),
         DiffuseColor: r.ReadVector3(),
         SpecularColor: r.ReadVector3(),
         SpecularPower: r.ReadSingle(),
         Alpha: r.ReadSingle(),
-        LightingEnabled: r.ReadBoolean());
+        VertexColorEnabled: r.ReadBoolean());
 
     private static EffectMaterialContent ReadEffectMaterial(XnbContentReader r)
     {
@@ -133,7 +133,7 @@ internal static class StandardReaders
     private static VertexBufferContent ReadVertexBuffer(XnbContentReader r) => new(r.ReadSizedBytes());
 
     private static IndexBufferContent ReadIndexBuffer(XnbContentReader r) =>
-        new(IsIndex32: r.ReadBoolean(), Data: r.ReadSizedBytes());
+        new(Is16Bit: r.ReadBoolean(), Data: r.ReadSizedBytes());
 
     /// <summary>
     /// A model, field for field in the original pipeline's write order. Bone references are one byte when the model
@@ -221,12 +221,12 @@ internal static class StandardReaders
     /// before the levels.
     /// </summary>
     private static Texture2DContent ReadTexture2D(XnbContentReader r) =>
-        new(SurfaceFormat: ReadSurfaceFormat(r), Width: ReadDimension(r), Height: ReadDimension(r),
-            Mips: ReadMipLevels(r, ReadMipCount(r)));
+        new(Format: ReadSurfaceFormat(r), Width: ReadDimension(r), Height: ReadDimension(r),
+            Levels: ReadMipLevels(r, ReadMipCount(r)));
 
     private static Texture3DContent ReadTexture3D(XnbContentReader r) =>
-        new(SurfaceFormat: ReadSurfaceFormat(r), Width: ReadDimension(r), Height: ReadDimension(r), Depth: ReadDimension(r),
-            Mips: ReadMipLevels(r, ReadMipCount(r)));
+        new(Format: ReadSurfaceFormat(r), Width: ReadDimension(r), Height: ReadDimension(r), Depth: ReadDimension(r),
+            Levels: ReadMipLevels(r, ReadMipCount(r)));
 
     private static TextureCubeContent ReadTextureCube(XnbContentReader r)
     {
