@@ -184,7 +184,7 @@ public sealed class GpuLevel : IDisposable
                     warnings.Add($"{asset}: {reference.Path} is not a texture");
                 }
             }
-            catch (Exception e) when (e is IOException or InvalidDataException)
+            catch (Exception e) when (e is IOException or InvalidDataException or XnbUnsupportedReaderException)
             {
                 warnings.Add($"{asset}: texture {reference.Path}: {e.Message}");
             }
@@ -214,7 +214,7 @@ public sealed class GpuLevel : IDisposable
                     }
                 }
             }
-            catch (Exception e) when (e is IOException or InvalidDataException)
+            catch (Exception e) when (e is IOException or InvalidDataException or XnbUnsupportedReaderException)
             {
                 warnings.Add($"sky map {sky.Texture}: {e.Message}");
             }
