@@ -92,7 +92,7 @@ public static partial class ItemTemplates
         List<TelreLin.Gameplay.Spells.Elements> elements = [];
         // The explicit type arguments make the lambda convert each content element to the gameplay
         // element type.
-        elements.AddRange(content.Elements.Select<TelreLin.Content.Magicka.Elements, TelreLin.Gameplay.Spells.Elements>(static e => e));
+        elements.AddRange(content.Elements.Select<TelreLin.Gameplay.Spells.Elements, TelreLin.Gameplay.Spells.Elements>(static e => e));
         SpecialAbilityTemplate baked = new(type, animation, displayName, new Immutable<TelreLin.Gameplay.Spells.Elements>(elements));
         baked.Validate();
         return baked;
