@@ -153,13 +153,13 @@ public sealed class GameShell : ThreadedGame<ShellFrame>
         BookPass drawnBook = Book();
         // The book is drawn only once both the book and the menu have loaded; otherwise the title
         // screen falls through to the flat menu below.
-        if (frame.Mode == ShellMode.TitleScreen && frame.Menu.Book.Shown && frame.Menu.ShowsPage && drawnBook != null && drawn != null)
+        if (frame.Mode == ShellMode.Menu && frame.Menu.Book.Shown && frame.Menu.ShowsPage && drawnBook != null && drawn != null)
         {
             // The book, with the menu's atlas as its page.
             drawnBook.Draw(GraphicsDevice, frame.Menu.Book, drawn.DrawAtlas(GraphicsDevice, frame.Menu), width, height);
             drawn.DrawScreen(GraphicsDevice, frame.Menu, width, height); // its carried-over chrome, over the page
         }
-        else if (frame.Mode == ShellMode.TitleScreen || frame.Level == 0)
+        else if (frame.Mode == ShellMode.Menu || frame.Level == 0)
         {
             GraphicsDevice.Clear(Color.Black);
             drawn?.Draw(GraphicsDevice, frame.Menu, width, height, clear: true);

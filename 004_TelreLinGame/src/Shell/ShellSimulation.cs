@@ -331,7 +331,7 @@ public sealed class ShellSimulation : ISimulation<ShellFrame>, IMenuHost
                 play.Resume = (saved, resume);
             var sounds = content.Sounds;
             if (sounds is not null)
-                play.Hear(sounds, casting: false);
+                play.Hear(sounds, owned: false);
             var controls = content.Controls;
             if (controls is not null)
                 play.Bind(controls);
