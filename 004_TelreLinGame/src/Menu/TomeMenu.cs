@@ -53,7 +53,7 @@ public interface IMenuHost
 	/// <summary>
 	///	A voice cue from one of the sound banks.
 	/// </summary>
-	ISoundCue Voice(SoundBanks bank, string cue);
+	ISoundCue? Voice(SoundBanks bank, string cue);
 
 	/// <summary>
 	///	Plays the game's background music by cue name.
