@@ -89,4 +89,61 @@ public class ScriptSceneChangeTests
         level.Tick(0.1f);
         Assert.Equal(0, ScriptTestLevel.Counter(level.Level, "coins"));
     }
+    [Fact]
+    public void FadedSceneChangeWaitsForItsFadeOut()
+    {
+        var content = new ScriptTestLevel();
+        string a = content.Add("a", """
+            <Scene>
+              <Model>levels/test/model</Model>
+              <Trigger id="go"><Then><changeScene scene="b" transition="fade" transitionTime="1"/></Then></Trigger>
+            </Scene>
+            """);
+        string b = content.Add("b", """
+            <Scene><Model>levels/test/model</Model></Scene>
+            """);
+        var level = new PlayedLevel(content.Level(a, b), content, new GameWorld());
+        level.Start();
+
+        level.Tick(0.5f);
+        Assert.Equal(ScriptScene.Hash("a"), level.Current!.Key);
+        Assert.Equal(new SceneTransition(ScriptTransition.Fade, 1f, Out: true), level.Level.Stage.Transition);
+
+        level.Tick(0.6f);
+        // Entered once the fade out ran out; the same fade then plays in.
+        Assert.Equal(ScriptScene.Hash("b"), level.Current!.Key);
+        Assert.Equal(new SceneTransition(ScriptTransition.Fade, 1f, Out: false), level.Level.Stage.Transition);
+    }
+
+    [Fact]
+    public void IgnoredTriggersStartOverWhenTheCheckpointIsRestored()
+    {
+        var content = new ScriptTestLevel();
+        string file = content.Add("hall", """
+            <Scene>
+              <Model>levels/test/model</Model>
+              <Trigger id="door">
+                <Then><counter name="opened" action="inc" value="1"/></Then>
+              </Trigger>
+              <Trigger id="mark">
+                <If><counter name="opened" compareMethod="equal" value="1"/></If>
+                <Then><triggerCheckpoint ignore="door"/></Then>
+              </Trigger>
+            </Scene>
+            """);
+        var level = new PlayedLevel(content.Level(file), content, new GameWorld());
+        level.Start();
+        level.Tick(0.1f);
+        level.Tick(0.1f);
+        Assert.True(level.Current!.Scripts.Find("door")!.HasTriggered);
+        Assert.Contains(level.TakeRequests(), r => r is CheckpointRequest { SaveToDisk: true });
+
+        Assert.True(level.RestartAtCheckpoint());
+
+        // "door" had fired before the mark, but it is ignored, so it is unfired again and runs anew.
+        Assert.False(level.Current!.Scripts.Find("door")!.HasTriggered);
+        Assert.True(level.Current!.Scripts.Find("mark")!.HasTriggered);
+        level.Tick(0.1f);
+        Assert.Equal(2, ScriptTestLevel.Counter(level.Level, "opened"));
+    }
 }
