@@ -75,9 +75,6 @@ public enum MenuAtlas
     /// <summary>The end page's backdrop.</summary>
     EndBack,
 
-    /// <summary>The chapter screen's backdrop, centred across the screen.</summary>
-    ScreenCenter,
-
     /// <summary>The map cutscenes' terrain mask.</summary>
     Terrain,
 
@@ -107,4 +104,7 @@ public enum MenuAtlas
 
     /// <summary>The lobby's map mask: <see cref="CampaignMask"/>.</summary>
     MapMask = CampaignMask,
+
+    /// <summary>The loading screen's backdrop, centred across the screen: <see cref="LoadingBackground"/>.</summary>
+    ScreenCenter = LoadingBackground,
 }
