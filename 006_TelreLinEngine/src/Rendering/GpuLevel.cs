@@ -158,6 +158,8 @@ public sealed class GpuLevel : IDisposable
         // it up by.
         var warnings = new List<string>();
         var images = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        // A texture that failed is not tried again for the next batch naming it, so it warns once.
+        var tried = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var reference in prepared.SelectMany(References))
         {
             var key = ContentFileSystem.Combine(asset, reference.Path);
@@ -167,7 +169,7 @@ public sealed class GpuLevel : IDisposable
                 continue;
             }
 
-            if (images.ContainsKey(key))
+            if (!tried.Add(key))
             {
                 continue;
             }
