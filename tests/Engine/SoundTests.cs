@@ -65,10 +65,17 @@ public class SoundTests
         Assert.Equal(at, cue.At);
         Assert.Null(sounds.Play(SoundBanks.Life, "spell_cold"));
 
-        // A dictionary names its sounds itself.
-        var named = SoundNames.From(new Dictionary<string, object?> { ["fireball"] = "Life/spell_fire" });
+        // A dictionary names its sounds itself, or gives each cue its bank.
+        var named = SoundNames.From(new Dictionary<string, object?>
+        {
+            ["fireball"] = "Life/spell_fire", ["ui_click"] = "GUI", ["misc_gib"] = (int)(SoundBanks.Misc | SoundBanks.Foley),
+        });
         Assert.True(named.TryFind("fireball", out sound));
         Assert.Equal((SoundBanks.Life, "spell_fire"), sound);
+        Assert.True(named.TryFind("ui_click", out sound));
+        Assert.Equal((SoundBanks.GUI, "ui_click"), sound);
+        Assert.True(named.TryFind("misc_gib", out sound));
+        Assert.Equal((SoundBanks.Misc | SoundBanks.Foley, "misc_gib"), sound);
     }
 
     [Theory]
@@ -85,7 +92,8 @@ public class SoundTests
     public void SoundListOfAnotherKindIsRejected()
     {
         Assert.Throws<InvalidDataException>(() => SoundNames.From(42));
-        Assert.Throws<InvalidDataException>(() => SoundNames.From(new Dictionary<string, object?> { ["x"] = 3 }));
+        Assert.Throws<InvalidDataException>(() => SoundNames.From(new Dictionary<string, object?> { ["x"] = 1 << 20 }));
+        Assert.Throws<InvalidDataException>(() => SoundNames.From(new Dictionary<string, object?> { ["x"] = 2.5f }));
     }
 
     [Fact]

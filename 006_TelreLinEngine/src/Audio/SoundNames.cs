@@ -16,7 +16,8 @@ namespace TelreLin.Engine.Audio;
 /// Each entry of the list is written <c>Bank/cue</c>, the form the content uses for a
 /// sound with its bank, the bank being a <see cref="SoundBanks"/> name. The list is either
 /// a list of such entries, each naming its own cue, or a dictionary from a name to such
-/// an entry. Names compare without regard to case, as cue names do.
+/// an entry, or from a cue to its bank (a bank's name, or its <see cref="SoundBanks"/> flags).
+/// Names compare without regard to case, as cue names do.
 /// </remarks>
 public sealed class SoundNames
 {
@@ -54,7 +55,16 @@ public sealed class SoundNames
             case IEnumerable<KeyValuePair<string, object?>> named:
                 foreach ((string name, object? entry) in named)
                 {
-                    sounds[name] = Entry(entry as string ?? throw new InvalidDataException($"{Asset}: the sound {name} names no cue"));
+                    // The value is the bank and cue, or the bank alone (its name or its flags), the
+                    // name then being the cue.
+                    sounds[name] = entry switch
+                    {
+                        string text when text.Contains('/') => Entry(text),
+                        string bank => Entry(bank + "/" + name),
+                        int flags when flags != 0 && (flags & ~Enum.GetValues<SoundBanks>().Sum(b => (int)b)) == 0
+                            => ((SoundBanks)flags, name),
+                        _ => throw new InvalidDataException($"{Asset}: the sound {name} names no bank"),
+                    };
                 }
 
                 break;
