@@ -105,7 +105,7 @@ public sealed class ContentFileSystem
         ArgumentNullException.ThrowIfNull(path);
         string? normalized = Normalize(path);
         if (normalized is null)
-            return directory && path.Trim('/', '\\', '.').Length == 0 ? Root : null;
+            return directory && path.Trim('/', '\\') is "" or "." ? Root : null;
         string exact = Path.Combine(Root, normalized);
         if (directory ? Directory.Exists(exact) : File.Exists(exact))
             return exact;

@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using System.Collections.ObjectModel;
 
 namespace TelreLin.Content;
 
@@ -17,8 +16,8 @@ public static class ReadOnly
     public static IReadOnlyList<T> List<T>(IEnumerable<T> items)
     {
         ArgumentNullException.ThrowIfNull(items);
-        // A list this method already made cannot change, so it is shared rather than copied again.
-        return items as ReadOnlyCollection<T> ?? Array.AsReadOnly(items.ToArray());
+        // Always a copy: even a read-only wrapper may stand over a list its owner still changes.
+        return Array.AsReadOnly(items.ToArray());
     }
 
     /// <summary>
