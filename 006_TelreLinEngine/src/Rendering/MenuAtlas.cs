@@ -69,9 +69,6 @@ public enum MenuAtlas
     /// <summary>The menus' symbols: back plates and the message box's parchment.</summary>
     Symbols,
 
-    /// <summary>The pause menu's panel and highlighted rows.</summary>
-    Hot,
-
     /// <summary>The end page's backdrop.</summary>
     EndBack,
 
@@ -107,4 +104,7 @@ public enum MenuAtlas
 
     /// <summary>The loading screen's backdrop, centred across the screen: <see cref="LoadingBackground"/>.</summary>
     ScreenCenter = LoadingBackground,
+
+    /// <summary>The pause menu's panel and highlighted row, a whole faded box: <see cref="FadeBox"/>.</summary>
+    Hot = FadeBox,
 }
