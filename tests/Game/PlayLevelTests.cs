@@ -1,0 +1,171 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using TelreLin.Content;
+using TelreLin.Content.Levels;
+using TelreLin.Content.Magicka;
+using TelreLin.Content.Xnb;
+using TelreLin.Engine;
+using TelreLin.Engine.Scripting;
+using TelreLin.Engine.Threading;
+using TelreLin.Game.Play;
+using TelreLin.Gameplay;
+using TelreLin.Gameplay.Animation;
+using TelreLin.Gameplay.Animation.Actions;
+using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Combat;
+using TelreLin.Gameplay.Items;
+using Xunit;
+using Numerics = System.Numerics;
+
+namespace TelreLin.Tests.Game;
+
+/// <summary>
+/// A level played as <see cref="PlayGame"/> plays it: its files read from a content folder the test writes, ticked by
+/// <see cref="PlaySimulation"/> with the input a window would hand it.
+/// </summary>
+public sealed class PlayLevelTests : IDisposable
+{
+    /// <summary>The wizard with a staff in his staff hand, which casting at something needs.</summary>
+    static readonly CharacterTemplate Wizard = new("wizard", Factions.Wizard, 1000f, 1.5f, 0.5f, 80f, 4f, 10f, ResistanceTable.Neutral,
+        Equipment: [new EquipmentTemplate(Character.StaffSlot, "hand", default, new ItemTemplate("staff", WeaponClass.Staff))]);
+    static readonly CharacterTemplate Goblin = Wizard with { Id = "goblin", Factions = Factions.Evil, Equipment = null };
+
+    /// <summary>The wizard's clips as his animation file would name them: the spray's casts its spell as it starts.</summary>
+    static readonly CharacterAnimations Clips = new([new AnimationSet([
+        Clip("idle"), Clip("move_walk"), Clip("cast_force_spray", new CastSpell(0f, 1f, null))])]);
+
+    static CharacterAnimation Clip(string name, params AnimationAction[] actions) =>
+        new(name, new AnimationClip(name, 0.5f), 1f, 0.05f, true, actions);
+
+    /// <summary>Where the level's start locator puts the first player.</summary>
+    static readonly Vector3 Start = new(10f, 0f, 5f);
+
+    static readonly Point Screen = new(1280, 720);
+
+    readonly string folder = Directory.CreateTempSubdirectory("telrelin-play-").FullName;
+    readonly Host host = new();
+    readonly LevelPlay play;
+    readonly PlaySimulation simulation;
+
+    public PlayLevelTests()
+    {
+        // The level and its scene as the game's files hold them: the level starts its players at the "start" area.
+        Write("Levels/trial.lvl", "<Level><Name>trial</Name><Description>d</Description><Loading>l</Loading>" +
+            "<Start scene=\"hall\" area=\"start\"/><Scenes><Scene>Scenes/hall.xml</Scene></Scenes></Level>");
+        Write("Levels/Scenes/hall.xml", "<Scene><Model>../../Models/hall</Model></Scene>");
+
+        ContentFileSystem files = new(folder);
+        string path = PlayGame.FindLevel(files, "trial")!;
+        LevelDefinition level = LevelReader.Read(new MemoryStream(files.ReadAllBytes(path)), path);
+        play = new LevelPlay(level, new HallContent(new ContentLevel(files, new ContentLoader(files, XnbReaderRegistry.Magicka))),
+            new LevelServices(), (Wizard, Clips));
+        simulation = new PlaySimulation(host, play);
+    }
+
+    public void Dispose()
+    {
+        play.Dispose();
+        Directory.Delete(folder, recursive: true);
+    }
+
+    void Write(string path, string text)
+    {
+        string full = Path.Combine(folder, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+        File.WriteAllText(full, text);
+    }
+
+    /// <summary>The scenes read from the files; the hall's model, a floor and the start locator, made here.</summary>
+    sealed class HallContent(ILevelContent files) : ILevelContent
+    {
+        public SceneDefinition Scene(string path) => files.Scene(path);
+
+        public LevelModelContent Model(string asset)
+        {
+            Assert.Equal("Models/hall", asset, ignoreCase: true);
+            Vector3[] corners = [new(-100, 0, -100), new(100, 0, -100), new(100, 0, 100), new(-100, 0, 100)];
+            CollisionMeshContent floor = new(corners, [new(0, 2, 1), new(0, 3, 2)]);
+            // The same two triangles to walk on, each the other's neighbour across the diagonal.
+            NavMeshContent walks = new(corners, [new(0, 2, 1, 1, null, null, 1, 1, 1, default), new(0, 3, 2, null, null, 0, 1, 1, 1, default)]);
+            return new LevelModelContent(null!, [], [], [], [], [], [], [floor], null!, [],
+                [new LocatorContent("start0", Matrix.CreateTranslation(Start), 1f)], walks);
+        }
+    }
+
+    /// <summary>The window's side of the game: the input it read last.</summary>
+    sealed class Host : IGameHost
+    {
+        public LatestValue<InputState> Input { get; } = new(default);
+
+        public bool ExitRequested { get; private set; }
+
+        public void RequestExit() => ExitRequested = true;
+    }
+
+    /// <summary>Ticks the level <paramref name="ticks"/> times with the keys and mouse buttons given held, the mouse at
+    /// <paramref name="mouse"/>.</summary>
+    void Hold(int ticks, Point mouse, bool move = false, bool cast = false, params Keys[] keys)
+    {
+        ButtonState Button(bool down) => down ? ButtonState.Pressed : ButtonState.Released;
+        host.Input.Value = new InputState(true, new KeyboardState(keys),
+            new MouseState(mouse.X, mouse.Y, 0, Button(move), ButtonState.Released, Button(cast), ButtonState.Released, ButtonState.Released),
+            default, Screen);
+        for (int i = 0; i < ticks; i++)
+            simulation.Tick(1d / 60d);
+    }
+
+    /// <summary>The screen point that looks down on <paramref name="at"/>, found from the level's own cursor.</summary>
+    Point Over(Numerics.Vector3 at)
+    {
+        (float best, Point found) = (float.MaxValue, default);
+        for (int x = 0; x < Screen.X; x += 8)
+        for (int y = 0; y < Screen.Y; y += 8)
+        {
+            Numerics.Vector3 ground = LevelPlay.Cursor(play.Camera, x, y, Screen, at.Y).Ground;
+            float distance = Numerics.Vector3.Distance(ground, at);
+            if (distance < best)
+                (best, found) = (distance, new Point(x, y));
+        }
+        return found;
+    }
+
+    [Fact]
+    public void TheAvatarStartsAtTheLevelsStartAndWalksWhereTheMouseHolds()
+    {
+        Hold(1, new Point(640, 360));
+
+        Assert.Null(simulation.Error);
+        Character avatar = play.Player.Avatar;
+        Assert.Equal("hall", play.Scene.Definition.Name);
+        Assert.Same(avatar, Assert.Single(play.World.Entities.Entities.OfType<Character>()));
+        Assert.InRange(Numerics.Vector3.Distance(avatar.Position with { Y = 0 }, new(Start.X, 0, Start.Z)), 0f, 0.1f);
+
+        Point east = Over(avatar.Position + new Numerics.Vector3(8f, 0f, 0f));
+        Hold(1, east);
+        Hold(30, east, move: true);
+
+        Assert.True(avatar.Position.X > Start.X + 1f, $"the avatar stayed at {avatar.Position}");
+        Assert.InRange(avatar.Position.Z, Start.Z - 1f, Start.Z + 1f);
+    }
+
+    [Fact]
+    public void FireQueuedAndCastWithTheMouseBurnsTheGoblinItIsAimedAt()
+    {
+        Hold(1, new Point(640, 360));
+        Character avatar = play.Player.Avatar;
+        Character goblin = new(Goblin, play.World.Physics, avatar.Position + new Numerics.Vector3(3f, 0f, 0f), 1, new Random(1));
+        play.World.Entities.Add(goblin);
+        Point aim = Over(goblin.Position);
+
+        // F queues fire, once for each press an eighth of a second apart; then the cast is held on the goblin.
+        Hold(1, aim);
+        Hold(1, aim, keys: Keys.F);
+        Hold(10, aim);
+        Hold(1, aim, keys: Keys.F);
+        Assert.Equal(2, avatar.SpellQueue.Count);
+        Hold(40, aim, cast: true);
+
+        Assert.True(goblin.HitPoints < goblin.MaxHitPoints, "the goblin was not hurt");
+        Assert.Equal(avatar.MaxHitPoints, avatar.HitPoints);
+    }
+}
