@@ -47,11 +47,13 @@ public class XnbTests
         Assert.Same(content, loader.LoadReference("Models/Chairs/Chair", new ExternalReference("../Props/Table")));
     }
 
-    [Fact]
-    public void CompressedFileDecompressesThroughLzxToTheSameObjects()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void CompressedFileDecompressesThroughLzxToTheSameObjects(bool uncompressedBlock)
     {
         XnbWriter xnb = ListAndTexture();
-        byte[] compressed = xnb.Compressed();
+        byte[] compressed = xnb.Compressed(uncompressedBlock);
 
         XnbFile file = XnbFile.Read(compressed);
 

@@ -54,10 +54,11 @@ internal sealed class XnbWriter
         return file;
     }
 
-    public byte[] Compressed()
+    /// <param name="raw">Stores the body as one uncompressed LZX block instead of a verbatim one.</param>
+    public byte[] Compressed(bool raw = false)
     {
         byte[] body = Body();
-        byte[] frame = Lzx.Encode(body);
+        byte[] frame = raw ? Lzx.Raw(body) : Lzx.Encode(body);
         byte[] file = new byte[14 + 5 + frame.Length];
         "XNBw"u8.CopyTo(file);
         file[4] = 4;
@@ -111,6 +112,25 @@ internal sealed class XnbWriter
                 }
             }
             return bits.ToArray();
+        }
+
+        /// <summary>
+        /// One uncompressed block: its header, padding to the next 16-bit word (a whole word when
+        /// already there), the three recent offsets, the bytes, and a pad byte after an odd count.
+        /// </summary>
+        public static byte[] Raw(byte[] data)
+        {
+            var bits = new BitWriter();
+            bits.Put(0, 1);
+            bits.Put(3, 3);
+            bits.Put((uint)data.Length >> 8, 16);
+            bits.Put((uint)data.Length & 0xFF, 8);
+            List<byte> frame = [.. bits.ToArray()];
+            foreach (int offset in new[] { 1, 1, 1 })
+                frame.AddRange(BitConverter.GetBytes(offset));
+            frame.AddRange(data);
+            if (data.Length % 2 == 1) frame.Add(0);
+            return [.. frame];
         }
 
         /// <summary>A pre-tree giving <paramref name="first"/> and, if any, <paramref name="second"/> one-bit codes.</summary>
