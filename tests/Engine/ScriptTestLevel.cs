@@ -39,14 +39,14 @@ internal sealed class ScriptTestLevel : ILevelContent
     /// A scene running on its own in an empty world, with one trigger area "gate": a 4 by 4 by 4
     /// box from the origin.
     /// </summary>
-    public static ScriptScene Run(string xml, ScriptRegistry? registry = null)
+    public static ScriptScene Run(string xml, ScriptRegistry? registry = null, GameWorld? world = null)
     {
         var places = new ScriptPlaces(
             [new TriggerAreaContent("gate", Microsoft.Xna.Framework.Vector3.Zero, new Microsoft.Xna.Framework.Vector3(4, 4, 4),
                 new Microsoft.Xna.Framework.Quaternion(0, 0, 0, 1))],
             []);
         var scene = new ScriptScene(Read("alone", xml), new ScriptLevel(), registry ?? ScriptRegistry.Engine(),
-            new GameWorld(), places: places);
+            world ?? new GameWorld(), places: places);
         scene.Enter();
         return scene;
     }
