@@ -76,11 +76,6 @@ public abstract class ThreadedGame<TFrame> : Microsoft.Xna.Framework.Game, IGame
     public RenderQueue<GraphicsDevice> GpuWork { get; } = new();
 
     /// <summary>
-    /// The ticks the simulation has run so far.
-    /// </summary>
-    public long Ticks => loop?.Ticks ?? 0;
-
-    /// <summary>
     /// Asks the game to close. Safe from any thread; the game thread exits at its next update.
     /// </summary>
     public void RequestExit() => exitRequested = true;

@@ -106,23 +106,24 @@ public class SoundTests
         Assert.Equal(1f, banks.Volumes[SoundSystem.SoundCategory], 5);
 
         sounds.PlayMusic(SoundBanks.Music, "menu");
+        var menu = banks.Made[0];
         var click = (Cue)sounds.Play(SoundBanks.GUI, "click")!;
         sounds.PauseAll();
         Assert.True(click.IsPaused);
-        Assert.False(((Cue)sounds.Music!).IsPaused);
+        Assert.False(menu.IsPaused);
         sounds.ResumeAll();
         Assert.False(click.IsPaused);
 
         sounds.StopAll(true);
         Assert.True(click.IsStopped);
-        Assert.False(((Cue)sounds.Music!).IsStopped);
+        Assert.False(menu.IsStopped);
         // The same music asked for again goes on; another takes its place.
-        var menu = sounds.Music;
         sounds.PlayMusic(SoundBanks.Music, "MENU");
-        Assert.Same(menu, sounds.Music);
+        Assert.Equal(2, banks.Made.Count);
         sounds.PlayMusic(SoundBanks.Music, "battle");
-        Assert.True(((Cue)menu!).IsStopped);
-        Assert.Equal("battle", sounds.Music!.Name);
+        Assert.True(menu.IsStopped);
+        Assert.Equal("battle", banks.Made[^1].Name);
+        Assert.True(banks.Made[^1].IsPlaying);
     }
 
     [Fact]
@@ -131,7 +132,7 @@ public class SoundTests
         var banks = new Banks("Music/battle");
         using var sounds = new SoundSystem(banks, SoundNames.From(Array.Empty<string>()));
         sounds.PlayMusic(SoundBanks.Music, "battle");
-        var music = (Cue)sounds.Music!;
+        var music = banks.Made[0];
         sounds.FocusMusic(Vector3.Zero, 10, 30);
 
         sounds.Update(0.1f, [new Vector3(20, 0, 0), new Vector3(50, 0, 0)]);

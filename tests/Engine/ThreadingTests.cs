@@ -131,7 +131,6 @@ public class ThreadingTests
 
         // A one-second stall is 60 steps due: five run, 55 are dropped, and the part of a step stays.
         Assert.Equal(5, clock.Advance(TimeSpan.FromSeconds(1)));
-        Assert.Equal(55, clock.Dropped);
         Assert.Equal(8, clock.Tick);
         Assert.Equal(0.1, clock.Alpha, 4);
         // Nothing dropped is owed later.

@@ -63,9 +63,6 @@ public sealed class SoundSystem : IDisposable
     /// <summary>Whether anything is after the players; the music hears it through the threat global.</summary>
     public bool Threat { get; set; }
 
-    /// <summary>The music playing now, or null.</summary>
-    public ISoundCue? Music => music;
-
     /// <summary>Moves the listener to <paramref name="position"/>.</summary>
     public void Listen(Vector3 position) => Listener = SoundPlace.At(position, -Vector3.UnitZ);
 

@@ -10,7 +10,7 @@ namespace TelreLin.Engine.Threading;
 /// <remarks>
 /// Time that does not fill a step is carried over to the next
 /// <see cref="Advance"/>, and <see cref="Alpha"/> says how far into the next
-/// step it reaches. When more steps are due than <see cref="MaxSteps"/> (the
+/// step it reaches. When more steps are due than the most it runs at once (the
 /// thread was held up, or a debugger stopped it), the clock catches up by that
 /// many and drops the rest of the whole steps, keeping only the part of a step
 /// left over: the simulation then runs slow for a moment instead of spending
@@ -18,6 +18,7 @@ namespace TelreLin.Engine.Threading;
 /// </remarks>
 public sealed class FixedStepClock
 {
+    private readonly int maxSteps;
     private double carried;
 
     /// <summary>
@@ -34,7 +35,7 @@ public sealed class FixedStepClock
 
         ArgumentOutOfRangeException.ThrowIfLessThan(maxSteps, 1);
         StepSeconds = 1d / ticksPerSecond;
-        MaxSteps = maxSteps;
+        this.maxSteps = maxSteps;
     }
 
     /// <summary>
@@ -43,19 +44,9 @@ public sealed class FixedStepClock
     public double StepSeconds { get; }
 
     /// <summary>
-    /// The most steps one <see cref="Advance"/> runs; steps due beyond them are dropped.
-    /// </summary>
-    public int MaxSteps { get; }
-
-    /// <summary>
     /// The number of steps run since the clock was made.
     /// </summary>
     public long Tick { get; private set; }
-
-    /// <summary>
-    /// The steps that were due but dropped since the clock was made.
-    /// </summary>
-    public long Dropped { get; private set; }
 
     /// <summary>
     /// The share of a step carried over from the last <see cref="Advance"/>, 0 up to (but not) 1.
@@ -64,7 +55,7 @@ public sealed class FixedStepClock
 
     /// <summary>
     /// Adds <paramref name="elapsed"/> to the carried-over time and returns how
-    /// many steps are due, at most <see cref="MaxSteps"/>; the caller runs that many.
+    /// many steps are due, at most the clock's maximum; the caller runs that many.
     /// </summary>
     public int Advance(TimeSpan elapsed)
     {
@@ -80,10 +71,9 @@ public sealed class FixedStepClock
         carried -= due * StepSeconds;
         // Rounding can leave the carried time a hair below zero or at a whole step.
         carried = Math.Clamp(carried, 0d, StepSeconds * (1d - 1e-9));
-        var run = (int)Math.Min(due, MaxSteps);
-        // The steps past MaxSteps are not owed later: e.g. a 1 s stall at 60 a second with 5 at
+        // The steps past the maximum are not owed later: e.g. a 1 s stall at 60 a second with 5 at
         // most runs 5 and drops 55, and the part of a step left over is kept.
-        Dropped += (long)due - run;
+        var run = (int)Math.Min(due, maxSteps);
         Tick += run;
         return run;
     }
