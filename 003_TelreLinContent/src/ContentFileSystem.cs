@@ -114,8 +114,9 @@ public sealed class ContentFileSystem
         for (int i = 0; i < segments.Length; i++)
         {
             bool last = i == segments.Length - 1;
-            string? match = Entries(current, last && !directory)
-                .FirstOrDefault(e => Path.GetFileName(e).Equals(segments[i], StringComparison.OrdinalIgnoreCase));
+            string[] entries = Entries(current, last && !directory);
+            string? match = entries.FirstOrDefault(e => Path.GetFileName(e) == segments[i])
+                ?? entries.FirstOrDefault(e => Path.GetFileName(e).Equals(segments[i], StringComparison.OrdinalIgnoreCase));
             if (match is null)
                 return null;
             current = match;
@@ -124,6 +125,6 @@ public sealed class ContentFileSystem
     }
 
     /// <summary>The files, or the folders, directly in <paramref name="folder"/>, in ordinal order.</summary>
-    private static IEnumerable<string> Entries(string folder, bool files) =>
-        (files ? Directory.EnumerateFiles(folder) : Directory.EnumerateDirectories(folder)).Order(StringComparer.Ordinal);
+    private static string[] Entries(string folder, bool files) =>
+        [.. (files ? Directory.EnumerateFiles(folder) : Directory.EnumerateDirectories(folder)).Order(StringComparer.Ordinal)];
 }
