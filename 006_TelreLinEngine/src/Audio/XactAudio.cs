@@ -356,14 +356,25 @@ public sealed class XactAudio : IAudioBackend
             return;
         }
 
-        static FAudio.F3DAUDIO_VECTOR V(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
+        // The world is right-handed and F3DAudio left-handed, so Z turns round on the way in
+        // (or a sound on the left would be heard on the right).
+        static FAudio.F3DAUDIO_VECTOR V(System.Numerics.Vector3 v) => new(v.X, v.Y, -v.Z);
+        // F3DAudio wants front and top at right angles, and a place faces along any direction
+        // with Y as its up: the top is taken square to the front (Y again when they are parallel).
+        static FAudio.F3DAUDIO_VECTOR Top(SoundPlace place)
+        {
+            var top = place.Up - System.Numerics.Vector3.Dot(place.Up, place.Forward) * place.Forward;
+            return V(top.LengthSquared() > 1e-8f ? System.Numerics.Vector3.Normalize(top)
+                : System.Numerics.Vector3.Normalize(System.Numerics.Vector3.Cross(place.Forward, System.Numerics.Vector3.UnitX)));
+        }
+
         var ear = new FAudio.F3DAUDIO_LISTENER
         {
-            OrientFront = V(listener.Forward), OrientTop = V(listener.Up), Position = V(listener.Position),
+            OrientFront = V(listener.Forward), OrientTop = Top(listener), Position = V(listener.Position),
         };
         var source = new FAudio.F3DAUDIO_EMITTER
         {
-            OrientFront = V(emitter.Forward), OrientTop = V(emitter.Up), Position = V(emitter.Position),
+            OrientFront = V(emitter.Forward), OrientTop = Top(emitter), Position = V(emitter.Position),
             ChannelCount = 1, CurveDistanceScaler = 1f, DopplerScaler = 1f,
         };
         float* matrix = stackalloc float[channels];
