@@ -30,7 +30,7 @@ public sealed class PlayLevelTests : IDisposable
         Equipment: [new EquipmentTemplate(Character.StaffSlot, "hand", default, new ItemTemplate("staff", WeaponClass.Staff))]);
     static readonly CharacterTemplate Goblin = Wizard with { Id = "goblin", Factions = Factions.Evil, Equipment = null };
 
-    /// <summary>The wizard's clips as his animation file would name them: the spray's casts its spell as it starts.</summary>
+    /// <summary>The wizard's clips as his animation file would name them; the force spray's clip casts the spell as it starts.</summary>
     static readonly CharacterAnimations Clips = new([new AnimationSet([
         Clip("idle"), Clip("move_walk"), Clip("cast_force_spray", new CastSpell(0f, 1f, null))])]);
 
