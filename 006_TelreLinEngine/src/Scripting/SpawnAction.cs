@@ -34,14 +34,14 @@ public class SpawnAction : ScriptAction
     /// <summary>The unique id given to each character spawned; empty for none.</summary>
     public string Id { get; set; } = "";
 
-    /// <summary>The order the characters are given.</summary>
-    public Order Order { get; set; } = Order.Defend;
+    /// <summary>The order the characters are given; they attack unless told otherwise, as a dispenser's do.</summary>
+    public Order Order { get; set; } = Order.Attack;
 
     /// <summary>What the characters are made to react to.</summary>
     public ReactTo ReactTo { get; set; }
 
-    /// <summary>The order given in reaction to something a character has seen or heard.</summary>
-    public Order Reaction { get; set; } = Order.Defend;
+    /// <summary>The order given in reaction to something a character has seen or heard; none keeps the order.</summary>
+    public Order Reaction { get; set; }
 
     /// <summary>The area the characters are sent to, when the order commands a place.</summary>
     public string TargetArea { get; set; } = "";
