@@ -16,6 +16,10 @@ public sealed class TelreLinGame : ThreadedGame<GameFrame>
 {
     private readonly GameOptions options;
     private ShaderLibrary? shaders;
+    private int framesShown;
+
+    /// <summary>Frames drawn before <c>--screenshot</c> saves the window, as the other games wait.</summary>
+    private const int ScreenshotAfterFrames = 30;
 
     /// <summary>
     /// 60.0 is the tick rate, so Tick normally gets dt of about 1/60 s.
@@ -99,6 +103,17 @@ public sealed class TelreLinGame : ThreadedGame<GameFrame>
         // pulse stays in [0, 1], so red runs 24-40 and blue runs 36-60.
         var pulse = (float)(0.5 + 0.5 * Math.Sin(phase));
         GraphicsDevice.Clear(new Color(24 + (int)(16 * pulse), 20, 36 + (int)(24 * pulse)));
+
+        // --screenshot saves the window once and ends the run, unless --check-effects ends it on its verdict.
+        if (options.Screenshot is { } path && ++framesShown == ScreenshotAfterFrames)
+        {
+            var saved = Screenshots.Save(GraphicsDevice, path);
+            if (!options.CheckEffects)
+            {
+                ExitCode = saved ? 0 : 1;
+                RequestExit();
+            }
+        }
     }
 
     private sealed class Simulation : ISimulation<GameFrame>
