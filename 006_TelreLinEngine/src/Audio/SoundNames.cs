@@ -28,9 +28,6 @@ public sealed class SoundNames
 
     private SoundNames(Dictionary<string, (SoundBanks Bank, string Cue)> sounds) => this.sounds = sounds;
 
-    /// <summary>How many names the list assigns.</summary>
-    public int Count => sounds.Count;
-
     /// <summary>
     /// Reads the sound list through <paramref name="loader"/>.
     /// </summary>

@@ -101,8 +101,7 @@ public static class CharacterAnimationActions
     private static TelreLin.Gameplay.Combat.StatusEffects Status(string name)
     {
         // Parsing ignores case. IsDefined is needed because TryParse also accepts numeric strings
-        // and comma lists that name no single defined value. The cast carries the numeric value
-        // across, so both enums must number their members alike.
+        // and comma lists that name no single defined value.
         return Enum.TryParse(name, ignoreCase: true,
                 out TelreLin.Gameplay.Combat.StatusEffects status)
             && Enum.IsDefined(status)

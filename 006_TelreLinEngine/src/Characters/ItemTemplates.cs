@@ -90,9 +90,7 @@ public static partial class ItemTemplates
         string animation = string.IsNullOrEmpty(content.Animation) ? "cast_self" : content.Animation;
         string? displayName = string.IsNullOrEmpty(content.DisplayName) ? null : content.DisplayName;
         List<TelreLin.Gameplay.Spells.Elements> elements = [];
-        // The explicit type arguments make the lambda convert each content element to the gameplay
-        // element type.
-        elements.AddRange(content.Elements.Select<TelreLin.Gameplay.Spells.Elements, TelreLin.Gameplay.Spells.Elements>(static e => e));
+        elements.AddRange(content.Elements);
         SpecialAbilityTemplate baked = new(type, animation, displayName, new Immutable<TelreLin.Gameplay.Spells.Elements>(elements));
         baked.Validate();
         return baked;

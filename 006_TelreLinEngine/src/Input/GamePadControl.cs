@@ -99,7 +99,7 @@ public sealed class GamePadControl
         if (pad.IsPressed(ControllerFunction.Attack)
             || pad.IsDown(ControllerFunction.Attack) && (avatar.IsWieldingGun || avatar.ItemIn(0)?.IsSpellCharged == true))
         {
-            // The argument is whether the tutorial still allows Defensive casts.
+            // The argument is whether the tutorial still allows Weapon casts.
             avatar.Attack(!tutorial.DisabledCastTypes.Contains(CastType.Weapon));
         }
         else if (pad.IsReleased(ControllerFunction.Attack))

@@ -15,14 +15,13 @@ namespace TelreLin.Engine.Scripting;
 public abstract record ScriptRequest;
 
 /// <summary>
-/// Asks for a cue from a sound bank to be played. Only the id, the bank and the cue are needed:
-/// without a volume the cue's own is used, and a sound given a place is heard from there.
+/// Asks for a cue from a sound bank to be played.
 /// </summary>
 public sealed record PlaySoundRequest(
     int Id,
     SoundBanks Bank,
     string Cue,
-    float? Volume = null,
-    Vector3? At = null,
-    float Radius = 0f,
-    bool Apply3D = true) : ScriptRequest;
+    float? Volume,
+    Vector3? At,
+    float Radius,
+    bool Apply3D) : ScriptRequest;

@@ -57,6 +57,6 @@ public sealed class TeleportAction : ScriptAction
         character.Body.Body.Velocity = Vector3.Zero;
         character.Body.Face(ScriptPlaces.Forward(transform));
         // The sound plays at the arrival point.
-        Scene.Stage.Request(new PlaySoundRequest(0, SoundBanks.Misc, Sound.Length > 0 ? Sound : DefaultSound, At: character.Body.Body.Position));
+        Scene.Stage.Request(new PlaySoundRequest(0, SoundBanks.Misc, Sound.Length > 0 ? Sound : DefaultSound, Volume: null, At: character.Body.Body.Position, Radius: 0, Apply3D: true));
     }
 }
