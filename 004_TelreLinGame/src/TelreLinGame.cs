@@ -104,15 +104,11 @@ public sealed class TelreLinGame : ThreadedGame<GameFrame>
         var pulse = (float)(0.5 + 0.5 * Math.Sin(phase));
         GraphicsDevice.Clear(new Color(24 + (int)(16 * pulse), 20, 36 + (int)(24 * pulse)));
 
-        // --screenshot saves the window once and ends the run, unless --check-effects ends it on its verdict.
+        // --screenshot saves the window once and ends the run (GameOptions refuses it with --check-effects).
         if (options.Screenshot is { } path && ++framesShown == ScreenshotAfterFrames)
         {
-            var saved = Screenshots.Save(GraphicsDevice, path);
-            if (!options.CheckEffects)
-            {
-                ExitCode = saved ? 0 : 1;
-                RequestExit();
-            }
+            ExitCode = Screenshots.Save(GraphicsDevice, path) ? 0 : 1;
+            RequestExit();
         }
     }
 

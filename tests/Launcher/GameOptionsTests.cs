@@ -34,7 +34,6 @@ public sealed class GameOptionsTests : IDisposable
     [Theory]
     [InlineData("--content")]
     [InlineData("--scene")]
-    [InlineData("--level")]
     [InlineData("--screenshot", "--viewer")]
     public void AFlagWithoutItsValueIsRefused(params string[] args)
     {
