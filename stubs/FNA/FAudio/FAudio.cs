@@ -28,10 +28,8 @@ public static unsafe class FAudio
     public const uint FACT_FLAG_STOP_RELEASE = 0x00000000;
 
     /// <summary>A cue's state bits, as FACTCue_GetState answers them.</summary>
-    public const uint FACT_STATE_CREATED = 0x00000001, FACT_STATE_PREPARING = 0x00000002,
-        FACT_STATE_PREPARED = 0x00000004, FACT_STATE_PLAYING = 0x00000008, FACT_STATE_STOPPING = 0x00000010,
-        FACT_STATE_STOPPED = 0x00000020, FACT_STATE_PAUSED = 0x00000040, FACT_STATE_INUSE = 0x00000080,
-        FACT_STATE_PREPAREFAILED = 0x80000000;
+    public const uint FACT_STATE_PLAYING = 0x00000008, FACT_STATE_STOPPING = 0x00000010,
+        FACT_STATE_STOPPED = 0x00000020, FACT_STATE_PAUSED = 0x00000040, FACT_STATE_PREPAREFAILED = 0x80000000;
 
     /// <summary>How many bytes a FACT 3D instance takes (F3DAUDIO_HANDLE_BYTESIZE).</summary>
     public const int F3DAUDIO_HANDLE_BYTESIZE = 20;
@@ -111,7 +109,6 @@ public static unsafe class FAudio
     private static delegate* unmanaged[Cdecl]<nint, ushort, float, uint> engineSetGlobalVariable;
     private static delegate* unmanaged[Cdecl]<nint, byte*, ushort> soundBankGetCueIndex;
     private static delegate* unmanaged[Cdecl]<nint, ushort, uint, int, nint*, uint> soundBankPrepare;
-    private static delegate* unmanaged[Cdecl]<nint, uint> soundBankDestroy;
     private static delegate* unmanaged[Cdecl]<nint, uint> waveBankDestroy;
     private static delegate* unmanaged[Cdecl]<nint, uint> cuePlay;
     private static delegate* unmanaged[Cdecl]<nint, uint, uint> cueStop;
@@ -176,7 +173,6 @@ public static unsafe class FAudio
             engineSetGlobalVariable = (delegate* unmanaged[Cdecl]<nint, ushort, float, uint>)Get("FACTAudioEngine_SetGlobalVariable");
             soundBankGetCueIndex = (delegate* unmanaged[Cdecl]<nint, byte*, ushort>)Get("FACTSoundBank_GetCueIndex");
             soundBankPrepare = (delegate* unmanaged[Cdecl]<nint, ushort, uint, int, nint*, uint>)Get("FACTSoundBank_Prepare");
-            soundBankDestroy = (delegate* unmanaged[Cdecl]<nint, uint>)Get("FACTSoundBank_Destroy");
             waveBankDestroy = (delegate* unmanaged[Cdecl]<nint, uint>)Get("FACTWaveBank_Destroy");
             cuePlay = (delegate* unmanaged[Cdecl]<nint, uint>)Get("FACTCue_Play");
             cueStop = (delegate* unmanaged[Cdecl]<nint, uint, uint>)Get("FACTCue_Stop");
@@ -282,8 +278,6 @@ public static unsafe class FAudio
         ppCue = cue;
         return result;
     }
-
-    public static uint FACTSoundBank_Destroy(nint pSoundBank) => soundBankDestroy(pSoundBank);
 
     public static uint FACTWaveBank_Destroy(nint pWaveBank) => waveBankDestroy(pWaveBank);
 

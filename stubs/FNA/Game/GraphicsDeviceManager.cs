@@ -81,7 +81,5 @@ public class GraphicsDeviceManager : IDisposable
     {
         BackBufferWidth = PreferredBackBufferWidth,
         BackBufferHeight = PreferredBackBufferHeight,
-        IsFullScreen = IsFullScreen,
-        DeviceWindowHandle = game.Window.Handle,
     };
 }

@@ -8,32 +8,28 @@ namespace Microsoft.Xna.Framework.Graphics;
 public class BlendState : GraphicsResource
 {
     /// <summary>Adds the source, weighted by its alpha, to what is there.</summary>
-    public static readonly BlendState Additive = new("BlendState.Additive", Blend.SourceAlpha, Blend.One);
+    public static readonly BlendState Additive = new(Blend.SourceAlpha, Blend.One);
 
     /// <summary>Blends premultiplied-alpha colour over what is there.</summary>
-    public static readonly BlendState AlphaBlend = new("BlendState.AlphaBlend", Blend.One, Blend.InverseSourceAlpha);
+    public static readonly BlendState AlphaBlend = new(Blend.One, Blend.InverseSourceAlpha);
 
     /// <summary>Blends straight-alpha colour over what is there.</summary>
     public static readonly BlendState NonPremultiplied =
-        new("BlendState.NonPremultiplied", Blend.SourceAlpha, Blend.InverseSourceAlpha);
+        new(Blend.SourceAlpha, Blend.InverseSourceAlpha);
 
     /// <summary>Replaces what is there.</summary>
-    public static readonly BlendState Opaque = new("BlendState.Opaque", Blend.One, Blend.Zero);
+    public static readonly BlendState Opaque = new(Blend.One, Blend.Zero);
 
     /// <summary>A state that writes the source over the destination unchanged (One, Zero), every channel.</summary>
     public BlendState() : base(null)
     {
     }
 
-    private BlendState(string name, Blend source, Blend destination) : base(null)
+    private BlendState(Blend source, Blend destination) : base(null)
     {
-        Name = name;
         ColorSourceBlend = AlphaSourceBlend = source;
         ColorDestinationBlend = AlphaDestinationBlend = destination;
     }
-
-    /// <summary>The state's name (the built-in ones are named after their field).</summary>
-    public string? Name { get; set; }
 
     /// <summary>The factor of the source colour.</summary>
     public Blend ColorSourceBlend { get; set; } = Blend.One;

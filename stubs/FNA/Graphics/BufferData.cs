@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.Xna.Framework.Graphics;
 
-/// <summary>The bytes of a vertex or index buffer, with XNA's strided SetData/GetData over them.</summary>
+/// <summary>The bytes of a vertex or index buffer, with XNA's strided SetData into them.</summary>
 internal sealed class BufferData
 {
     /// <summary>A buffer of <paramref name="size"/> zero bytes.</summary>
@@ -14,10 +14,10 @@ internal sealed class BufferData
     public byte[] Bytes { get; }
 
     /// <summary>
-    /// Copies elements [startIndex, startIndex + elementCount) of <paramref name="data"/> in or out, the first
+    /// Copies elements [startIndex, startIndex + elementCount) of <paramref name="data"/> in, the first
     /// at <paramref name="offsetInBytes"/> and each next one <paramref name="stride"/> bytes on (0: packed).
     /// </summary>
-    public void Copy<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int stride, bool write) where T : struct
+    public void Copy<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int stride) where T : struct
     {
         Span<T> elements = ElementSpan(data, startIndex, elementCount);
         int size = Unsafe.SizeOf<T>();
@@ -28,12 +28,7 @@ internal sealed class BufferData
             throw new InvalidOperationException("the data runs past the end of the buffer");
         for (int i = 0; i < elementCount; i++)
         {
-            Span<byte> inBuffer = Bytes.AsSpan(offsetInBytes + i * stride, size);
-            Span<byte> element = MemoryMarshal.AsBytes(elements.Slice(i, 1));
-            if (write)
-                element.CopyTo(inBuffer);
-            else
-                inBuffer.CopyTo(element);
+            MemoryMarshal.AsBytes(elements.Slice(i, 1)).CopyTo(Bytes.AsSpan(offsetInBytes + i * stride, size));
         }
     }
 

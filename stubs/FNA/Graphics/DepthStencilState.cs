@@ -5,28 +5,24 @@ namespace Microsoft.Xna.Framework.Graphics;
 public class DepthStencilState : GraphicsResource
 {
     /// <summary>Tests and writes depth.</summary>
-    public static readonly DepthStencilState Default = new("DepthStencilState.Default", true, true);
+    public static readonly DepthStencilState Default = new(true, true);
 
     /// <summary>Tests depth without writing it.</summary>
-    public static readonly DepthStencilState DepthRead = new("DepthStencilState.DepthRead", true, false);
+    public static readonly DepthStencilState DepthRead = new(true, false);
 
     /// <summary>Neither tests nor writes depth.</summary>
-    public static readonly DepthStencilState None = new("DepthStencilState.None", false, false);
+    public static readonly DepthStencilState None = new(false, false);
 
     /// <summary>A state that tests and writes depth with LessEqual.</summary>
     public DepthStencilState() : base(null)
     {
     }
 
-    private DepthStencilState(string name, bool enable, bool write) : base(null)
+    private DepthStencilState(bool enable, bool write) : base(null)
     {
-        Name = name;
         DepthBufferEnable = enable;
         DepthBufferWriteEnable = write;
     }
-
-    /// <summary>The state's name (the built-in ones are named after their field).</summary>
-    public string? Name { get; set; }
 
     /// <summary>Whether draws are tested against the depth buffer.</summary>
     public bool DepthBufferEnable { get; set; } = true;

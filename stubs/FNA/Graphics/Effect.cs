@@ -20,7 +20,7 @@ public class Effect : GraphicsResource
         Bytecode = (byte[])effectCode.Clone();
         Parameters = new EffectParameterCollection(binary.Parameters);
         Techniques = new EffectTechniqueCollection(binary.Techniques
-            .Select(t => new EffectTechnique(t.Name, t.Passes.Select(p => new EffectPass(this, p)).ToList())).ToList());
+            .Select(t => new EffectTechnique(t.Name, t.Passes.Select(_ => new EffectPass(this)).ToList())).ToList());
         CurrentTechnique = Techniques.Count > 0 ? Techniques[0] : null;
     }
 
@@ -32,7 +32,7 @@ public class Effect : GraphicsResource
         Bytecode = [];
         Parameters = new EffectParameterCollection(parameters);
         Techniques = new EffectTechniqueCollection(techniques
-            .Select(t => new EffectTechnique(t.Name, t.Passes.Select(p => new EffectPass(this, p)).ToList())).ToList());
+            .Select(t => new EffectTechnique(t.Name, t.Passes.Select(_ => new EffectPass(this)).ToList())).ToList());
         CurrentTechnique = Techniques.Count > 0 ? Techniques[0] : null;
     }
 

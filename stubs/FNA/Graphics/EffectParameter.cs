@@ -105,54 +105,6 @@ public sealed class EffectParameter
         objectValue = value;
     }
 
-    /// <summary>The value as a boolean (any non-zero value is true).</summary>
-    public bool GetValueBoolean() => Read(1)[0] != 0f;
-
-    /// <summary>The value as an integer.</summary>
-    public int GetValueInt32() => (int)Read(1)[0];
-
-    /// <summary>The value as a float.</summary>
-    public float GetValueSingle() => Read(1)[0];
-
-    /// <summary>The value as a two-component vector.</summary>
-    public Vector2 GetValueVector2()
-    {
-        float[] v = Read(2);
-        return new Vector2(v[0], v[1]);
-    }
-
-    /// <summary>The value as a three-component vector.</summary>
-    public Vector3 GetValueVector3()
-    {
-        float[] v = Read(3);
-        return new Vector3(v[0], v[1], v[2]);
-    }
-
-    /// <summary>The value as a four-component vector.</summary>
-    public Vector4 GetValueVector4()
-    {
-        float[] v = Read(4);
-        return new Vector4(v[0], v[1], v[2], v[3]);
-    }
-
-    /// <summary>The value as a matrix: the declared rows and columns, the rest zero.</summary>
-    public Matrix GetValueMatrix()
-    {
-        Numeric();
-        var all = new float[16];
-        for (int row = 0; row < Math.Min(RowCount, 4); row++)
-        for (int column = 0; column < Math.Min(ColumnCount, 4); column++)
-            all[row * 4 + column] = store[offset + row * ColumnCount + column];
-        return new Matrix(all[0], all[1], all[2], all[3], all[4], all[5], all[6], all[7],
-            all[8], all[9], all[10], all[11], all[12], all[13], all[14], all[15]);
-    }
-
-    /// <summary>The first <paramref name="count"/> elements of an array of matrices.</summary>
-    public Matrix[] GetValueMatrixArray(int count) => Elements.Take(count).Select(e => e.GetValueMatrix()).ToArray();
-
-    /// <summary>The first <paramref name="count"/> elements of an array of vectors.</summary>
-    public Vector4[] GetValueVector4Array(int count) => Elements.Take(count).Select(e => e.GetValueVector4()).ToArray();
-
     /// <summary>The 2D texture bound to a texture parameter (null when none is, or another kind is).</summary>
     public Texture2D? GetValueTexture2D() => objectValue as Texture2D;
 
@@ -163,14 +115,6 @@ public sealed class EffectParameter
     {
         Numeric();
         values[..Math.Min(values.Length, Size)].CopyTo(store.AsSpan(offset));
-    }
-
-    private float[] Read(int count)
-    {
-        Numeric();
-        var values = new float[count];
-        store.AsSpan(offset, Math.Min(count, Size)).CopyTo(values);
-        return values;
     }
 
     /// <summary>

@@ -6,14 +6,7 @@ public sealed class EffectPass
 {
     private readonly Effect effect;
 
-    internal EffectPass(Effect effect, string name)
-    {
-        this.effect = effect;
-        Name = name;
-    }
-
-    /// <summary>The pass's name.</summary>
-    public string Name { get; }
+    internal EffectPass(Effect effect) => this.effect = effect;
 
     /// <summary>
     /// Makes the pass current for the next draws: the effect first brings its derived values up to date

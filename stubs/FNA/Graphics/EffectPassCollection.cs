@@ -10,14 +10,8 @@ public sealed class EffectPassCollection : IEnumerable<EffectPass>
 
     internal EffectPassCollection(IReadOnlyList<EffectPass> passes) => this.passes = passes;
 
-    /// <summary>How many passes there are.</summary>
-    public int Count => passes.Count;
-
     /// <summary>The pass at <paramref name="index"/>.</summary>
     public EffectPass this[int index] => passes[index];
-
-    /// <summary>The pass with that exact name, or null.</summary>
-    public EffectPass? this[string name] => passes.FirstOrDefault(p => p.Name == name);
 
     /// <inheritdoc/>
     public IEnumerator<EffectPass> GetEnumerator() => passes.GetEnumerator();

@@ -22,18 +22,10 @@ public class GraphicsDevice : IDisposable
     {
         ArgumentNullException.ThrowIfNull(adapter);
         ArgumentNullException.ThrowIfNull(presentationParameters);
-        Adapter = adapter;
-        GraphicsProfile = graphicsProfile;
         parameters = presentationParameters.Clone();
         backBuffer = MakeBackBuffer(parameters);
         Viewport = new Viewport(0, 0, parameters.BackBufferWidth, parameters.BackBufferHeight);
     }
-
-    /// <summary>The adapter the device was made on.</summary>
-    public GraphicsAdapter Adapter { get; }
-
-    /// <summary>The feature level the device was made for.</summary>
-    public GraphicsProfile GraphicsProfile { get; }
 
     /// <summary>The device's own copy of how it presents (the back buffer's size and formats).</summary>
     public PresentationParameters PresentationParameters => parameters;
@@ -186,19 +178,12 @@ public class GraphicsDevice : IDisposable
     /// <summary>Copies the whole back buffer into <paramref name="data"/>, which must hold exactly its bytes (RGBA per pixel for Color).</summary>
     public void GetBackBufferData<T>(T[] data) where T : struct => GetBackBufferData(null, data, 0, data?.Length ?? 0);
 
-    /// <summary>Copies the whole back buffer into a part of <paramref name="data"/>.</summary>
-    public void GetBackBufferData<T>(T[] data, int startIndex, int elementCount) where T : struct =>
-        GetBackBufferData(null, data, startIndex, elementCount);
-
     /// <summary>Copies an area of the back buffer (all of it when null) into a part of <paramref name="data"/>, rows top to bottom.</summary>
     public void GetBackBufferData<T>(Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct
     {
         ObjectDisposedException.ThrowIf(IsDisposed, this);
         backBuffer.Read(rect, data, startIndex, elementCount);
     }
-
-    /// <summary>Remakes the back buffer (cleared) from the device's parameters, after they were changed.</summary>
-    public void Reset() => Reset(parameters);
 
     /// <summary>Takes new presentation parameters and remakes the back buffer (cleared) to match.</summary>
     public void Reset(PresentationParameters presentationParameters)

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace Microsoft.Xna.Framework.Graphics;
 
-/// <summary>A buffer of 16- or 32-bit indices; it keeps their bytes, so SetData then GetData gives them back.</summary>
+/// <summary>A buffer of 16- or 32-bit indices; it keeps the bytes SetData writes.</summary>
 public class IndexBuffer : GraphicsResource
 {
     internal readonly BufferData Data;
@@ -15,20 +15,12 @@ public class IndexBuffer : GraphicsResource
         ArgumentNullException.ThrowIfNull(graphicsDevice);
         if (indexCount <= 0)
             throw new ArgumentOutOfRangeException(nameof(indexCount), "an index buffer needs at least one index");
-        IndexElementSize = indexElementSize;
         IndexCount = indexCount;
-        BufferUsage = usage;
         Data = new BufferData(indexCount * (indexElementSize == IndexElementSize.SixteenBits ? 2 : 4));
     }
 
-    /// <summary>The size of each index.</summary>
-    public IndexElementSize IndexElementSize { get; }
-
     /// <summary>How many indices the buffer holds.</summary>
     public int IndexCount { get; }
-
-    /// <summary>How the buffer is used.</summary>
-    public BufferUsage BufferUsage { get; }
 
     /// <summary>Writes <paramref name="data"/> from the start of the buffer.</summary>
     public void SetData<T>(T[] data) where T : struct => SetData(0, data, 0, data?.Length ?? 0);
@@ -41,13 +33,6 @@ public class IndexBuffer : GraphicsResource
     public void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount) where T : struct
     {
         ThrowIfDisposed();
-        Data.Copy(offsetInBytes, data, startIndex, elementCount, Unsafe.SizeOf<T>(), write: true);
-    }
-
-    /// <summary>Reads the buffer from its start into <paramref name="data"/>.</summary>
-    public void GetData<T>(T[] data) where T : struct
-    {
-        ThrowIfDisposed();
-        Data.Copy(0, data, 0, data?.Length ?? 0, Unsafe.SizeOf<T>(), write: false);
+        Data.Copy(offsetInBytes, data, startIndex, elementCount, Unsafe.SizeOf<T>());
     }
 }

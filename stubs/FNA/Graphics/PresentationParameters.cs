@@ -19,12 +19,6 @@ public class PresentationParameters
     /// <summary>Whether frames wait for the screen's refresh.</summary>
     public PresentInterval PresentationInterval { get; set; } = PresentInterval.Default;
 
-    /// <summary>Whether the device takes the whole screen.</summary>
-    public bool IsFullScreen { get; set; }
-
-    /// <summary>The native window the device presents to (the SDL window), or zero when there is none.</summary>
-    public IntPtr DeviceWindowHandle { get; set; }
-
     /// <summary>A copy, so that a device keeps values its caller may change afterwards.</summary>
     public PresentationParameters Clone() => (PresentationParameters)MemberwiseClone();
 }

@@ -5,28 +5,19 @@ namespace Microsoft.Xna.Framework.Graphics;
 public class RasterizerState : GraphicsResource
 {
     /// <summary>Culls clockwise triangles.</summary>
-    public static readonly RasterizerState CullClockwise = new("RasterizerState.CullClockwise", CullMode.CullClockwiseFace);
+    public static readonly RasterizerState CullClockwise = new(CullMode.CullClockwiseFace);
 
     /// <summary>Culls counter-clockwise triangles (XNA's default: its front faces wind clockwise).</summary>
     public static readonly RasterizerState CullCounterClockwise =
-        new("RasterizerState.CullCounterClockwise", CullMode.CullCounterClockwiseFace);
+        new(CullMode.CullCounterClockwiseFace);
 
     /// <summary>Culls nothing.</summary>
-    public static readonly RasterizerState CullNone = new("RasterizerState.CullNone", CullMode.None);
+    public static readonly RasterizerState CullNone = new(CullMode.None);
 
-    /// <summary>A state that culls counter-clockwise triangles.</summary>
-    public RasterizerState() : base(null)
+    private RasterizerState(CullMode cull) : base(null)
     {
-    }
-
-    private RasterizerState(string name, CullMode cull) : base(null)
-    {
-        Name = name;
         CullMode = cull;
     }
-
-    /// <summary>The state's name (the built-in ones are named after their field).</summary>
-    public string? Name { get; set; }
 
     /// <summary>Which winding is culled.</summary>
     public CullMode CullMode { get; set; } = CullMode.CullCounterClockwiseFace;

@@ -21,17 +21,5 @@ public class RenderTarget2D : Texture2D
         : base(graphicsDevice, width, height, mipMap,
             PixelFormats.IsCompressed(preferredFormat) ? SurfaceFormat.Color : preferredFormat)
     {
-        DepthStencilFormat = preferredDepthFormat;
-        MultiSampleCount = Math.Max(0, preferredMultiSampleCount);
-        RenderTargetUsage = usage;
     }
-
-    /// <summary>The depth buffer that comes with the target.</summary>
-    public DepthFormat DepthStencilFormat { get; }
-
-    /// <summary>The number of samples per pixel (0 without multisampling).</summary>
-    public int MultiSampleCount { get; }
-
-    /// <summary>What binding the target again does to its contents.</summary>
-    public RenderTargetUsage RenderTargetUsage { get; }
 }

@@ -7,9 +7,7 @@ public class RenderTargetCube : TextureCube
     /// <summary>A cube target of <paramref name="size"/> pixels a side; a block-compressed format becomes Color, as for 2D targets.</summary>
     public RenderTargetCube(GraphicsDevice graphicsDevice, int size, bool mipMap, SurfaceFormat preferredFormat,
         DepthFormat preferredDepthFormat)
-        : base(graphicsDevice, size, mipMap, PixelFormats.IsCompressed(preferredFormat) ? SurfaceFormat.Color : preferredFormat) =>
-        DepthStencilFormat = preferredDepthFormat;
-
-    /// <summary>The depth buffer that comes with the target.</summary>
-    public DepthFormat DepthStencilFormat { get; }
+        : base(graphicsDevice, size, mipMap, PixelFormats.IsCompressed(preferredFormat) ? SurfaceFormat.Color : preferredFormat)
+    {
+    }
 }

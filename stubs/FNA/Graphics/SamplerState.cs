@@ -5,28 +5,19 @@ namespace Microsoft.Xna.Framework.Graphics;
 public class SamplerState : GraphicsResource
 {
     /// <summary>Bilinear, edges clamped.</summary>
-    public static readonly SamplerState LinearClamp = new("SamplerState.LinearClamp", TextureFilter.Linear, TextureAddressMode.Clamp);
+    public static readonly SamplerState LinearClamp = new(TextureFilter.Linear, TextureAddressMode.Clamp);
 
     /// <summary>Bilinear, the texture repeating.</summary>
-    public static readonly SamplerState LinearWrap = new("SamplerState.LinearWrap", TextureFilter.Linear, TextureAddressMode.Wrap);
+    public static readonly SamplerState LinearWrap = new(TextureFilter.Linear, TextureAddressMode.Wrap);
 
     /// <summary>Nearest texel, edges clamped.</summary>
-    public static readonly SamplerState PointClamp = new("SamplerState.PointClamp", TextureFilter.Point, TextureAddressMode.Clamp);
+    public static readonly SamplerState PointClamp = new(TextureFilter.Point, TextureAddressMode.Clamp);
 
-    /// <summary>A bilinear, wrapping sampler.</summary>
-    public SamplerState() : base(null)
+    private SamplerState(TextureFilter filter, TextureAddressMode address) : base(null)
     {
-    }
-
-    private SamplerState(string name, TextureFilter filter, TextureAddressMode address) : base(null)
-    {
-        Name = name;
         Filter = filter;
         AddressU = AddressV = AddressW = address;
     }
-
-    /// <summary>The state's name (the built-in ones are named after their field).</summary>
-    public string? Name { get; set; }
 
     /// <summary>How texels are filtered.</summary>
     public TextureFilter Filter { get; set; } = TextureFilter.Linear;

@@ -2,8 +2,8 @@
 namespace Microsoft.Xna.Framework.Graphics;
 
 /// <summary>
-/// A 2D texture that keeps its pixels (every mip level, in the bytes of its format): SetData then GetData
-/// gives the data back, and SaveAsPng writes a real PNG of it.
+/// A 2D texture that keeps its pixels (every mip level, in the bytes of its format) as SetData writes them,
+/// and SaveAsPng writes a real PNG of it.
 /// </summary>
 public class Texture2D : Texture
 {
@@ -37,29 +37,11 @@ public class Texture2D : Texture
     /// <summary>Fills the whole top level; the data must hold exactly its bytes.</summary>
     public void SetData<T>(T[] data) where T : struct => SetData(0, null, data, 0, data?.Length ?? 0);
 
-    /// <summary>Fills the whole top level from a part of <paramref name="data"/>.</summary>
-    public void SetData<T>(T[] data, int startIndex, int elementCount) where T : struct =>
-        SetData(0, null, data, startIndex, elementCount);
-
     /// <summary>Fills an area of a level (all of it when <paramref name="rect"/> is null); compressed formats take whole blocks.</summary>
     public void SetData<T>(int level, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct
     {
         CheckLevel(level);
         Levels[level].Write(rect, data, startIndex, elementCount);
-    }
-
-    /// <summary>Reads the whole top level.</summary>
-    public void GetData<T>(T[] data) where T : struct => GetData(0, null, data, 0, data?.Length ?? 0);
-
-    /// <summary>Reads the whole top level into a part of <paramref name="data"/>.</summary>
-    public void GetData<T>(T[] data, int startIndex, int elementCount) where T : struct =>
-        GetData(0, null, data, startIndex, elementCount);
-
-    /// <summary>Reads an area of a level (all of it when <paramref name="rect"/> is null).</summary>
-    public void GetData<T>(int level, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct
-    {
-        CheckLevel(level);
-        Levels[level].Read(rect, data, startIndex, elementCount);
     }
 
     /// <summary>

@@ -13,9 +13,6 @@ public class Texture3D : Texture
     {
         if (width <= 0 || height <= 0 || depth <= 0)
             throw new ArgumentOutOfRangeException(nameof(depth), "a volume needs a positive size");
-        Width = width;
-        Height = height;
-        Depth = depth;
         Levels = new Surface[LevelCount][];
         for (int level = 0; level < LevelCount; level++)
         {
@@ -25,30 +22,12 @@ public class Texture3D : Texture
         }
     }
 
-    /// <summary>The width of the top level.</summary>
-    public int Width { get; }
-
-    /// <summary>The height of the top level.</summary>
-    public int Height { get; }
-
-    /// <summary>The number of slices of the top level.</summary>
-    public int Depth { get; }
-
     /// <summary>
     /// Fills the box [left, right) x [top, bottom) x [front, back) of a level from <paramref name="elementCount"/>
     /// elements, slice after slice.
     /// </summary>
     public void SetData<T>(int level, int left, int top, int right, int bottom, int front, int back, T[] data,
-        int startIndex, int elementCount) where T : struct =>
-        Box(level, left, top, right, bottom, front, back, data, startIndex, elementCount, write: true);
-
-    /// <summary>Reads the box [left, right) x [top, bottom) x [front, back) of a level, slice after slice.</summary>
-    public void GetData<T>(int level, int left, int top, int right, int bottom, int front, int back, T[] data,
-        int startIndex, int elementCount) where T : struct =>
-        Box(level, left, top, right, bottom, front, back, data, startIndex, elementCount, write: false);
-
-    private void Box<T>(int level, int left, int top, int right, int bottom, int front, int back, T[] data,
-        int startIndex, int elementCount, bool write) where T : struct
+        int startIndex, int elementCount) where T : struct
     {
         CheckLevel(level);
         Surface[] slices = Levels[level];
@@ -63,10 +42,7 @@ public class Texture3D : Texture
         for (int slice = front; slice < back; slice++)
         {
             int start = startIndex + (slice - front) * elementsPerSlice;
-            if (write)
-                slices[slice].Write(area, data, start, elementsPerSlice);
-            else
-                slices[slice].Read(area, data, start, elementsPerSlice);
+            slices[slice].Write(area, data, start, elementsPerSlice);
         }
     }
 }

@@ -26,24 +26,12 @@ public class TextureCube : Texture
     /// <summary>The width and height of each face's top level.</summary>
     public int Size { get; }
 
-    /// <summary>Fills the whole top level of a face.</summary>
-    public void SetData<T>(CubeMapFace cubeMapFace, T[] data) where T : struct =>
-        SetData(cubeMapFace, 0, null, data, 0, data?.Length ?? 0);
-
     /// <summary>Fills an area of a face's level (all of it when <paramref name="rect"/> is null).</summary>
     public void SetData<T>(CubeMapFace cubeMapFace, int level, Rectangle? rect, T[] data, int startIndex, int elementCount)
         where T : struct
     {
         CheckLevel(level);
         Face(cubeMapFace)[level].Write(rect, data, startIndex, elementCount);
-    }
-
-    /// <summary>Reads an area of a face's level (all of it when <paramref name="rect"/> is null).</summary>
-    public void GetData<T>(CubeMapFace cubeMapFace, int level, Rectangle? rect, T[] data, int startIndex, int elementCount)
-        where T : struct
-    {
-        CheckLevel(level);
-        Face(cubeMapFace)[level].Read(rect, data, startIndex, elementCount);
     }
 
     internal Surface[] Face(CubeMapFace face) =>

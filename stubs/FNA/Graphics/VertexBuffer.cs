@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace Microsoft.Xna.Framework.Graphics;
 
-/// <summary>A buffer of vertices of one layout; it keeps their bytes, so SetData then GetData gives them back.</summary>
+/// <summary>A buffer of vertices of one layout; it keeps the bytes SetData writes.</summary>
 public class VertexBuffer : GraphicsResource
 {
     internal readonly BufferData Data;
@@ -16,20 +16,12 @@ public class VertexBuffer : GraphicsResource
         ArgumentNullException.ThrowIfNull(vertexDeclaration);
         if (vertexCount <= 0)
             throw new ArgumentOutOfRangeException(nameof(vertexCount), "a vertex buffer needs at least one vertex");
-        VertexDeclaration = vertexDeclaration;
         VertexCount = vertexCount;
-        BufferUsage = bufferUsage;
         Data = new BufferData(vertexCount * vertexDeclaration.VertexStride);
     }
 
-    /// <summary>The layout of each vertex.</summary>
-    public VertexDeclaration VertexDeclaration { get; }
-
     /// <summary>How many vertices the buffer holds.</summary>
     public int VertexCount { get; }
-
-    /// <summary>How the buffer is used.</summary>
-    public BufferUsage BufferUsage { get; }
 
     /// <summary>Writes <paramref name="data"/> from the start of the buffer.</summary>
     public void SetData<T>(T[] data) where T : struct => SetData(0, data, 0, data?.Length ?? 0, Unsafe.SizeOf<T>());
@@ -42,16 +34,6 @@ public class VertexBuffer : GraphicsResource
     public void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int vertexStride) where T : struct
     {
         ThrowIfDisposed();
-        Data.Copy(offsetInBytes, data, startIndex, elementCount, vertexStride, write: true);
-    }
-
-    /// <summary>Reads the buffer from its start into <paramref name="data"/>.</summary>
-    public void GetData<T>(T[] data) where T : struct => GetData(0, data, 0, data?.Length ?? 0, Unsafe.SizeOf<T>());
-
-    /// <summary>Reads from <paramref name="offsetInBytes"/>, one element every <paramref name="vertexStride"/> bytes.</summary>
-    public void GetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int vertexStride) where T : struct
-    {
-        ThrowIfDisposed();
-        Data.Copy(offsetInBytes, data, startIndex, elementCount, vertexStride, write: false);
+        Data.Copy(offsetInBytes, data, startIndex, elementCount, vertexStride);
     }
 }

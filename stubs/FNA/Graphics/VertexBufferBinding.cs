@@ -18,19 +18,8 @@ public readonly struct VertexBufferBinding
         if (instanceFrequency < 0)
             throw new ArgumentOutOfRangeException(nameof(instanceFrequency));
         VertexBuffer = vertexBuffer;
-        VertexOffset = vertexOffset;
-        InstanceFrequency = instanceFrequency;
     }
 
     /// <summary>The bound buffer.</summary>
     public VertexBuffer VertexBuffer { get; }
-
-    /// <summary>The first vertex read.</summary>
-    public int VertexOffset { get; }
-
-    /// <summary>Instances per step of this stream (0: the stream steps per vertex).</summary>
-    public int InstanceFrequency { get; }
-
-    /// <summary>A buffer bound from its first vertex, once per vertex.</summary>
-    public static implicit operator VertexBufferBinding(VertexBuffer buffer) => new(buffer);
 }

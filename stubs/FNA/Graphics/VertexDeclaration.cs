@@ -4,8 +4,6 @@ namespace Microsoft.Xna.Framework.Graphics;
 /// <summary>The layout of one vertex: its elements and its size in bytes (the stride).</summary>
 public class VertexDeclaration : GraphicsResource
 {
-    private readonly VertexElement[] elements;
-
     /// <summary>A layout whose stride is where its furthest element ends.</summary>
     public VertexDeclaration(params VertexElement[] elements)
         : this(elements?.Select(e => e.Offset + e.Size).DefaultIfEmpty(0).Max() ?? 0, elements!)
@@ -20,13 +18,9 @@ public class VertexDeclaration : GraphicsResource
             throw new ArgumentException("a vertex needs at least one element", nameof(elements));
         if (vertexStride <= 0)
             throw new ArgumentOutOfRangeException(nameof(vertexStride), "the stride must be positive");
-        this.elements = (VertexElement[])elements.Clone();
         VertexStride = vertexStride;
     }
 
     /// <summary>The bytes of one vertex.</summary>
     public int VertexStride { get; }
-
-    /// <summary>A copy of the elements.</summary>
-    public VertexElement[] GetVertexElements() => (VertexElement[])elements.Clone();
 }

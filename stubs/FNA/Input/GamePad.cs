@@ -117,7 +117,7 @@ public static class GamePad
         public uint Id { get; } = id;
         public IntPtr Handle { get; } = handle;
         public Buttons Held { get; set; }
-        /// <summary>Indexed by <see cref="SDL.SDL_GamepadAxis"/>: left x, left y, right x, right y, left trigger, right trigger.</summary>
+        /// <summary>Indexed by SDL_GamepadAxis: left x, left y, right x, right y, left trigger, right trigger.</summary>
         public float[] Axes { get; } = new float[6];
 
         /// <summary>The pad as XNA sees it: Y up, dead zones applied, and the trigger and stick buttons set from their travel.</summary>

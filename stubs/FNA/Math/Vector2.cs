@@ -48,9 +48,6 @@ public struct Vector2 : IEquatable<Vector2>
     /// <summary>Negation.</summary>
     public static Vector2 operator -(Vector2 value) => new(-value.X, -value.Y);
 
-    /// <summary>Component-wise product.</summary>
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
-
     /// <summary>Scaling by a factor.</summary>
     public static Vector2 operator *(Vector2 value, float scale) => new(value.X * scale, value.Y * scale);
 

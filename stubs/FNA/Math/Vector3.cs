@@ -62,22 +62,11 @@ public struct Vector3 : IEquatable<Vector3>
         Z = value;
     }
 
-    /// <summary>A vector from a two-component vector and a Z.</summary>
-    public Vector3(Vector2 value, float z)
-    {
-        X = value.X;
-        Y = value.Y;
-        Z = z;
-    }
-
     /// <summary>The Euclidean length.</summary>
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y + Z * Z);
 
     /// <summary>The squared length (no square root).</summary>
     public readonly float LengthSquared() => X * X + Y * Y + Z * Z;
-
-    /// <summary>Scales this vector to unit length in place.</summary>
-    public void Normalize() => this = Normalize(this);
 
     /// <summary>The vector scaled to unit length (NaN for a zero vector, as XNA gives).</summary>
     public static Vector3 Normalize(Vector3 value) => value / value.Length();
@@ -148,12 +137,6 @@ public struct Vector3 : IEquatable<Vector3>
 
     /// <summary>Scaling by a factor.</summary>
     public static Vector3 operator *(Vector3 value, float scale) => new(value.X * scale, value.Y * scale, value.Z * scale);
-
-    /// <summary>Scaling by a factor.</summary>
-    public static Vector3 operator *(float scale, Vector3 value) => new(value.X * scale, value.Y * scale, value.Z * scale);
-
-    /// <summary>Component-wise quotient.</summary>
-    public static Vector3 operator /(Vector3 a, Vector3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
 
     /// <summary>Division by a scalar.</summary>
     public static Vector3 operator /(Vector3 value, float divider) =>

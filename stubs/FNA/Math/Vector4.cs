@@ -43,15 +43,6 @@ public struct Vector4 : IEquatable<Vector4>
         W = value;
     }
 
-    /// <summary>A vector from a two-component vector, a Z and a W.</summary>
-    public Vector4(Vector2 value, float z, float w)
-    {
-        X = value.X;
-        Y = value.Y;
-        Z = z;
-        W = w;
-    }
-
     /// <summary>A vector from a three-component vector and a W.</summary>
     public Vector4(Vector3 value, float w)
     {

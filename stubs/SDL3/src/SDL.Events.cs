@@ -11,8 +11,6 @@ public static unsafe partial class SDL
     {
         /// <summary>The application was asked to quit (its last window closed).</summary>
         SDL_EVENT_QUIT = 0x100,
-        /// <summary>The window was resized; data1 and data2 give the new size.</summary>
-        SDL_EVENT_WINDOW_RESIZED = 0x206,
         /// <summary>The window got the keyboard focus.</summary>
         SDL_EVENT_WINDOW_FOCUS_GAINED = 0x20E,
         /// <summary>The window lost the keyboard focus.</summary>
@@ -41,20 +39,6 @@ public static unsafe partial class SDL
         SDL_EVENT_GAMEPAD_ADDED = 0x653,
         /// <summary>A game pad was unplugged.</summary>
         SDL_EVENT_GAMEPAD_REMOVED = 0x654,
-    }
-
-    /// <summary>A window event (SDL_WindowEvent).</summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public struct SDL_WindowEvent
-    {
-        public SDL_EventType type;
-        public uint reserved;
-        public ulong timestamp;
-        public uint windowID;
-        /// <summary>The event's first number (the new width of a resize).</summary>
-        public int data1;
-        /// <summary>The event's second number (the new height of a resize).</summary>
-        public int data2;
     }
 
     /// <summary>A key event (SDL_KeyboardEvent).</summary>
@@ -148,7 +132,7 @@ public static unsafe partial class SDL
         public uint reserved;
         public ulong timestamp;
         public uint which;
-        /// <summary>An <see cref="SDL_GamepadAxis"/>.</summary>
+        /// <summary>An SDL_GamepadAxis: left x, left y, right x, right y, left trigger, right trigger.</summary>
         public byte axis;
         public byte padding1, padding2, padding3;
         /// <summary>-32768 to 32767 for a stick (down and right positive), 0 to 32767 for a trigger.</summary>
@@ -176,7 +160,6 @@ public static unsafe partial class SDL
     {
         /// <summary>An <see cref="SDL_EventType"/>, which says which member holds the event.</summary>
         [FieldOffset(0)] public uint type;
-        [FieldOffset(0)] public SDL_WindowEvent window;
         [FieldOffset(0)] public SDL_KeyboardEvent key;
         [FieldOffset(0)] public SDL_MouseMotionEvent motion;
         [FieldOffset(0)] public SDL_MouseButtonEvent button;

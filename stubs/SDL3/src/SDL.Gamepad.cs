@@ -1,5 +1,5 @@
 // A stand-in for SDL3-CS, the C# binding of SDL3: opening game pads and the names of their
-// buttons and axes, bound to the native SDL3.
+// buttons, bound to the native SDL3.
 using System.Runtime.InteropServices;
 
 namespace SDL3;
@@ -24,17 +24,6 @@ public static unsafe partial class SDL
         SDL_GAMEPAD_BUTTON_DPAD_DOWN = 12,
         SDL_GAMEPAD_BUTTON_DPAD_LEFT = 13,
         SDL_GAMEPAD_BUTTON_DPAD_RIGHT = 14,
-    }
-
-    /// <summary>A game pad's sticks and triggers.</summary>
-    public enum SDL_GamepadAxis
-    {
-        SDL_GAMEPAD_AXIS_LEFTX = 0,
-        SDL_GAMEPAD_AXIS_LEFTY = 1,
-        SDL_GAMEPAD_AXIS_RIGHTX = 2,
-        SDL_GAMEPAD_AXIS_RIGHTY = 3,
-        SDL_GAMEPAD_AXIS_LEFT_TRIGGER = 4,
-        SDL_GAMEPAD_AXIS_RIGHT_TRIGGER = 5,
     }
 
     /// <summary>Opens a game pad, so that its events are sent.</summary>

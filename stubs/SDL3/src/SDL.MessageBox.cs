@@ -11,8 +11,6 @@ public static unsafe partial class SDL
     {
         /// <summary>An error box.</summary>
         SDL_MESSAGEBOX_ERROR = 0x10,
-        /// <summary>A warning box.</summary>
-        SDL_MESSAGEBOX_WARNING = 0x20,
         /// <summary>An information box.</summary>
         SDL_MESSAGEBOX_INFORMATION = 0x40,
     }

@@ -12,10 +12,6 @@ public static unsafe partial class SDL
     {
         /// <summary>The window fills its display.</summary>
         SDL_WINDOW_FULLSCREEN = 0x1,
-        /// <summary>The window is not shown.</summary>
-        SDL_WINDOW_HIDDEN = 0x8,
-        /// <summary>The user may resize the window.</summary>
-        SDL_WINDOW_RESIZABLE = 0x20,
         /// <summary>The window has the keyboard focus.</summary>
         SDL_WINDOW_INPUT_FOCUS = 0x200,
     }
@@ -33,11 +29,9 @@ public static unsafe partial class SDL
     {
         /// <summary>The nearest pixel.</summary>
         SDL_SCALEMODE_NEAREST = 0,
-        /// <summary>Linear filtering.</summary>
-        SDL_SCALEMODE_LINEAR = 1,
     }
 
-    /// <summary>Creates a window (shown unless <see cref="SDL_WindowFlags.SDL_WINDOW_HIDDEN"/> is given).</summary>
+    /// <summary>Creates a window, shown.</summary>
     /// <returns>the window, or zero on failure (<see cref="SDL_GetError"/> says why)</returns>
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     public static extern IntPtr SDL_CreateWindow([MarshalAs(UnmanagedType.LPUTF8Str)] string title, int w, int h, SDL_WindowFlags flags);
