@@ -14,12 +14,7 @@ public sealed class GameSession
     private readonly List<Player> players = [];
 
     /// <summary>Starts a session of the given mode, with no players yet.</summary>
-    public GameSession(GameType type)
-    {
-        if (!Enum.IsDefined(type))
-            throw new ArgumentOutOfRangeException(nameof(type), type, "unknown game type");
-        Type = type;
-    }
+    public GameSession(GameType type) => Type = type;
 
     /// <summary>The mode of play: versus games keep what each player learns to himself.</summary>
     public GameType Type { get; }

@@ -36,7 +36,6 @@ public class SessionTests
         for (var i = 0; i < GameSession.MaxPlayers; i++)
             session.AddPlayer();
         Assert.Throws<InvalidOperationException>(session.AddPlayer);
-        Assert.Throws<ArgumentOutOfRangeException>(() => new GameSession((GameType)3));
     }
 
     [Fact]

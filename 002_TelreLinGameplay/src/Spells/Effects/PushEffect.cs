@@ -19,9 +19,6 @@ public sealed class PushEffect : SpellEffect
     private PushWave? wave;
     private float elapsed;
 
-    /// <summary>The wave rolling out, while there is one.</summary>
-    public PushWave? Wave => wave;
-
     /// <summary>Pushes a wave does not stop for a button let go of.</summary>
     protected override bool IsContinuous => false;
 
