@@ -10,9 +10,6 @@ public enum Blend
     /// <summary>0.</summary>
     Zero,
 
-    /// <summary>The source colour.</summary>
-    SourceColor,
-
     /// <summary>1 - the source colour.</summary>
     InverseSourceColor,
 
@@ -22,9 +19,6 @@ public enum Blend
     /// <summary>1 - the source alpha.</summary>
     InverseSourceAlpha,
 
-    /// <summary>The destination colour.</summary>
-    DestinationColor,
-
     /// <summary>1 - the destination colour.</summary>
     InverseDestinationColor,
 
@@ -33,13 +27,4 @@ public enum Blend
 
     /// <summary>1 - the destination alpha.</summary>
     InverseDestinationAlpha,
-
-    /// <summary>The device's blend factor.</summary>
-    BlendFactor,
-
-    /// <summary>1 - the blend factor.</summary>
-    InverseBlendFactor,
-
-    /// <summary>min(source alpha, 1 - destination alpha).</summary>
-    SourceAlphaSaturation,
 }

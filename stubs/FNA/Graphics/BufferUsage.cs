@@ -4,9 +4,6 @@ namespace Microsoft.Xna.Framework.Graphics;
 /// <summary>How a vertex or index buffer will be used.</summary>
 public enum BufferUsage
 {
-    /// <summary>Read and written.</summary>
-    None,
-
     /// <summary>Only written by the program.</summary>
     WriteOnly,
 }

@@ -5,9 +5,6 @@ namespace Microsoft.Xna.Framework.Graphics;
 [Flags]
 public enum ColorWriteChannels
 {
-    /// <summary>No channel.</summary>
-    None = 0,
-
     /// <summary>Red.</summary>
     Red = 1,
 

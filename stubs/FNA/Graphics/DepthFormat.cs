@@ -7,9 +7,6 @@ public enum DepthFormat
     /// <summary>No depth buffer.</summary>
     None,
 
-    /// <summary>16-bit depth.</summary>
-    Depth16,
-
     /// <summary>24-bit depth.</summary>
     Depth24,
 

@@ -4,9 +4,6 @@ namespace Microsoft.Xna.Framework.Graphics;
 /// <summary>The feature level a device is made for.</summary>
 public enum GraphicsProfile
 {
-    /// <summary>The smaller feature set every XNA device has.</summary>
-    Reach,
-
     /// <summary>The full feature set (shader model 3, big textures, every surface format).</summary>
     HiDef,
 }

@@ -6,13 +6,4 @@ public enum PresentInterval
 {
     /// <summary>Once per refresh, the default.</summary>
     Default,
-
-    /// <summary>Once per refresh.</summary>
-    One,
-
-    /// <summary>Once every second refresh.</summary>
-    Two,
-
-    /// <summary>At once, without waiting for the refresh.</summary>
-    Immediate,
 }

@@ -12,7 +12,4 @@ public enum PrimitiveType
 
     /// <summary>Each two vertices make a line.</summary>
     LineList,
-
-    /// <summary>Each vertex after the first makes a line with the one before it.</summary>
-    LineStrip,
 }

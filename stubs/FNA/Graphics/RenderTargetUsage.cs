@@ -9,7 +9,4 @@ public enum RenderTargetUsage
 
     /// <summary>The contents are kept.</summary>
     PreserveContents,
-
-    /// <summary>Whatever the platform does.</summary>
-    PlatformContents,
 }

@@ -4,12 +4,6 @@ namespace Microsoft.Xna.Framework.Graphics;
 /// <summary>How SetData on a dynamic buffer treats what the GPU may still read.</summary>
 public enum SetDataOptions
 {
-    /// <summary>Overwrite in place.</summary>
-    None,
-
     /// <summary>Throw the old contents away.</summary>
     Discard,
-
-    /// <summary>Promise not to touch what is in use.</summary>
-    NoOverwrite,
 }

@@ -9,13 +9,4 @@ public enum SpriteSortMode
 
     /// <summary>At once, as each is drawn.</summary>
     Immediate,
-
-    /// <summary>Sorted by texture, at End.</summary>
-    Texture,
-
-    /// <summary>Sorted by depth, back first, at End.</summary>
-    BackToFront,
-
-    /// <summary>Sorted by depth, front first, at End.</summary>
-    FrontToBack,
 }

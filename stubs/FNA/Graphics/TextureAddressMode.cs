@@ -9,7 +9,4 @@ public enum TextureAddressMode
 
     /// <summary>The edge texel repeats.</summary>
     Clamp,
-
-    /// <summary>The texture repeats mirrored.</summary>
-    Mirror,
 }

@@ -9,13 +9,4 @@ public enum TextureFilter
 
     /// <summary>Nearest texel.</summary>
     Point,
-
-    /// <summary>Anisotropic.</summary>
-    Anisotropic,
-
-    /// <summary>Bilinear, nearest mip.</summary>
-    LinearMipPoint,
-
-    /// <summary>Nearest texel, linear mip blending.</summary>
-    PointMipLinear,
 }
