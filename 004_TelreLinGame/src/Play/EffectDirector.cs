@@ -325,7 +325,7 @@ public sealed class EffectDirector : IDisposable
 
     private void Shatter(GibsCue gibs)
     {
-        // The spin is carried through `ref` from one piece's launch to the next.
+        // Each piece's launch hands its spin back through `out`.
         Vector3 spin = default;
         foreach (PropGib piece in gibs.Gibs)
         {

@@ -293,7 +293,7 @@ public sealed class SoundDirector : IDisposable, IScriptSounds
 
             this.Sounds.ClearMusicFocus();
             SceneSettings? settings = current.Definition.Settings;
-            // Without settings, the room falls back to Outside with a reverb mix of 0.
+            // Without settings, the room falls back to None (outside) with a reverb mix of 0.
             this.Sounds.SetRoom(settings?.RoomType ?? RoomType.None, settings?.ReverbMix ?? 0);
         }
     }
