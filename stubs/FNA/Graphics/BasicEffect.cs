@@ -117,5 +117,5 @@ public class BasicEffect : Effect
 
     private static EffectParameter Declare(string name, EffectParameterClass parameterClass, EffectParameterType type,
         int rows, int columns) =>
-        new(name, string.Empty, parameterClass, type, rows, columns, new float[rows * columns], 0, [], []);
+        new(name, parameterClass, type, rows, columns, new float[rows * columns], 0, []);
 }

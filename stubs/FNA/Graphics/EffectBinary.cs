@@ -92,7 +92,7 @@ internal sealed class EffectBinary
     }
 
     /// <summary>A parameter's declared shape, read from its type record.</summary>
-    private sealed record Shape(uint Type, uint Class, string Name, string Semantic, int Elements, int Rows, int Columns,
+    private sealed record Shape(uint Type, uint Class, string Name, int Elements, int Rows, int Columns,
         List<Shape> Members)
     {
         /// <summary>Numbers, strings and textures are parameters; samplers and shaders are not, to XNA.</summary>
@@ -113,7 +113,8 @@ internal sealed class EffectBinary
     private Shape ReadShape(ref int at)
     {
         uint type = Next(ref at), cls = Next(ref at);
-        string name = Name((int)Next(ref at)), semantic = Name((int)Next(ref at));
+        string name = Name((int)Next(ref at));
+        Next(ref at); // the semantic's offset, which nothing reads
         int elements = (int)Next(ref at), rows = 0, columns = 0;
         var members = new List<Shape>();
         if (cls <= ClassMatrixColumns)
@@ -131,7 +132,7 @@ internal sealed class EffectBinary
         {
             throw new InvalidOperationException($"parameter {name} has an unknown class {cls}");
         }
-        return new Shape(type, cls, name, semantic, elements, rows, columns, members);
+        return new Shape(type, cls, name, elements, rows, columns, members);
     }
 
     /// <summary>Builds the parameter and its initial value (read from <paramref name="valueAt"/>) over one store.</summary>
@@ -180,18 +181,8 @@ internal sealed class EffectBinary
         var elementList = new List<EffectParameter>();
         for (int i = 0; i < elements; i++)
             elementList.Add(Instantiate(shape, store, offset + i * shape.ElementSize, 0));
-        var memberList = new List<EffectParameter>();
-        if (shape.Class == ClassStruct && elements == 0)
-        {
-            int memberOffset = offset;
-            foreach (Shape member in shape.Members)
-            {
-                memberList.Add(Instantiate(member, store, memberOffset, member.Elements));
-                memberOffset += member.Size;
-            }
-        }
-        return new EffectParameter(shape.Name, shape.Semantic, XnaClass(shape.Class), (EffectParameterType)shape.Type,
-            shape.Rows, shape.Columns, store, offset, elementList, memberList);
+        return new EffectParameter(shape.Name, XnaClass(shape.Class), (EffectParameterType)shape.Type,
+            shape.Rows, shape.Columns, store, offset, elementList);
     }
 
     private static EffectParameterClass XnaClass(uint cls) => cls switch

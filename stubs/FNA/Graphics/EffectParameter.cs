@@ -3,8 +3,8 @@ namespace Microsoft.Xna.Framework.Graphics;
 
 /// <summary>
 /// A uniform an effect declares: its name, shape and type as the effect binary gives them, and the value set
-/// on it (starting from the binary's initial value). Array elements and structure members are parameters
-/// too, and share their parent's storage, so setting the array and reading an element agree.
+/// on it (starting from the binary's initial value). Array elements are parameters too, and share their
+/// parent's storage, so setting the array sets its elements.
 /// </summary>
 public sealed class EffectParameter
 {
@@ -12,12 +12,11 @@ public sealed class EffectParameter
     private readonly int offset;
     private object? objectValue;
 
-    internal EffectParameter(string name, string semantic, EffectParameterClass parameterClass,
+    internal EffectParameter(string name, EffectParameterClass parameterClass,
         EffectParameterType parameterType, int rowCount, int columnCount, float[] store, int offset,
-        IReadOnlyList<EffectParameter> elements, IReadOnlyList<EffectParameter> structureMembers)
+        IReadOnlyList<EffectParameter> elements)
     {
         Name = name;
-        Semantic = semantic;
         ParameterClass = parameterClass;
         ParameterType = parameterType;
         RowCount = rowCount;
@@ -25,14 +24,10 @@ public sealed class EffectParameter
         this.store = store;
         this.offset = offset;
         Elements = new EffectParameterCollection(elements);
-        StructureMembers = new EffectParameterCollection(structureMembers);
     }
 
     /// <summary>The name the effect gives it.</summary>
     public string Name { get; }
-
-    /// <summary>Its semantic (empty when it has none).</summary>
-    public string Semantic { get; }
 
     /// <summary>Its shape: scalar, vector, matrix, object or structure.</summary>
     public EffectParameterClass ParameterClass { get; }
@@ -48,9 +43,6 @@ public sealed class EffectParameter
 
     /// <summary>The elements when it is an array (empty otherwise).</summary>
     public EffectParameterCollection Elements { get; }
-
-    /// <summary>The members when it is a structure (empty otherwise).</summary>
-    public EffectParameterCollection StructureMembers { get; }
 
     /// <summary>Sets a boolean (stored as 1 or 0).</summary>
     public void SetValue(bool value) => Write([value ? 1f : 0f]);
