@@ -22,7 +22,7 @@ public class Game : IDisposable
     private static readonly TimeSpan MaxElapsedTime = TimeSpan.FromMilliseconds(500);
 
     private readonly Stopwatch clock = new();
-    private readonly GameTime gameTime = new(TimeSpan.Zero, TimeSpan.Zero);
+    private readonly GameTime gameTime = new();
     private TimeSpan previousTicks;
     private TimeSpan accumulated;
     // Set from any thread by Exit; read by the loop on the game's thread.
@@ -78,9 +78,6 @@ public class Game : IDisposable
 
     /// <summary>Whether the window has the keyboard focus.</summary>
     public bool IsActive { get; private set; }
-
-    /// <summary>Raised by <see cref="OnExiting"/> when the loop ends.</summary>
-    public event EventHandler<EventArgs> Exiting;
 
     /// <summary>The manager that makes the device; a game that makes none gets one with XNA's defaults when it runs.</summary>
     internal GraphicsDeviceManager GraphicsManager { get; set; }
@@ -187,8 +184,11 @@ public class Game : IDisposable
         }
     }
 
-    /// <summary>Called when the loop has ended, before <see cref="UnloadContent"/>; raises <see cref="Exiting"/>.</summary>
-    protected virtual void OnExiting(object sender, EventArgs args) => Exiting?.Invoke(sender, args);
+    /// <summary>Called when the loop has ended, before <see cref="UnloadContent"/>.</summary>
+    protected virtual void OnExiting(object sender, EventArgs args)
+    {
+        // The hook for subclasses: the game itself has nothing to do as it exits.
+    }
 
     /// <summary>Frees the device, closes the window and stops what SDL started for the game.</summary>
     /// <param name="disposing">true from <see cref="Dispose()"/>; false from a finalizer, which frees nothing managed.</param>
@@ -314,25 +314,14 @@ public class Game : IDisposable
 
         if (IsFixedTimeStep)
         {
-            int steps = 0;
-            gameTime.ElapsedGameTime = TargetElapsedTime;
             while (accumulated >= TargetElapsedTime && !exitRequested)
             {
-                gameTime.TotalGameTime += TargetElapsedTime;
                 accumulated -= TargetElapsedTime;
-                steps++;
                 Update(gameTime);
             }
-
-            // More than one step for this frame means the updates cannot keep up.
-            gameTime.IsRunningSlowly = steps > 1;
-            gameTime.ElapsedGameTime = TargetElapsedTime * steps;
         }
         else
         {
-            gameTime.ElapsedGameTime = accumulated;
-            gameTime.TotalGameTime += accumulated;
-            gameTime.IsRunningSlowly = false;
             accumulated = TimeSpan.Zero;
             Update(gameTime);
         }

@@ -2,25 +2,9 @@
 namespace Microsoft.Xna.Framework;
 
 /// <summary>
-/// The time handed to <see cref="Game.Update"/> and <see cref="Game.Draw"/>: the game time since
-/// the loop started and the time this step covers.
+/// The time handed to <see cref="Game.Update"/> and <see cref="Game.Draw"/>. The project keeps its own
+/// clock and reads nothing from it, so the stand-in carries no times.
 /// </summary>
 public class GameTime
 {
-    /// <summary>A clock at <paramref name="totalGameTime"/>, one step of <paramref name="elapsedGameTime"/> on.</summary>
-    public GameTime(TimeSpan totalGameTime, TimeSpan elapsedGameTime, bool isRunningSlowly = false)
-    {
-        TotalGameTime = totalGameTime;
-        ElapsedGameTime = elapsedGameTime;
-        IsRunningSlowly = isRunningSlowly;
-    }
-
-    /// <summary>The game time since the loop started (on a fixed step, the sum of the steps run).</summary>
-    public TimeSpan TotalGameTime { get; internal set; }
-
-    /// <summary>The time this Update or Draw covers.</summary>
-    public TimeSpan ElapsedGameTime { get; internal set; }
-
-    /// <summary>Whether a fixed-step loop has fallen behind and is running several updates per draw.</summary>
-    public bool IsRunningSlowly { get; internal set; }
 }

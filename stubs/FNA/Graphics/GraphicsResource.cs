@@ -21,19 +21,9 @@ public abstract class GraphicsResource : IDisposable
     {
         if (IsDisposed)
             return;
-        Dispose(true);
         IsDisposed = true;
         GC.SuppressFinalize(this);
     }
-
-    /// <summary>Raised once, when the resource is disposed.</summary>
-    public event EventHandler<EventArgs>? Disposing;
-
-    /// <summary>
-    /// Tells the listeners the resource goes; resources that hold data override it to drop that data too.
-    /// <paramref name="disposing"/> is true from Dispose.
-    /// </summary>
-    protected virtual void Dispose(bool disposing) => Disposing?.Invoke(this, EventArgs.Empty);
 
     /// <summary>Throws when the resource has been disposed, as XNA does on use after Dispose.</summary>
     internal void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(IsDisposed, this);
