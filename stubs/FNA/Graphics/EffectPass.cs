@@ -9,13 +9,12 @@ public sealed class EffectPass
     internal EffectPass(Effect effect) => this.effect = effect;
 
     /// <summary>
-    /// Makes the pass current for the next draws: the effect first brings its derived values up to date
-    /// (as BasicEffect does with its matrices), then the device takes the pass.
+    /// Makes the pass current for the next draws: the effect brings its derived values up to date (as
+    /// BasicEffect does with its matrices); the stand-in's draws run no shader, so nothing else is kept.
     /// </summary>
     public void Apply()
     {
         effect.ThrowIfDisposed();
         effect.OnApply();
-        effect.GraphicsDevice!.CurrentPass = this;
     }
 }

@@ -51,9 +51,6 @@ public class GraphicsDevice : IDisposable
     /// <summary>The texture bound to each slot.</summary>
     public TextureCollection Textures { get; } = new(Slots);
 
-    /// <summary>The effect pass the next draws run with: the one last applied.</summary>
-    internal EffectPass? CurrentPass { get; set; }
-
     /// <summary>The index buffer indexed draws read.</summary>
     public IndexBuffer? Indices { get; set; }
 
