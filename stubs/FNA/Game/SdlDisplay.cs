@@ -27,7 +27,7 @@ internal static unsafe class SdlDisplay
         {
             for (int i = 0; i < count; i++)
             {
-                modes.Add(new DisplayMode(offered[i]->w, offered[i]->h, SurfaceFormat.Color));
+                modes.Add(new DisplayMode(offered[i]->w, offered[i]->h));
             }
 
             SDL.SDL_free((IntPtr)offered);
@@ -35,7 +35,7 @@ internal static unsafe class SdlDisplay
 
         // A mode offered at several refresh rates is one size to the game.
         modes = modes.DistinctBy(m => (m.Width, m.Height)).ToList();
-        GraphicsAdapter.DefaultAdapter.SetDisplayModes(new DisplayMode(current->w, current->h, SurfaceFormat.Color), modes);
+        GraphicsAdapter.DefaultAdapter.SetDisplayModes(new DisplayMode(current->w, current->h), modes);
     }
 
     /// <summary>The refresh interval of the display <paramref name="window"/> is on (1/60 s when not known).</summary>

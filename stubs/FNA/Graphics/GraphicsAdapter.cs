@@ -17,7 +17,7 @@ public sealed class GraphicsAdapter
         // Common 16:9, 16:10 and 4:3 sizes, smallest first as XNA lists them.
         supported = new (int Width, int Height)[]
             { (800, 600), (1024, 768), (1280, 720), (1280, 800), (1366, 768), (1600, 900), (1680, 1050), (1920, 1080) }
-            .Select(size => new DisplayMode(size.Width, size.Height, SurfaceFormat.Color)).ToArray();
+            .Select(size => new DisplayMode(size.Width, size.Height)).ToArray();
         current = supported[^1];
     }
 
