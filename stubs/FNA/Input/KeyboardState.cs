@@ -71,10 +71,4 @@ public readonly struct KeyboardState : IEquatable<KeyboardState>
 
     /// <inheritdoc/>
     public override int GetHashCode() => HashCode.Combine(keys0, keys1, keys2, keys3);
-
-    /// <summary>Whether both states have the same keys down.</summary>
-    public static bool operator ==(KeyboardState left, KeyboardState right) => left.Equals(right);
-
-    /// <summary>Whether the states differ in any key.</summary>
-    public static bool operator !=(KeyboardState left, KeyboardState right) => !left.Equals(right);
 }

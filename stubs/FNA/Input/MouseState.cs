@@ -58,10 +58,4 @@ public readonly struct MouseState : IEquatable<MouseState>
     /// <inheritdoc/>
     public override int GetHashCode()
         => HashCode.Combine(X, Y, ScrollWheelValue, LeftButton, MiddleButton, RightButton, XButton1, XButton2);
-
-    /// <summary>Whether both states agree in position, wheel and every button.</summary>
-    public static bool operator ==(MouseState left, MouseState right) => left.Equals(right);
-
-    /// <summary>Whether the states differ in anything.</summary>
-    public static bool operator !=(MouseState left, MouseState right) => !left.Equals(right);
 }

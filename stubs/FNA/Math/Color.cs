@@ -68,12 +68,6 @@ public struct Color : IEquatable<Color>
     public static Color operator *(Color value, float scale) =>
         new(Scale(value.R, scale), Scale(value.G, scale), Scale(value.B, scale), Scale(value.A, scale));
 
-    /// <summary>Same packed value.</summary>
-    public static bool operator ==(Color a, Color b) => a.PackedValue == b.PackedValue;
-
-    /// <summary>Different packed value.</summary>
-    public static bool operator !=(Color a, Color b) => a.PackedValue != b.PackedValue;
-
     /// <inheritdoc/>
     public readonly bool Equals(Color other) => PackedValue == other.PackedValue;
 
