@@ -5,7 +5,7 @@ namespace Microsoft.Xna.Framework.Graphics;
 
 /// <summary>
 /// Sizes and per-pixel conversions of the surface formats, so that a texture keeps its data in the layout
-/// its format names (SetData/GetData give bytes back unchanged), Clear can fill a target of any colour
+/// its format names (SetData keeps the bytes unchanged), Clear can fill a target of any colour
 /// format, and SaveAsPng can turn any format into RGBA bytes.
 /// </summary>
 internal static class PixelFormats

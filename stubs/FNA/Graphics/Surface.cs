@@ -5,7 +5,7 @@ namespace Microsoft.Xna.Framework.Graphics;
 
 /// <summary>
 /// One 2D image of a texture (a mip level, a cube face's level, a volume's slice) kept as the bytes of its
-/// format, so that SetData and GetData move bytes in and out unchanged and Clear can fill it.
+/// format, so that SetData and GetBackBufferData move bytes in and out unchanged and Clear can fill it.
 /// </summary>
 internal sealed class Surface
 {
