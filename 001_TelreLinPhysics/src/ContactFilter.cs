@@ -11,13 +11,10 @@ namespace TelreLin.Physics;
 /// contact, asks the listener of each body how to treat it, tells a mesh's <see cref="StaticMesh.Touched"/>,
 /// and keeps for the solver only the contacts both sides let collide.
 /// </summary>
-/// <param name="world">The Jitter world whose contacts are filtered.</param>
+/// <param name="world">The Jitter world whose contacts are filtered; the filter needs nothing else of it.</param>
 /// <param name="inner">The filter that runs first, e.g. Jitter's triangle edge filter.</param>
 sealed class ContactFilter(World world, INarrowPhaseFilter inner) : INarrowPhaseFilter
 {
-	/// <summary>The world whose contacts are filtered.</summary>
-	public World World => world;
-
 	/// <inheritdoc/>
 	public bool Filter(RigidBodyShape shapeA, RigidBodyShape shapeB, ref JVector pointA, ref JVector pointB, ref JVector normal, ref float penetration)
 	{
