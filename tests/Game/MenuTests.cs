@@ -3,6 +3,7 @@ using TelreLin.Content.Levels;
 using TelreLin.Content.Localization;
 using TelreLin.Content.Magicka;
 using TelreLin.Engine.Audio;
+using TelreLin.Engine.Rendering;
 using TelreLin.Game.Install;
 using TelreLin.Game.Menu;
 using Xunit;
@@ -94,6 +95,19 @@ public sealed class MenuTests : IDisposable
 		Press(MenuInput.None with { Horizontal = 1 });
 
 		Assert.Equal((GameSettings.DefaultVolume - 1, GameSettings.DefaultVolume + 1), (host.Settings.MusicVolume, host.Settings.SoundVolume));
+	}
+
+	[Fact]
+	public void PagesDrawFromTheSheetsTheMenuPassLoads()
+	{
+		var picture = new MenuPicture();
+		menu.Page!.Draw(picture);
+		new EndPage(menu, 0, null).Draw(picture);
+
+		// The main page's packed buttons come from the sprite sheet, its title tiles and back plate
+		// from the pages sheet; the end page shows the level's captured picture.
+		Assert.Equal([MenuAtlas.Spritesheets, MenuAtlas.Spritesheets, MenuAtlas.Pages, MenuAtlas.Pages, MenuAtlas.Pages,
+			MenuAtlas.Spritesheets, MenuAtlas.Pages, MenuAtlas.Shot], picture.Page.Sprites.Select(s => s.Atlas));
 	}
 
 	/// <summary>The game as the pages see it: settings kept, cues and choices noted.</summary>

@@ -57,23 +57,23 @@ public enum MenuAtlas
     /// <summary>The frozen world behind a modal screen (<see cref="MenuPass.Shot"/>).</summary>
     Shot,
 
-    /// <summary>The main page's book buttons.</summary>
-    BookButtons,
+    /// <summary>The main page's book buttons, packed a texel apart: <see cref="Spritesheets"/>.</summary>
+    BookButtons = Spritesheets,
 
-    /// <summary>The main page's title buttons.</summary>
-    TitleButtons,
+    /// <summary>The main page's title buttons, ending at the 2048 edge: <see cref="Pages"/>.</summary>
+    TitleButtons = Pages,
 
-    /// <summary>The slot pages' art.</summary>
-    Menu,
+    /// <summary>The slot pages' art, beside the title buttons: <see cref="Pages"/>.</summary>
+    Menu = Pages,
 
-    /// <summary>The menus' symbols: back plates and the message box's parchment.</summary>
-    Symbols,
+    /// <summary>The menus' symbols: back plates and the message box's parchment: <see cref="Pages"/>.</summary>
+    Symbols = Pages,
 
-    /// <summary>The end page's backdrop.</summary>
-    EndBack,
+    /// <summary>The end page's backdrop, the level's last picture cut to 5:4: <see cref="Shot"/>.</summary>
+    EndBack = Shot,
 
-    /// <summary>The map cutscenes' terrain mask.</summary>
-    Terrain,
+    /// <summary>The map cutscenes' terrain mask over the campaign map: <see cref="CampaignMask"/>.</summary>
+    Terrain = CampaignMask,
 
     /// <summary>The intro page's mask: <see cref="IntroMask"/>.</summary>
     IntroBorder = IntroMask,
