@@ -1,11 +1,16 @@
+using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using TelreLin.Content;
 using TelreLin.Content.Levels;
+using TelreLin.Content.Localization;
 using TelreLin.Content.Magicka;
+using TelreLin.Content.PolygonHead;
 using TelreLin.Content.Xnb;
 using TelreLin.Engine;
+using TelreLin.Engine.Rendering;
 using TelreLin.Engine.Scripting;
+using TelreLin.Engine.Text;
 using TelreLin.Engine.Threading;
 using TelreLin.Game.Play;
 using TelreLin.Gameplay;
@@ -44,21 +49,25 @@ public sealed class PlayLevelTests : IDisposable
 
     readonly string folder = Directory.CreateTempSubdirectory("telrelin-play-").FullName;
     readonly Host host = new();
-    readonly LevelPlay play;
-    readonly PlaySimulation simulation;
+    LevelPlay play;
+    PlaySimulation simulation;
 
-    public PlayLevelTests()
+    public PlayLevelTests() => Open("");
+
+    /// <summary>Writes the level with <paramref name="script"/> in its scene and opens it to play, with
+    /// <paramref name="dialogs"/> if given.</summary>
+    void Open(string script, LevelDialogs? dialogs = null)
     {
         // The level and its scene as the game's files hold them: the level starts its players at the "start" area.
         Write("Levels/trial.lvl", "<Level><Name>trial</Name><Description>d</Description><Loading>l</Loading>" +
             "<Start scene=\"hall\" area=\"start\"/><Scenes><Scene>Scenes/hall.xml</Scene></Scenes></Level>");
-        Write("Levels/Scenes/hall.xml", "<Scene><Model>../../Models/hall</Model></Scene>");
+        Write("Levels/Scenes/hall.xml", $"<Scene><Model>../../Models/hall</Model>{script}</Scene>");
 
         ContentFileSystem files = new(folder);
         string path = PlayGame.FindLevel(files, "trial")!;
         LevelDefinition level = LevelReader.Read(new MemoryStream(files.ReadAllBytes(path)), path);
         play = new LevelPlay(level, new HallContent(new ContentLevel(files, new ContentLoader(files, XnbReaderRegistry.Magicka))),
-            new LevelServices(), (Wizard, Clips));
+            new LevelServices(), (Wizard, Clips), dialogs: dialogs);
         simulation = new PlaySimulation(host, play);
     }
 
@@ -167,5 +176,40 @@ public sealed class PlayLevelTests : IDisposable
 
         Assert.True(goblin.HitPoints < goblin.MaxHitPoints, "the goblin was not hurt");
         Assert.Equal(avatar.MaxHitPoints, avatar.HitPoints);
+    }
+
+    [Fact]
+    public void TitleCardFadesByItsTimesInTheHudAndAFlashWhitensTheScreen()
+    {
+        play.Dispose();
+        Open("""
+            <Trigger id="banner"><Then>
+              <displayTitleInLevel title="#hall" subTitle="#hall_sub" fadeIn="1" displayTime="1" fadeOut="1" alignment="left"/>
+              <flash time="0.5"/>
+            </Then></Trigger>
+            """, new LevelDialogs(DialogCollection.Of([]),
+                StringTable.Create([new LocEntry("#hall", "The Hall"), new LocEntry("#hall_sub", "of blank walls")]),
+                new BitmapFont(new BitmapFontContent(10, 8, new Rune('a'), default,
+                    [new GlyphContent(new Rune('a'), 0, 0, 4, 8, 5, 0, false)], []), 0)));
+        PlayFrame frame = new();
+        TitlePicture? Shown(int ticks)
+        {
+            Hold(ticks, new Point(640, 360));
+            simulation.WriteFrame(frame, default);
+            return frame.Gui.Title;
+        }
+
+        // A quarter second in: the card a quarter shown, from the level's strings, and the flash half faded.
+        TitlePicture card = Assert.NotNull(Shown(16));
+        Assert.Equal(("The Hall", "of blank walls", 'l', false), (card.Title, card.SubTitle, card.Alignment, card.Boss));
+        Assert.InRange(card.Alpha, 0.2f, 0.3f);
+        Assert.Equal(new Numerics.Vector4(1, 1, 1, 1), frame.Cover?.Color);
+        Assert.InRange(frame.Cover?.Amount ?? 0, 0.4f, 0.6f);
+
+        // Standing whole at 1.5 s with the flash gone; a quarter shown again at 2.75 s; gone after 3 s.
+        Assert.Equal(1f, Shown(75)?.Alpha);
+        Assert.Equal(0f, frame.Cover?.Amount ?? 0);
+        Assert.InRange(Shown(75)?.Alpha ?? 0, 0.2f, 0.3f);
+        Assert.Null(Shown(30));
     }
 }

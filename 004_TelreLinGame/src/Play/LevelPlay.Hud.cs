@@ -10,12 +10,13 @@ using TelreLin.Gameplay.Spells;
 using TelreLin.Engine.Hud;
 using TelreLin.Engine.Input;
 using TelreLin.Engine.Rendering;
+using TelreLin.Engine.Screen;
 using TelreLin.Engine.Scripting;
 using Microsoft.Xna.Framework;
 
 namespace TelreLin.Game.Play
 {
-    /// <summary>The HUD: the players' queue icons, the key hints, the bars, the numbers and the spell wheel.</summary>
+    /// <summary>The HUD: the players' queue icons, the key hints, the bars, the numbers, the spell wheel and the title cards.</summary>
     public sealed partial class LevelPlay
     {
         /// <summary>
@@ -27,6 +28,8 @@ namespace TelreLin.Game.Play
         readonly FloatingNumbers numbers = new();
         readonly SpellWheel wheel = new();
         bool padUsed;
+        /// <summary>The title card shown and the seconds since it came; null while none is.</summary>
+        (TitleRequest Card, float Time)? title;
 
         public bool ShowsDamageNumbers { get; set; } = true;
         public bool ShowsSpellWheel { get; set; } = true;
@@ -57,6 +60,9 @@ namespace TelreLin.Game.Play
         void StepHud(float dt, bool pad)
         {
             padUsed = pad;
+            // The card is dropped once it has faded out.
+            if (title is (var card, var time))
+                title = time + dt < card.FadeIn + card.DisplayTime + card.FadeOut ? (card, time + dt) : null;
             keys.Update(dt, Level.Game.Tutorial.DisabledElements);
             bossBar.Update(dt, Level.Game.BossFight.IsRunning, Level.Game.BossFight.NormalizedHealth);
             if (ShowsDamageNumbers)
@@ -106,6 +112,13 @@ namespace TelreLin.Game.Play
             bool showsHud = Level.Level.Stage.IsUiEnabled;
             HealthBars.Collect(World.Entities.Entities, HealthBarOption, showsHud, into.Bars);
             into.TopBar = TopBar();
+            // A title card shows whether or not the UI does, as the top bar does.
+            if (title is (var card, var time))
+            {
+                string Shown(string text) => text is null || card.Raw ? text : Strings?.Get(text) ?? text;
+                into.Title = new TitlePicture(Shown(card.Title), Shown(card.SubTitle), TitleAlpha(card, time),
+                    card.Alignment, card.Boss);
+            }
             if (ShowsDamageNumbers) numbers.Write(into.Numbers);
             if (ShowsSpellWheel && padUsed && wheel.IsShown && Player.Avatar is { IsDead: false } wizard)
             {
@@ -128,6 +141,33 @@ namespace TelreLin.Game.Play
                     : Strings?.Get(MagickHint.NameKey(refs.Hint.Shown));
                 into.Queues.Add(new QueuePicture(new Vector3(anchor.X, anchor.Y, anchor.Z), icons,
                     refs.Hint.Recipe, refs.Icons.Staying, name, refs.Hint.Alpha));
+            }
+        }
+
+        /// <summary>
+        /// How much of a title card shows <paramref name="time"/> seconds after it came: rising over its fade
+        /// in, whole while it stands, falling over its fade out.
+        /// </summary>
+        static float TitleAlpha(TitleRequest card, float time) => time < card.FadeIn ? time / card.FadeIn
+            : Math.Clamp((card.FadeIn + card.DisplayTime + card.FadeOut - time) / card.FadeOut, 0, 1);
+
+        /// <summary>Takes a title card to show, or a flash.</summary>
+        /// <returns>Whether the request was one of these.</returns>
+        bool TakeScreen(ScriptRequest request)
+        {
+            switch (request)
+            {
+                case TitleRequest card:
+                    // A new card takes the place of the one showing.
+                    title = (card, 0);
+                    return true;
+                case FlashRequest flash:
+                    // A flash is the scripts' fade in from white: the screen is covered at once and
+                    // clears over the flash's time. It takes the place of any transition running.
+                    Transitions.End(TransitionKind.Alpha, System.Numerics.Vector3.One, flash.Duration);
+                    return true;
+                default:
+                    return false;
             }
         }
 

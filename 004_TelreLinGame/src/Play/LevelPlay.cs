@@ -141,8 +141,8 @@ namespace TelreLin.Game.Play
         public SpellVisuals Spells { get; }
         public GameSession Session { get; }
         /// <summary>
-        /// Requests that neither the dialogs nor the sound took, left for the caller. Nothing here
-        /// clears them.
+        /// Requests that the dialogs, the sound and the title cards and flashes did not take, left for the
+        /// caller. Nothing here clears them.
         /// </summary>
         public List<ScriptRequest> Requests { get; } = new();
 
@@ -271,9 +271,9 @@ namespace TelreLin.Game.Play
                 // A scene change rebuilds the scripts and the world, so the requests asked
                 // earlier in the frame refer to structures that no longer exist.
                 sceneReplaced |= request is SceneChangedRequest;
-                // The dialogs get the first chance at each request and the sound the second. The
-                // rest go to Requests.
-                if (!Take(request) && !TakeSound(request)) Requests.Add(request);
+                // The dialogs get the first chance at each request, the sound the second and the
+                // title cards and flashes the third. The rest go to Requests.
+                if (!Take(request) && !TakeSound(request) && !TakeScreen(request)) Requests.Add(request);
             }
             if (sceneReplaced)
             {

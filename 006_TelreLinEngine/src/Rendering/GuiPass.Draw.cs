@@ -49,6 +49,7 @@ public sealed partial class GuiPass
 		DrawWheel(device, gui.Wheel, viewProjection, width, height);
 		DrawTopBar(device, gui.TopBar, width, height);
 		DrawKeys(device, gui.Keys, width, height);
+		DrawTitle(device, gui.Title, width, height);
 
 		// Boxes scaled to almost nothing are skipped. Scale enlarges both the frame and its text.
 		foreach (var speech in gui.Boxes.Where(b => b.Scale > 0.0001f))
@@ -387,6 +388,39 @@ public sealed partial class GuiPass
 			var at = new Vector2(key.X + 2, height - (key.Row == 0 ? KeyTopRow : KeyBottomRow) - 12);
 			Text.Draw(device, font, key.Label, new Vector4(1, 1, 1, 1), at, 1, int.MaxValue, width, height,
 				TextAlignment.Center, new Vector4(key.Intensity, key.Intensity, key.Intensity, 1));
+		}
+	}
+
+	/// <summary>
+	///   The title card a fifth of the way down: the title in the largest font over the subtitle, both
+	///   against the side the card names; a boss's in the boss bar's red.
+	/// </summary>
+	private void DrawTitle(GraphicsDevice device, TitlePicture? title, int width, int height)
+	{
+		if (title is not { Alpha: > 0 } card)
+		{
+			return;
+		}
+
+		// The sides keep 5% in from the edges, as the hints do.
+		var (alignment, x) = char.ToLowerInvariant(card.Alignment) switch
+		{
+			'l' => (TextAlignment.Left, 0.05f * width),
+			'r' => (TextAlignment.Right, 0.95f * width),
+			_ => (TextAlignment.Center, 0.5f * width)
+		};
+		var ink = card.Boss ? new Vector4(1, 0, 0, card.Alpha) : new Vector4(1, 1, 1, card.Alpha);
+		var at = new Vector2(x, MathF.Floor(0.2f * height));
+		foreach (var (text, font) in new[] { (card.Title, Fonts["Maiandra18"]), (card.SubTitle, Fonts["Maiandra16"]) })
+		{
+			if (text is null)
+			{
+				continue;
+			}
+
+			Text.Draw(device, font, text, Vector4.One, at, 1, int.MaxValue, width, height, alignment, ink);
+			// The subtitle starts under every line of the title.
+			at.Y += font.Metrics.Measure(text).Height;
 		}
 	}
 

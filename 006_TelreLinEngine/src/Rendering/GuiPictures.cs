@@ -24,6 +24,7 @@ public sealed class GuiPictures
     public (float bottom, float top, string title)? Letterbox { get; set; }
     public PromptPicture? Prompt { get; set; }
     public TutorialPicture? Tutorial { get; set; }
+    public TitlePicture? Title { get; set; }
 
     /// <summary>
     /// Scale is not reset here, so it carries over from frame to frame; every list is emptied and
@@ -41,6 +42,7 @@ public sealed class GuiPictures
         Letterbox = null;
         Prompt = null;
         Tutorial = null;
+        Title = null;
     }
 }
 
@@ -68,6 +70,12 @@ public readonly record struct TutorialPicture(
 
 
 public readonly record struct SpeechBoxPicture(string Text, int Visible, string Name, float Scale, Vector3? At, Vector2? OnScreen, Point MinSize, bool ForceOnScreen, bool Cutscene);
+
+/// <summary>
+/// A title card as it shows this frame: its texts as read out, how much of it shows, where it stands across
+/// the screen ('l', 'c' or 'r') and whether it is a boss's.
+/// </summary>
+public readonly record struct TitlePicture(string? Title, string? SubTitle, float Alpha, char Alignment, bool Boss);
 
 public readonly record struct PromptPicture(
     string Text,
