@@ -58,7 +58,7 @@ public sealed class GameWorld : IDisposable
         if (!IsPhysicsFrozen)
         {
             // Each character's body takes its conditions and is driven for the step, and after it
-            // the character answers for what its contacts did.
+            // the character answers for what its contacts did and wades in the liquid they found.
             var characters = Entities.Entities.OfType<Character>().Where(c => !c.Body.Body.IsRemoved).ToList();
             foreach (Character character in characters)
             {
@@ -69,6 +69,7 @@ public sealed class GameWorld : IDisposable
             foreach (Character character in characters)
             {
                 character.ApplyPhysics(character.Body.AfterStep());
+                character.Wade(step);
             }
         }
         foreach (Liquid liquid in Liquids)
