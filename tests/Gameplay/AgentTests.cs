@@ -1,6 +1,7 @@
 using System.Numerics;
 using TelreLin.Gameplay.AI;
 using TelreLin.Gameplay.AI.Fuzzy;
+using TelreLin.Gameplay.Animation;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Entities;
@@ -128,6 +129,29 @@ public class AgentTests : IDisposable
         Assert.True(grip.Execute(agent));
         Assert.Same(wizard, goblin.GrippedCharacter);
         Assert.Equal(GripType.Hold, goblin.GripType);
+    }
+
+    [Fact]
+    public void AnAlarmedAgentPutsItsIdleCharacterIntoTheAlarmState()
+    {
+        using var level = new SpellLevel();
+        level.Floor();
+        var animations = new CharacterAnimations([new AnimationSet([
+            new("idle", new AnimationClip("idle", 0.2f), 1f, 0.05f, true, []),
+            new("spec_alert1", new AnimationClip("spec_alert1", 0.2f), 1f, 0.05f, false, [])])]);
+        var sentry = new Character(Goblin with { Ai = AiProfile.None with { AlertRadius = 30 } }, level.World.Physics,
+            new Vector3(0, 1, 0), 1, new Random(1), animations);
+        level.Manager.Add(sentry);
+        level.Run(10);
+        Assert.Same(CharacterStates.Idle, sentry.State);
+
+        // A sentry that attacks whoever comes near is alarmed by the wizard.
+        sentry.Mind!.SetOrder(Order.Idle, ReactTo.Proximity, Order.Attack);
+        level.Spawn(SpellLevel.Wizard, new Vector3(0, 1.25f, -5));
+        level.Run(1);
+
+        Assert.Same(CharacterStates.Alarm, sentry.State);
+        Assert.True(sentry.IsPlaying("spec_alert1"));
     }
 
     [Fact]

@@ -12,7 +12,7 @@ public class LiquidTests
     public void ACharacterInWaterOverItsHeadDrowns()
     {
         using var level = new SpellLevel();
-        level.World.Physics.AddStaticMesh(0, [new(-50, 0, -50), new(50, 0, -50), new(50, 0, 50), new(-50, 0, 50)], [new(0, 2, 1), new(0, 3, 2)]);
+        level.Floor();
         // A sheet of water 2 deep, over the wizard's 1.25 (radius 0.5 and half its length 1.5).
         var water = new Liquid(LiquidKind.Water, [new(-50, 2, -50), new(50, 2, -50), new(50, 2, 50), new(-50, 2, 50)], [0, 2, 1, 0, 3, 2], true, false, false);
         LevelCollision.AddLiquid(level.World.Physics, water);

@@ -7,8 +7,8 @@ using TelreLin.Gameplay.Entities;
 namespace TelreLin.Tests.Gameplay;
 
 /// <summary>
-/// A bare level for the spell tests: a world with no ground and nobody playing, and characters
-/// made from a plain template, without animations.
+/// A bare level for the spell tests: a world with no ground unless a test lays one and nobody
+/// playing, and characters made from a plain template, without animations.
 /// </summary>
 internal sealed class SpellLevel : IDisposable
 {
@@ -28,6 +28,10 @@ internal sealed class SpellLevel : IDisposable
         Manager.Add(character);
         return character;
     }
+
+    /// <summary>Lays a floor at height 0 under the level, for those tests that stand on it.</summary>
+    public void Floor() =>
+        World.Physics.AddStaticMesh(0, [new(-50, 0, -50), new(50, 0, -50), new(50, 0, 50), new(-50, 0, 50)], [new(0, 2, 1), new(0, 3, 2)]);
 
     /// <summary>Runs the level for <paramref name="frames"/> frames of 1/60 s.</summary>
     public void Run(int frames)

@@ -498,12 +498,17 @@ public sealed class Agent
         this.Fire(this.ReactionTrigger);
     }
 
-    /// <summary>Raises the alert mode when the reaction would change the current order.</summary>
+    /// <summary>Raises the alert mode when the reaction would change the current order, and
+    /// hands it on to the character, which plays its alarm.</summary>
     internal void Alarm()
     {
         // Danger is raised only if reacting would actually change the order.
         if (this.ReactionOrder != Order.None && this.ReactionOrder != this.Order)
+        {
             this.AlertMode = AlertMode.Danger;
+            // The character's AlertMode numbers its members one lower, so it is taken by name.
+            (this.Owner.Alert, this.Owner.IsAlerted) = (Enum.Parse<Characters.AlertMode>(this.AlertMode.ToString()), true);
+        }
     }
 
     /// <summary>
