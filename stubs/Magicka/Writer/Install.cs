@@ -1,4 +1,6 @@
 using System.Text;
+using TelreLin.Content.Xna;
+using TelreLin.Tests.Content;
 
 namespace TelreLin.StandIn;
 
@@ -18,6 +20,18 @@ internal sealed class Install(string root)
         string full = Path.Combine(Root, path);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         File.WriteAllBytes(full, bytes);
+    }
+
+    /// <summary>A blank texture XNB: white pixels, one level, of the size given (1x1 unless a reader
+    /// or a sheet's rectangles need more).</summary>
+    public static byte[] Texture(int width = 1, int height = 1)
+    {
+        var xnb = new XnbWriter();
+        var pixels = new byte[width * height * 4];
+        Array.Fill(pixels, (byte)0xFF);
+        return xnb.Id(xnb.Reader("Microsoft.Xna.Framework.Content.Texture2DReader"))
+            .Int((int)SurfaceFormatXna31.Color).Int(width).Int(height).Int(1).Int(pixels.Length).Bytes(pixels)
+            .Uncompressed();
     }
 
     public static byte[] Floats(params float[] values) => [.. values.SelectMany(BitConverter.GetBytes)];
