@@ -5,6 +5,7 @@ using TelreLin.Content.Levels;
 using TelreLin.Content.Magicka;
 using TelreLin.Content.Xnb;
 using TelreLin.Engine;
+using TelreLin.Engine.Audio;
 using TelreLin.Engine.Scripting;
 using TelreLin.Engine.Threading;
 using TelreLin.Game.Play;
@@ -30,9 +31,10 @@ public sealed class PlayLevelTests : IDisposable
         Equipment: [new EquipmentTemplate(Character.StaffSlot, "hand", default, new ItemTemplate("staff", WeaponClass.Staff))]);
     static readonly CharacterTemplate Goblin = Wizard with { Id = "goblin", Factions = Factions.Evil, Equipment = null };
 
-    /// <summary>The wizard's clips as his animation file would name them; the force spray's clip casts the spell as it starts.</summary>
+    /// <summary>The wizard's clips as his animation file would name them: his idle hums in Gameplay's characters bank;
+    /// the force spray's clip casts the spell as it starts.</summary>
     static readonly CharacterAnimations Clips = new([new AnimationSet([
-        Clip("idle"), Clip("move_walk"), Clip("cast_force_spray", new CastSpell(0f, 1f, null))])]);
+        Clip("idle", new PlaySound(0f, 1f, "wizard_hum", SoundBank.Characters)), Clip("move_walk"), Clip("cast_force_spray", new CastSpell(0f, 1f, null))])]);
 
     static CharacterAnimation Clip(string name, params AnimationAction[] actions) =>
         new(name, new AnimationClip(name, 0.5f), 1f, 0.05f, true, actions);
@@ -102,6 +104,22 @@ public sealed class PlayLevelTests : IDisposable
         public void RequestExit() => ExitRequested = true;
     }
 
+    /// <summary>Sound banks that hold no cue and keep each one asked for, with the bank it was asked in.</summary>
+    sealed class AskedBanks : IAudioBackend
+    {
+        public List<(SoundBanks Bank, string Cue)> Asked { get; } = [];
+        public bool IsLoaded(SoundBanks bank) => false;
+        public ISoundCue? GetCue(SoundBanks bank, string name)
+        {
+            Asked.Add((bank, name));
+            return null;
+        }
+        public void SetGlobal(string name, float value) { }
+        public void SetVolume(string category, float volume) { }
+        public void Update() { }
+        public void Dispose() { }
+    }
+
     /// <summary>Ticks the level <paramref name="ticks"/> times with the keys and mouse buttons given held, the mouse at
     /// <paramref name="mouse"/>.</summary>
     void Hold(int ticks, Point mouse, bool move = false, bool cast = false, params Keys[] keys)
@@ -167,5 +185,15 @@ public sealed class PlayLevelTests : IDisposable
 
         Assert.True(goblin.HitPoints < goblin.MaxHitPoints, "the goblin was not hurt");
         Assert.Equal(avatar.MaxHitPoints, avatar.HitPoints);
+    }
+
+    [Fact]
+    public void AClipsSoundInGameplaysCharactersBankIsLookedUpInTheCharactersBank()
+    {
+        var banks = new AskedBanks();
+        play.Hear(new SoundSystem(banks, SoundNames.From(Array.Empty<string>())));
+        Hold(2, new Point(640, 360));
+
+        Assert.Contains((SoundBanks.Characters, "wizard_hum"), banks.Asked);
     }
 }
