@@ -8,6 +8,7 @@ using TelreLin.Content.Magicka;
 using TelreLin.Content.PolygonHead;
 using TelreLin.Content.Xnb;
 using TelreLin.Engine;
+using TelreLin.Engine.Audio;
 using TelreLin.Engine.Rendering;
 using TelreLin.Engine.Scripting;
 using TelreLin.Engine.Text;
@@ -35,9 +36,10 @@ public sealed class PlayLevelTests : IDisposable
         Equipment: [new EquipmentTemplate(Character.StaffSlot, "hand", default, new ItemTemplate("staff", WeaponClass.Staff))]);
     static readonly CharacterTemplate Goblin = Wizard with { Id = "goblin", Factions = Factions.Evil, Equipment = null };
 
-    /// <summary>The wizard's clips as his animation file would name them; the force spray's clip casts the spell as it starts.</summary>
+    /// <summary>The wizard's clips as his animation file would name them: his idle hums in Gameplay's characters bank;
+    /// the force spray's clip casts the spell as it starts.</summary>
     static readonly CharacterAnimations Clips = new([new AnimationSet([
-        Clip("idle"), Clip("move_walk"), Clip("cast_force_spray", new CastSpell(0f, 1f, null))])]);
+        Clip("idle", new PlaySound(0f, 1f, "wizard_hum", SoundBank.Characters)), Clip("move_walk"), Clip("cast_force_spray", new CastSpell(0f, 1f, null))])]);
 
     static CharacterAnimation Clip(string name, params AnimationAction[] actions) =>
         new(name, new AnimationClip(name, 0.5f), 1f, 0.05f, true, actions);
@@ -109,6 +111,22 @@ public sealed class PlayLevelTests : IDisposable
         public bool ExitRequested { get; private set; }
 
         public void RequestExit() => ExitRequested = true;
+    }
+
+    /// <summary>Sound banks that hold no cue and keep each one asked for, with the bank it was asked in.</summary>
+    sealed class AskedBanks : IAudioBackend
+    {
+        public List<(SoundBanks Bank, string Cue)> Asked { get; } = [];
+        public bool IsLoaded(SoundBanks bank) => false;
+        public ISoundCue? GetCue(SoundBanks bank, string name)
+        {
+            Asked.Add((bank, name));
+            return null;
+        }
+        public void SetGlobal(string name, float value) { }
+        public void SetVolume(string category, float volume) { }
+        public void Update() { }
+        public void Dispose() { }
     }
 
     /// <summary>Ticks the level <paramref name="ticks"/> times with the keys and mouse buttons given held, the mouse at
@@ -211,5 +229,15 @@ public sealed class PlayLevelTests : IDisposable
         Assert.Equal(0f, frame.Cover?.Amount ?? 0);
         Assert.InRange(Shown(75)?.Alpha ?? 0, 0.2f, 0.3f);
         Assert.Null(Shown(30));
+    }
+
+    [Fact]
+    public void AClipsSoundInGameplaysCharactersBankIsLookedUpInTheCharactersBank()
+    {
+        var banks = new AskedBanks();
+        play.Hear(new SoundSystem(banks, SoundNames.From(Array.Empty<string>())));
+        Hold(2, new Point(640, 360));
+
+        Assert.Contains((SoundBanks.Characters, "wizard_hum"), banks.Asked);
     }
 }
