@@ -123,6 +123,9 @@ internal static class Effects
     /// <summary>The particles' four sprite sheets, which the particle effect binds as volumes.</summary>
     private static readonly string[] Sheets = ["ParticlesA", "ParticlesB", "ParticlesC", "ParticlesD"];
 
+    /// <summary>The spells' pictures: the beam and arcane disc sheets and the shields' noise.</summary>
+    private static readonly string[] SpellPictures = ["Beams", "ArcaneDisc", "shield"];
+
     public static void Write(Install install)
     {
         foreach (var (name, parameters, techniques) in Shaders)
@@ -132,6 +135,10 @@ internal static class Effects
         foreach (string sheet in Sheets)
         {
             install.Write($"EffectTextures/{sheet}.xnb", Volume1x1());
+        }
+        foreach (string picture in SpellPictures)
+        {
+            install.Write($"EffectTextures/{picture}.xnb", Install.Texture());
         }
         install.WriteBeside("XNAnimation.dll",
             EffectsAssembly.Write(EffectsFx.Effect(AnimatedModel.Parameters, AnimatedModel.Techniques)));
