@@ -37,7 +37,8 @@ internal static class CharacterModels
         var readers = new ModelReaders(xnb);
         // The mesh part's effect is the last shared resource (1-based).
         xnb.Id(skinned).Id(model);
-        Model(xnb, readers, [new Bone("root", -1, 0, 0, 0)], skinned: true, bones.Length + clips.Length + 1);
+        Model(xnb, readers, [new Bone("root", -1, 0, 0, 0)], skinned: true, bones.Length + clips.Length + 1,
+            [[-0.25f, 0, 0], [0.25f, 0, 0], [0, 1.5f, 0]]);
         xnb.UInt((uint)bones.Length);
         for (int i = 0; i < bones.Length; i++)
             xnb.Id(1 + i);
@@ -78,9 +79,10 @@ internal static class CharacterModels
     }
 
     /// <summary>
-    /// An item's model: a root and the bone "attach0" at <paramref name="tip"/> along the item, where the item is
-    /// held from and strikes with, and one triangle reaching to it, drawn with XNA's basic effect and the
-    /// picture <paramref name="picture"/> beside it.
+    /// An item's model: a root and the bone "attach0" at <paramref name="tip"/> along the item, where it strikes
+    /// and casts from, and one narrow triangle reaching to it, drawn with XNA's basic effect and the picture
+    /// <paramref name="picture"/> beside it. An item points along its +Z: the hand that holds it turns it half
+    /// round, to the holder's forward (-Z).
     /// </summary>
     public static byte[] Item(float tip, string picture)
     {
@@ -89,7 +91,8 @@ internal static class CharacterModels
         var readers = new ModelReaders(xnb);
         int basic = xnb.Reader(Framework + "BasicEffectReader");
         xnb.Id(model);
-        Model(xnb, readers, [new Bone("root", -1, 0, 0, 0), new Bone("attach0", 0, 0, 0, -tip)], skinned: false, 1);
+        Model(xnb, readers, [new Bone("root", -1, 0, 0, 0), new Bone("attach0", 0, 0, 0, tip)], skinned: false, 1,
+            [[-0.05f, 0, 0], [0.05f, 0, 0], [0, 0, tip]]);
         // Texture, emissive, diffuse, specular colours, specular power, alpha, no vertex colours.
         return xnb.Id(basic).String(picture).Bytes(Install.Floats(0, 0, 0, 1, 1, 1, 0, 0, 0, 16, 1)).Bytes([0])
             .Uncompressed();
@@ -105,11 +108,11 @@ internal static class CharacterModels
     }
 
     /// <summary>
-    /// An XNA model (the ModelReader's layout) of these bones and one mesh under the first: a triangle a unit
-    /// high, its one part drawn with the shared resource <paramref name="effect"/>. A skinned triangle also
-    /// carries the blend indices and weights that bind it to the skeleton's root.
+    /// An XNA model (the ModelReader's layout) of these bones and one mesh under the first: the triangle of
+    /// these <paramref name="corners"/>, its one part drawn with the shared resource <paramref name="effect"/>.
+    /// A skinned triangle also carries the blend indices and weights that bind it to the skeleton's root.
     /// </summary>
-    private static void Model(XnbWriter xnb, ModelReaders readers, Bone[] bones, bool skinned, int effect)
+    private static void Model(XnbWriter xnb, ModelReaders readers, Bone[] bones, bool skinned, int effect, float[][] corners)
     {
         xnb.UInt((uint)bones.Length);
         foreach (Bone bone in bones)
@@ -149,9 +152,6 @@ internal static class CharacterModels
             };
         }
 
-        // The triangle stands up from the ground along the model's forward (-Z).
-        float reach = bones.Length > 1 ? -bones[^1].Z : 0.5f;
-        float[][] corners = [[-0.25f, 0, 0], [0.25f, 0, 0], [0, 1, -reach]];
         var vertices = new List<byte>();
         foreach (float[] corner in corners)
         {
@@ -159,7 +159,9 @@ internal static class CharacterModels
             if (skinned)
                 vertices.AddRange([0, 0, 0, 0, .. Install.Floats(1, 0, 0, 0)]);
         }
-        xnb.UInt(1).Id(readers.String).String("body").Bytes([1]).Bytes(Install.Floats(0, 0.5f, 0, 1 + reach))
+        // One mesh "body" under the root, in a sphere around its triangle.
+        xnb.UInt(1).Id(readers.String).String("body").Bytes([1])
+            .Bytes(Install.Floats(corners[2][0] / 2, corners[2][1] / 2, corners[2][2] / 2, corners[2].Max() + 0.25f))
             .Id(readers.Vertices).Int(vertices.Count).Bytes([.. vertices])
             .Id(readers.Indices).Bytes([1]).Int(6).Bytes(Install.Shorts(0, 1, 2))
             .Id(0) // no tag
