@@ -74,6 +74,7 @@ public class SpellCastTests
         var owner = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
         var sphere = new SpellShield(level.World.Physics, owner, ShieldShape.Sphere, new Vector3(0f, 0f, -5f),
             -Vector3.UnitZ, 2f, 100f);
+        level.World.Entities.Add(sphere);
         var wall = new SpellShield(level.World.Physics, owner, ShieldShape.Wall, new Vector3(10f, 0f, 0f),
             -Vector3.UnitZ, ShieldRules.ShieldRadius, 100f);
 
@@ -86,6 +87,10 @@ public class SpellCastTests
         sphere.Damage(new TelreLin.Gameplay.Combat.DamageEntry(TelreLin.Gameplay.Combat.AttackProperties.Damage,
             Elements.Arcane, 1000f, 1f), owner, Vector3.Zero);
         Assert.False(sphere.Blocks(Vector3.Zero, new Vector3(0f, 0f, -10f), 0f, out _));
+
+        // The spent shield leaves the world, its mesh with it, while the level's floor stays.
+        level.Run(120);
+        Assert.DoesNotContain(sphere, level.World.Entities.Entities);
     }
 
     [Fact]

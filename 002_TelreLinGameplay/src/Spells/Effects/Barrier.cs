@@ -267,7 +267,7 @@ public sealed class Barrier : Entity
         // world is disposed or stepping, and none is then removed.
         if (!IsSolid || world.IsDisposed || world.IsStepping) return;
         (List<Vector3> positions, List<MeshTriangle> triangles) = Shapes.Ball(Position, BarrierRadius);
-        mesh = world.AddStaticMesh(0, positions, triangles);
+        mesh = world.AddStaticMesh(0, positions, triangles, isLevel: false);
         mesh.Owner = this;
     }
 

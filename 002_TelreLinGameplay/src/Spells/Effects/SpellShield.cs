@@ -357,7 +357,7 @@ public sealed partial class SpellShield : Entity, IShield
         }
 
         (var vertices, var triangles) = Shape == ShieldShape.Wall ? WallMesh() : ShellMesh();
-        mesh = world.AddStaticMesh(0, vertices, triangles);
+        mesh = world.AddStaticMesh(0, vertices, triangles, isLevel: false);
         mesh.Owner = this;
         mesh.Passable = IsPassable;
     }
