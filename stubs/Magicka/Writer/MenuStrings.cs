@@ -9,7 +9,8 @@ namespace TelreLin.StandIn;
 /// <summary>
 /// The English words the menus, the loading screen and the HUD show, in a string table of the
 /// stand-in's own (<c>Languages/eng/menu.loctable.xml</c>; every table of a language folder is
-/// merged). The words are plain stand-ins, written for this install.
+/// merged). The words are plain stand-ins, written for this install. The chapters' names and titles
+/// are the levels' own strings, written with the levels.
 /// </summary>
 internal static partial class MenuStrings
 {
@@ -49,13 +50,6 @@ internal static partial class MenuStrings
         "The road began at the gate.", "Go, and find out what comes next.",
     ];
 
-    /// <summary>The chapters' titles, one a chapter of the campaign.</summary>
-    private static readonly string[] Titles =
-    [
-        "The Castle", "The Valley", "The High Hills", "The Town", "The Field", "The Edge",
-        "The Castle Again", "The Deep Mines", "The Marsh", "The Cold Lands", "The Old Stones", "The Last Edge",
-    ];
-
     /// <summary>The prompts over what can be interacted with, by <c>InteractType</c> from 1.</summary>
     private static readonly string[] Interactions =
         ["Pick up", "Use", "Next", "Push", "Pull", "Boost", "Look", "Talk", "Interact", "Activate", "Attack", "Break free"];
@@ -65,10 +59,6 @@ internal static partial class MenuStrings
     {
         List<(string Key, string Text)> rows = [.. Words];
         rows.AddRange(Intro.Select((line, i) => ($"#cutscene_intro{i}", line)));
-        rows.AddRange(Titles.SelectMany((title, i) => new[]
-        {
-            ($"#chapter_{i + 1:D2}", $"Chapter {i + 1}"), ($"#chaptertitle_{i + 1:D2}", title),
-        }));
         // The loading screen picks one of 22 tips at random.
         rows.AddRange(Enumerable.Range(1, 22).Select(tip => ($"#tip{tip:D2}", $"Stand-in tip number {tip}.")));
         rows.AddRange(Interactions.Select((word, i) => ($"#interact_{i + 1:D2}", word)));
