@@ -6,15 +6,16 @@ namespace TelreLin.StandIn;
 /// <summary>
 /// The models the characters and their items are drawn and animated with: a skinned model (XNAnimation's
 /// SkinnedModelReader) that is at once a character's model and its skeleton, with its clips, and a plain XNA
-/// model for an item. Each has one small triangle and a blank 1x1 picture, enough for the renderer to upload.
+/// model for an item; the spells' models are the same kinds, and the Tome's skinned models share the skeleton. Each has one small triangle and a blank 1x1 picture, enough for the renderer to upload.
 /// </summary>
 internal static class CharacterModels
 {
     private const string Framework = "Microsoft.Xna.Framework.Content.";
     private const string XnAnimation = "XNAnimation.Pipeline.";
 
-    /// <summary>One bone: its name, its parent (-1 for the root) and where it rests beside that parent.</summary>
-    public sealed record Bone(string Name, int Parent, float X, float Y, float Z);
+    /// <summary>One bone: its name, its parent (-1 for the root), where it rests beside that parent and how it is
+    /// turned there (a quaternion, X, Y, Z, W; unturned when none is given).</summary>
+    public sealed record Bone(string Name, int Parent, float X, float Y, float Z, float[]? Turn = null);
 
     /// <summary>A clip of the skeleton: each channel moves one bone through the places given, spread evenly over
     /// the clip's length (a bone with no channel keeps its rest place).</summary>
@@ -23,14 +24,17 @@ internal static class CharacterModels
     /// <summary>
     /// A skinned model: its mesh (one triangle bound to the root bone, drawn with XNAnimation's basic effect and
     /// the picture <paramref name="picture"/> beside it), then its bones and clips, which the skeleton is read
-    /// from (bones first, in order, then the clips, then the effect, as shared resources).
+    /// from (bones first, in order, then the clips, then the effect, as shared resources). With no picture it
+    /// has no mesh: a skeleton and clips only, for a file whose clips another model plays.
     /// </summary>
-    public static byte[] Skinned(Bone[] bones, Clip[] clips, string picture)
+    public static byte[] Skinned(Bone[] bones, Clip[] clips, string? picture)
     {
-        var xnb = new XnbWriter { SharedResources = bones.Length + clips.Length + 1 };
+        var xnb = new XnbWriter { SharedResources = bones.Length + clips.Length + (picture is null ? 0 : 1) };
         int skinned = xnb.Reader(XnAnimation + "SkinnedModelReader, XNAnimation");
         int bone = xnb.Reader(XnAnimation + "SkinnedModelBoneReader, XNAnimation");
         int clip = xnb.Reader(XnAnimation + "AnimationClipReader, XNAnimation");
+        if (picture is null)
+            return Skeleton(xnb.Id(skinned).Id(0), bone, clip, bones, clips).Uncompressed();
         int effect = xnb.Reader(XnAnimation + "SkinnedModelBasicEffectReader, XNAnimation");
         int reference = xnb.Reader(Framework + "ExternalReferenceReader");
         int model = xnb.Reader(Framework + "ModelReader");
@@ -39,6 +43,21 @@ internal static class CharacterModels
         xnb.Id(skinned).Id(model);
         Model(xnb, readers, [new Bone("root", -1, 0, 0, 0)], skinned: true, bones.Length + clips.Length + 1,
             [[-0.25f, 0, 0], [0.25f, 0, 0], [0, 1.5f, 0]]);
+        Skeleton(xnb, bone, clip, bones, clips);
+        // The basic effect: technique 0, no glow, white, dull; only the first diffuse map, the picture.
+        xnb.Id(effect).Bytes([0]).Bytes(Install.Floats(0, 1, 1, 1, 0, 16, 1)).Bytes([0, 1, 0, 0, 0, 0, 0])
+            .Id(reference).String(picture).Id(0).Id(0).Id(0).Id(0).Id(0);
+        return xnb.Uncompressed();
+    }
+
+    /// <summary>
+    /// A skinned model's skeleton, written after its model with the readers <paramref name="bone"/> and
+    /// <paramref name="clip"/>: the references to its bones and clips, then the bones and the clips themselves
+    /// as the first shared resources (1-based, bones first). Each bone's inverse bind pose undoes only where it
+    /// rests, its parents' offsets added in; its turn is left out.
+    /// </summary>
+    public static XnbWriter Skeleton(XnbWriter xnb, int bone, int clip, Bone[] bones, Clip[] clips)
+    {
         xnb.UInt((uint)bones.Length);
         for (int i = 0; i < bones.Length; i++)
             xnb.Id(1 + i);
@@ -50,7 +69,7 @@ internal static class CharacterModels
         {
             Bone b = bones[i];
             xnb.Id(bone).Bytes(Install.Shorts((ushort)i)).String(b.Name)
-                .Bytes(Install.Floats(b.X, b.Y, b.Z, 0, 0, 0, 1, 1, 1, 1))
+                .Bytes(Install.Floats([b.X, b.Y, b.Z, .. b.Turn ?? [0, 0, 0, 1], 1, 1, 1]))
                 // The inverse of the bone's bind place, its parents' offsets added in.
                 .Bytes(Install.Floats(Inverse(Absolute(bones, i))))
                 .Id(b.Parent < 0 ? 0 : 1 + b.Parent);
@@ -72,10 +91,7 @@ internal static class CharacterModels
                 }
             }
         }
-        // The basic effect: technique 0, no glow, white, dull; only the first diffuse map, the picture.
-        xnb.Id(effect).Bytes([0]).Bytes(Install.Floats(0, 1, 1, 1, 0, 16, 1)).Bytes([0, 1, 0, 0, 0, 0, 0])
-            .Id(reference).String(picture).Id(0).Id(0).Id(0).Id(0).Id(0);
-        return xnb.Uncompressed();
+        return xnb;
     }
 
     /// <summary>

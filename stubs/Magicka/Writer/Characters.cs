@@ -12,8 +12,8 @@ namespace TelreLin.StandIn;
 /// (<c>data/characters/wizard</c>, the avatar a level opens with) and the goblin the levels' scripts spawn by
 /// that name (<c>data/characters/goblin</c>), each over a skinned model of its own under
 /// <c>Models/Characters</c> that is both its body and its skeleton; the wizard's staff and the goblin's blade
-/// under <c>data/items</c>, with their models under <c>Models/Items</c>. No cue is named, so the sound part
-/// has none of these to match.
+/// under <c>data/items</c>, with their models under <c>Models/Items</c>; and the models the spells draw. No cue
+/// is named, so the sound part has none of these to match.
 /// </summary>
 internal static partial class Characters
 {
@@ -37,6 +37,31 @@ internal static partial class Characters
         install.Write("data/characters/wizard.xnb", Wizard());
         install.Write("data/characters/goblin.xnb", Goblin());
         WriteSpellEffects(install);
+        WriteSpellModels(install);
+    }
+
+    /// <summary>
+    /// The models the spells draw, each over the blank picture <c>Models/Effects/blank</c>: the earth missile
+    /// and the capsule the spell lights are drawn in, plain models; and the barriers and the mine, skinned ones
+    /// posed by their own clips or, for the plain ice and earth barriers, by the clips of their
+    /// <c>_animation</c> files, which hold no mesh. Every clip leaves the one bone at rest.
+    /// </summary>
+    private static void WriteSpellModels(Install install)
+    {
+        install.Write("Models/Effects/blank.xnb", Install.Texture());
+        // An item's model is a plain model of positions, normals and texture coordinates, as these are read.
+        install.Write("Models/Missiles/Earth0.xnb", CharacterModels.Item(0.3f, "../Effects/blank"));
+        install.Write("Models/Effects/Capsule.xnb", CharacterModels.Item(1, "blank"));
+        Bone[] root = [new("root", -1, 0, 0, 0)];
+        Clip[] rise = [new("rise", 1)];
+        install.Write("Models/Effects/mine.xnb", CharacterModels.Skinned(root, [new("Take 001", 1)], "blank"));
+        foreach (string posed in new[] { "icebarrier_tesla", "icebarrier_geyser", "iceBarrier_Earth", "earthBarrier_volcano" })
+            install.Write($"Models/Effects/{posed}.xnb", CharacterModels.Skinned(root, rise, "blank"));
+        foreach (string kind in new[] { "iceBarrier", "earthBarrier" })
+        {
+            install.Write($"Models/Effects/{kind}0_mesh.xnb", CharacterModels.Skinned(root, [], "blank"));
+            install.Write($"Models/Effects/{kind}_animation.xnb", CharacterModels.Skinned(root, rise, null));
+        }
     }
 
     /// <summary>

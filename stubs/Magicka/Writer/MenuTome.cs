@@ -1,5 +1,7 @@
 using TelreLin.Content.Xna;
 using TelreLin.Tests.Content;
+using Bone = TelreLin.StandIn.CharacterModels.Bone;
+using Clip = TelreLin.StandIn.CharacterModels.Clip;
 
 namespace TelreLin.StandIn;
 
@@ -11,9 +13,6 @@ namespace TelreLin.StandIn;
 /// </summary>
 internal static class MenuTome
 {
-    /// <summary>A bone: its name, its parent's index (-1 for none), and its bind pose.</summary>
-    private sealed record Bone(string Name, int Parent, float[] Translation, float[] Orientation);
-
     /// <summary>A square's corners in the book's plane and the part of the page atlas it shows.</summary>
     private sealed record Square(float Left, float Near, float Size, float U, float V);
 
@@ -23,15 +22,15 @@ internal static class MenuTome
         const float Half = 0.70710677f;
         Bone[] rig =
         [
-            new("root", -1, [0, 0, 0], [0, 0, 0, 1]),
-            new("camera", 0, [0, 10, 0], [Half, 0, 0, Half]),
-            new("Light", 0, [0, 6, -3], [0, 0, 0, 1]),
+            new("root", -1, 0, 0, 0),
+            new("camera", 0, 0, 10, 0, [Half, 0, 0, Half]),
+            new("Light", 0, 0, 6, -3),
         ];
         // The room is drawn unposed and holds no mesh; it is the rig itself.
         byte[] room = Skinned(rig, null, ("wakeup", 2), ("idle", 1), ("exitlevel", 1));
         install.Write("UI/ToM/background.xnb", room);
         install.Write("UI/ToM/background_mesh.xnb", room);
-        Bone[] one = [new("root", -1, [0, 0, 0], [0, 0, 0, 1])];
+        Bone[] one = [new("root", -1, 0, 0, 0)];
         // The pages' atlas holds the page in its upper right quarter and the turning sheet in
         // its lower right one.
         install.Write("UI/ToM/tome.xnb", Skinned(one, new(-3, -2, 6, 0, 0), ("open", 0.5f), ("close", 0.5f)));
@@ -55,28 +54,7 @@ internal static class MenuTome
             xnb.Id(0);
         else
             Model(xnb, square, 1 + bones.Length + clips.Length);
-        xnb.UInt((uint)bones.Length);
-        for (int i = 0; i < bones.Length; i++)
-            xnb.Id(1 + i);
-        xnb.UInt((uint)clips.Length);
-        for (int i = 0; i < clips.Length; i++)
-            xnb.Id(1 + bones.Length + i);
-        for (int i = 0; i < bones.Length; i++)
-        {
-            Bone b = bones[i];
-            // The inverse bind pose undoes the bone's translation; no stand-in bone hangs off
-            // another that moves it.
-            float[] inverse = [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, -b.Translation[0], -b.Translation[1], -b.Translation[2], 1];
-            xnb.Id(bone).Bytes(BitConverter.GetBytes((ushort)i)).String(b.Name)
-                .Bytes(Install.Floats([.. b.Translation, .. b.Orientation, 1, 1, 1])).Bytes(Install.Floats(inverse))
-                .Id(b.Parent < 0 ? 0 : 1 + b.Parent);
-            int[] children = [.. Enumerable.Range(0, bones.Length).Where(c => bones[c].Parent == i)];
-            xnb.UInt((uint)children.Length);
-            foreach (int child in children)
-                xnb.Id(1 + child);
-        }
-        foreach ((string name, float duration) in clips)
-            xnb.Id(clip).String(name).Bytes(Install.Floats(duration)).UInt(0);
+        CharacterModels.Skeleton(xnb, bone, clip, bones, [.. clips.Select(c => new Clip(c.Name, c.Duration))]);
         if (square is not null)
         {
             // The skinned material: a plain white surface with no maps of its own (technique,
