@@ -1,3 +1,4 @@
+// The stand-in Magicka install's writer (see Program.cs): the visual effects the wizard's spells start.
 namespace TelreLin.StandIn;
 
 internal static partial class Characters

@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): the skinned and plain models of the
+// characters, their items and the spells, and the skeleton the Tome's models share.
 using TelreLin.Content.Xna;
 using TelreLin.Tests.Content;
 

@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): the wizard's and goblin's templates, their
+// items, and the models the characters and spells are drawn with.
 using TelreLin.Content.Magicka;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Items;

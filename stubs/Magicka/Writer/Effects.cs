@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): the effects under Shaders/, their
+// pictures under EffectTextures/, and XNAnimation.dll.
 using TelreLin.Content.Xna;
 using TelreLin.Tests.Content;
 

@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): XNAnimation.dll, a code-less assembly
+// holding the skinned effect.
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;

@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): compiled D3D9 effects (fx_2_0) that
+// declare their names and hold no shaders.
 using System.Buffers.Binary;
 using System.Text;
 using TelreLin.Tests.Content;

@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): the folder written into, the blank
+// picture and the bytes of numbers.
 using System.Text;
 using TelreLin.Content.Xna;
 using TelreLin.Tests.Content;

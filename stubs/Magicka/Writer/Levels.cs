@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): the two chapters' levels, scenes, scripts,
+// dialogs and map cutscenes.
 using TelreLin.Tests.Content;
 
 namespace TelreLin.StandIn;

@@ -1,3 +1,4 @@
+// The stand-in Magicka install's writer (see Program.cs): the Tome, the menus, the HUD and their fonts.
 using TelreLin.Tests.Content;
 
 namespace TelreLin.StandIn;

@@ -1,3 +1,4 @@
+// The stand-in Magicka install's writer (see Program.cs): the English words of the menus and the HUD.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;

@@ -1,3 +1,5 @@
+// The stand-in Magicka install's writer (see Program.cs): the Tome's models, its rig, book, page stack
+// and turning sheet.
 using TelreLin.Content.Xna;
 using TelreLin.Tests.Content;
 using Bone = TelreLin.StandIn.CharacterModels.Bone;
