@@ -43,8 +43,9 @@ internal static partial class Characters
     }
 
     /// <summary>
-    /// The models the spells draw, each over the blank picture <c>Models/Effects/blank</c>: the earth missile
-    /// and the capsule the spell lights are drawn in, plain models; and the barriers and the mine, skinned ones
+    /// The models the spells draw, each over the blank picture <c>Models/Effects/blank</c>: the earth and ice
+    /// missiles, the capsule the spell lights are drawn in and the runes under a life or arcane barrier, plain
+    /// models; and the barriers and the mine, skinned ones
     /// posed by their own clips or, for the plain ice and earth barriers, by the clips of their
     /// <c>_animation</c> files, which hold no mesh. Every clip leaves the one bone at rest.
     /// </summary>
@@ -52,8 +53,10 @@ internal static partial class Characters
     {
         install.Write("Models/Effects/blank.xnb", Install.Texture());
         // An item's model is a plain model of positions, normals and texture coordinates, as these are read.
-        install.Write("Models/Missiles/Earth0.xnb", CharacterModels.Item(0.3f, "../Effects/blank"));
-        install.Write("Models/Effects/Capsule.xnb", CharacterModels.Item(1, "blank"));
+        foreach (string missile in new[] { "Earth0", "Earth1", "Earth2", "Earth3", "IceEarth0", "IceEarth1", "IceEarth2", "IceEarth3", "Ice3" })
+            install.Write($"Models/Missiles/{missile}.xnb", CharacterModels.Item(0.3f, "../Effects/blank"));
+        foreach (string plain in new[] { "Capsule", "runesLife", "runesArcane" })
+            install.Write($"Models/Effects/{plain}.xnb", CharacterModels.Item(1, "blank"));
         Bone[] root = [new("root", -1, 0, 0, 0)];
         Clip[] rise = [new("rise", 1)];
         install.Write("Models/Effects/mine.xnb", CharacterModels.Skinned(root, [new("Take 001", 1)], "blank"));
