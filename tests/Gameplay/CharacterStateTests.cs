@@ -40,7 +40,7 @@ public class CharacterStateTests : IDisposable
 
     public void Dispose() => world.Dispose();
 
-    /// <summary>The level's frame, as GameWorld.Tick runs it: the body steps with the world, then the character reads the result and thinks.</summary>
+    /// <summary>The level's frame, as GameWorld.Tick runs it: the body steps with the world, then the character reads the result and thinks (with no liquid here, it has nothing to wade in).</summary>
     void Run(int frames)
     {
         for (var i = 0; i < frames; i++)
