@@ -213,7 +213,7 @@ public static partial class ItemTemplates
         List<EventGroup> result = [];
         result.AddRange(groups.Select(static g =>
         {
-            var condition = new EventCondition((EventTrigger)g.Condition, g.Hitpoints, g.Elements, g.Threshold, g.Time, g.Repeat);
+            var condition = new EventCondition(g.Condition, g.Hitpoints, g.Elements, g.Threshold, g.Time, g.Repeat);
             List<ItemEvent> events = [];
             // Unknown event kinds map to null and are filtered out here. A group whose events are
             // all unknown is still kept, with an empty list.

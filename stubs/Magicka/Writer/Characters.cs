@@ -176,7 +176,7 @@ internal static partial class Characters
             .Bytes(Install.Floats(range)).Bytes([0]);
         // The melee hit: damage on the struck one.
         if (hurt > 0)
-            xnb.Int(1).Bytes([(byte)EventConditionType.Hit]).Int(0).Int(0).Bytes(Install.Floats(0, 0)).Bytes([1])
+            xnb.Int(1).Bytes([(byte)EventTrigger.Hit]).Int(0).Int(0).Bytes(Install.Floats(0, 0)).Bytes([1])
                 .UInt(1).Bytes([0]).Int((int)AttackProperties.Damage).Int((int)Gameplay.Spells.Elements.Earth)
                 .Bytes(Install.Floats(hurt, 1)).Bytes([0]);
         else
