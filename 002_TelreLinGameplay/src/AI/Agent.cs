@@ -114,7 +114,7 @@ public sealed class Agent
         {
             // Recipients are non-player characters with a mind that share at least one faction
             // with the owner.
-            if (ally.IsPlayer || ally.Mind is not { } mind || (Owner.Factions & ally.Factions) == 0)
+            if (ReferenceEquals(ally, Owner) || ally.IsPlayer || ally.Mind is not { } mind || (Owner.Factions & ally.Factions) == 0)
                 continue;
             // An ally that shares a faction with the attacker receives nothing.
             float grudge = (attacker.Factions & ally.Factions) != 0 ? 0f : amount;
@@ -904,7 +904,7 @@ public sealed class Agent
             case LoopAiEvent loop:
                 // A reversing loop flips the events before the loop event, then restarts.
                 if (loop.Reverse && events.Length > 2)
-                    for (int i = 0; i < (events.Length - 2) / 2; i++)
+                    for (int i = 0; i < (events.Length - 1) / 2; i++)
                         (events[i], events[^(2 + i)]) = (events[^(2 + i)], events[i]);
                 // The swap works on this agent's own copy, so the new order stays for later
                 // passes.
