@@ -113,7 +113,7 @@ internal sealed class IdleAiState : IAiState
             // Positions are flattened, so a height difference alone never sends the agent back.
             // Squared distance under 1 means within 1 unit.
             if (Vector3.DistanceSquared(here, place with { Y = 0 }) < 1f)
-                continue;
+                return false;
 
             agent.WayPoint = place;
             agent.PushState(AiStates.Move);
