@@ -215,8 +215,10 @@ internal sealed class MoveAiState : IAiState
             }
             else
             {
-                // With one way-point or none left, both points track the goal.
-                to = far = goal;
+                // With one way-point left it stays current and the goal follows it; with none,
+                // both points track the goal.
+                to = path.Count == 1 ? far : goal;
+                far = goal;
             }
         }
 
