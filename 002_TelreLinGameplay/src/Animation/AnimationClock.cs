@@ -198,14 +198,14 @@ public sealed class AnimationClock
             throw new ArgumentOutOfRangeException(nameof(dt), dt, "must not be negative");
         }
 
-        if (Clip is null)
+        if (Clip is null && !IsCrossFading)
         {
             return ClockEvents.None;
         }
 
         float elapsed = dt * speed * ClipSpeed;
         // The fade advances even when IsPlaying is false.
-        ClockEvents events = IsPlaying ? Advance(elapsed) : ClockEvents.None;
+        ClockEvents events = IsPlaying && Clip is not null ? Advance(elapsed) : ClockEvents.None;
 
         // The fade runs after Advance. If it completes, Start resets Time to 0, so this update's
         // progress on the old clip is discarded.
@@ -260,10 +260,10 @@ public sealed class AnimationClock
 
     private ClockEvents Fade(float elapsed)
     {
-        CrossFadeTime += elapsed;
+        CrossFadeTime += MathF.Abs(elapsed);
 
         // The fade ends only once elapsed time has passed its length, so even a zero-length fade
-        // waits for an Update with positive elapsed time.
+        // waits for an Update with nonzero elapsed time.
         if (!(CrossFadeTime > CrossFadeDuration))
         {
             return ClockEvents.None;
