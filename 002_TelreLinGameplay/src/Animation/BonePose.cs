@@ -17,9 +17,9 @@ public readonly record struct BonePose(Vector3 Translation, Quaternion Rotation,
         // first gives the same result.
         Matrix4x4 m = Matrix4x4.CreateFromQuaternion(Rotation);
         m.Translation = Translation;
-        m.M11 *= Scale.X; m.M21 *= Scale.X; m.M31 *= Scale.X;
-        m.M12 *= Scale.Y; m.M22 *= Scale.Y; m.M32 *= Scale.Y;
-        m.M13 *= Scale.Z; m.M23 *= Scale.Z; m.M33 *= Scale.Z;
+        m.M11 *= Scale.X; m.M12 *= Scale.X; m.M13 *= Scale.X;
+        m.M21 *= Scale.Y; m.M22 *= Scale.Y; m.M23 *= Scale.Y;
+        m.M31 *= Scale.Z; m.M32 *= Scale.Z; m.M33 *= Scale.Z;
         return m;
     }
 
