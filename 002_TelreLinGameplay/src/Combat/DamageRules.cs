@@ -149,7 +149,7 @@ public static class DamageRules
 	/// </summary>
 	private static DamageResult Results(DamageEntry damage, float dealt, float hitTolerance) =>
 		DamageResult.None
-		| (damage.Attack.HasFlag(AttackProperties.Piercing) && damage.Magnitude > 0 && dealt > 0 ? DamageResult.PiercedShield : DamageResult.None)
+		| (damage.Attack.HasFlag(AttackProperties.Piercing) && damage.Magnitude > 0 && dealt > 0 ? DamageResult.Pierced : DamageResult.None)
 		| (dealt > 0 ? DamageResult.Damaged : dealt < 0 ? DamageResult.Healed : DamageResult.Deflected)
 		| (dealt > hitTolerance ? DamageResult.Hit : DamageResult.None);
 
