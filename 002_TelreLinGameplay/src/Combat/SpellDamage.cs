@@ -533,7 +533,7 @@ public readonly record struct StatusEffect(StatusEffects Type, float Dps, float 
         // Dps is weighted by magnitude unless burning, which keeps the stronger dps. For example,
         // a with magnitude 1 and dps 60 plus b with magnitude 3 and dps 20 gives (60 + 60) / 4 =
         // 30.
-        float dps = a.Type == StatusEffects.Burning ? MathF.Max(a.Dps, b.Dps) : (a.Magnitude * a.Dps + b.Magnitude * b.Dps) / magnitude;
+        float dps = a.Type == StatusEffects.Burning ? MathF.Max(a.Dps, b.Dps) : (a.Magnitude * a.Dps + b.Magnitude * b.Dps) / (a.Magnitude + b.Magnitude);
         // The merged status never expires once at least one side does not expire.
         return new StatusEffect(a.Type, dps, magnitude, false, restMerged);
     }
