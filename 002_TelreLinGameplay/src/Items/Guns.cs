@@ -106,7 +106,7 @@ public static class Guns
     internal static void Update(Character owner, Item item, float dt)
     {
         GunTemplate? gun = item.Template.Gun;
-        if (gun is null || !IsGun(item.WeaponClass) || item.ShotTimer <= 0f || item.Rounds <= 0)
+        if (gun is null || !IsGun(item.WeaponClass) || item.ShotTimer <= 0f || (item.Rounds <= 0 && gun.Clip > 0))
         {
             // No gun, no timer running or no round left: nothing to fire.
             return;
