@@ -266,8 +266,7 @@ public sealed class Liquid : IMeshSurface
 
 
         // Carried to the directions of the rays of the fan, having undone the transform of the liquid earlier.
-        bool selective = this.LiquidMaterial == WaterMaterial;
-        Vector3 center = selective ? Vector3.Transform(origin, this.toLocal) : origin;
+        Vector3 center = Vector3.Transform(origin, this.toLocal);
 
         // The lists are reused between calls rather than reallocated, so each call starts by
         // emptying them.
@@ -283,7 +282,7 @@ public sealed class Liquid : IMeshSurface
             // The callback receives the world-space origin and the full-length ray. Its answer is
             // clamped to [0, length].
             float far = reach is null ? length : Math.Clamp(reach(origin, ray * length), 0f, length);
-            Vector3 unit = selective ? Vector3.TransformNormal(ray, this.toLocal) : ray;
+            Vector3 unit = Vector3.TransformNormal(ray, this.toLocal);
 
             // A transform that turns the ray vertical leaves no horizontal heading, so that ray is
             // skipped.
@@ -293,8 +292,6 @@ public sealed class Liquid : IMeshSurface
             }
 
             Vector2 span = Vector2.Normalize(new Vector2(unit.X, unit.Z));
-            // Marks where this ray's own picks start, for the duplicate test below.
-            int first = this.selected.Count;
 
             for (int i = 0; i < this.vertices.Length && this.selected.Count < MaxSelected; i++)
             {
@@ -309,7 +306,7 @@ public sealed class Liquid : IMeshSurface
                 }
 
                 // A flat lake shares a glancing vertex with the ray next to it, and would be refrozen on the same ground by all the rays in between.
-                if (!selective || k <= -rays || this.selected.Count <= first || !this.seen.Contains(i))
+                if (!this.seen.Contains(i))
                 {
                     this.selected.Add(i);
                     this.seen.Add(i);
