@@ -392,7 +392,7 @@ public sealed class NavMesh
 						continue;
 
 					var cost = (node.Parent & 0xffffu) != NavRef.NoParent ? option.Cost : Vector3.Distance(from, option.EdgePos);
-					var stepped = cost + (option.To == ended.Triangle ? Vector3.Distance(option.EdgePos, to) : 0) + option.Cost;
+					var stepped = cost + (option.To == ended.Triangle ? Vector3.Distance(option.EdgePos, to) : 0);
 					Relax(open, costs, new(stepped + node.Cost, stepped + node.Cost + Geometry.Manhattan(option.EdgePos, to), option.To, node.At.Key), ref best);
 				}
 		}
@@ -420,7 +420,7 @@ public sealed class NavMesh
 		if((tile.Movement & NavMovement.Water) == 0)
 			return true;
 
-		var centre = surface.Centre(triangle);
+		var centre = surface.ToWorld(surface.Centre(triangle));
 		// With no IceAlong set, water is never walkable.
 		return IceAlong?.Invoke(centre + Vector3.UnitY, centre - Vector3.UnitY * 3f) ?? false;
 	}
