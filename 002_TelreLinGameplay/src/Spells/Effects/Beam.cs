@@ -266,7 +266,7 @@ public sealed class Beam : Entity
         foreach (Entity candidate in manager.Query(this.position, this.Length * 1.25f, false, false))
         {
             // A root beam cannot stop on its own owner, who is the very entity aiming it.
-            if (!candidate.IsDamageable || (this.owners.Count == 1 && ReferenceEquals(this.owners[0].Owner, candidate)))
+            if (!candidate.IsDamageable || (this.parents.Count == 0 && this.owners.Count == 1 && ReferenceEquals(this.owners[0].Owner, candidate)))
             {
                 continue;
             }
