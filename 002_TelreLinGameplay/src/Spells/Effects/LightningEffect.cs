@@ -85,6 +85,7 @@ public sealed class LightningEffect : SpellEffect
         {
             // self's single shock already landed in Self
             if (CastType != CastType.Self) Bolt(caster);
+            else left--;
         }
         else if (left <= 0)
         {
