@@ -417,6 +417,11 @@ public sealed partial class SpellShield : Entity, IShield
         {
             return false;
         }
+        // One circle lying wholly inside the other has no point on both edges.
+        if (distance < MathF.Abs(radiusA - radiusB))
+        {
+            return false;
+        }
 
         // This is the distance from centreA, along the centre line, to the chord. E.g. both radii
         // 5 and distance 6: along = 3 and sideways = 4, giving two points 4 either side of the
