@@ -231,7 +231,6 @@ public sealed class GreaseField : Entity
         temperature = MathF.Min(1.0f, temperature + heat);
         if (!IsBurning && temperature >= 1.0f)
         {
-            temperature = heat;
             Light();
         }
     }
