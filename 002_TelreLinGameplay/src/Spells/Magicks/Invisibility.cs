@@ -75,7 +75,7 @@ public sealed class Teleport : Magick
 
         // Snapping comes before the ground search, so the ray starts from the snapped point; with
         // no manager the raw point is used.
-        point = character.Manager?.Walkable(point, Navigation.NavMovement.Water) ?? point;
+        point = character.Manager?.Walkable(point, Navigation.NavMovement.Default) ?? point;
 
         // From a point at height 10 the search reaches down to 6; refusal happens before any sound
         // or release.
