@@ -113,6 +113,7 @@ public sealed class ElementalEgg(PhysicsWorld world, Vector3 ground, Vector3 fac
 
     public override void Update(float dt)
     {
+        if (_hatch == Elements.Shield) return;
         // The element dealt the most of is what the egg decides to be.
         _hatch = Elements.None;
         // With no strikes the hatch stays None. On a tie, the element found first in the
