@@ -170,12 +170,12 @@ public sealed class Whirlwind : Entity
             // The next leg already known, so the road actually walked keeps being the one that was found.
             Vector3 next = path[0].Position;
 
-            // Skips nodes within one unit. The first farther node is taken off the path and
-            // becomes the goal; a first node already out of reach stays on the path.
+            // Drops nodes within one unit; the first farther node stays on the path as the goal
+            // until it is reached in turn.
             while (path.Count > 0 && Vector3.DistanceSquared(position, next) <= 1F)
             {
-                next = path[0].Position;
                 path.RemoveAt(0);
+                if (path.Count > 0) next = path[0].Position;
             }
 
             goal = next;
@@ -208,7 +208,6 @@ public sealed class Whirlwind : Entity
             // The first node is where it stands; the next one is the leg to walk.
             path.RemoveAt(0);
             aim = path[0].Position;
-            path.RemoveAt(0);
         }
 
         return aim;
