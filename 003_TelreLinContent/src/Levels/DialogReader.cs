@@ -142,7 +142,7 @@ public static class DialogReader
             }
         }
 
-        DialogLine[] lines = node.ChildNodes.Cast<XmlNode>().Select(ReadLine).ToArray();
+        DialogLine[] lines = node.ChildNodes.Cast<XmlNode>().Where(n => n is not XmlComment).Select(ReadLine).ToArray();
 
         return new DialogMessage(character, type, facing, forceOnScreen, width, lines);
     }
