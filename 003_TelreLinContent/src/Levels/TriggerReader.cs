@@ -136,7 +136,8 @@ internal static class TriggerReader
             if (LegacyXml.Is(child, "Looped"))
             {
                 foreach (XmlNode action in child.ChildNodes)
-                    Add(action, true);
+                    if (action is not XmlComment)
+                        Add(action, true);
             }
             else
             {
@@ -152,7 +153,7 @@ internal static class TriggerReader
         {
             if (LegacyXml.Is(action, "Random"))
                 random.Add(new RandomGroup(
-                    [.. action.ChildNodes.Cast<XmlNode>().Select(b => Element(b, "action"))], looped));
+                    [.. action.ChildNodes.Cast<XmlNode>().Where(b => b is not XmlComment).Select(b => Element(b, "action"))], looped));
             else
                 regular.Add(new ScriptAction(Element(action, "action"), looped));
         }
