@@ -47,6 +47,8 @@ public sealed partial class LzxDecoder
 
     private LzxBlockType blockType;
     private int blockRemaining;
+    // Bytes of the current uncompressed block copied so far, across frames.
+    private int rawBlockCopied;
     private HuffmanTable? mainTree;
     private HuffmanTable? lengthTree;
     private HuffmanTable? alignedTree;
@@ -223,10 +225,15 @@ public sealed partial class LzxDecoder
     {
         var raw = reader.ReadRaw(count);
         foreach (var b in raw) Put(b);
+        rawBlockCopied += count;
 
         // Only the frame that finishes the block owes a pad byte: a block split across frames lays
         // its data out as if it were one, so a pad byte per frame would over-advance the stream.
-        if (blockRemaining == count) reader.SkipRawPadding(count);
+        if (blockRemaining == count)
+        {
+            reader.SkipRawPadding(rawBlockCopied);
+            rawBlockCopied = 0;
+        }
         return count;
     }
 
