@@ -72,7 +72,7 @@ public static class VisualEffectReader
       }
     }
 
-    return new VisualEffectContent(type, duration, emitters, light!);
+    return new VisualEffectContent(type, duration, emitters, light ?? EffectLightContent.Off);
   }
 
   // Applies a `Light` block: each element's `Value` attribute overrides the
