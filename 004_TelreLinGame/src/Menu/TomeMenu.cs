@@ -430,6 +430,7 @@ public sealed class TomeRiffle
 		if (IsOver || !(dt >= 0f) || !float.IsFinite(dt))
 			return;
 
+		int begun = waiting;
 		timer -= dt;
 		// The timer starts at 0, so the first update begins a sheet at once. A long step can begin
 		// several: with dt 0.15, three sheets start, advanced 0.16, 0.0975 and 0.035 s. Sheets
@@ -448,7 +449,7 @@ public sealed class TomeRiffle
 		bool settled = true;
 		for (int sheet = 0; sheet < count; sheet++)
 		{
-			if (clocks[sheet].IsPlaying)
+			if (sheet >= begun && clocks[sheet].IsPlaying)
 				clocks[sheet].Update(dt);
 			settled &= clocks[sheet].HasFinished;
 		}
