@@ -49,11 +49,11 @@ public sealed class PlayGame : ThreadedGame<PlayFrame>
         // Tried in order: exact path, path plus ".lvl", then the bare file name. The first match
         // in listing order wins, so two folders with the same file name resolve to whichever is
         // listed first. Returns null when nothing matches.
-        return files.ListFiles("Levels", recursive: true)
-            .Where(p => p.EndsWith(".lvl", StringComparison.OrdinalIgnoreCase))
-            .FirstOrDefault(p => p.Equals(wanted, StringComparison.OrdinalIgnoreCase)
-                || p.Equals(wanted + ".lvl", StringComparison.OrdinalIgnoreCase)
-                || Path.GetFileNameWithoutExtension(p).Equals(
+        var levels = files.ListFiles("Levels", recursive: true)
+            .Where(p => p.EndsWith(".lvl", StringComparison.OrdinalIgnoreCase)).ToList();
+        return levels.FirstOrDefault(p => p.Equals(wanted, StringComparison.OrdinalIgnoreCase))
+            ?? levels.FirstOrDefault(p => p.Equals(wanted + ".lvl", StringComparison.OrdinalIgnoreCase))
+            ?? levels.FirstOrDefault(p => Path.GetFileNameWithoutExtension(p).Equals(
                     Path.GetFileNameWithoutExtension(wanted), StringComparison.OrdinalIgnoreCase));
     }
 
