@@ -379,6 +379,7 @@ public sealed class SoundDirector : IDisposable, IScriptSounds
                 return true;
 
             case StopMusicRequest:
+                this.Music = null;
                 this.Sounds.StopMusic();
                 return true;
 
