@@ -195,7 +195,7 @@ public sealed record GameCamera()
         // argument small as the time grows.
         if (ShakeTime > 0 && dt > float.Epsilon)
         {
-            ground.Y += MathF.Sin(MathHelper.WrapAngle(ShakeTime * ShakeFrequency))
+            eye.Y += MathF.Sin(MathHelper.WrapAngle(ShakeTime * ShakeFrequency))
                       * ShakeMagnitude
                       * (ShakeTime / ShakeDuration)
                       * ShakeScale;
