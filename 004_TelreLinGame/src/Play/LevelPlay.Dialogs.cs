@@ -25,7 +25,9 @@ namespace TelreLin.Game.Play
         public DialogManager Dialogs { get; private set; }
         public StringTable Strings { get; private set; }
 
-        static readonly ControlBinding[] TalkKeys;
+        // The space bar stands for the pad's A (see SkipText), and a click for the click that
+        // began the talk.
+        static readonly ControlBinding[] TalkKeys = [ControlBinding.Of(Keys.Space), ControlBinding.Of(MouseButton.Left)];
 
         void SetUpDialogs(LevelDialogs setup)
         {

@@ -73,6 +73,7 @@ public sealed class DialogManager : IScriptDialogs
         foreach (var run in runs.Values)
         {
             run.Next = 0;
+            run.Interacted = 0;
             run.IsFinished = false;
             foreach (var interact in run.Interacts)
             {
@@ -518,8 +519,8 @@ public sealed class DialogManager : IScriptDialogs
         }
         if (message.Character is null or "owner")
         {
-            // A null Character means nobody speaks, and "owner" means the anchor's owner.
-            return message.Character is null ? null : interact.Anchor.Owner;
+            // A null Character and "owner" both mean the anchor's owner.
+            return interact.Anchor.Owner;
         }
 
         var found = world.Entities.FindByUniqueId(Name(message));
