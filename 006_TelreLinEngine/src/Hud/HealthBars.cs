@@ -160,6 +160,7 @@ public static class HealthBars
                 SpellColours.Of(self.Spell),
                 alpha: 1f,
                 lower: beneath));
+            beneath += StackOffset;
         }
 
         // Auras show the fraction of their lifetime left.
@@ -168,7 +169,8 @@ public static class HealthBars
             // A zero lifetime is skipped so the fraction is never a division by zero.
             if (aura.SelfCasted && aura.Aura.Ttl > 0f)
             {
-                into.Add(Bar(c.Position, aura.Ttl / aura.Aura.Ttl, width, height: 1f, float.PositiveInfinity, Gold, 1f, beneath));
+                into.Add(Bar(above, aura.Ttl / aura.Aura.Ttl, width, height: 1f, float.PositiveInfinity, Gold, 1f, beneath));
+                beneath += StackOffset;
             }
         }
     }
