@@ -24,10 +24,10 @@ public sealed class SpellWheel
     public static readonly (ControllerDirection Way, float WayAngle,
                             (Elements Element, float Angle) First, (Elements Element, float Angle) Opposite)[] Ways =
     [
-        (ControllerDirection.N, 0f, (Elements.Earth, 22.5f), (Elements.Ice, 337.5f)),
-        (ControllerDirection.S, 90f, (Elements.Shield, 67.5f), (Elements.Cold, 112.5f)),
+        (ControllerDirection.N, 90f, (Elements.Earth, 112.5f), (Elements.Ice, 67.5f)),
+        (ControllerDirection.S, 270f, (Elements.Shield, 247.5f), (Elements.Cold, 292.5f)),
         (ControllerDirection.W, 180f, (Elements.Fire, 202.5f), (Elements.Water, 157.5f)),
-        (ControllerDirection.E, 270f, (Elements.Lightning, 247.5f), (Elements.Life, 292.5f))
+        (ControllerDirection.E, 0f, (Elements.Lightning, -22.5f), (Elements.Life, 22.5f))
     ];
 
     /// <summary>How much each way is lit up, 0 to <see cref="FadeTime"/>.</summary>
@@ -75,7 +75,7 @@ public sealed class SpellWheel
                                   float slide, float alpha)
     {
         // Eases the angle linearly from the way's to the icon's: at slide 0.5, Earth on the way at
-        // 0 sits at 11.25 degrees.
+        // 90 sits at 101.25 degrees.
         float angle = MathF.PI / 180f * (way + ((icon.Angle - way) * slide));
         // Degrees counter-clockwise from +x with y flipped: 0 gives (64, 0) and 90 gives (0, -64).
         return new WheelIcon(icon.Element, new Vector2(MathF.Cos(angle), -MathF.Sin(angle)) * Radius, alpha);
