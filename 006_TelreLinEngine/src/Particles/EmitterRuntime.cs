@@ -215,7 +215,7 @@ public sealed class EmitterRuntime
                     At(EmitterParameter.StartingColorRed, 0f),
                     At(EmitterParameter.StartingColorGreen, 0f),
                     At(EmitterParameter.StartingColorBlue, 0f),
-                    ParticleRandom.Range(ref random, At(EmitterParameter.HoutMinAlpha, 0f), At(EmitterParameter.HoutMaxAlpha, 0f), At(EmitterParameter.HoutAlpha, 0f)));
+                    ParticleRandom.Range(ref random, At(EmitterParameter.MinAlpha, 0f), At(EmitterParameter.MaxAlpha, 0f), At(EmitterParameter.Alpha, 0f)));
 
             pool.Spawn(new()
             {
@@ -232,7 +232,7 @@ public sealed class EmitterRuntime
                 Sprite = emitter.Particle,
                 AlphaBlended = Has(EmitterFlags.EmitterAlphaBlended),
                 Hsv = Has(EmitterFlags.EmitterHSV),
-                Colorize = hsv && Has(EmitterFlags.EmitterColorize),
+                Colorize = Has(EmitterFlags.EmitterColorize),
                 RotationAligned = rotationAligned
             });
         }
