@@ -286,7 +286,7 @@ public sealed class MenuPass : IDisposable
       solid.SetData([Color.White]);
       disposables.Add(textures[MenuAtlas.Solid] = solid);
 
-      var faces = new Dictionary<string, GuiFont>();
+      var faces = new Dictionary<string, GuiFont>(StringComparer.OrdinalIgnoreCase);
 
       foreach (var (name, (font, texture)) in fonts)
       {
