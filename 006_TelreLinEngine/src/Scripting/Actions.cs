@@ -67,7 +67,7 @@ public sealed class StartDialogAction : ScriptAction
             if (parts.Length == 2)
                 onScreen = new Vector2(Number(parts[0]), Number(parts[1]));
             else if (parts.Length == 3)
-                at = new Vector3(Number(parts[0]), Number(parts[2]), 0f);
+                at = new Vector3(Number(parts[0]), Number(parts[1]), Number(parts[2]));
         }
         catch (FormatException exception)
         {
