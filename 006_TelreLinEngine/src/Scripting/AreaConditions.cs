@@ -69,7 +69,8 @@ public sealed class PresentCondition : AreaCondition
         // Hidden characters of the type are subtracted, e.g. 5 goblins with 2 invisible count as
         // 3.
         if (!IncludeInvisible) nr -= area.Characters.Count(
-            c => c.IsInvisible && string.Equals(c.Template.Id, Type, StringComparison.OrdinalIgnoreCase));
+            c => c.IsInvisible && (Type == "any" ||
+                string.Equals(c.Template.Id, Type, StringComparison.OrdinalIgnoreCase)));
         // The counted number is the first operand and Nr the second.
         return Compare(CompareMethod, nr, Nr);
     }
