@@ -93,6 +93,16 @@ public sealed class PlayedLevel
         }
         waitingAvatars.Clear();
         World.Entities.Clear();
+        foreach (StaticMesh mesh in collision)
+        {
+            World.Physics.RemoveLevelMesh(mesh);
+        }
+        collision = [];
+        World.Liquids.Clear();
+        if (Current?.Scripts is { } leaving)
+        {
+            LevelCollision.UnloadParts(leaving.Places);
+        }
         Current = null;
     }
 
