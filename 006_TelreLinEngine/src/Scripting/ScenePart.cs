@@ -172,10 +172,11 @@ public sealed class ScenePart
         // length 2 and speed -1, end becomes 1.
         IsLooping = loop ?? IsLooping;
 
-        // With no span given, the part runs on to the end of its own animation from where it stands.
+        // With no span given, the part runs on from where it stands to the end of its own animation,
+        // or to its beginning when running backwards.
         end = length > float.Epsilon
             ? (speed < 0 ? time - length : time + length)
-            : Content.AnimationDuration;
+            : (speed < 0 ? 0f : Content.AnimationDuration);
         IsPlaying = true;
     }
 
