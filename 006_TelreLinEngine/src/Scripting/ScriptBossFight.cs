@@ -142,6 +142,7 @@ public sealed class PropBoss : IFightBoss
         int id = uniqueId;
         prop.UniqueId = id;
         healthPack.IsBoss = true;
+        if (onDamage != 0) healthPack.OnDamageTrigger = onDamage;
         if (onDeath != 0)
         {
             prop = Prop;
