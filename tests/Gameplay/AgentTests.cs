@@ -19,6 +19,8 @@ public class AgentTests : IDisposable
 
     static readonly CharacterTemplate Goblin = Wizard with { Id = "goblin", Factions = Factions.Evil };
 
+    static readonly CharacterTemplate Sentry = Goblin with { Ai = AiProfile.None with { AlertRadius = 30 } };
+
     // Melee peaks at arm's length; the fire spell at range; the shock only against the wet.
     static readonly AbilityTemplate[] Abilities =
     [
@@ -161,5 +163,48 @@ public class AgentTests : IDisposable
         Assert.Equal(0.75f, FuzzyExpression.Parse("(DistanceLinear(0, 8) + self.IsOnGround) / 2 - IsEthereal").Value(args), 3);
         Assert.Throws<FormatException>(() => FuzzyExpression.Parse("Nearness(3)"));
         Assert.Throws<FormatException>(() => FuzzyExpression.Parse("HasStatus(Sad)").Value(args));
+    }
+
+    [Fact]
+    public void AReversingLoopReplaysItsEventsBackwards()
+    {
+        using var level = new SpellLevel();
+        level.Floor();
+        var sentry = level.Spawn(Sentry, new Vector3(0, 1, 0));
+        level.Run(10);
+        var at = sentry.Position;
+        var fired = new List<int>();
+        sentry.Mind!.Triggered += (_, trigger) => fired.Add(trigger);
+        sentry.Mind.SetOrder(Order.Idle, events: [
+            new MoveAiEvent(1, 0.1f, at), new MoveAiEvent(2, 0.1f, at), new MoveAiEvent(3, 0.1f, at),
+            new MoveAiEvent(4, 0.1f, at), new LoopAiEvent(0, 0f, Reverse: true)]);
+
+        level.Run(240);
+
+        Assert.Equal([1, 2, 3, 4, 4, 3, 2, 1], fired.Take(8));
+    }
+
+    sealed class Post(Vector3 min, Vector3 max, Vector3 locator) : IAiPlaces
+    {
+        public Vector3? Locator(int id) => id == 5 ? locator : null;
+        public Vector3? ClosestInArea(int id, Vector3 point) => id == 5 ? Vector3.Clamp(point, min, max) : null;
+    }
+
+    [Fact]
+    public void ADefenderInsideItsAreaStaysPut()
+    {
+        using var level = new SpellLevel();
+        level.Floor();
+        // Area 5 is 6 across round the sentry; its locator lies 10 away, outside it.
+        level.Manager.Places = new Post(new Vector3(-3, -1, -3), new Vector3(3, 5, 3), new Vector3(0, 0, 10));
+        var sentry = level.Spawn(Sentry, new Vector3(0, 1, 0));
+        level.Run(10);
+        var start = sentry.Position;
+        sentry.Mind!.TargetArea = 5;
+        sentry.Mind.SetOrder(Order.Defend);
+
+        level.Run(120);
+
+        Assert.True(Vector3.Distance(start with { Y = 0 }, sentry.Position with { Y = 0 }) < 0.5f, $"{sentry.Position}");
     }
 }
