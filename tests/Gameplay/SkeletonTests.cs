@@ -28,6 +28,15 @@ public class SkeletonTests
         AssertNear(new Vector3(9, 1, 0), Vector3.Transform(new Vector3(0, 1, -1), skinned[1]));
     }
 
+    [Fact]
+    public void APoseScalesBeforeItTurns()
+    {
+        // Stretched 2 along X, turned a quarter round Y and raised 1: X lands 2 along -Z, 1 up.
+        var pose = new BonePose(new Vector3(0, 1, 0), Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2), new Vector3(2, 1, 1));
+
+        AssertNear(new Vector3(0, 1, -2), Vector3.Transform(Vector3.UnitX, pose.ToMatrix()));
+    }
+
     static void AssertNear(Vector3 expected, Vector3 actual) =>
         Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, got {actual}");
 }
