@@ -95,4 +95,22 @@ public class DamageTests
         Assert.Equal(DamageResult.None, DamageRules.Hit(hit, Target() with { IsImmortal = true }).Result);
         Assert.Throws<ArgumentOutOfRangeException>(() => DamageRules.Hit(hit with { Amount = float.NaN }, Target()));
     }
+
+    [Fact]
+    public void APiercingHitThatCostsHealthReportsPierced()
+    {
+        var outcome = DamageRules.Hit(new DamageEntry(AttackProperties.Damage | AttackProperties.Piercing, Elements.Earth, 50, 1), Target());
+
+        Assert.True(outcome.Result.HasFlag(DamageResult.Pierced));
+    }
+
+    [Fact]
+    public void TwoEqualHealsStackedHealNoFasterThanOne()
+    {
+        var heal = StatusEffect.Create(StatusEffects.Healing, -30, 1);
+        var once = StatusSet.Empty.Add(heal, Defences.None).Set;
+        var twice = once.Add(heal, Defences.None).Set;
+
+        Assert.Equal(once[StatusEffects.Healing].Dps, twice[StatusEffects.Healing].Dps);
+    }
 }
