@@ -1,4 +1,6 @@
 using System.Numerics;
+using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Items;
 using TelreLin.Gameplay.Spells;
 using TelreLin.Gameplay.Spells.Effects;
 using Xunit;
@@ -122,5 +124,58 @@ public class SpellCastTests
         Assert.IsType<PushEffect>(caster.CurrentSpell);
         level.Run(20);
         Assert.True(Vector3.Dot(goblin.Position, caster.Body.Facing) > 2.5f);
+    }
+
+    [Fact]
+    public void An_endless_gun_keeps_firing()
+    {
+        using var level = new SpellLevel();
+        var gunner = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+        var hits = new EventGroup(new EventCondition(EventTrigger.Hit), [new SoundEvent("shot", 0, 1)]);
+        var pistol = new Item(new ItemTemplate("pistol", WeaponClass.Pistol, Gun: new GunTemplate(20, 0, 10, 1, 0, [hits])));
+        gunner.Equip(Character.WeaponSlot, pistol, "hand");
+
+        Guns.Begin(gunner, pistol, 1f);
+        level.Run(30);
+
+        // A clip of 0 is endless: half a second at 10 rounds a second is 5 shots or so.
+        Assert.True(pistol.Shots >= 4);
+    }
+
+    [Fact]
+    public void A_self_shock_ends_its_effect()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, Vector3.Zero);
+
+        caster.Conjure(Elements.Lightning);
+        caster.CastType = CastType.Self;
+        caster.CastSpell(true);
+        var effect = Assert.IsType<LightningEffect>(caster.CurrentSpell);
+        level.Run(5);
+
+        Assert.False(effect.IsActive);
+    }
+
+    [Fact]
+    public void A_beam_bent_back_by_a_mirror_hurts_its_own_caster()
+    {
+        using var level = new SpellLevel();
+        level.Floor();
+        var caster = level.Spawn(SpellLevel.Wizard, new Vector3(0, 1.25f, 0));
+        level.Run(30);
+        // A mirror 3 ahead, turned 5 degrees: the beam comes back 10 degrees off its own line,
+        // too wide to detonate yet close enough to pass through the caster.
+        var (sin, cos) = MathF.SinCos(MathF.PI / 36f);
+        Vector3 centre = new(0, 0, -3), along = new(cos * 5, 0, -sin * 5), up = new(0, 5, 0);
+        level.World.Physics.AddStaticMesh(Beam.ReflectMaterial,
+            [centre - along, centre + along, centre + along + up, centre - along + up], [new(0, 1, 2), new(0, 2, 3)]);
+
+        caster.Conjure(Elements.Arcane);
+        caster.CastType = CastType.Force;
+        caster.CastSpell(true);
+        level.Run(40);
+
+        Assert.True(caster.HitPoints < caster.MaxHitPoints);
     }
 }
