@@ -106,4 +106,17 @@ public class TextTests
 
         Assert.StartsWith("Languages/eng/Menu.loctable.xml: the string table is not valid XML", error.Message);
     }
+
+    [Fact]
+    public void ACommentInAMessageIsNoLine()
+    {
+        using var folder = new ContentFolder()
+            .Write("Levels/Dialogs/Havindr.xml", LevelDialogs.Replace("<Line sound=\"hello\">", "<!-- farewell --><Line sound=\"hello\">"))
+            .Write(DialogCollection.FairyDialogs, FairyDialogs);
+
+        DialogCollection dialogs = DialogCollection.Load(folder.Files, "Levels/Dialogs/Havindr.xml");
+
+        Assert.True(dialogs.TryGet("greeting", out DialogDefinition? greeting));
+        Assert.Equal(["#greet", "#bye"], greeting!.Interacts[0].Messages[0].Lines.Select(l => l.Key));
+    }
 }
