@@ -94,4 +94,15 @@ public class LevelTests
     public void SceneFileWithAFaultIsRefused(string part, string replacement, string message) =>
         Assert.Contains(message, Assert.Throws<InvalidDataException>(
             () => SceneReader.Read(Xml(Scene.Replace(part, replacement)), "Levels/Scenes/Courtyard.xml")).Message);
+
+    [Fact]
+    public void CommentsAmongLoopedAndRandomActionsAreSkipped()
+    {
+        SceneDefinition scene = SceneReader.Read(Xml(Scene.Replace("<Looped><Wait time=\"1\"/></Looped>",
+            "<Looped><!-- idle --><Wait time=\"1\"/></Looped><Random><!-- one of --><Open/><Close/></Random>")), "Levels/Scenes/Courtyard.xml");
+
+        ActionBlock actions = Assert.Single(scene.Triggers).Actions;
+        Assert.Equal([("Spawn", false), ("Wait", true)], actions.Regular.Select(a => (a.Node.Name, a.Looped)));
+        Assert.Equal(2, Assert.Single(actions.Random).Actions.Count);
+    }
 }
