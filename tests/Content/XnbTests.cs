@@ -1,4 +1,5 @@
 using TelreLin.Content;
+using TelreLin.Content.Lzx;
 using TelreLin.Content.Xna;
 using TelreLin.Content.Xnb;
 using Xunit;
@@ -80,5 +81,22 @@ public class XnbTests
         byte[] compressed = xnb.Compressed();
         compressed[20] &= 0b1000_1111;
         Assert.Contains("block type", Assert.Throws<InvalidDataException>(() => XnbFile.Read(compressed)).Message);
+    }
+
+    [Fact]
+    public void AnOddUncompressedBlockSplitAcrossFramesSkipsItsPadByteOnce()
+    {
+        byte[] offsets = [1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0];
+        // E8 bit 0, block type 3 (uncompressed), length 5 in 24 bits; then offsets and the first 3 bytes.
+        byte[] first = [0x00, 0x30, 0x50, 0x00, .. offsets, 10, 11, 12];
+        // The block's last 2 bytes, its pad byte (5 is odd), then an uncompressed block of 1 byte.
+        byte[] second = [13, 14, 0, 0x00, 0x60, 0x20, 0x00, .. offsets, 15, 0];
+        var decoder = new LzxDecoder();
+        byte[] a = new byte[3], b = new byte[3];
+
+        decoder.Decompress(first, a);
+        decoder.Decompress(second, b);
+
+        Assert.Equal([10, 11, 12, 13, 14, 15], [.. a, .. b]);
     }
 }
