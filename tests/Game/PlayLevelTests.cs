@@ -9,6 +9,8 @@ using TelreLin.Content.PolygonHead;
 using TelreLin.Content.Xnb;
 using TelreLin.Engine;
 using TelreLin.Engine.Audio;
+using TelreLin.Engine.Dialogs;
+using TelreLin.Engine.Hud;
 using TelreLin.Engine.Rendering;
 using TelreLin.Engine.Scripting;
 using TelreLin.Engine.Text;
@@ -21,6 +23,7 @@ using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Items;
 using Xunit;
+using Buffs = TelreLin.Gameplay.Buffs;
 using Numerics = System.Numerics;
 
 namespace TelreLin.Tests.Game;
@@ -239,5 +242,98 @@ public sealed class PlayLevelTests : IDisposable
         Hold(2, new Point(640, 360));
 
         Assert.Contains((SoundBanks.Characters, "wizard_hum"), banks.Asked);
+    }
+
+    [Fact]
+    public void ALevelNamedByItsFullPathIsThatFileAndNotASameNamedOneInAFolderListedFirst()
+    {
+        Write("Levels/Act1/trial.lvl", "<Level/>");
+
+        Assert.Equal("Levels/trial.lvl", PlayGame.FindLevel(new ContentFileSystem(folder), "Levels/trial.lvl"));
+        Assert.Equal("Levels/trial.lvl", PlayGame.FindLevel(new ContentFileSystem(folder), "Levels/trial"));
+    }
+
+    [Fact]
+    public void AStoppedSongIsNotStartedAgainWhenTheCheckpointIsRestored()
+    {
+        var banks = new AskedBanks();
+        play.Hear(new SoundSystem(banks, SoundNames.From(Array.Empty<string>())));
+        play.Sound.Take(new PlayMusicRequest(SoundBanks.Music, "theme", null));
+        play.Sound.Take(new StopMusicRequest());
+        banks.Asked.Clear();
+
+        play.Sound.Restore(play.Sound.Save());
+
+        Assert.DoesNotContain((SoundBanks.Music, "theme"), banks.Asked);
+    }
+
+    const string ChatDialogs = """
+        <Dialogs><Dialog id="chat">
+          <Interact count="1"><message><Line ttl="3">#hi</Line></message></Interact>
+          <Interact count="1"><message><Line ttl="3">#bye</Line></message></Interact>
+        </Dialog></Dialogs>
+        """;
+
+    [Fact]
+    public void AMessageThatNamesNoCharacterIsSpokenByTheOwnerTalkedTo()
+    {
+        var (goblin, key) = Chat();
+        play.Dialogs.Talk(goblin, play.Player);
+
+        SpeechBox box = Assert.Single(play.Dialogs.Boxes, b => b.IsVisible);
+        Assert.Same(goblin, box.Anchor.Owner);
+
+        // Held past the box's holdoff and shown whole, a fresh press of the space bar lets the message go.
+        Hold(30, new Point(640, 360));
+        Hold(1, new Point(640, 360), keys: Keys.Space);
+        Assert.Null(simulation.Error);
+        Assert.True(play.Dialogs.IsDone(key, 0));
+    }
+
+    [Fact]
+    public void ADialogBegunAfterTheCheckpointStartsItsCountOverWhenRestored()
+    {
+        var (goblin, key) = Chat();
+        object saved = play.Dialogs.Save();
+        play.Dialogs.Start(key, new DialogAnchor(goblin), play.Player);
+        play.Dialogs.End(key, finished: true);
+
+        play.Dialogs.Restore(saved);
+        play.Dialogs.Start(key, new DialogAnchor(goblin), play.Player);
+        play.Dialogs.End(key, finished: true);
+
+        Assert.True(play.Dialogs.IsDone(key, 0));
+        Assert.False(play.Dialogs.IsDone(key, 1));
+    }
+
+    (Character Goblin, int Key) Chat()
+    {
+        play.Dispose();
+        var dialogs = DialogCollection.Of(DialogReader.Read(new MemoryStream(Encoding.UTF8.GetBytes(ChatDialogs))));
+        Open("", new LevelDialogs(dialogs, StringTable.Create([new LocEntry("#hi", "Hi"), new LocEntry("#bye", "Bye")]),
+            new BitmapFont(new BitmapFontContent(10, 8, new Rune('a'), default,
+                [new GlyphContent(new Rune('a'), 0, 0, 4, 8, 5, 0, false)], []), 0)));
+        Hold(1, new Point(640, 360));
+        Character goblin = new(Goblin, play.World.Physics, play.Player.Avatar.Position + new Numerics.Vector3(2f, 0f, 0f), 1, new Random(1));
+        play.World.Entities.Add(goblin);
+        Assert.True(dialogs.TryGet("chat", out DialogDefinition chat));
+        goblin.Dialog = chat!.Key;
+        return (goblin, chat.Key);
+    }
+
+    [Fact]
+    public void EachBuffBarStacksBelowTheLastUnderTheWearersOwnBar()
+    {
+        Hold(1, new Point(640, 360));
+        Character avatar = play.Player.Avatar;
+        avatar.AddSelfCastAura(new Buffs.BoostAura(Buffs.AuraTarget.Friendly, 10f, 1f, 1f));
+        avatar.AddSelfCastAura(new Buffs.BoostAura(Buffs.AuraTarget.Friendly, 10f, 1f, 1f));
+        var bars = new List<HealthBarPicture>();
+
+        HealthBars.Collect([avatar], HealthBarOption.Default, true, bars);
+
+        Assert.Equal(3, bars.Count);
+        Assert.All(bars, b => Assert.Equal(bars[0].At, b.At));
+        Assert.Equal([0f, HealthBars.StackOffset, 2 * HealthBars.StackOffset], bars.Select(b => b.Lower));
     }
 }
