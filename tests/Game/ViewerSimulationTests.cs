@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using TelreLin.Engine;
+using TelreLin.Engine.Cameras;
 using TelreLin.Engine.Threading;
 using TelreLin.Game.Viewer;
 using Xunit;
@@ -81,5 +82,15 @@ public sealed class ViewerSimulationTests
         Assert.NotNull(after.CurrentGame);
         Assert.True(after.CurrentGame!.Eye.Z < before.CurrentGame!.Eye.Z);
         Assert.Equal(framed, after.Current);
+    }
+
+    [Fact]
+    public void AShakeMovesTheEyeAndLeavesTheGroundWhereItWas()
+    {
+        GameCamera still = GameCamera.Initial.Update(0.01f, CameraInputs.None);
+        GameCamera shaken = GameCamera.Initial.Shake(30f, 1f).Update(0.01f, CameraInputs.None);
+
+        Assert.Equal(still.Ground, shaken.Ground);
+        Assert.NotEqual(still.Eye.Y, shaken.Eye.Y);
     }
 }
