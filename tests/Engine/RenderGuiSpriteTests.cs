@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using TelreLin.Engine.Hud;
+using TelreLin.Engine.Input;
 using TelreLin.Engine.Rendering;
 using TelreLin.Gameplay.Spells;
 using Xunit;
@@ -45,5 +46,22 @@ public class RenderGuiSpriteTests
 			new Vector2(220 / 242f, 0), new Vector2(242 / 242f, 1), new Vector4(1, 0.5f, 0, 0.5f)), sprites[0]);
 		Assert.Equal(new Vector2(89, 34), sprites[1].Min);
 		Assert.Equal(new Vector2(22 / 242f, 0), sprites[1].Uv0);
+	}
+
+	[Fact]
+	public void TheNorthWayShowsItsIconsAboveTheCentreAndTheEastWayToTheRight()
+	{
+		var icons = new List<WheelIcon>();
+		var wheel = new SpellWheel();
+		wheel.Update(0.1f, ControllerDirection.N, help: false);
+		wheel.Write(icons);
+		Assert.Equal(2, icons.Count);
+		Assert.All(icons, i => Assert.True(i.Offset.Y < -SpellWheel.Radius / 2, $"{i.Element} at {i.Offset}"));
+
+		icons.Clear();
+		wheel = new SpellWheel();
+		wheel.Update(0.1f, ControllerDirection.E, help: false);
+		wheel.Write(icons);
+		Assert.All(icons, i => Assert.True(i.Offset.X > SpellWheel.Radius / 2, $"{i.Element} at {i.Offset}"));
 	}
 }
