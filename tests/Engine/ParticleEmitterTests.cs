@@ -95,4 +95,24 @@ public class ParticleEmitterTests
 		Assert.Equal(7, pool.LastActive);
 		Assert.True(effect.IsActive);
 	}
+
+	[Fact]
+	public void APlainPulseBurstTakesTheAlphaRangeAndTheEmittersColorize()
+	{
+		var pool = new ParticlePool(8);
+		var effect = Started(VisualEffectType.Loop, 1, Emitter(EmitterKind.Pulse, 2,
+			(EmitterParameter.PulseTime, 0.5f),
+			(EmitterParameter.MinLifetime, 9), (EmitterParameter.MaxLifetime, 9),
+			(EmitterParameter.MinAlpha, 0.6f), (EmitterParameter.MaxAlpha, 0.6f)) with { Flags = EmitterFlags.Colorize });
+
+		effect.Update(0.75f, pool);
+
+		// Not HSV: the alpha comes from the plain range, and colorize holds as in the stream (5).
+		Assert.Equal(1, pool.LastActive);
+		Assert.All(pool.Instances[..2].ToArray(), p =>
+		{
+			Assert.Equal(0.6f, p.Color.W, 3);
+			Assert.Equal(5, p.HsvColorize);
+		});
+	}
 }
