@@ -1,5 +1,8 @@
 using System.Numerics;
 using TelreLin.Engine.Scripting;
+using TelreLin.Gameplay;
+using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Items;
 using TelreLin.Gameplay.Spells;
 using Xunit;
@@ -86,5 +89,45 @@ public class ScriptTriggerTests
         Assert.Equal(0, ScriptTestLevel.Counter(scene.Level, "bell"));
         scene.Update(0.2f);
         Assert.Equal(1, ScriptTestLevel.Counter(scene.Level, "bell"));
+    }
+
+    [Fact]
+    public void StartDialogAtThreeNumbersAnchorsAtThatWorldPoint()
+    {
+        ScriptScene scene = ScriptTestLevel.Run("""
+            <Scene>
+              <Model>levels/test/model</Model>
+              <Trigger id="talk"><Then><startDialog dialog="hello" position="1,2,3"/></Then></Trigger>
+            </Scene>
+            """);
+
+        scene.Update(0.1f);
+
+        var start = Assert.Single(scene.Stage.TakeRequests().OfType<StartDialogRequest>());
+        Assert.Equal(new Vector3(1, 2, 3), start.At);
+    }
+
+    [Fact]
+    public void PresentOfAnyLeavesOutHiddenCharactersWhenAsked()
+    {
+        var world = new GameWorld();
+        ScriptScene scene = ScriptTestLevel.Run("""
+            <Scene>
+              <Model>levels/test/model</Model>
+              <Trigger id="empty">
+                <If><present area="gate" type="any" nr="0" compareMethod="equal" includeInvisible="false"/></If>
+                <Then><counter name="clear" action="set" value="1"/></Then>
+              </Trigger>
+            </Scene>
+            """, world: world);
+        var goblin = new Character(new CharacterTemplate("goblin", Factions.Evil, 100f, 1.5f, 0.5f, 80f, 4f, 10f,
+            ResistanceTable.Neutral), world.Physics, new Vector3(2, 1, 2), 1, new Random(1));
+        world.Entities.Add(goblin);
+        goblin.SetInvisible(10);
+
+        scene.Update(0.1f);
+
+        // The only one in the gate is hidden, so the gate counts as empty.
+        Assert.Equal(1, ScriptTestLevel.Counter(scene.Level, "clear"));
     }
 }
