@@ -2,6 +2,8 @@ using TelreLin.Engine.Scripting;
 using TelreLin.Gameplay;
 using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Combat;
+using TelreLin.Gameplay.Props;
+using TelreLin.Gameplay.Spells;
 using Xunit;
 
 namespace TelreLin.Tests.Engine;
@@ -66,5 +68,26 @@ public class ScriptBossTests
         // The bar ran out once; the trigger, though it may repeat, is fired for it only once.
         Assert.True(scene.Game.HealthBar.IsDone);
         Assert.Equal(1, ScriptTestLevel.Counter(scene.Level, "rang"));
+    }
+
+    [Fact]
+    public void PropBossWithOnlyADamageTriggerFiresItWhenHit()
+    {
+        ScriptScene scene = ScriptTestLevel.Run("""
+            <Scene>
+              <Model>levels/test/model</Model>
+              <Trigger id="hurt" autorun="false" repeat="true">
+                <Then><counter name="hits" action="inc" value="1"/></Then>
+              </Trigger>
+            </Scene>
+            """);
+        var statue = new PropTemplate("statue", false, false, true, 10, 100, ResistanceTable.Neutral, PropBox.None, [], "", [], []);
+        var boss = new PropBoss(statue, ScriptScene.Hash("boss"), 0, ScriptScene.Hash("hurt"));
+        boss.Enter(scene, System.Numerics.Matrix4x4.CreateTranslation(0, 1, 0));
+
+        boss.Prop!.Damage(new DamageEntry(AttackProperties.Damage, Elements.Earth, 10, 1), null, boss.Prop.Position);
+        scene.Update(0.1f);
+
+        Assert.Equal(1, ScriptTestLevel.Counter(scene.Level, "hits"));
     }
 }
