@@ -21,7 +21,7 @@ namespace TelreLin.Content.Magicka
         #region Generic parts
 
         /// <summary>
-        /// Every ability starts with a shared header of type, cooldown, target, optional status and
+        /// Every ability starts with a shared header of type, cooldown, target, optional fuzzy expression and
         /// idle animations. Only the fields after it depend on the type. Type names are matched
         /// case-insensitively, and an unknown name throws because its trailing fields cannot be
         /// skipped.
@@ -31,49 +31,49 @@ namespace TelreLin.Content.Magicka
             string type = r.ReadString();
             float cooldown = r.ReadSingle();
             var target = (AbilityTarget)r.ReadByte();
-            // True means a status string follows; false leaves the status null.
-            string status = r.ReadBoolean() ? r.ReadString() : null;
+            // True means a fuzzy expression follows; false leaves it null.
+            string fuzzy = r.ReadBoolean() ? r.ReadString() : null;
             IReadOnlyList<string> idles = ReadStrings(r);
             switch (type.ToLowerInvariant())
             {
                 case "block":
-                    return new BlockAbility(cooldown, target, status, idles, r.ReadSingle(), r.ReadInt32());
+                    return new BlockAbility(cooldown, target, fuzzy, idles, r.ReadSingle(), r.ReadInt32());
 
                 case "castspell":
                     // Arguments are evaluated left to right, so the constructor's parameter order
                     // must match the order of the fields in the file. Swapping two reads of the
                     // same type still compiles but silently shifts every value after it.
-                    return new CastSpellAbility(cooldown, target, status, idles, r.ReadSingle(),
+                    return new CastSpellAbility(cooldown, target, fuzzy, idles, r.ReadSingle(),
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(),
                         (CastType)r.ReadInt32(), ReadElements(r));
 
                 case "confusegrip":
-                    return new ConfuseGripAbility(cooldown, target, status, idles);
+                    return new ConfuseGripAbility(cooldown, target, fuzzy, idles);
 
                 case "damagegrip":
-                    return new DamageGripAbility(cooldown, target, status, idles);
+                    return new DamageGripAbility(cooldown, target, fuzzy, idles);
 
                 case "removestatus":
-                    return new RemoveStatusAbility(cooldown, target, status, idles);
+                    return new RemoveStatusAbility(cooldown, target, fuzzy, idles);
 
                 case "dash":
-                    return new DashAbility(cooldown, target, status, idles,
+                    return new DashAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadVector3());
 
                 case "elementsteal":
-                    return new ElementStealAbility(cooldown, target, status, idles,
+                    return new ElementStealAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle());
 
                 case "gripcharacterfrombehind":
-                    return new GripCharacterFromBehindAbility(cooldown, target, status, idles,
+                    return new GripCharacterFromBehindAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
 
                 case "jump":
-                    return new JumpAbility(cooldown, target, status, idles,
+                    return new JumpAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
 
                 case "melee":
-                    return new MeleeAbility(cooldown, target, status, idles,
+                    return new MeleeAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(),
                         r.ReadList(4, static x => x.ReadInt32()), r.ReadBoolean());
 
@@ -81,20 +81,20 @@ namespace TelreLin.Content.Magicka
                 // apart.
                 case "pickupcharacter":
                 case "zombiegrip":
-                    return new PickUpCharacterAbility(cooldown, target, status, idles, type,
+                    return new PickUpCharacterAbility(cooldown, target, fuzzy, idles, type,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadString());
 
                 case "ranged":
-                    return new RangedAbility(cooldown, target, status, idles,
+                    return new RangedAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(),
                         r.ReadList(4, static x => x.ReadInt32()));
 
                 case "specialabilityability":
-                    return new SpecialAbilityAbility(cooldown, target, status, idles,
+                    return new SpecialAbilityAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadInt32());
 
                 case "throwgrip":
-                    return new ThrowGripAbility(cooldown, target, status, idles,
+                    return new ThrowGripAbility(cooldown, target, fuzzy, idles,
                         r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadList(DamageSize, ReadIntDamage));
             }
             throw new InvalidDataException($"unknown ability '{type}'");
@@ -105,21 +105,21 @@ namespace TelreLin.Content.Magicka
             // The type byte doubles as the ModifierBuffKind for 6, 7 and 8, so those enum values
             // must equal the byte. Any byte of 9 or above is rejected.
             byte type = r.ReadByte();
-            var category = (BuffVisualCategory)r.ReadByte();
-            Vector3 attachment = r.ReadVector3();
-            float elevation = r.ReadSingle();
-            string style = r.ReadString();
+            var visual = (BuffVisualCategory)r.ReadByte();
+            Vector3 color = r.ReadVector3();
+            float ttl = r.ReadSingle();
+            string effect = r.ReadString();
             // Each branch reads its own payload after the shared header. Because of that, no case
             // can be skipped or reordered without breaking the stream.
             return type switch
             {
-                0 => new BoostDamageBuff(category, attachment, elevation, style, ReadDamage(r)),
-                1 => new DealDamageBuff(category, attachment, elevation, style, ReadDamage(r)),
-                2 => new ResistanceBuff(category, attachment, elevation, style, ReadBuffResistance(r)),
-                3 => new UndyingBuff(category, attachment, elevation, style),
-                4 => new BoostBuff(category, attachment, elevation, style, r.ReadSingle()),
-                5 => new ReduceAggroBuff(category, attachment, elevation, style, r.ReadSingle()),
-                6 or 7 or 8 => new ModifierBuff(category, attachment, elevation, style,
+                0 => new BoostDamageBuff(visual, color, ttl, effect, ReadDamage(r)),
+                1 => new DealDamageBuff(visual, color, ttl, effect, ReadDamage(r)),
+                2 => new ResistanceBuff(visual, color, ttl, effect, ReadBuffResistance(r)),
+                3 => new UndyingBuff(visual, color, ttl, effect),
+                4 => new BoostBuff(visual, color, ttl, effect, r.ReadSingle()),
+                5 => new ReduceAggroBuff(visual, color, ttl, effect, r.ReadSingle()),
+                6 or 7 or 8 => new ModifierBuff(visual, color, ttl, effect,
                     (ModifierBuffKind)type, r.ReadSingle(), r.ReadSingle()),
                 _ => throw new InvalidDataException($"unknown buff type {type}"),
             };
@@ -141,21 +141,21 @@ namespace TelreLin.Content.Magicka
         {
             var target = (AuraTarget)r.ReadByte();
             byte type = r.ReadByte();
-            var category = (BuffVisualCategory)r.ReadByte();
-            Vector3 attachment = r.ReadVector3();
-            string style = r.ReadString();
+            var visual = (BuffVisualCategory)r.ReadByte();
+            Vector3 color = r.ReadVector3();
+            string effect = r.ReadString();
+            float ttl = r.ReadSingle();
             float radius = r.ReadSingle();
-            float elevation = r.ReadSingle();
-            string sfx = r.ReadString();
-            int limit = r.ReadInt32();
+            string targetTypes = r.ReadString();
+            int targetFaction = r.ReadInt32();
             // Type 0 nests a complete buff, header included, directly after the aura header.
             return type switch
             {
-                0 => new BuffAura(target, category, attachment, style, radius, elevation, sfx, limit, ReadBuff(r)),
-                1 => new DeflectAura(target, category, attachment, style, radius, elevation, sfx, limit, r.ReadSingle()),
-                2 => new BoostAura(target, category, attachment, style, radius, elevation, sfx, limit, r.ReadSingle()),
-                3 => new LifeStealAura(target, category, attachment, style, radius, elevation, sfx, limit, r.ReadSingle()),
-                4 => new LoveAura(target, category, attachment, style, radius, elevation, sfx, limit,
+                0 => new BuffAura(target, visual, color, effect, ttl, radius, targetTypes, targetFaction, ReadBuff(r)),
+                1 => new DeflectAura(target, visual, color, effect, ttl, radius, targetTypes, targetFaction, r.ReadSingle()),
+                2 => new BoostAura(target, visual, color, effect, ttl, radius, targetTypes, targetFaction, r.ReadSingle()),
+                3 => new LifeStealAura(target, visual, color, effect, ttl, radius, targetTypes, targetFaction, r.ReadSingle()),
+                4 => new LoveAura(target, visual, color, effect, ttl, radius, targetTypes, targetFaction,
                     r.ReadSingle(), r.ReadSingle()),
                 _ => throw new InvalidDataException($"unknown aura type {type}"),
             };
@@ -172,7 +172,7 @@ namespace TelreLin.Content.Magicka
                 case "breakfree": return new BreakFreeAction(start, end, r.ReadSingle(), r.ReadInt32());
                 case "camerashake": return ReadCameraShake(r, start, end);
                 // Here a true flag means no string follows and the name is null. This is the
-                // reverse of the presence flag used for the ability status.
+                // reverse of the presence flag used for the ability's fuzzy expression.
                 case "castspell": return new CastSpellAction(start, end, r.ReadBoolean() ? null : r.ReadString());
                 case "crouch": return new CrouchAction(start, end, r.ReadSingle(), r.ReadSingle());
                 case "damagegrip": return new DamageGripAction(start, end, r.ReadBoolean(),
@@ -359,9 +359,9 @@ namespace TelreLin.Content.Magicka
         {
             // CharacterTemplateReader
             string name = r.ReadString();
-            string description = r.ReadString();
+            string displayId = r.ReadString();
             var faction = (Factions)r.ReadInt32();
-            int behavior = r.ReadInt32();
+            int bloodType = r.ReadInt32();
             // Seven flags are read in sequence before the sound list. They are kept in an array
             // only to pass them in the same order.
             bool[] flags = new bool[7];
@@ -383,11 +383,11 @@ namespace TelreLin.Content.Magicka
                 r.ReadInt32(), r.ReadSingle(), r.ReadInt32(), r.ReadInt32(), r.ReadBoolean(), r.ReadBoolean(),
                 r.ReadInt32(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(),
                 r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-            var material = (SoundBanks)r.ReadInt32();
-            string inventory = r.ReadString();
+            var summonElementBank = (SoundBanks)r.ReadInt32();
+            string summonElementCue = r.ReadString();
             IReadOnlyList<ResistanceContent> resistances = r.ReadList(ResistanceSize, ReadResistance);
             IReadOnlyList<ModelVariantContent> variants = r.ReadList(17, ReadModelVariant);
-            ExternalReference life = r.ReadExternalReference();
+            ExternalReference skeleton = r.ReadExternalReference();
             IReadOnlyList<AttachedEffectContent> attached = r.ReadList(2, ReadAttachedEffect);
             IReadOnlyList<AnimationSetContent> animations = ReadAnimationSets(r);
             IReadOnlyList<EquipmentContent> equipment = r.ReadList(18,
@@ -405,38 +405,38 @@ namespace TelreLin.Content.Magicka
             IReadOnlyList<AuraContent> auras = r.ReadList(AuraHeaderSize, ReadAura);
 
             return new CharacterTemplateContent(
-                name, description, faction, behavior,
+                name, displayId, faction, bloodType,
                 flags[0], flags[1], flags[2], flags[3], flags[4], flags[5], flags[6],
-                sounds, gibs, lights, stats, material, inventory, resistances, variants, life,
+                sounds, gibs, lights, stats, summonElementBank, summonElementCue, resistances, variants, skeleton,
                 attached, animations, equipment, conditions, weights, abilities, moves, buffs, auras);
         }
 
         private static ItemContent ReadItem(XnbContentReader r)
         {
             string name = r.ReadString();
+            string displayName = r.ReadString();
             string description = r.ReadString();
-            string retinue = r.ReadString();
             IReadOnlyList<SoundContent> sounds = r.ReadList(5, ReadSound);
-            bool alwaysActive = r.ReadBoolean();
-            bool canHit = r.ReadBoolean();
-            int invincibility = r.ReadInt32();
-            byte sortOrder = r.ReadByte();
-            float blockEfficiency = r.ReadSingle();
-            bool dispels = r.ReadBoolean();
-            bool hazard = r.ReadBoolean();
-            bool useCameraShake = r.ReadBoolean();
+            bool pickable = r.ReadBoolean();
+            bool bound = r.ReadBoolean();
+            int blockValue = r.ReadInt32();
+            byte weaponClass = r.ReadByte();
+            float cooldownTime = r.ReadSingle();
+            bool hideModel = r.ReadBoolean();
+            bool hideEffect = r.ReadBoolean();
+            bool pauseSounds = r.ReadBoolean();
             IReadOnlyList<ResistanceContent> resistances = r.ReadList(ResistanceSize, ReadResistance);
-            byte hud = r.ReadByte();
-            float mana = r.ReadSingle();
-            IReadOnlyList<string> meshes = ReadStrings(r);
+            byte passiveAbility = r.ReadByte();
+            float passiveAbilityValue = r.ReadSingle();
+            IReadOnlyList<string> effects = ReadStrings(r);
             IReadOnlyList<PointLightContent> lights = r.ReadList(PointLightSize, ReadPointLight);
-            // Collision and the special ability appear together or not at all. When the flag is
+            // The recharge time and the special ability appear together or not at all. When the flag is
             // false, both stay null and nothing is read.
-            float? collision = null;
+            float? specialRechargeTime = null;
             SpecialAbilityContent special = null;
             if (r.ReadBoolean())
             {
-                collision = r.ReadSingle();
+                specialRechargeTime = r.ReadSingle();
                 special = ReadSpecialAbility(r);
             }
             // Each ReadConditions call consumes its own count and collections, so melee and ranged
@@ -449,34 +449,34 @@ namespace TelreLin.Content.Magicka
                 r.ReadSingle(), r.ReadInt32(), r.ReadInt32(), r.ReadSingle(),
                 r.ReadString(), r.ReadString(), r.ReadString(), r.ReadSingle(),
                 r.ReadString(), r.ReadString(), ReadConditions(r), r.ReadExternalReference(), ReadConditions(r));
-            float systemLifetime = r.ReadSingle();
-            ExternalReference actives = r.ReadExternalReference();
+            float scale = r.ReadSingle();
+            ExternalReference model = r.ReadExternalReference();
             IReadOnlyList<AuraContent> auras = r.ReadList(AuraHeaderSize, ReadAura);
 
-            return new ItemContent(name, description, retinue, sounds, alwaysActive, canHit,
-                invincibility, sortOrder, blockEfficiency, dispels, hazard, useCameraShake,
-                resistances, hud, mana, meshes, lights, collision, special, melee, ranged, systemLifetime,
-                actives, auras);
+            return new ItemContent(name, displayName, description, sounds, pickable, bound,
+                blockValue, weaponClass, cooldownTime, hideModel, hideEffect, pauseSounds,
+                resistances, passiveAbility, passiveAbilityValue, effects, lights, specialRechargeTime, special, melee, ranged, scale,
+                model, auras);
         }
 
         private static PhysicsEntityTemplateContent ReadPhysicsEntity(XnbContentReader r)
         {
-            bool castShadow = r.ReadBoolean();
-            bool attach = r.ReadBoolean();
-            bool blood = r.ReadBoolean();
-            float friction = r.ReadSingle();
-            int material = r.ReadInt32();
-            bool dynamic = r.ReadBoolean();
+            bool movable = r.ReadBoolean();
+            bool pushable = r.ReadBoolean();
+            bool solid = r.ReadBoolean();
+            float mass = r.ReadSingle();
+            int maxHitPoints = r.ReadInt32();
+            bool canHaveStatus = r.ReadBoolean();
             // Unlike characters and items, these resistances carry no status flag.
             IReadOnlyList<ResistanceContent> resistances = r.ReadList(12, ReadResistanceWithoutStatus);
             IReadOnlyList<GibContent> gibs = r.ReadList(9, ReadGib);
-            string collisions = r.ReadString();
-            string collisionAsset = r.ReadString();
-            string xmlos = r.ReadString();
+            string hitEffect = r.ReadString();
+            string hitSound = r.ReadString();
+            string gibTrailEffect = r.ReadString();
             var model = r.ReadObject<ModelContent>();
             // The collision mesh is present only when the flag is true; otherwise it is null and
             // nothing is read.
-            CollisionMeshContent levelMesh = r.ReadBoolean() ? LevelModelReader.ReadCollisionMesh(r) : null;
+            CollisionMeshContent collisionMesh = r.ReadBoolean() ? LevelModelReader.ReadCollisionMesh(r) : null;
             IReadOnlyList<CollisionBoxContent> boxes = r.ReadList(PointLightSize,
                 static x => new CollisionBoxContent(x.ReadString(), x.ReadVector3(), x.ReadVector3(), x.ReadQuaternion()));
             IReadOnlyList<PlacedEffectContent> effects = r.ReadList(65,
@@ -484,8 +484,8 @@ namespace TelreLin.Content.Magicka
             // A light count is stored here, but any non-zero count is rejected rather than read.
             if (r.ReadInt32() != 0)
                 throw new InvalidDataException("physics entity lights are not implemented in the original");
-            IReadOnlyList<EventCollectionContent> conditions = ReadConditions(r);
-            string behavior = r.ReadString();
+            IReadOnlyList<EventCollectionContent> events = ReadConditions(r);
+            string id = r.ReadString();
             PhysicsEntityAnimationContent animation = null;
             // The whole animation block is optional. Inside it, the external reference has its own
             // presence flag and is null when that flag is false.
@@ -495,9 +495,9 @@ namespace TelreLin.Content.Magicka
                     r.ReadBoolean() ? r.ReadExternalReference() : null,
                     r.ReadList(2, ReadAttachedEffect), ReadAnimationSets(r));
 
-            return new PhysicsEntityTemplateContent(castShadow, attach, blood, friction, material, dynamic,
-                resistances, gibs, collisions, collisionAsset, xmlos, model, levelMesh, boxes, effects,
-                conditions, behavior, animation);
+            return new PhysicsEntityTemplateContent(movable, pushable, solid, mass, maxHitPoints, canHaveStatus,
+                resistances, gibs, hitEffect, hitSound, gibTrailEffect, model, collisionMesh, boxes, effects,
+                events, id, animation);
         }
 
         #endregion
