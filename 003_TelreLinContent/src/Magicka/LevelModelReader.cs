@@ -59,11 +59,11 @@ internal static class LevelModelReader
             collisionSlots[i] = r.ReadBoolean() ? ReadCollisionMesh(r) : null;
         }
 
-        var physicsObjects = r.ReadBoolean() ? ReadCollisionMesh(r) : null;
+        var cameraMesh = r.ReadBoolean() ? ReadCollisionMesh(r) : null;
         var triggers = r.ReadList(41, x => new TriggerAreaContent(x.ReadString(), x.ReadVector3(), x.ReadVector3(), x.ReadQuaternion()));
         var locators = r.ReadList(69, ReadLocator);
         var navMesh = ReadNavMesh(r);
-        return new LevelModelContent(sceneGraph, parts, lights, effects, physicsEntities, liquids, forceFields, collisionSlots, physicsObjects,
+        return new LevelModelContent(sceneGraph, parts, lights, effects, physicsEntities, liquids, forceFields, collisionSlots, cameraMesh,
             triggers, locators, navMesh);
     }
 

@@ -49,16 +49,16 @@ internal static class PolygonHeadReaders
     private static RenderDeferredEffectContent ReadRenderDeferred(XnbContentReader r)
     {
         // Fields carry no tags, so they must be read in exactly the order the writer stored them.
-        float falloffEffect = r.ReadSingle();
-        float specularPower = r.ReadSingle();
-        bool useMaterialTextures = r.ReadBoolean();
+        float alpha = r.ReadSingle();
+        float sharpness = r.ReadSingle();
         bool vertexColorEnabled = r.ReadBoolean();
-        ExternalReference cubeMap = r.ReadExternalReference();
+        bool useMaterialTextureForReflectiveness = r.ReadBoolean();
+        ExternalReference reflectionMap = r.ReadExternalReference();
         RenderDeferredLayer bottom = ReadLayer(r);
         // The top layer is optional and preceded by a presence flag; the bottom layer is always
         // present.
         RenderDeferredLayer? top = r.ReadBoolean() ? ReadLayer(r) : null;
-        return new RenderDeferredEffectContent(falloffEffect, specularPower, useMaterialTextures, vertexColorEnabled, cubeMap, bottom, top);
+        return new RenderDeferredEffectContent(alpha, sharpness, vertexColorEnabled, useMaterialTextureForReflectiveness, reflectionMap, bottom, top);
     }
 
     /// <summary>11 properties in write order.</summary>
@@ -146,11 +146,11 @@ internal static class PolygonHeadReaders
         BiTreeRootContent[] roots = new BiTreeRootContent[r.ReadCount(TreeNodeSize + 26)];
         for (int i = 0; i < roots.Length; i++)
         {
-            bool doubleSided = r.ReadBoolean();
-            bool collidable = r.ReadBoolean();
-            float boundX = r.ReadSingle();
-            float boundY = r.ReadSingle();
-            float boundZ = r.ReadSingle();
+            bool visible = r.ReadBoolean();
+            bool castShadows = r.ReadBoolean();
+            float sway = r.ReadSingle();
+            float entityInfluence = r.ReadSingle();
+            float groundLevel = r.ReadSingle();
             int vertexCount = ReadNonNegative(r, "vertex count");
             int vertexStride = ReadNonNegative(r, "vertex stride");
             // Each of these objects may come back null.
@@ -161,7 +161,7 @@ internal static class PolygonHeadReaders
             object? effect = r.ReadObject();
             // The root node starts the depth count at 0.
             BiTreeNodeContent root = ReadTreeNode(r, 0);
-            roots[i] = new BiTreeRootContent(doubleSided, collidable, boundX, boundY, boundZ, vertexCount, vertexStride, vertexDeclaration, vertexBuffer, indexBuffer, effect, root);
+            roots[i] = new BiTreeRootContent(visible, castShadows, sway, entityInfluence, groundLevel, vertexCount, vertexStride, vertexDeclaration, vertexBuffer, indexBuffer, effect, root);
         }
         return new BiTreeModelContent(roots);
     }

@@ -31,12 +31,12 @@ internal static class XnAnimationReaders
 
     private static SkinnedModelContent ReadSkinnedModelContent(XnbContentReader r)
     {
-        // The model comes first, then the model refs, then the bone refs; the stream fixes this
+        // The model comes first, then the bone refs, then the clip refs; the stream fixes this
         // order.
         var model = r.ReadObject<ModelContent>();
-        var modelRefs = ReadSharedRefs(r);
-        var boneRefs = ReadSharedRefs(r);
-        return new SkinnedModelContent(model, modelRefs, boneRefs);
+        var bones = ReadSharedRefs(r);
+        var clips = ReadSharedRefs(r);
+        return new SkinnedModelContent(model, bones, clips);
     }
 
     private static SkinnedModelBoneContent ReadBoneContent(XnbContentReader r)
