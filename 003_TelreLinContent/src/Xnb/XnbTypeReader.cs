@@ -65,7 +65,7 @@ public sealed record XnbTypeReader(string Name, int Version)
         var type = name[start..position].Trim();
         if (type.Length is 0)
             return null;
-        var short_ = type[(type.LastIndexOf('.') + 1)..];
+        var key = type[(type.LastIndexOf('.') + 1)..];
         // The arity after the backtick must match the number of parsed arguments; otherwise the
         // whole key falls back to Name.
         if (position < name.Length && name[position] is '`')
@@ -78,15 +78,15 @@ public sealed record XnbTypeReader(string Name, int Version)
             var arguments = GenericArguments(name, ref position);
             if (arguments is null || arguments.Count != arity)
                 return null;
-            short_ += $"<{string.Join(',', arguments)}>";
+            key += $"<{string.Join(',', arguments)}>";
         }
         // Each "[]" pair adds an array mark, so "Int32[][]" keeps both.
         while (position + 1 < name.Length && name[position] is '[' && name[position + 1] is ']')
         {
-            short_ += "[]";
+            key += "[]";
             position += 2;
         }
-        return short_;
+        return key;
     }
 
     /// <summary>
