@@ -99,7 +99,7 @@ public static class MsAdpcm
             for (int channel = 0; channel < channels; channel++)
             {
                 // a coefficient index past the table is clamped to its last pair
-                coefficients[channel] = System.Math.Min(blocks[at + channel], (int)(Coefficients.Length - 1));
+                coefficients[channel] = System.Math.Min(blocks[at + channel], Coefficients.Length - 1);
                 step[channel] = Read16(blocks, at + channels + channel * 2);
                 newer[channel] = Read16(blocks, at + channels * 3 + channel * 2);
                 older[channel] = Read16(blocks, at + channels * 5 + channel * 2);
