@@ -168,11 +168,11 @@ public static class ModelMeshes
         ArgumentNullException.ThrowIfNull(model);
         ArgumentNullException.ThrowIfNull(mesh);
         ArgumentNullException.ThrowIfNull(shared);
-        List<LevelBatch> @out = new();
+        List<LevelBatch> batches = new();
         // A mesh lacking either buffer has nothing to draw and gives no batches.
         if (mesh.VertexBuffer is null || mesh.IndexBuffer is null)
         {
-            return @out;
+            return batches;
         }
         // The bounds transform with the world — position under the matrix,
         // radius under the length of all three axes together, which never
@@ -239,7 +239,7 @@ public static class ModelMeshes
             // BaseVertex.
             CheckIndices(indices, mesh.IndexBuffer.Is16Bit,
                 part.NumVertices, mesh.Name);
-            @out.Add(new LevelBatch(
+            batches.Add(new LevelBatch(
                 // The part's own range in the mesh's buffer: its vertex base
                 // past the stream offset, its slice of the mesh's vertices.
                 // A range past the buffer's end is refused here.
@@ -266,7 +266,7 @@ public static class ModelMeshes
                 Material = effect,
             });
         }
-        return @out;
+        return batches;
     }
 
     private static int IndexSize(IndexBufferContent indices) =>

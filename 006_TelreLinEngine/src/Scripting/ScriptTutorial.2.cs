@@ -8,9 +8,9 @@ namespace TelreLin.Engine.Scripting;
 /// </summary>
 public abstract class ElementLockAction : ScriptAction
 {
-    private readonly bool rw;
+    private readonly bool enable;
 
-    protected ElementLockAction(bool enable) => rw = enable;
+    protected ElementLockAction(bool enable) => this.enable = enable;
 
     public Elements Element { get; set; }
 
@@ -24,7 +24,7 @@ public abstract class ElementLockAction : ScriptAction
 
     protected override void Execute()
     {
-        if (rw)
+        if (enable)
         {
             Scene.Game.Tutorial.Enable(Element);
         }
@@ -41,9 +41,9 @@ public sealed class DisableElementAction() : ElementLockAction(false);
 
 public abstract class CastTypeLockAction : ScriptAction
 {
-    private readonly bool rx;
+    private readonly bool enable;
 
-    protected CastTypeLockAction(bool enable) => rx = enable;
+    protected CastTypeLockAction(bool enable) => this.enable = enable;
 
     public ScriptCastType Type { get; set; }
 
@@ -54,7 +54,7 @@ public abstract class CastTypeLockAction : ScriptAction
 
     protected override void Execute()
     {
-        if (rx)
+        if (enable)
         {
             // The cast keeps the numeric value, so ScriptCastType members must share their values
             // with CastType.
@@ -76,7 +76,7 @@ public sealed class DisableCastTypeAction() : CastTypeLockAction(false);
 /// </summary>
 public abstract class TutorialSwitchAction(Action<ScriptTutorial> change) : ScriptAction
 {
-    private readonly Action<ScriptTutorial> ry = change;
+    private readonly Action<ScriptTutorial> change = change;
 
     public override void Replay()
     {
@@ -85,7 +85,7 @@ public abstract class TutorialSwitchAction(Action<ScriptTutorial> change) : Scri
 
     protected override void Execute()
     {
-        ry(Scene.Game.Tutorial);
+        change(Scene.Game.Tutorial);
     }
 }
 

@@ -200,7 +200,7 @@ public sealed class BitmapFont
         {
             // This is the running width of the current line. segment is the index where the line
             // will be cut, and it stays at the end of the text until a break is found.
-            var width_ = 0;
+            var lineWidth = 0;
             var previous = '\0';
             var segment = text.Length;
             var fragmentWidth = 0;
@@ -213,7 +213,7 @@ public sealed class BitmapFont
                 {
                     if (c == '[')
                     {
-                        width_ += Width(previous, '[');
+                        lineWidth += Width(previous, '[');
                         inside = false;
                         previous = '[';
                     }
@@ -226,9 +226,9 @@ public sealed class BitmapFont
                 {
                     // The first space is always a break, and later ones only while the line still
                     // fits, so the last fitting space wins.
-                    if (c == ' ' && (width_ <= width || i < segment))
+                    if (c == ' ' && (lineWidth <= width || i < segment))
                     {
-                        fragmentWidth = width_;
+                        fragmentWidth = lineWidth;
                         segment = i;
                     }
 
@@ -250,22 +250,22 @@ public sealed class BitmapFont
                     }
                     else
                     {
-                        width_ += Width(previous, c);
+                        lineWidth += Width(previous, c);
                         previous = c;
                     }
                 }
 
                 // Stop once the line is over width and a break has already been found.
-                if (width_ > width && i >= segment)
+                if (lineWidth > width && i >= segment)
                 {
                     break;
                 }
             }
 
             // The rest of the text fits on one line.
-            if (i >= text.Length && width_ <= width)
+            if (i >= text.Length && lineWidth <= width)
             {
-                fragmentWidth = width_;
+                fragmentWidth = lineWidth;
                 segment = text.Length;
             }
 
