@@ -71,9 +71,9 @@ public sealed class EffectDirector : IDisposable
 
             // The end is reported only to the scene that is still current. Instances of a scene
             // that was left are dropped silently.
-            if (sceneIds.Remove(ended, out (ScriptScene Scene, int Key) goodie) && ReferenceEquals(goodie.Scene, level.Current?.Scripts))
+            if (sceneIds.Remove(ended, out (ScriptScene Scene, int Key) sceneEffect) && ReferenceEquals(sceneEffect.Scene, level.Current?.Scripts))
             {
-                goodie.Scene.Effects.Ended(goodie.Key);
+                sceneEffect.Scene.Effects.Ended(sceneEffect.Key);
             }
         }
 

@@ -49,11 +49,11 @@ public static class EntityPictures
                     break;
                 // A prop or stored item whose template has no look falls out of the switch and is
                 // not drawn.
-                case PhysicsProp board when looks(board.Template) is { } board_look:
-                    into.Add(new DrawnModel(board_look.Asset, board.Transform, null, board_look.Tint));
+                case PhysicsProp board when looks(board.Template) is { } boardLook:
+                    into.Add(new DrawnModel(boardLook.Asset, board.Transform, null, boardLook.Tint));
                     break;
-                case WorldItem stored when looks(stored.Item.Template) is { } stored_look:
-                    into.Add(new DrawnModel(stored_look.Asset, stored.Transform, null, stored_look.Tint));
+                case WorldItem stored when looks(stored.Item.Template) is { } storedLook:
+                    into.Add(new DrawnModel(storedLook.Asset, stored.Transform, null, storedLook.Tint));
                     break;
                 case Gib gib:
                     // A gib names its own asset and does not go through looks.

@@ -73,9 +73,9 @@ namespace TelreLin.Game.Play
                     // Talking from a speaker to a player's avatar runs that pair's conversation.
                     // Anything else falls through to Start.
                     if (start is { Interactor: { } interactor, Speaker: { } speaker }
-                        && Dialogs is { } open && PlayerOf(interactor) is { } painter)
+                        && Dialogs is { } open && PlayerOf(interactor) is { } player)
                     {
-                        open.Talk(speaker, painter);
+                        open.Talk(speaker, player);
                         return true;
                     }
                     if (Dialogs is { } unsent)

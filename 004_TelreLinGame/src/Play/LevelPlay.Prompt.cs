@@ -67,18 +67,18 @@ namespace TelreLin.Game.Play
         PromptPicture? PromptFor(ControlFrame? input, bool padded)
         {
             if (Dialogs is not { } dialogs || Strings is not { } strings || dialogs.IsAwaitingInput || dialogs.CanAdvance(Player)
-                || IsInCutscene || !Level.Level.Stage.IsUiEnabled || Player.Avatar is not { } avatar2 || avatar2.IsDead
+                || IsInCutscene || !Level.Level.Stage.IsUiEnabled || Player.Avatar is not { } avatar || avatar.IsDead
                 || Scene?.Scripts is not { } scripts) return null;
-            if (avatar2.IsGripped)
+            if (avatar.IsGripped)
             {
                 // Each frame with boosts dims the button again.
-                if (avatar2.Boosts > 0) promptButton = PromptButtonDimmed;
+                if (avatar.Boosts > 0) promptButton = PromptButtonDimmed;
                 breakingFree = true;
                 string ropeLine = strings.Get(InteractKey(InteractType.BreakFree));
                 // The pad prompt is anchored at the avatar in the world. The keyboard prompt is
                 // anchored at the mouse on screen.
                 if (padded)
-                    return new PromptPicture(ropeLine, null, ToXna(avatar2.Position), prompt.Alpha, '\u0325', 1);
+                    return new PromptPicture(ropeLine, null, ToXna(avatar.Position), prompt.Alpha, '\u0325', 1);
                 // With neither a pad nor keyboard input, there is no prompt.
                 return input is { } pc
                     ? new PromptPicture(ropeLine, new Vector2(pc.Mouse.X, pc.Mouse.Y), null, prompt.Alpha,
@@ -86,7 +86,7 @@ namespace TelreLin.Game.Play
                     : null;
             }
             // The pad aims at what is ahead of the avatar, the mouse at what it hovers.
-            var hovered = padded ? ControlTargets.Ahead(avatar2, scripts) as Character : Controls.Hovered as Character;
+            var hovered = padded ? ControlTargets.Ahead(avatar, scripts) as Character : Controls.Hovered as Character;
             if (hovered is null || (!padded && !input.HasValue)) return null;
             // A spoken reply carries its own icon.
             var icon = dialogs.Run(hovered.Dialog)?.Peek?.Definition.IconText is { } spoken and not InteractType.None
@@ -97,7 +97,7 @@ namespace TelreLin.Game.Play
                 var mouse = input.Value.Mouse;
                 return new PromptPicture(line, new Vector2(mouse.X, mouse.Y), null, prompt.Alpha, null, 1);
             }
-            return new PromptPicture(line, null, ToXna(avatar2.Position), prompt.Alpha, '\u0326', 1);
+            return new PromptPicture(line, null, ToXna(avatar.Position), prompt.Alpha, '\u0326', 1);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace TelreLin.Game.Play
         public static bool Closes(ControlFrame? input, PadFrame? pad, bool inCutscene)
         {
             // Pad buttons and clicks close a hint even during a cutscene; keys do not.
-            if (pad is { } vest && ClosingButtons.Any(vest.IsPressed)) return true;
+            if (pad is { } gamePad && ClosingButtons.Any(gamePad.IsPressed)) return true;
             if (input is not { } frame) return false;
             if (Clicked(frame.Mouse.LeftButton, frame.LastMouse.LeftButton)
                 || Clicked(frame.Mouse.RightButton, frame.LastMouse.RightButton)) return true;

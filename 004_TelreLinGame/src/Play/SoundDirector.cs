@@ -105,29 +105,29 @@ public sealed class SoundDirector : IDisposable, IScriptSounds
     // separately: they ride the weapon, and stop where it does.
     private void Play(Entity source, AnimationCue cue)
     {
-        ISoundCue? cue2;
+        ISoundCue? playedCue;
         switch (cue)
         {
             case SoundCue c:
-                cue2 = this.Sounds.Play(
+                playedCue = this.Sounds.Play(
                     (SoundBanks)c.Banks,
                     c.Cue,
                     SoundPlace.At(c.Position, c.Facing),
                     c.Magnitude is { } magnitude ? [("Magnitude", magnitude)] : []);
-                if (cue2 is not null)
+                if (playedCue is not null)
                 {
                     if (!this.bySource.TryGetValue(source, out List<ISoundCue>? sung))
                     {
                         this.bySource[source] = sung = [];
                     }
-                    sung.Add(cue2);
+                    sung.Add(playedCue);
                     if (c.Follow)
                     {
                         if (!this.following.TryGetValue(source, out List<ISoundCue>? rides))
                         {
                             this.following[source] = rides = [];
                         }
-                        rides.Add(cue2);
+                        rides.Add(playedCue);
                     }
                 }
                 break;

@@ -672,12 +672,12 @@ public sealed class SpellVisuals : IDisposable
     Posed? Raise(string mesh, string clips, Matrix4x4 root)
     {
         if (models(mesh) is not { } asset
-            || models(clips) is not { Clips.Count: > 0 } clips2)
+            || models(clips) is not { Clips.Count: > 0 } animation)
             return null;
 
         // Sorting by name makes the random pick depend only on the seed, not on the dictionary's
         // order.
-        var all = clips2.Clips.Values.OrderBy(c => c.Name, StringComparer.Ordinal).ToList();
+        var all = animation.Clips.Values.OrderBy(c => c.Name, StringComparer.Ordinal).ToList();
 
         return new Posed(mesh, asset, all[random.Next(all.Count)], BarrierClipSpeed, root);
     }
@@ -1010,16 +1010,16 @@ public sealed class SpellVisuals : IDisposable
 
         var bones = tongue.Skeleton.Bones;
         // IndexOf gives -1 for a missing joint, which is then left at identity.
-        int callers = tongue.Skeleton.IndexOf("joint1"), targets = tongue.Skeleton.IndexOf("joint2");
+        int startJoint = tongue.Skeleton.IndexOf("joint1"), endJoint = tongue.Skeleton.IndexOf("joint2");
         foreach (var frog in world.Entities.Entities.OfType<FrogTongue>().Where(i => !i.IsDead))
         {
             // joint1 sits at the tongue's start and joint2 at its end; the rest keep identity.
             var skinned = new Matrix4x4[bones.Count];
             Array.Fill(skinned, Matrix4x4.Identity);
-            if (callers >= 0)
-                skinned[callers] = bones[callers].InverseBindPose * (frog.Orientation with { Translation = frog.Start });
-            if (targets >= 0)
-                skinned[targets] = bones[targets].InverseBindPose * (frog.Orientation with { Translation = frog.End });
+            if (startJoint >= 0)
+                skinned[startJoint] = bones[startJoint].InverseBindPose * (frog.Orientation with { Translation = frog.Start });
+            if (endJoint >= 0)
+                skinned[endJoint] = bones[endJoint].InverseBindPose * (frog.Orientation with { Translation = frog.End });
 
             into.Add(new DrawnModel(TongueModel, Matrix4x4.CreateTranslation(frog.Start), skinned, Vector3.One, -1, null));
         }
