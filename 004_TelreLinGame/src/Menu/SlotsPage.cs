@@ -112,12 +112,12 @@ namespace TelreLin.Game.Menu
                 float top = Centres[i];
                 CampaignSlot? save = this.Menu.Host.Saves[i];
                 int item = FirstSlot + i;
-                // The selected panel is drawn ten per cent larger.
-                float scale = item == Selected ? 1.1f : 1.0f;
+                // The selected panel is drawn ten per cent brighter.
+                float brightness = item == Selected ? 1.1f : 1.0f;
 
-                // An empty panel stays dark.
+                // An empty panel is drawn without colour (saturation 0).
                 Art(picture, MenuAtlas.Menu, SlotArt, new Vector2(left - 384.0f, top - 128.0f),
-                    new Vector4(scale, scale, scale, 1.0f), save is null ? 0.0f : item == Selected ? 1.2f : 1.0f);
+                    new Vector4(brightness, brightness, brightness, 1.0f), save is null ? 0.0f : item == Selected ? 1.2f : 1.0f);
 
                 if (save is null)
                 {
