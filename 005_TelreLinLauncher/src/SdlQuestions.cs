@@ -37,10 +37,10 @@ internal sealed class SdlQuestions : Game.Install.IInstallQuestions, IDisposable
                 numbuttons = buttons.Count,
             };
 
-            var data_buttons = new SDL.SDL_MessageBoxButtonData[buttons.Count];
+            var buttonData = new SDL.SDL_MessageBoxButtonData[buttons.Count];
             for (int i = 0; i < buttons.Count; i++)
             {
-                data_buttons[i] = new SDL.SDL_MessageBoxButtonData
+                buttonData[i] = new SDL.SDL_MessageBoxButtonData
                 {
                     buttonID = i,
                     text = (byte*)Utf8(buttons[i]),
@@ -53,7 +53,7 @@ internal sealed class SdlQuestions : Game.Install.IInstallQuestions, IDisposable
 
             // The array is pinned only while SDL_ShowMessageBox runs; it returns only after a
             // choice, so the pointer is not used later.
-            fixed (SDL.SDL_MessageBoxButtonData* padded = data_buttons)
+            fixed (SDL.SDL_MessageBoxButtonData* padded = buttonData)
             {
                 data.buttons = padded;
                 int chosen = 0;
