@@ -1,5 +1,5 @@
 using System.Numerics;
-using XnbMatrix = Microsoft.Xna.Framework.Matrix;
+using XnaMatrix = Microsoft.Xna.Framework.Matrix;
 
 namespace TelreLin.Engine.Characters;
 
@@ -9,7 +9,7 @@ static class XnaConversions
     /// <summary>
     /// The XNA matrix as a System.Numerics matrix, element for element.
     /// </summary>
-    public static Matrix4x4 Matrix(XnbMatrix m) => new(
+    public static Matrix4x4 Matrix(XnaMatrix m) => new(
        m.M11, m.M12, m.M13, m.M14,
        m.M21, m.M22, m.M23, m.M24,
        m.M31, m.M32, m.M33, m.M34,

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using FVector3 = Microsoft.Xna.Framework.Vector3;
-using FVector4 = Microsoft.Xna.Framework.Vector4;
+using XnaVector3 = Microsoft.Xna.Framework.Vector3;
+using XnaVector4 = Microsoft.Xna.Framework.Vector4;
 using TelreLin.Engine.Rendering;
 using TelreLin.Gameplay.Buffs;
 using TelreLin.Gameplay.Characters;
@@ -204,11 +204,11 @@ public static class HealthBars
         float flash = Math.Clamp(FlashTime - sinceBlow, 0f, FlashTime) * FlashGain;
         Vector3 lit = colour + new Vector3(flash);
         return new HealthBarPicture(
-            new FVector3(at.X, at.Y, at.Z),
+            new XnaVector3(at.X, at.Y, at.Z),
             Math.Clamp(float.IsFinite(share) ? share : 0f, 0f, 1f),
             width,
             height,
-            new FVector4(lit.X, lit.Y, lit.Z, alpha),
+            new XnaVector4(lit.X, lit.Y, lit.Z, alpha),
             lower);
     }
 }

@@ -13,7 +13,7 @@ using TelreLin.Gameplay.Liquids;
 using TelreLin.Gameplay.Navigation;
 using TelreLin.Gameplay.Spells.Magicks;
 using TelreLin.Physics;
-using CharacterControl = TelreLin.Physics.Characters.CharacterBody;
+using CharacterBody = TelreLin.Physics.Characters.CharacterBody;
 
 namespace TelreLin.Engine.Scripting;
 
@@ -647,7 +647,7 @@ public sealed class PlayedLevel
             // the spot itself.
             Vector3 from = position + Vector3.UnitY;
             SegmentHit? ground = World.Physics.CastSegment(from, from - Vector3.UnitY * 10f);
-            CharacterControl body = avatar.Body;
+            CharacterBody body = avatar.Body;
             body.Body.Position = ground is { } hit ? hit.Position - Vector3.UnitY * body.HeightOffset : position;
             if (kept)
             {
