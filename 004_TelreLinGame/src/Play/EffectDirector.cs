@@ -331,7 +331,7 @@ public sealed class EffectDirector : IDisposable
         {
             // Each piece is checked on its own: at 512 entities, while physics is stepping, or for
             // a model with no shape, that piece is skipped and the rest are still tried.
-            if (world.Entities.Entities.Count >= 512 || world.Physics.IsStepping || gibShape(piece.Model) is not (var extents, var centreY))
+            if (world.Entities.Entities.Count >= EntityManager.Capacity || world.Physics.IsStepping || gibShape(piece.Model) is not (var extents, var centreY))
             {
                 continue;
             }

@@ -3,6 +3,7 @@ using System.Linq;
 using TelreLin.Content.Magicka;
 using TelreLin.Engine.Navigation;
 using TelreLin.Gameplay;
+using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Navigation;
 
 namespace TelreLin.Engine.Scripting;
@@ -40,7 +41,7 @@ internal static class SceneSetup
             var template = assets?.Prop($"data/physicsentities/{placement.Template}");
             // Once the world holds 512 entities the remaining placements are skipped; a missing
             // template skips only its own placement.
-            if (template is not null && world.Entities.Entities.Count < 512)
+            if (template is not null && world.Entities.Entities.Count < EntityManager.Capacity)
                 ScriptProps.Place(world, template, LevelNavigation.ToNumerics(placement.Transform));
         }
     }

@@ -73,7 +73,7 @@ public sealed class SpawnDispenserAction : ScriptAction {
 
 		// Only the host spawns, and nothing is spawned at 512 entities or while physics is
 		// stepping. A skipped call is simply dropped and is not retried here.
-		if(!this.Scene.IsHost || entities.Entities.Count >= 512
+		if(!this.Scene.IsHost || entities.Entities.Count >= EntityManager.Capacity
 		   || this.Scene.World.Physics.IsStepping)
 			return;
 

@@ -26,7 +26,7 @@ public sealed class SpawnAnimPropAction : ScriptAction {
 		if(this.last is not null && !this.last.IsDead && this.last.Manager is not null) return;
 		// Also skipped once physics is disposed, while it is stepping, or at 512 entities.
 		if(world.Physics.IsDisposed || world.Physics.IsStepping
-		   || world.Entities.Entities.Count >= 512)
+		   || world.Entities.Entities.Count >= EntityManager.Capacity)
 			return;
 
 		// Missing assets or a missing fixture spawn nothing, and the previous prop reference is
@@ -125,7 +125,7 @@ public sealed class SpawnCloneWizardsAction : ScriptAction {
 			// partway through the list. Players with an id of 4 or more get no clone.
 			if(player is null || !player.Playing || player.Avatar is not Character model
 			   || model.IsDead || player.Id >= 4
-			   || entities.Entities.Count >= 512
+			   || entities.Entities.Count >= EntityManager.Capacity
 			   || this.Scene.World.Physics.IsStepping)
 				continue;
 

@@ -2,6 +2,7 @@ using System.Numerics;
 using TelreLin.Gameplay.AI;
 using TelreLin.Gameplay.Animation;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Entities;
 
 namespace TelreLin.Engine.Scripting;
 
@@ -165,7 +166,7 @@ public class SpawnAction : ScriptAction
     }
 
     /// <summary>Only the host spawns, under the entity cap, and never while the physics is stepping.</summary>
-    private bool CanSpawn() => Scene.IsHost && Scene.World.Entities.Entities.Count < 512 && !Scene.World.Physics.IsStepping;
+    private bool CanSpawn() => Scene.IsHost && Scene.World.Entities.Entities.Count < EntityManager.Capacity && !Scene.World.Physics.IsStepping;
 
     /// <summary>The template and animations of <see cref="Type"/> in the world's bestiary; null without one or an unknown type.</summary>
     private (CharacterTemplate, CharacterAnimations)? Template() =>

@@ -2,6 +2,7 @@ using System.IO;
 using TelreLin.Content;
 using TelreLin.Gameplay.Animation;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Props;
 
 namespace TelreLin.Engine.Scripting;
@@ -99,7 +100,7 @@ public sealed class SpawnGenericBossAction : SpawnAction
     protected override void Execute()
     {
         var entities = Scene.World.Entities;
-        if (!Scene.IsHost || entities.Entities.Count >= 512) return;
+        if (!Scene.IsHost || entities.Entities.Count >= EntityManager.Capacity) return;
         (CharacterTemplate, CharacterAnimations)? pair = entities.Bestiary?.Find("data/characters/" + Type);
         if (pair is not var (template, animations)) return;
 

@@ -1,4 +1,5 @@
 using System.Numerics;
+using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Spells.Magicks;
 
 namespace TelreLin.Engine.Scripting;
@@ -23,7 +24,7 @@ public sealed class SpawnElementalAction : ScriptAction
     {
         var entities = Scene.World.Entities;
         // As with every spawn: only on the host, under the entity cap, and never mid-step.
-        if (!Scene.IsHost || entities.Entities.Count >= 512 || Scene.World.Physics.IsStepping)
+        if (!Scene.IsHost || entities.Entities.Count >= EntityManager.Capacity || Scene.World.Physics.IsStepping)
         {
             return;
         }

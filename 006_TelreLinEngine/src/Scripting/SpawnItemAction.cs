@@ -1,6 +1,7 @@
 using System.Xml;
 using System.Xml.Linq;
 using TelreLin.Gameplay;
+using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Items;
 
 namespace TelreLin.Engine.Scripting;
@@ -90,7 +91,7 @@ public sealed class SpawnItemAction : ScriptAction
         {
             w2.MoveTo(place);
         }
-        else if (w.Entities.Entities.Count < 512)
+        else if (w.Entities.Entities.Count < EntityManager.Capacity)
         {
             item = new WorldItem(w.Physics, new Item(template), place);
             // If the world rejects the item, its body is removed from the physics and the field

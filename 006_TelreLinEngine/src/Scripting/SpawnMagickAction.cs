@@ -64,7 +64,7 @@ public sealed class SpawnMagickAction : ScriptAction
 		var entities = Scene.World.Entities;
 		// As with every other thing the game spawns on its own: only on the host, not over the object cap, and
 		// never while the level's own bodies are stepping.
-		if (!Scene.IsHost || entities.Entities.Count >= 512 || Scene.World.Physics.IsStepping)
+		if (!Scene.IsHost || entities.Entities.Count >= EntityManager.Capacity || Scene.World.Physics.IsStepping)
 		{
 			return;
 		}

@@ -1,4 +1,5 @@
 using TelreLin.Gameplay;
+using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Props;
 
 namespace TelreLin.Engine.Scripting;
@@ -40,7 +41,7 @@ public sealed class SpawnPhysAction : ScriptAction
         var w = Scene.World;
         // The 512-entity cap is checked before anything is created; every run makes a new prop,
         // nothing is reused.
-        if (w.Physics.IsDisposed || w.Physics.IsStepping || w.Entities.Entities.Count >= 512)
+        if (w.Physics.IsDisposed || w.Physics.IsStepping || w.Entities.Entities.Count >= EntityManager.Capacity)
         {
             return;
         }

@@ -2,6 +2,7 @@ using System.Numerics;
 using TelreLin.Engine;
 using TelreLin.Gameplay.Animation;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Entities;
 
 namespace TelreLin.Engine.Scripting;
 
@@ -45,7 +46,7 @@ public sealed class TemplateBoss : IFightBoss
         // that was removed, is spawned anew when the boss is entered again.
         if (healthy is { IsDead: false, Manager: not null }) return;
         // Nothing spawns while physics is stepping, or once the world holds 512 entities.
-        if (scene.World.Physics.IsStepping || entities.Entities.Count >= 512) return;
+        if (scene.World.Physics.IsStepping || entities.Entities.Count >= EntityManager.Capacity) return;
         (CharacterTemplate, CharacterAnimations)? pair = entities.Bestiary?.Find(asset);
         if (pair is not var (template, animations)) return;
 
