@@ -97,7 +97,7 @@ public sealed class GamePadControl
         // has nothing to press: it is already loaded and the button lets it
         // go
         if (pad.IsPressed(ControllerFunction.Attack)
-            || pad.IsDown(ControllerFunction.Attack) && (avatar.IsWieldingGun || avatar.ItemIn(0)?.IsSpellCharged == true))
+            || pad.IsDown(ControllerFunction.Attack) && (avatar.IsWieldingGun || avatar.ItemIn(Character.WeaponSlot)?.IsSpellCharged == true))
         {
             // The argument is whether the tutorial still allows Weapon casts.
             avatar.Attack(!tutorial.DisabledCastTypes.Contains(CastType.Weapon));
