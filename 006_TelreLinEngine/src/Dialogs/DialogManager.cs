@@ -505,8 +505,7 @@ public sealed class DialogManager : IScriptDialogs
         // character name is used, or 0 when the message names none. A missing string leaves the
         // name null.
         int owner = anchor.Owner is { UniqueId: not 0 } marked ? marked.UniqueId : Name(definition);
-        string? text = null;
-        box.Fill(Text(definition, line), strings.TryGetRaw(owner, out text) ? text : null, MinSize(definition), definition.ForceOnScreen, anchor, line.Ttl);
+        box.Fill(Text(definition, line), strings.TryGetRaw(owner, out string? text) ? text : null, MinSize(definition), definition.ForceOnScreen, anchor, line.Ttl);
         return false;
     }
 

@@ -92,7 +92,7 @@ public sealed class SpellWheel
             {
                 continue;
             }
-            (ControllerDirection way, float wayAngle,
+            (_, float wayAngle,
              (Elements Element, float Angle) first, (Elements Element, float Angle) opposite) = Ways[i];
 
             // The slide reaches 1 at FadeTime after the way comes in. An alpha of 0.5 means the

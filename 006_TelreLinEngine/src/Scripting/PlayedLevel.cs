@@ -425,16 +425,15 @@ public sealed class PlayedLevel
         // Where it came from, or nowhere on the first scene of the level — which has nothing to leave behind
         LevelScene? from = Current;
         LevelScene target = scenes[to.Scene];
-        LevelScene? going = from;
         // The target is built before the old scene is taken down.
         Prepare(target);
-        if (going is not null)
+        if (from is not null)
         {
-            Leave(going, keep);
+            Leave(from, keep);
         }
         Game.Tutorial.Forget();
         Enter(target, to);
-        requests.Enqueue(new SceneChangedRequest(going?.Key ?? 0, target.Key, keep));
+        requests.Enqueue(new SceneChangedRequest(from?.Key ?? 0, target.Key, keep));
         entered?.Invoke(target.Scripts!);
         // The fade-in uses the same kind and time as the fade-out.
         bool blending = transition != ScriptTransition.None && time >= float.Epsilon;

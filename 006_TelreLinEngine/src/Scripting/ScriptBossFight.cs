@@ -132,24 +132,17 @@ public sealed class PropBoss : IFightBoss
     {
         ArgumentNullException.ThrowIfNull(scene);
 
-        var healthy = Prop;
         // A living prop is never placed twice, and no prop is placed while physics is stepping.
-        if (healthy is { IsDead: false, Manager: not null } || scene.World.Physics.IsStepping) return;
+        if (Prop is { IsDead: false, Manager: not null } || scene.World.Physics.IsStepping) return;
         Prop = ScriptProps.Place(scene.World, template, at);
 
-        var prop = Prop;
-        var healthPack = Prop;
-        int id = uniqueId;
-        prop.UniqueId = id;
-        healthPack.IsBoss = true;
-        if (onDamage != 0) healthPack.OnDamageTrigger = onDamage;
+        Prop.UniqueId = uniqueId;
+        Prop.IsBoss = true;
+        if (onDamage != 0) Prop.OnDamageTrigger = onDamage;
         if (onDeath != 0)
         {
-            prop = Prop;
-            healthPack = Prop;
-            int death = onDeath, damage = onDamage;
-            prop.OnDeathTrigger = death;
-            healthPack.OnDamageTrigger = damage;
+            Prop.OnDeathTrigger = onDeath;
+            Prop.OnDamageTrigger = onDamage;
         }
     }
 

@@ -84,12 +84,11 @@ public sealed class SpawnItemAction : ScriptAction
         // The placement is drawn from the scene's random source, so repeated runs can land in
         // different spots of the area.
         var place = Scene.Places.Placement(Hash(Area), Scene.Random);
-        var w2 = item;
         // Only an item that is still in a world and not dead is reused; otherwise a new one is
         // made, but only below 512 entities.
-        if (w2 is not null && w2.Manager is not null && !w2.IsDead)
+        if (item is not null && item.Manager is not null && !item.IsDead)
         {
-            w2.MoveTo(place);
+            item.MoveTo(place);
         }
         else if (w.Entities.Entities.Count < EntityManager.Capacity)
         {

@@ -41,10 +41,9 @@ public sealed class TemplateBoss : IFightBoss
         var entities = scene.World.Entities;
         // Only the host spawns the boss. On other machines Character stays null.
         if (!scene.IsHost) return;
-        var healthy = Character;
         // A living character still held by a manager is never replaced. A dead character, or one
         // that was removed, is spawned anew when the boss is entered again.
-        if (healthy is { IsDead: false, Manager: not null }) return;
+        if (Character is { IsDead: false, Manager: not null }) return;
         // Nothing spawns while physics is stepping, or once the world holds 512 entities.
         if (scene.World.Physics.IsStepping || entities.Entities.Count >= EntityManager.Capacity) return;
         (CharacterTemplate, CharacterAnimations)? pair = entities.Bestiary?.Find(asset);
