@@ -756,7 +756,7 @@ public sealed class SpellVisuals : IDisposable
     /// </summary>
     void WriteArmours(List<DrawnModel> into)
     {
-        foreach (var (wizard, (shield, look)) in selfShields)
+        foreach (var (wizard, (shield, _)) in selfShields)
         {
             // Earth sets bit 1 and ice sets bit 2; both give 3.
             var clads = (shield.Spell.Earth > 0 ? 1 : 0) | (shield.Spell.Ice > 0 ? 2 : 0);
