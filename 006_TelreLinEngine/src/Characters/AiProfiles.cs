@@ -56,7 +56,7 @@ public static class AiProfiles
                 r.MinRange, r.MaxRange, r.Elevation, MathF.PI, r.Accuracy, r.Weapons),
             Source.CastSpellAbility c => new CastSpellAbility(cooldown, target, expression, animations,
                 c.MinRange, c.MaxRange, c.Arc, c.ChantSpeed, c.Power, (CastType)c.CastType,
-                [.. c.Elements.Select(e => (Elements)e)]),
+                [.. c.Elements]),
             Source.BlockAbility b => new BlockAbility(cooldown, target, expression, animations,
                 b.Arc, b.Shield),
             Source.DashAbility d => new DashAbility(cooldown, target, expression, animations,

@@ -105,7 +105,7 @@ public static class CharacterAnimationActions
         return Enum.TryParse(name, ignoreCase: true,
                 out TelreLin.Gameplay.Combat.StatusEffects status)
             && Enum.IsDefined(status)
-            ? (TelreLin.Gameplay.Combat.StatusEffects)status
+            ? status
             : throw new System.IO.InvalidDataException($"unknown status effect '{name}'");
     }
 }

@@ -265,7 +265,7 @@ public sealed class BookPass : IDisposable
         effect.Effect.CurrentTechnique = effect.Effect.Techniques["AnimatedModelShadow"];
         parameters.SetValue("ViewProjection", lightViewProjection);
         // the map is the target here, so the pass must not sample it
-        parameters.SetValue("shadowMap", (Texture?)null);
+        parameters.SetValue("shadowMap", null);
         parameters.SetValue("shadowMapEnabled", false);
         parameters.SetValue("bloat", 0.0f);
         Samplers(device, SamplerState.LinearClamp);

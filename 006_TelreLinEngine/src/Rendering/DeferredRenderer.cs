@@ -108,7 +108,7 @@ public sealed class DeferredRenderer : IDisposable
 
         // Without a loader there are no particles and no reason recorded.
         var (particleResources, unavailable) = loader is null
-            ? (null, (string?)null)
+            ? (null, null)
             : await LoadParticles(shaders, gpu, loader).ConfigureAwait(false);
         var (postEffects, postUnavailable) = await LoadPost(shaders).ConfigureAwait(false);
         DeferredRenderer renderer;
@@ -516,7 +516,7 @@ public sealed class DeferredRenderer : IDisposable
                     {
                         // main always matches the back buffer size, so its size stands for the
                         // window.
-                        var window = new Point(((Texture2D)main).Width, ((Texture2D)main).Height);
+                        var window = new Point(main.Width, main.Height);
                         var corner = MenuPicture.Scaled(window, gui.Scale);
                         this.gui?.Draw(on, gui, globals.ViewProjection, corner.X, corner.Y);
                     }
@@ -528,7 +528,7 @@ public sealed class DeferredRenderer : IDisposable
             // The fallback composite has no post pass to carry the GUI; draw it onto the scene.
             if (frame.Gui is { } placed)
             {
-                var window = new Point(((Texture2D)main).Width, ((Texture2D)main).Height);
+                var window = new Point(main.Width, main.Height);
                 var corner = MenuPicture.Scaled(window, placed.Scale);
                 gui?.Draw(device, placed, globals.ViewProjection, corner.X, corner.Y);
             }
@@ -860,7 +860,7 @@ public sealed class DeferredRenderer : IDisposable
         // Sized to main, which matches the back buffer.
         quad.Draw(
             device, this.sky, BlendState.Opaque, SkyDepth,
-            new Vector2(((Texture2D)main!).Width, ((Texture2D)main!).Height));
+            new Vector2(main!.Width, main!.Height));
     }
 
     private void DrawAdditive(

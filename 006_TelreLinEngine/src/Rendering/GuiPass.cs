@@ -354,7 +354,7 @@ public sealed partial class GuiPass : IDisposable
 		parameters.SetValue("Position", centre);
 		parameters.SetValue("Size", new Vector2(size.X, size.Y));
 		parameters.SetValue("Scale", scale);
-		parameters.SetValue("BorderSize", (float)Border);
+		parameters.SetValue("BorderSize", Border);
 		// A null colour draws the frame untinted.
 		parameters.SetValue("Color", colour ?? Vector4.One);
 		parameters.SetValue("Texture", frame);

@@ -45,7 +45,7 @@ public static class LevelLiquids
             {
                 RenderDeferredLiquidEffectContent water => (water.ReflectionMap, water.BottomColor),
                 LavaEffectContent lava => (lava.ToneMap, lava.RockColor),
-                _ => ((ExternalReference?)null, Vector3.One),
+                _ => (null, Vector3.One),
             };
             var vertexElements = VertexLayouts.Basic(liquid.Declaration);
             var batch = new LevelBatch(

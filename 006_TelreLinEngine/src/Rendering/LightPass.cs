@@ -113,7 +113,7 @@ internal sealed class LightPass : System.IDisposable
         if (shadow is not null)
         {
             effect.SetValue(nameof(ShaderParameters.SourceTexture3), shadow.Map);
-            effect.SetValue(nameof(ShaderParameters.ShadowMapSize), (float)shadow.Map.Width);
+            effect.SetValue(nameof(ShaderParameters.ShadowMapSize), shadow.Map.Width);
             effect.SetValue(nameof(ShaderParameters.LightViewProjection), shadow.View.LightViewProjection);
             effect.SetValue(nameof(ShaderParameters.SnappedGroundPosition), shadow.View.SnappedGround);
         }
@@ -193,7 +193,7 @@ internal sealed class LightPass : System.IDisposable
             if (map is { } m)
             {
                 effect.SetValue(nameof(ShaderParameters.ShadowMap), m.Map);
-                effect.SetValue(nameof(ShaderParameters.ShadowMapSize), (float)m.Map.Width);
+                effect.SetValue(nameof(ShaderParameters.ShadowMapSize), m.Map.Width);
                 effect.SetValue(nameof(ShaderParameters.LightViewProjection), m.ViewProjection);
             }
             effect.SetValue(nameof(ShaderParameters.World), l.World);

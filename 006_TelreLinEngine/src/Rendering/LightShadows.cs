@@ -90,7 +90,7 @@ internal sealed class LightShadows : System.IDisposable
         // Walks from the end, so RemoveAt shifts no entry still to be visited.
         for (var i = pool.Count - 1; i >= used; i--)
         {
-            ((GraphicsResource)pool[i]).Dispose();
+            pool[i].Dispose();
             pool.RemoveAt(i);
         }
     }
@@ -121,7 +121,7 @@ internal sealed class LightShadows : System.IDisposable
     {
         foreach (var c in System.Linq.Enumerable.Concat<Texture>(cubes, flats))
         {
-            ((GraphicsResource)c).Dispose();
+            c.Dispose();
         }
     }
 }

@@ -177,7 +177,7 @@ public sealed class MenuPass : IDisposable
 
     // A shot wider than 5:4 loses its sides, and a taller one loses its top and bottom. At
     // 1920x1080 this keeps 1350 wide from x 285. At 1000x1000 it keeps 800 high from y 100.
-    if ((float)w >= h * ShotShape)
+    if (w >= h * ShotShape)
     {
       var kept = (int)MathF.Round(h * ShotShape);
       return new Rectangle((w - kept) / 2, 0, kept, h);

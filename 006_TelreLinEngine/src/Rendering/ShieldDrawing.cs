@@ -213,8 +213,8 @@ public sealed class ShieldDrawing : IDisposable
         parameters.SetValue ("View", globals.View);
         parameters.SetValue ("Projection", globals.Projection);
         parameters.SetValue ("Thickness", 0.2f);
-        parameters.SetValue ("NormalMap", (Texture) noise);
-        parameters.SetValue ("DepthMap", (Texture) depth);
+        parameters.SetValue ("NormalMap", noise);
+        parameters.SetValue ("DepthMap", depth);
 
         EffectParameter damagePoints = effect.Effect.Parameters["DamagePoints"];
 

@@ -190,6 +190,6 @@ public sealed record SavedAction(
         return new ScriptAction.State(
             Countdown,
             Queued,
-            HitPoints is not null ? (object)new List<float>(HitPoints) : Senders.HasValue ? Enumerable.Repeat<Character?>(null, Math.Max(0, Senders.Value)).ToList() : null);
+            HitPoints is not null ? new List<float>(HitPoints) : Senders.HasValue ? Enumerable.Repeat<Character?>(null, Math.Max(0, Senders.Value)).ToList() : null);
     }
 }

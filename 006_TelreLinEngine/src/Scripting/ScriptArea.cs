@@ -178,7 +178,7 @@ public sealed class ScriptArea
 		characters.Add(character);
 
 		// Dead characters stay listed but are only counted when their template is undying.
-		if (((Entity) character).IsDead && !character.Template.Undying)
+		if (character.IsDead && !character.Template.Undying)
 			return;
 
 		// Template ids differing only in case share one entry through the case-insensitive
