@@ -97,7 +97,7 @@ public sealed class ShellSimulation : ISimulation<ShellFrame>, IMenuHost
         menu = new TomeMenu(this) { Version = GameShell.Version };
         menu.Open(null);
         book = TomeBook.Load(content.Loader);
-        bookPicking = book is null ? null : (Func<Point, Point, Vector2?>)book.ToPage;
+        bookPicking = book is null ? null : book.ToPage;
         pause = new PauseMenu(this, new PauseActions(Resume, RestartLevel, QuitLevel));
         content.Sounds?.PlayMusic(SoundBanks.Music, MenuMusic);
     }
