@@ -61,27 +61,27 @@ public sealed class CharacterAnimator
         for (var i = 0; i < actions.Count; i++)
         {
             var action = actions[i];
-            var hap = started[i];
-            var misplaced = ended[i];
-            var isOn = hap;
+            var wasStarted = started[i];
+            var isEnded = ended[i];
+            var isStarted = wasStarted;
             // An action not yet started runs once even if a large step passed End, then stops on
             // the next update.
-            if (time >= action.Start && (!hap || time <= action.End))
+            if (time >= action.Start && (!wasStarted || time <= action.End))
             {
-                isOn = true;
-                misplaced = false;
+                isStarted = true;
+                isEnded = false;
                 action.Run(owner, !started[i]);
             }
-            else if (time >= action.End && hap && !misplaced)
+            else if (time >= action.End && wasStarted && !isEnded)
             {
-                misplaced = true;
+                isEnded = true;
                 action.Stop(owner);
             }
 
             if (i < actions.Count)
             {
-                started[i] = isOn;
-                ended[i] = misplaced;
+                started[i] = isStarted;
+                ended[i] = isEnded;
             }
         }
     }

@@ -41,7 +41,7 @@ public sealed class Skeleton
         => byName.GetValueOrDefault(name, -1);
 
     /// <summary>
-    /// Writes each bone's animated pose: the clip's keys, cross-faded against the previous clip as the clock's ramp has it. A channel-less bone keeps
+    /// Writes each bone's animated pose: the clip's keys, cross-faded toward the clip the clock fades to as the clock's ramp has it. A channel-less bone keeps
     /// its bind pose.
     /// </summary>
     public void Sample(AnimationClock clock, Span<BonePose> poses)
@@ -49,8 +49,8 @@ public sealed class Skeleton
         ArgumentNullException.ThrowIfNull(clock);
         ArgumentOutOfRangeException.ThrowIfLessThan(poses.Length, Bones.Count);
 
-        AnimationClip? incoming = clock.Clip;
-        AnimationClip? outgoing = clock.CrossFadeClip;
+        AnimationClip? current = clock.Clip;
+        AnimationClip? fadingTo = clock.CrossFadeClip;
         // For example, fade time 0.1 of a 0.4 duration gives 0.25. A zero duration counts as fully
         // faded. Lerp clamps any ratio past 1.
         float fade = clock.CrossFadeDuration > float.Epsilon
@@ -60,15 +60,15 @@ public sealed class Skeleton
         for (int i = 0; i < Bones.Count; i++)
         {
             BonePose bind = Bones[i].BindPose;
-            BonePose pose = incoming?.Channels is not null && incoming.Channels.TryGetValue(Bones[i].Name, out IReadOnlyList<Keyframe>? keys)
-                ? ChannelAt(keys, clock.Time, incoming.Duration, clock.IsLooping)
+            BonePose pose = current?.Channels is not null && current.Channels.TryGetValue(Bones[i].Name, out IReadOnlyList<Keyframe>? keys)
+                ? ChannelAt(keys, clock.Time, current.Duration, clock.IsLooping)
                 : bind;
-            if (outgoing is not null)
+            if (fadingTo is not null)
             {
-                BonePose previous = outgoing.Channels is not null && outgoing.Channels.TryGetValue(Bones[i].Name, out IReadOnlyList<Keyframe>? keep)
-                    ? keep[0].Pose
+                BonePose target = fadingTo.Channels is not null && fadingTo.Channels.TryGetValue(Bones[i].Name, out IReadOnlyList<Keyframe>? fadeKeys)
+                    ? fadeKeys[0].Pose
                     : bind;
-                pose = BonePose.Lerp(pose, previous, fade);
+                pose = BonePose.Lerp(pose, target, fade);
             }
             // Entries past Bones.Count are left untouched.
             poses[i] = pose;

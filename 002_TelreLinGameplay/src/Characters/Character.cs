@@ -1477,13 +1477,13 @@ public sealed class Character : Entity
             if (shield.HitPoints <= 0f || !shield.SegmentIntersect(ray, 0f, out var hit))
                 continue;
             hit.Y = 0f;
-            var toward2 = hit - origin;
-            var distance = toward2.LengthSquared();
+            var toHit = hit - origin;
+            var distance = toHit.LengthSquared();
             if (distance >= bestDistance)
                 continue;
             // A hit right at the character passes the angle test.
             if (distance > float.Epsilon && MathF.Acos(Math.Clamp(
-                    Vector3.Dot(Vector3.Normalize(toward2), toward), -1f, 1f)) >= BoostAngle)
+                    Vector3.Dot(Vector3.Normalize(toHit), toward), -1f, 1f)) >= BoostAngle)
                 continue;
             (best, bestDistance) = (shield, distance);
         }

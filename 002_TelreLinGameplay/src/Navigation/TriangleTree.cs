@@ -80,12 +80,12 @@ internal sealed class TriangleTree
                     int face = order[k];
                     if (!triangles[face].Admits(abilities)) continue;
                     (System.Numerics.Vector3 a, System.Numerics.Vector3 b, System.Numerics.Vector3 c) = Corners(face);
-                    System.Numerics.Vector3 point_ = Geometry.ClosestOnTriangle(point, a, b, c);
-                    float d = System.Numerics.Vector3.DistanceSquared(point, point_);
+                    System.Numerics.Vector3 closest = Geometry.ClosestOnTriangle(point, a, b, c);
+                    float d = System.Numerics.Vector3.DistanceSquared(point, closest);
                     // Equal distances go to the lower triangle index, so the answer does not hang
                     // on the order the leaves are visited in.
                     if (d < best || (d == best && triangle >= 0 && face < triangle))
-                        (best, nearest, triangle) = (d, point_, face);
+                        (best, nearest, triangle) = (d, closest, face);
                 }
                 continue;
             }

@@ -334,7 +334,7 @@ namespace TelreLin.Gameplay.Spells
                     continue;
                 }
 
-                if (ground && entity is Character ground_character && ground_character.Body is { Conditions.IsLevitating: true })
+                if (ground && entity is Character { Body.Conditions.IsLevitating: true })
                 {
                     /* A body off the level is not struck by a blast along it. */
                     continue;

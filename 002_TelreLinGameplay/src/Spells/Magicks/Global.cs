@@ -145,20 +145,20 @@ public sealed class Amalgamation : Entity, IMagickEffect
                 timer -= dt;
 
                 // Apart and Together are per-frame steps, while the push time is measured with dt.
-                var approx = Away() * Apart;
+                var apart = Away() * Apart;
 
-                Move(first, approx);
-                Move(second, -approx);
+                Move(first, apart);
+                Move(second, -apart);
 
                 if (timer < 0f) stage = Stage.Smashing;
                 break;
 
             case Stage.Smashing:
 
-                var appart = Away() * -Together;
+                var together = Away() * -Together;
 
-                Move(first, appart);
-                Move(second, -appart);
+                Move(first, together);
+                Move(second, -together);
 
                 // Contact means centres closer than the two radii added together.
                 if (Vector3.Distance(first.Position, second.Position) < first.Radius + second.Radius)

@@ -141,7 +141,7 @@ public sealed class Weather : Entity, IMagickEffect
             if (!entity.IsDamageable || entity is Missile || entity.IsDead) continue;
             if (level.IsProtectedByShield(entity, out _)) continue;
             // Characters with full resistance to the element (1 or more) are left untouched.
-            if (entity is Character charlie && charlie.Defences.ResistanceAgainst(Element, charlie.Statuses.Active) >= 1f)
+            if (entity is Character character && character.Defences.ResistanceAgainst(Element, character.Statuses.Active) >= 1f)
                 continue;
             entity.Damage(hit, Caster, default);
         }
