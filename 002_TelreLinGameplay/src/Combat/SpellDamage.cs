@@ -164,12 +164,12 @@ public static class SpellDamage
     /// <summary>
     /// The burn status of a projectile and a shield, by their Fire magnitude.
     /// </summary>
-    private static DamageEntry StatusB(in Magnitudes m) => new(AttackProperties.Status, (Elements)((int)m.Element & 1646 | (m.T > 0f ? 2 : 0)), Scale(StatusBurn, m.F), Min1(m.W + m.F + m.C + 0.5f * m.T));
+    private static DamageEntry BurnStatus(in Magnitudes m) => new(AttackProperties.Status, (Elements)((int)m.Element & 1646 | (m.T > 0f ? 2 : 0)), Scale(StatusBurn, m.F), Min1(m.W + m.F + m.C + 0.5f * m.T));
 
     /// <summary>
     /// The Water push, and for an Area and a Weapon cast also the Earth and Arcane push.
     /// </summary>
-    private static DamageEntry Misc(in Magnitudes m, CastType cast)
+    private static DamageEntry PushEntry(in Magnitudes m, CastType cast)
     {
         // Arcane sets Pushed for every cast, but its push amount is added only for Area and
         // Weapon.
@@ -245,8 +245,8 @@ public static class SpellDamage
                     entries.Add(new DamageEntry(p, Elements.Earth, amount, 1f));
                 }
 
-                entries.Add(Misc(in m, cast));
-                entries.Add(StatusB(in m));
+                entries.Add(PushEntry(in m, cast));
+                entries.Add(BurnStatus(in m));
                 return;
             case CastType.Self:
             // Self and any other cast add no entries.
@@ -326,7 +326,7 @@ public static class SpellDamage
 
         if ((m.Element & (Elements.Water | Elements.Cold | Elements.Fire | Elements.Life | Elements.Steam | Elements.Poison)) != 0)
         {
-            entries.Add(StatusB(in m));
+            entries.Add(BurnStatus(in m));
         }
 
         if (m.W > 0f)
@@ -380,10 +380,10 @@ public static class SpellDamage
         entries.Add(new DamageEntry(AttackProperties.Damage, m.Element, Scale(Lightning, m.Z) + Scale(Arcane, m.A) + Scale(Life, m.L), 1f));
         StatusMix(in m, entries, waterHurts: true);
         // Passing Area makes the strike add the Earth and Arcane push too.
-        entries.Add(Misc(in m, CastType.Area));
+        entries.Add(PushEntry(in m, CastType.Area));
         if ((m.Element & (Elements.Water | Elements.Cold | Elements.Fire | Elements.Life | Elements.Steam | Elements.Poison)) != 0 || m.T > 0f)
         {
-            entries.Add(StatusB(in m));
+            entries.Add(BurnStatus(in m));
         }
     }
 
