@@ -5,7 +5,6 @@ using TelreLin.Gameplay.Characters;
 using TelreLin.Gameplay.Characters.States;
 using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Spells;
-using MathF = System.MathF;
 
 namespace TelreLin.Gameplay.AI.Fuzzy;
 
