@@ -992,7 +992,7 @@ public sealed class Character : Entity
     /// holds 512 entities or more.
     /// </summary>
     private bool CanDrop() =>
-        Manager is {} arena && !world.IsDisposed && !world.IsStepping && arena.Entities.Count < 512;
+        Manager is {} arena && !world.IsDisposed && !world.IsStepping && arena.Entities.Count < EntityManager.Capacity;
 
     private WorldItem Drop(Item held, Item lying, Vector3 velocity)
     {

@@ -237,7 +237,7 @@ public sealed class Dispenser : Entity
 
         // With too many entities about nothing comes out, but the count still goes down.
 
-        if (manager.Entities.Count < 512)
+        if (manager.Entities.Count < EntityManager.Capacity)
         {
             (CharacterTemplate template, CharacterAnimations animations)? entry = manager.Bestiary?.Find(kinds[pick]);
 

@@ -99,7 +99,7 @@ public static class Ranged
                 : Ahead(owner, ranged);
         // This check comes after the cooldown is set and AimedBy is cleared, so a throw refused at
         // 512 entities still spends both.
-        if (manager.Entities.Count >= 512)
+        if (manager.Entities.Count >= EntityManager.Capacity)
             return null;
 
         // The Gungnir flies unguided with its own tip radius and always faces along its velocity.

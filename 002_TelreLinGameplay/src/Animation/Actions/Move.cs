@@ -1,5 +1,6 @@
 using System.Numerics;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Entities;
 
 namespace TelreLin.Gameplay.Animation.Actions;
 
@@ -382,7 +383,7 @@ public sealed class Tongue : AnimationAction
     public override void Run(Character owner, bool first)
     {
         // No tongue is added once the manager holds 512 entities.
-        if (!first || owner.Manager is not { } manager || owner.World.IsDisposed || manager.Entities.Count >= 512)
+        if (!first || owner.Manager is not { } manager || owner.World.IsDisposed || manager.Entities.Count >= EntityManager.Capacity)
         {
             return;
         }

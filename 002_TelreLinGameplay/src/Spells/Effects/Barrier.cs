@@ -219,7 +219,7 @@ public sealed class Barrier : Entity
         chained = true;
         EntityManager? manager = Manager;
         // No further ball is raised once the scene holds too many entities.
-        if (manager is null || manager.Entities.Count >= 512) return;
+        if (manager is null || manager.Entities.Count >= EntityManager.Capacity) return;
         if (ShieldChain.NextGround(manager, world, Position, ground + step.Next + Vector3.UnitY * .75f) is not { } next) return;
         ShieldChain.Clear(manager, next, 1.5f * BarrierRadius, Hits);
         // The new ball receives this ball's step and spends it in turn; its facing is this one's

@@ -122,7 +122,7 @@ public sealed class Beam : Entity
     {
         EntityManager? manager = caster.Manager;
         // No beam is fired once 512 entities exist.
-        if (manager is null || caster.World.IsDisposed || manager.Entities.Count >= 512)
+        if (manager is null || caster.World.IsDisposed || manager.Entities.Count >= EntityManager.Capacity)
         {
             return null;
         }
@@ -544,7 +544,7 @@ public sealed class Beam : Entity
     private void Spawn(EntityManager manager, Vector3 from, Vector3 along, int depth, Beam? second)
     {
         // Uses the same 512-entity cap as Fire.
-        if (manager.Entities.Count >= 512)
+        if (manager.Entities.Count >= EntityManager.Capacity)
         {
             return;
         }

@@ -76,7 +76,7 @@ public sealed class GroundWave : Entity
         var manager = owner.Manager;
         // Gives up when the manager already holds 512 entities, or when the heading has no ground
         // component (such as a cast straight down), which could not be normalized.
-        if (manager is null || owner.World.IsDisposed || manager.Entities.Count >= 512 || flat.LengthSquared() <= 1E-12f)
+        if (manager is null || owner.World.IsDisposed || manager.Entities.Count >= EntityManager.Capacity || flat.LengthSquared() <= 1E-12f)
         {
             return null;
         }

@@ -189,7 +189,7 @@ public sealed class ShieldEffect : SpellEffect
         var manager = caster.Manager;
         // With no manager, a disposed world or 512 entities already present, no barrier is raised
         // and Shield keeps its old value.
-        if (manager == null || caster.World.IsDisposed || manager.Entities.Count >= 512)
+        if (manager == null || caster.World.IsDisposed || manager.Entities.Count >= EntityManager.Capacity)
             return;
 
         Shield = new SpellShield(caster.World, caster, shape, at, caster.Body.Facing, 5.5f, hitPoints)
@@ -255,7 +255,7 @@ public static class ShieldLayouts
         ChainStep step)
     {
         // Past 512 entities the mine is dropped without notice.
-        if (manager.Entities.Count < 512)
+        if (manager.Entities.Count < EntityManager.Capacity)
             SpellMine.Lay(manager, caster.World, caster, ground, facing, spell, step);
     }
 
@@ -330,7 +330,7 @@ public static class ShieldLayouts
                     Vector3 centre = at + facing * (caster.Radius + 2.5f);
                     // The weapon line is probed from two units above, higher than the mine line.
                     if (ShieldChain.Ground(caster.World, centre + 2f * Vector3.UnitY, ShieldChain.FirstProbeDown) is { } ground
-                        && manager.Entities.Count < 512)
+                        && manager.Entities.Count < EntityManager.Capacity)
                         Barrier.Raise(manager, caster.World, caster, ground, ShieldChain.Across(facing),
                             1f, spell, damage, hits, Line(facing, Count(spell)));
                     // This returns, so a weapon cast's barriers never shake the camera.
@@ -358,7 +358,7 @@ public static class ShieldLayouts
 
                     foreach (var aim in new[] { (ring.PointA, ring.FacingA, ring.StepA), (ring.PointB, ring.FacingB, ring.StepB) })
                         if (ShieldChain.Ground(caster.World, aim.Item1 + dig, ShieldChain.FirstProbeDown) is { } ground
-                            && manager.Entities.Count < 512)
+                            && manager.Entities.Count < EntityManager.Capacity)
                             Barrier.Raise(manager, caster.World, caster, ground, aim.Item2, step, spell,
                                 damage, hits, aim.Item3);
                     break;

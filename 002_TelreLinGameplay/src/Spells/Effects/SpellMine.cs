@@ -252,7 +252,7 @@ public sealed class SpellMine : Entity
         // instead of retrying.
         chained = true;
         // Chains stop once the manager holds 512 entities.
-        if (Manager is { Entities.Count: < 512 } manager
+        if (Manager is { Entities.Count: < EntityManager.Capacity } manager
             && ShieldChain.NextGround(manager, world, Position, Position + step.Next + (Vector3.UnitY * 0.75f)) is { } next)
         {
             // The follower faces this mine's facing turned by the step. It is handed this step,

@@ -183,7 +183,7 @@ public static class SpellMissiles
         var manager = caster.Manager;
         // With no manager, a disposed world or 512 entities present, this returns null despite the
         // non-nullable type, so callers must check.
-        if (manager is null || caster.World.IsDisposed || manager.Entities.Count >= 512)
+        if (manager is null || caster.World.IsDisposed || manager.Entities.Count >= EntityManager.Capacity)
         {
             return null!;
         }

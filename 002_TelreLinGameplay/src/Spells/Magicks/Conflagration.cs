@@ -1,6 +1,7 @@
 using System.Numerics;
 using TelreLin.Gameplay.Animation;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Entities;
 
 namespace TelreLin.Gameplay.Spells.Magicks;
 
@@ -20,7 +21,7 @@ public sealed class Conflagration : Magick
     {
         var manager = caster.Manager;
         // No sweep when there is no world or it already holds 512 entities.
-        if (manager is null || manager.Entities.Count >= 512)
+        if (manager is null || manager.Entities.Count >= EntityManager.Capacity)
         {
             // This returns false directly, without Fail.
             return false;

@@ -22,7 +22,7 @@ public sealed class Amalgameddon : Magick
         var manager = caster.Manager;
 
         // Only one amalgamation at a time.
-        if (manager is null || manager.Entities.Count >= 512 || manager.Entities.OfType<Amalgamation>().Any(a => !a.IsDead))
+        if (manager is null || manager.Entities.Count >= EntityManager.Capacity || manager.Entities.OfType<Amalgamation>().Any(a => !a.IsDead))
         {
             return Magick.Fail(caster);
         }

@@ -19,7 +19,7 @@ public sealed class Grease : Magick
     public override bool Execute(Character caster)
     {
         // No spray is cast while the level already holds 512 or more entities.
-        if (caster.Manager is not { } level || level.Entities.Count >= 512)
+        if (caster.Manager is not { } level || level.Entities.Count >= EntityManager.Capacity)
             return false;
         GreaseSpray spray = new(caster);
         level.Add(spray);
@@ -138,7 +138,7 @@ public sealed class GreaseSpray : Entity, IMagickEffect
             // floor hit, no field is made.
             Vector3 toward = Caster.Position + Turned(now - 2.5f) * reach + Vector3.UnitY * 2.0f;
             if (Caster.World.CastSegment(toward, toward - Vector3.UnitY * 4.0f) is { } floor
-                && manager.Entities.Count < 512)
+                && manager.Entities.Count < EntityManager.Capacity)
                 manager.Add(new GreaseField(Caster, floor.Position));
         }
     }

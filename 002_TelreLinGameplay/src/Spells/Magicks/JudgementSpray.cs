@@ -17,7 +17,7 @@ public sealed class JudgementSpray : Magick
     {
         // Returns false without Fail with no manager or at 512 or more entities; no sound plays
         // then.
-        if (caster.Manager is not { } manager || manager.Entities.Count >= 512) return false;
+        if (caster.Manager is not { } manager || manager.Entities.Count >= EntityManager.Capacity) return false;
 
         manager.Add(new JudgementVolley(caster));
 

@@ -90,7 +90,7 @@ public sealed class JudgementVolley : Entity, IMagickEffect
         }
 
         way = Vector3.Normalize(way + Vector3.UnitY * Lift);
-        if (manager.Entities.Count >= 512) return;
+        if (manager.Entities.Count >= EntityManager.Capacity) return;
 
         var shard = new Missile(Caster.World, Caster, from, way * Speed, 0.075f + 0.075f * Shard.Earth,
             SpellMissiles.Events(Shard, 0f, 1), foe, foe is null ? 0f : Homing)

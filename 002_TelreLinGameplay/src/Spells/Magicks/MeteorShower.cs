@@ -28,7 +28,7 @@ public sealed class MeteorShower : Magick
             return true;
         }
 
-        if (manager.Entities.Count >= 512) return false;
+        if (manager.Entities.Count >= EntityManager.Capacity) return false;
 
         manager.Add(new MeteorShowerEffect(caster));
 

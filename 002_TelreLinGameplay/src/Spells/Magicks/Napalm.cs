@@ -31,7 +31,7 @@ public sealed class Napalm : Magick
         }
 
         // The entity cap applies only to a new strike.
-        if (manager.Entities.Count >= 512) return false;
+        if (manager.Entities.Count >= EntityManager.Capacity) return false;
 
         manager.Add(new NapalmStrike(caster, point, caster.Body.Facing));
 

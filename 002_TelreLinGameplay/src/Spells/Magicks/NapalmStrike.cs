@@ -139,7 +139,7 @@ public sealed class NapalmStrike : Entity, IMagickEffect
         manager.RaiseCue(this, new CameraShakeCue(hit.Position, 0.25f, 0.5f));
 
         // Each bomb leaves a burning patch of grease.
-        if (manager.Entities.Count < 512)
+        if (manager.Entities.Count < EntityManager.Capacity)
         {
             var fire = new GreaseField(Caster, hit.Position);
             manager.Add(fire);

@@ -32,7 +32,7 @@ public sealed class Portal : Magick
     {
         EntityManager? manager = caster.Manager;
         // Refused once the level holds 512 entities.
-        if (manager is null || manager.Entities.Count >= 512)
+        if (manager is null || manager.Entities.Count >= EntityManager.Capacity)
         {
             return Fail(caster);
         }

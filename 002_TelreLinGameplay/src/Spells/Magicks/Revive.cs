@@ -29,7 +29,7 @@ public sealed class Revive : Magick
     public override bool Execute(Character caster)
     {
         if (caster.Manager is not { } manager
-            || manager.Entities.Count + 2 > 512
+            || manager.Entities.Count + 2 > EntityManager.Capacity
             || manager.Session is not { } session
             || Revivee(session) is not { } revivee)
         {
@@ -79,7 +79,7 @@ public sealed class Revive : Magick
         ArgumentNullException.ThrowIfNull(player);
         // CanRise accepts an overkilled avatar even while it is reviving; otherwise only a dead
         // one not already reviving.
-        if (!CanRise(player) || manager.Entities.Count + 2 > 512)
+        if (!CanRise(player) || manager.Entities.Count + 2 > EntityManager.Capacity)
         {
             return false;
         }

@@ -97,7 +97,7 @@ public sealed class ReviveEffect : Entity, IMagickEffect
 
         // No new body with no manager, 512 or more entities, or a disposed or stepping world; the
         // player stays dead.
-        if (Manager is not { } manager || manager.Entities.Count >= 512 || world.IsDisposed || world.IsStepping) return;
+        if (Manager is not { } manager || manager.Entities.Count >= EntityManager.Capacity || world.IsDisposed || world.IsStepping) return;
 
         Player.Avatar = Rise(manager, old);
     }

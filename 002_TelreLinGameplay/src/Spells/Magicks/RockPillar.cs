@@ -133,7 +133,7 @@ public sealed class RockPillar : Entity
         // again and the chain ends.
         chained = true;
 
-        if (manager.Entities.Count >= 512)
+        if (manager.Entities.Count >= EntityManager.Capacity)
         {
             return;
         }

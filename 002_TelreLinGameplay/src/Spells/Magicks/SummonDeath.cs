@@ -35,7 +35,7 @@ public sealed class SummonDeath : Magick
     {
         EntityManager? manager = caster.Manager;
         if (manager is null
-            || manager.Entities.Count >= 512
+            || manager.Entities.Count >= EntityManager.Capacity
             || manager.Entities.OfType<Reaper>().Any(static reaper => !reaper.IsDead))
         {
             return Fail(caster);

@@ -23,7 +23,7 @@ public sealed class SummonElemental() : Magick(MagickType.SElemental, "cast_magi
     public override bool Execute(Character caster)
     {
         // With no manager or at the entity cap, the cast is spent with no egg.
-        if (caster.Manager is not { } manager || manager.Entities.Count >= 512) return true;
+        if (caster.Manager is not { } manager || manager.Entities.Count >= EntityManager.Capacity) return true;
 
         Vector3 feet = Summoning.Floor(caster.World,
             manager.Walkable(caster.Position + caster.Body.Facing * Ahead), 1f, 10f);

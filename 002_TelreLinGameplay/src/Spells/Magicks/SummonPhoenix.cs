@@ -31,7 +31,7 @@ public sealed class SummonPhoenix() : Magick(MagickType.SPhoenix, "cast_magick_d
         }
         // Only one living descent may exist at a time. Extra casts, and casts at the entity cap,
         // are spent with nothing.
-        if (manager.Entities.Count >= 512
+        if (manager.Entities.Count >= EntityManager.Capacity
             || manager.Entities.OfType<PhoenixDescent>().Any(p => !p.IsDead)) return true;
 
         // Up to two metres each way from the caster, on the ground below.
@@ -115,7 +115,7 @@ public sealed class PhoenixDescent : Entity, IMagickEffect
         {
             // Each revival needs room for two entities under the 512 cap. Players that cannot
             // rise, or that arrive with no room left, are skipped.
-            if (!Revive.CanRise(body) || manager.Entities.Count + 2 > 512) continue;
+            if (!Revive.CanRise(body) || manager.Entities.Count + 2 > EntityManager.Capacity) continue;
 
             // Id 0 rises a metre toward -Z, and each next Id a quarter turn further round. Ids
             // four apart share a spot.

@@ -1,5 +1,6 @@
 using System.Numerics;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Navigation;
 
 namespace TelreLin.Gameplay.Spells.Magicks;
@@ -17,7 +18,7 @@ public sealed class SummonUndead() : Magick(MagickType.SUndead, "cast_magick_dir
     {
         // With no manager the cast fails. At the entity cap it counts as cast but does nothing.
         if (caster.Manager is not { } manager) return false;
-        if (manager.Entities.Count >= 512) return true;
+        if (manager.Entities.Count >= EntityManager.Capacity) return true;
 
         // The ground search starts at the walkable point and goes down at most 3 m.
         Vector3 feet = Summoning.Floor(caster.World,

@@ -19,7 +19,7 @@ public static class Summoning
         // Returns null for an unknown asset, at the 512-entity cap, or when the world is disposed
         // or mid-step.
         if (manager.Bestiary?.Find(asset) is not (var data, var animations)
-            || manager.Entities.Count >= 512
+            || manager.Entities.Count >= EntityManager.Capacity
             || world.IsDisposed || world.IsStepping)
             return null;
 

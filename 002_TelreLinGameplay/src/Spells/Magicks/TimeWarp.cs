@@ -24,7 +24,7 @@ public sealed class TimeWarp : Magick
     {
         var level = caster.Manager;
         // Fails outright at the 512-entity cap or while another warp is still live.
-        if (level is null || level.Entities.Count >= 512 ||
+        if (level is null || level.Entities.Count >= EntityManager.Capacity ||
             level.Entities.OfType<TimeWarpEffect>().Any(w => !w.IsDead)) return false;
 
         level.Add(new TimeWarpEffect(caster));

@@ -1,5 +1,6 @@
 using System.Numerics;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Entities;
 using TelreLin.Gameplay.Navigation;
 
 namespace TelreLin.Gameplay.Spells.Magicks;
@@ -15,7 +16,7 @@ public sealed class Tornado() : Magick(MagickType.Tornado, "cast_magick_direct")
     public override bool Execute(Character caster)
     {
         // With no manager or at the entity cap, the cast is spent with no whirlwind.
-        if (caster.Manager is not { } manager || manager.Entities.Count >= 512)
+        if (caster.Manager is not { } manager || manager.Entities.Count >= EntityManager.Capacity)
             return true;
 
         // Unlike the summons, there is no downward ground search. The whirlwind sits at the

@@ -22,7 +22,7 @@ public sealed class Vortex : Magick
         EntityManager? manager = caster.Manager;
 
         // Refuses the cast at 512 entities, returning false so the cast fails.
-        if (manager is null || manager.Entities.Count >= 512)
+        if (manager is null || manager.Entities.Count >= EntityManager.Capacity)
         {
             return false;
         }

@@ -24,7 +24,7 @@ public sealed class Wave : Magick
     {
         EntityManager? manager = caster.Manager;
 
-        if (manager is null || caster.World.IsDisposed || manager.Entities.Count >= 512)
+        if (manager is null || caster.World.IsDisposed || manager.Entities.Count >= EntityManager.Capacity)
         {
             // Returns true even when nothing is raised, so the cast is spent either way.
             return true;

@@ -86,7 +86,7 @@ public sealed class Weather : Entity, IMagickEffect
         }
         // Checked after the renewal lookup, so renewing works even when the level is at its
         // 512-entity cap.
-        if (level.Entities.Count >= 512) return null;
+        if (level.Entities.Count >= EntityManager.Capacity) return null;
 
         var weather = new Weather(caster, element, time, fade);
         level.Add(weather);
