@@ -159,7 +159,7 @@ public static class Melee
             DamageResult result = Fire(owner, item, new EventContext(EventTrigger.Hit), item.HitList[i]);
             if ((result & (DamageResult.Killed | DamageResult.OverKilled)) != 0 && item.HitList[i] is Entity killed)
             {
-                owner.RaiseCue(new SoundCue(DeathblowSound, 128, killed.Position, owner.Body.Facing));
+                owner.RaiseCue(new SoundCue(DeathblowSound, SoundBank.Weapons, killed.Position, owner.Body.Facing));
             }
 
             // Once false, this stays false for the rest of the loop. A deflection alone does not

@@ -257,7 +257,7 @@ public sealed class WorldItem : Entity
             // The item's special is ready: it is shown and heard.
 
             Manager?.RaiseCue(this, new ItemEffectCue("special_ready", Position, Vector3.UnitY, false, Item.PassiveSource));
-            Manager?.RaiseCue(this, new SoundCue("staff_recharge01", 128, Position, Vector3.UnitY));
+            Manager?.RaiseCue(this, new SoundCue("staff_recharge01", SoundBank.Weapons, Position, Vector3.UnitY));
         }
 
         if (Body.IsRemoved || world.IsDisposed)

@@ -248,12 +248,12 @@ public sealed class Barrier : Entity
         {
             if (Manager is { } manager && !world.IsDisposed)
             {
-                foreach (string blastSound in SpellSounds.Blast(Spell)) manager.RaiseCue(this, new SoundCue(blastSound, 16, Position, Vector3.UnitZ, null));
+                foreach (string blastSound in SpellSounds.Blast(Spell)) manager.RaiseCue(this, new SoundCue(blastSound, SoundBank.Spells, Position, Vector3.UnitZ, null));
                 Blasts.Full(manager, world, Owner, this, BlastRadius, Position, ContactDamage, this);
             }
             return;
         }
-        if (BreakSound(Spell) is { } sound) Manager?.RaiseCue(this, new SoundCue(sound, 16, Position, Vector3.UnitZ, null));
+        if (BreakSound(Spell) is { } sound) Manager?.RaiseCue(this, new SoundCue(sound, SoundBank.Spells, Position, Vector3.UnitZ, null));
         // Only a solid barrier without arcane or life waits to sink; the others keep a zero sink
         // timer and are removable as soon as they break.
         sinkTimer = SinkTime;

@@ -69,7 +69,7 @@ public sealed class ProjectileEffect : SpellEffect
         // Only elements with an entry get a cue, its last argument being that element's count.
         foreach (Elements element in AreaSounds.Keys.Where(e => (int)Spell[e] > 0))
         {
-            caster.RaiseCue(new SoundCue(AreaSounds[element], 16, caster.Position, caster.Body.Facing, (int)Spell[element]));
+            caster.RaiseCue(new SoundCue(AreaSounds[element], SoundBank.Spells, caster.Position, caster.Body.Facing, (int)Spell[element]));
         }
 
         if (caster.Manager is { } manager)
@@ -102,7 +102,7 @@ public sealed class ProjectileEffect : SpellEffect
         // Earth without Ice uses the earth sound; anything else uses the ice sound.
         string sound = (Spell.Element & Elements.Earth) is not 0 && (Spell.Element & Elements.Ice) is 0
             ? "spell_earth_force" : "spell_ice_force";
-        caster.RaiseCue(new SoundCue(sound, 16, caster.Position, caster.Body.Facing, caster.SpellPower * 3));
+        caster.RaiseCue(new SoundCue(sound, SoundBank.Spells, caster.Position, caster.Body.Facing, caster.SpellPower * 3));
 
         left = count;
         this.total = total;

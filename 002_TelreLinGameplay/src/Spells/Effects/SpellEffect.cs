@@ -45,7 +45,7 @@ public abstract class SpellEffect
         var plan = SpellSounds.For(Spell, type, cast);
         foreach (var (file, gain) in plan)
         {
-            caster.RaiseCue(new SoundCue(file, 16, caster.Position, caster.Body.Facing, gain)
+            caster.RaiseCue(new SoundCue(file, SoundBank.Spells, caster.Position, caster.Body.Facing, gain)
             {
                 Follow = true
             });

@@ -173,7 +173,7 @@ public sealed class SpellMine : Entity
         {
             foreach (var sound in SpellSounds.Blast(Spell))
             {
-                manager.RaiseCue(this, new SoundCue(sound, 16, Position, Vector3.UnitZ));
+                manager.RaiseCue(this, new SoundCue(sound, SoundBank.Spells, Position, Vector3.UnitZ));
             }
 
             Blasts.Full(manager, world, Owner, this, BlastRadius, Position, BlastDamage, this);
@@ -206,7 +206,7 @@ public sealed class SpellMine : Entity
         if (IsArmed && fuse <= 0f && Touched())
         {
             fuse = Fuse;
-            Manager?.RaiseCue(this, new SoundCue("spell_mine_activate", 16, Position, Vector3.UnitZ));
+            Manager?.RaiseCue(this, new SoundCue("spell_mine_activate", SoundBank.Spells, Position, Vector3.UnitZ));
         }
 
         if (fuse > 0f)

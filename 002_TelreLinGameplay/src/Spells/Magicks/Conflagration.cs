@@ -32,7 +32,7 @@ public sealed class Conflagration : Magick
         // The sweep is added before its cues, so they are raised by an entity the manager already
         // holds.
         manager.Add(sweep);
-        manager.RaiseCue(sweep, new SoundCue(CastSound, 16, sweep.Position, Vector3.UnitX));
+        manager.RaiseCue(sweep, new SoundCue(CastSound, SoundBank.Spells, sweep.Position, Vector3.UnitX));
         manager.RaiseCue(sweep, new WorldEffectCue(CastSound, sweep.Position, caster.Body.Facing));
         return true;
     }

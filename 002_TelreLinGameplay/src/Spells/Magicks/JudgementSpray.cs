@@ -22,7 +22,7 @@ public sealed class JudgementSpray : Magick
         manager.Add(new JudgementVolley(caster));
 
         // The fire sound plays at once.
-        caster.RaiseCue(new SoundCue(FireSound, 512, caster.Position, caster.Body.Facing));
+        caster.RaiseCue(new SoundCue(FireSound, SoundBank.Additional, caster.Position, caster.Body.Facing));
 
         return true;
     }

@@ -108,7 +108,7 @@ public sealed class MeteorShowerEffect : Entity, IMagickEffect
             if (launched is not null)
             {
                 // The fall sound plays only for meteors that actually launched.
-                Manager?.RaiseCue(launched, new SoundCue(FallSound, 16, spawn, Vector3.UnitX));
+                Manager?.RaiseCue(launched, new SoundCue(FallSound, SoundBank.Spells, spawn, Vector3.UnitX));
             }
         }
     }

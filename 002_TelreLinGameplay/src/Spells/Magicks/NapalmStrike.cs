@@ -108,7 +108,7 @@ public sealed class NapalmStrike : Entity, IMagickEffect
             _passing = true;
             _timer = Pass;
             Manager?.RaiseCue(this, new CameraShakeCue(_target, 0.5f, Pass));
-            Manager?.RaiseCue(this, new SoundCue(PlaneSound, 512, Position: _target, Facing: _line));
+            Manager?.RaiseCue(this, new SoundCue(PlaneSound, SoundBank.Additional, Position: _target, Facing: _line));
             return;
         }
 
@@ -135,7 +135,7 @@ public sealed class NapalmStrike : Entity, IMagickEffect
         if (landing is not { } hit) return;
 
         manager.RaiseCue(this, new WorldEffectCue(BombEffect, hit.Position, Vector3.UnitY));
-        manager.RaiseCue(this, new SoundCue(BombSound, 512, Position: hit.Position, Facing: Vector3.UnitY));
+        manager.RaiseCue(this, new SoundCue(BombSound, SoundBank.Additional, Position: hit.Position, Facing: Vector3.UnitY));
         manager.RaiseCue(this, new CameraShakeCue(hit.Position, 0.25f, 0.5f));
 
         // Each bomb leaves a burning patch of grease.

@@ -233,7 +233,7 @@ public sealed class PortalGate : Entity
         // be ended then.
         this.level = this.Manager;
         this.level?.RaiseCue(this,
-            new SoundCue(SpawnSound, 16, this.position, -Vector3.UnitZ));
+            new SoundCue(SpawnSound, SoundBank.Spells, this.position, -Vector3.UnitZ));
     }
 
     protected internal override void OnRemoved() => this.Show(false);
@@ -304,7 +304,7 @@ public sealed class PortalGate : Entity
         }
 
         manager.RaiseCue(this,
-            new SoundCue(TeleportSound, 16, this.position,
+            new SoundCue(TeleportSound, SoundBank.Spells, this.position,
                          -Vector3.UnitZ));
     }
 

@@ -149,7 +149,7 @@ public sealed class ReviveEffect : Entity, IMagickEffect
         revived.UniqueId = id;
         revived.Rise(share);
 
-        revived.RaiseCue(new SoundCue(RiseSound, 16, revived.Position, revived.Body.Facing));
+        revived.RaiseCue(new SoundCue(RiseSound, SoundBank.Spells, revived.Position, revived.Body.Facing));
 
         return revived;
     }

@@ -273,7 +273,7 @@ public sealed class Reaper : Entity, IMagickEffect
                          this.position, this.facing));
 
         this.level?.RaiseCue(this,
-            new SoundCue("magick_timewarp", 16,
+            new SoundCue("magick_timewarp", SoundBank.Spells,
                          this.position, this.facing));
     }
 

@@ -99,7 +99,7 @@ public sealed class PhoenixDescent : Entity, IMagickEffect
 
         manager.RaiseCue(this, new CameraShakeCue(point, 1f, 1f));
         manager.RaiseCue(this, new WorldEffectCue(BlastEffect, point, Vector3.UnitX));
-        manager.RaiseCue(this, new SoundCue(BlastSound, 16, Position: point, Facing: Vector3.UnitX));
+        manager.RaiseCue(this, new SoundCue(BlastSound, SoundBank.Spells, Position: point, Facing: Vector3.UnitX));
 
         Rebirth(manager);
     }

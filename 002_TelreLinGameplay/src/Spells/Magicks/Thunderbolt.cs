@@ -144,7 +144,7 @@ public sealed class Thunderbolt : Magick
         }
 
         // The thunder is raised whether or not the stroke scorched anything.
-        manager.RaiseCue(source, new SoundCue(BoltSound, 16, at, Vector3.UnitX));
+        manager.RaiseCue(source, new SoundCue(BoltSound, SoundBank.Spells, at, Vector3.UnitX));
         manager.RaiseCue(source, new CameraShakeCue(at, shake, 0.333f));
     }
 

@@ -28,7 +28,7 @@ public sealed class TimeWarp : Magick
             level.Entities.OfType<TimeWarpEffect>().Any(w => !w.IsDead)) return false;
 
         level.Add(new TimeWarpEffect(caster));
-        caster.RaiseCue(new SoundCue(WarpSound, 16, caster.Position, caster.Body.Facing));
+        caster.RaiseCue(new SoundCue(WarpSound, SoundBank.Spells, caster.Position, caster.Body.Facing));
         return true;
     }
 }

@@ -95,7 +95,7 @@ public sealed class VortexHole : Entity
 
     protected internal override void OnAdded()
     {
-        Manager?.RaiseCue(this, new SoundCue(Sound, 16, centre, Vector3.UnitX));
+        Manager?.RaiseCue(this, new SoundCue(Sound, SoundBank.Spells, centre, Vector3.UnitX));
         Manager?.RaiseCue(this, new WorldEffectCue(Effect, centre, Vector3.UnitY));
     }
 

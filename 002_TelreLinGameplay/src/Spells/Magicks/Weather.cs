@@ -76,7 +76,7 @@ public sealed class Weather : Entity, IMagickEffect
         // The cast sound plays even when an existing weather is renewed or the 512 cap refuses a
         // new one.
         caster.RaiseCue(new SoundCue(element == Elements.Cold ? BlizzardSound : RainSound,
-                                     16, caster.Position, caster.Body.Facing));
+                                     SoundBank.Spells, caster.Position, caster.Body.Facing));
 
         var existing = level.Entities.OfType<Weather>().FirstOrDefault(w => w.Element == element && !w.IsDead);
         if (existing is not null)
@@ -98,7 +98,7 @@ public sealed class Weather : Entity, IMagickEffect
     {
         if (IsStorm) return;
         boltTimer = FirstBolt;
-        Manager?.RaiseCue(this, new SoundCue(StormSound, 16, Position, Vector3.UnitX));
+        Manager?.RaiseCue(this, new SoundCue(StormSound, SoundBank.Spells, Position, Vector3.UnitX));
     }
 
     /// <summary>Stop the rain: run the fade out to its end.</summary>

@@ -89,7 +89,7 @@ public sealed class Whirlwind : Entity
 
     protected internal override void OnAdded()
     {
-        Manager?.RaiseCue(this, new SoundCue(Rumble, 16, position, heading));
+        Manager?.RaiseCue(this, new SoundCue(Rumble, SoundBank.Spells, position, heading));
         Manager?.RaiseCue(this, new WorldEffectCue(Effect, position, heading));
     }
 
