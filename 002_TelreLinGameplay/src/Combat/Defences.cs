@@ -70,7 +70,7 @@ public sealed record Defences(
         var sum = 0f;
         var modifier = 0f;
         // Each of the 11 bits is one element; only the bits set in the spell are summed.
-        for (var index = 0; index < 11; index++)
+        for (var index = 0; index < ElementIndex.Count; index++)
         {
             var element = (Elements)(1 << index);
             if ((elements & element) == 0)

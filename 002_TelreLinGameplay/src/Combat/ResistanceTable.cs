@@ -21,7 +21,7 @@ public sealed class ResistanceTable
 
     /// <summary>The neutral table every character gets without one of its own.</summary>
     public static ResistanceTable Neutral { get; }
-        = new(Enumerable.Range(0, 11)
+        = new(Enumerable.Range(0, ElementIndex.Count)
             .Select(i => new Resistance((Elements)(1 << i))).ToArray());
 
     /// <summary>

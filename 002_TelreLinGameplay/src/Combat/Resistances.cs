@@ -25,7 +25,7 @@ public static class Resistances
         // One state collects every line, so template, staff and buffs multiply together and shift
         // the amount in turn.
         var state = new State(damage.Amount);
-        for (var i = 0; i < 11; i++)
+        for (var i = 0; i < ElementIndex.Count; i++)
         {
             var element = (Elements)(1 << i);
             if ((damage.Element & element) == 0)
@@ -79,7 +79,7 @@ public static class Resistances
         // The sentinel shows that no element was found, and the damage is then returned unchanged.
         var multiplier = float.NegativeInfinity;
         var amount = damage.Amount;
-        for (var i = 0; i < 11; i++)
+        for (var i = 0; i < ElementIndex.Count; i++)
         {
             var element = (Elements)(1 << i);
             if ((damage.Element & element) == 0)

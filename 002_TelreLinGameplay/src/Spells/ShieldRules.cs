@@ -101,7 +101,7 @@ public static class ShieldRules
         if (ward is 0)
             return null;
         // Strongest ward element's count, floored at 1: magnitude 2 gives radius 3, duration 25.
-        float magnitude = MathF.Max(1f, Enumerable.Range(0, 11).Select(i => (Elements)(1 << i))
+        float magnitude = MathF.Max(1f, Enumerable.Range(0, ElementIndex.Count).Select(i => (Elements)(1 << i))
             .Where(e => (ward & e) is not 0)
             .Max(e => spell[e]));
         return new Ward(ward, 1.5f * magnitude, 15f + 5f * magnitude);

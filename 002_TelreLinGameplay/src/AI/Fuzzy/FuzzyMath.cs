@@ -75,7 +75,7 @@ public static class FuzzyMath
         var spell = threat.SpellQueue.Combine();
         var power = 0f;
         // Sums the spell's strength in each of the 11 single-bit elements the mask asks for.
-        for (var i = 0; i < 11; ++i)
+        for (var i = 0; i < ElementIndex.Count; ++i)
         {
             var element = (Elements)(1 << i);
             if ((element & elements) == element) power += spell[element];

@@ -322,7 +322,7 @@ public sealed class Barrier : Entity
     {
         // Only the first eleven single-bit elements are counted; a hit opposing one of a water and
         // fire spell's two gives 0.5, and no elements give 0.
-        List<Elements> mine = [.. Enumerable.Range(0, 11).Select(i => (Elements)(1 << i)).Where(e => e != Elements.Shield && (Spell.Element & e) != 0)];
+        List<Elements> mine = [.. Enumerable.Range(0, ElementIndex.Count).Select(i => (Elements)(1 << i)).Where(e => e != Elements.Shield && (Spell.Element & e) != 0)];
         return mine.Count == 0 ? 0f : (float)mine.Count(e => ElementRelations.InclusiveOpposites(element, e)) / mine.Count;
     }
 

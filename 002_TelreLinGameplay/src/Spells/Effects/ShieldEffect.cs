@@ -108,7 +108,7 @@ public sealed class ShieldEffect : SpellEffect
         // This scans the eleven lowest flags, one element each. The strongest element present sets
         // the scale, never below 1: a strongest element of 3 gives the auras 15 + 5 × 3 = 30 and
         // 1.5 × 3 = 4.5.
-        foreach (var single in Enumerable.Range(0, 11).Select(i => (Elements)(1 << i)).Where(e => (others & e) == e))
+        foreach (var single in Enumerable.Range(0, ElementIndex.Count).Select(i => (Elements)(1 << i)).Where(e => (others & e) == e))
             mightiness = MathF.Max(mightiness, Spell[single]);
 
         // Without armour, a self shield from an earlier cast is taken off, so the auras stand

@@ -96,7 +96,7 @@ public sealed class ElementalEgg(PhysicsWorld world, Vector3 ground, Vector3 fac
         // Each of the 11 single bits is tested. Every hatching bit in the entry records amount
         // times magnitude, overwriting any earlier value for that element. For example, Fire 400
         // at magnitude 1 gives 400.
-        foreach (Elements element in Enumerable.Range(0, 11).Select(i => (Elements)(1 << i))
+        foreach (Elements element in Enumerable.Range(0, ElementIndex.Count).Select(i => (Elements)(1 << i))
             .Where(e => (damage.Element & e) != 0 && (Hatching & e) != 0))
             _struck[element] = damage.Amount * damage.Magnitude;
 
