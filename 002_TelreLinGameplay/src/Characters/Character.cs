@@ -1364,7 +1364,7 @@ public sealed class Character : Entity
         if (!Body.IsInWater || !(dt > 0f))
             return;
         var depth = Body.WaterDepth;
-        var lava = Body.LiquidMaterial == 9;
+        var lava = Body.LiquidMaterial == Liquids.Liquid.LavaMaterial;
         // Statuses build only from WadingDepth down, and not behind an active non-solid shield.
         // Their magnitude grows with depth and time: depth 0.5 over a 1/60 s step adds about
         // 0.0083 wet, or about 0.17 burning in lava.

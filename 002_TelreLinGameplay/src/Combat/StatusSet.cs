@@ -28,7 +28,7 @@ public sealed class StatusSet
     /// The status-less character: every transition takes this as its starting point, so a clean
     /// character is handled exactly like one already carrying something.
     /// </summary>
-    public static StatusSet Empty { get; } = new(new StatusEffect[9], 0f);
+    public static StatusSet Empty { get; } = new(new StatusEffect[StatusEffect.Count], 0f);
 
     private StatusSet(StatusEffect[] slots, float dryTimer)
     {
@@ -156,7 +156,7 @@ public sealed class StatusSet
     }
 
     /// <summary>The set with every status gone.</summary>
-    public StatusSet Cleared() => new(new StatusEffect[9], this.DryTimer);
+    public StatusSet Cleared() => new(new StatusEffect[StatusEffect.Count], this.DryTimer);
 
     /// <summary>
     /// Advances the statuses by a time step: each one wears down by its own rule, and what deals

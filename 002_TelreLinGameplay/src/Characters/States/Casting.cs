@@ -64,7 +64,7 @@ internal static class Casting
                 return ("cast_area_" + area, 0.075f);
 
             case CastType.Weapon:
-                Item? weapon = character.ItemIn(0);
+                Item? weapon = character.ItemIn(Character.WeaponSlot);
                 // The element clip is used only for a spell-charged weapon with an empty spell
                 // queue; otherwise a plain sword swing with a slower 0.15 blend.
                 if (weapon is { IsSpellCharged: true } && character.SpellQueue.Count == 0)

@@ -121,7 +121,7 @@ public static class LightningBolts
             // Only the item in slot 0 takes the imbue, and only while BlockSlot is non-negative.
             // The bolt then ends at the item and goes no further.
             if (target is Character blocker && blocker.IsBlocking && blocker.BlockSlot >= 0 &&
-                blocker.ItemIn(0) is { } held)
+                blocker.ItemIn(Character.WeaponSlot) is { } held)
             {
                 held.Imbued = held.Imbued.Add(spell.Normalized(), true, null).Item1;
                 at = held.Position;
@@ -154,7 +154,7 @@ public static class LightningBolts
         if (target is Character blocker && blocker.IsBlocking)
         {
             // A blocking character with nothing in slot 0 takes the damage as usual.
-            var held = blocker.ItemIn(0);
+            var held = blocker.ItemIn(Character.WeaponSlot);
             if (held is not null)
             {
                 // The imbue is always pure Lightning, whatever damage the bolt carries.
