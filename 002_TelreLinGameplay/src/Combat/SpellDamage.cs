@@ -136,7 +136,7 @@ public static class SpellDamage
     {
         // This returns unless Water, Cold, Fire, Steam or Poison is present. Life alone is handled
         // by LifeStatus.
-        if ((m.Element & (Elements.Water | Elements.Cold | Elements.Fire | Elements.Life | Elements.Steam | Elements.Poison)) == 0 || (m.Element & (Elements.Water | Elements.Cold | Elements.Fire | Elements.Steam | Elements.Poison)) == 0)
+        if ((m.Element & (Elements.Water | Elements.Cold | Elements.Fire | Elements.Life | Elements.Steam | Elements.Poison)) == 0 || (m.Element & StatusMixers) == 0)
         {
             return;
         }
@@ -144,7 +144,7 @@ public static class SpellDamage
         // Damage is added only for callers that pass waterHurts and only when there is Water
         // magnitude.
         AttackProperties properties = waterHurts && m.W > 0f ? AttackProperties.Damage | AttackProperties.Status : AttackProperties.Status;
-        Elements statusElements = (Elements)((int)m.Element & 1614 | (steamWets && m.T > 0f ? 2 : 0));
+        Elements statusElements = (Elements)((int)m.Element & 1614 | (steamWets && m.T > 0f ? (int)Elements.Water : 0));
         // Poison and fire each count at most magnitude 1: P = 2 and F = 0.5 give 50 + 30 = 80. The
         // entry's magnitude is also capped at 1.
         entries.Add(new DamageEntry(properties, statusElements, StatusPoison * Min1(m.P) + StatusBurn * Min1(m.F), Min1(m.W + m.F + m.C + m.P + m.T)));
@@ -164,7 +164,7 @@ public static class SpellDamage
     /// <summary>
     /// The burn status of a projectile and a shield, by their Fire magnitude.
     /// </summary>
-    private static DamageEntry BurnStatus(in Magnitudes m) => new(AttackProperties.Status, (Elements)((int)m.Element & 1646 | (m.T > 0f ? 2 : 0)), Scale(StatusBurn, m.F), Min1(m.W + m.F + m.C + 0.5f * m.T));
+    private static DamageEntry BurnStatus(in Magnitudes m) => new(AttackProperties.Status, (Elements)((int)m.Element & 1646 | (m.T > 0f ? (int)Elements.Water : 0)), Scale(StatusBurn, m.F), Min1(m.W + m.F + m.C + 0.5f * m.T));
 
     /// <summary>
     /// The Water push, and for an Area and a Weapon cast also the Earth and Arcane push.
@@ -262,7 +262,7 @@ public static class SpellDamage
     {
         if (m.E > 0f)
         {
-            Elements element = (Elements)((int)m.Element & 257 | (m.I > 0f ? 4 : 0));
+            Elements element = (Elements)((int)m.Element & 257 | (m.I > 0f ? (int)Elements.Cold : 0));
             // Earth and Ice are squared here, not square-rooted: E = 2 and I = 1 give 150 * 4 +
             // 275 = 875.
             entries.Add(new DamageEntry(AttackProperties.Damage, element, Earth * m.E * m.E + IceEarth * m.I * m.I, 1f));
@@ -491,7 +491,7 @@ public readonly record struct StatusEffect(StatusEffects Type, float Dps, float 
     {
         // This rejects empty and negative values, anything above 256 (bit 8, the last of the Count
         // = 9 bits), and any value with more than one bit set.
-        if (type <= 0 || (short)type > 256 || (type & type - 1) != 0)
+        if (type <= 0 || type > StatusEffects.Bleeding || (type & type - 1) != 0)
         {
             throw new ArgumentException($"{type} is not a single status", nameof(type));
         }
@@ -507,11 +507,11 @@ public readonly record struct StatusEffect(StatusEffects Type, float Dps, float 
     {
         // An inactive or empty status acts as zero, so adding default returns the other side
         // unchanged. Types are compared only once both are active.
-        if (!a.IsActive || (short)a.Type == 0)
+        if (!a.IsActive || a.Type == StatusEffects.None)
         {
             return b;
         }
-        if (!b.IsActive || (short)b.Type == 0)
+        if (!b.IsActive || b.Type == StatusEffects.None)
         {
             return a;
         }
