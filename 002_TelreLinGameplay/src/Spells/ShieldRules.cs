@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using TelreLin.Gameplay.Spells.Effects;
 namespace TelreLin.Gameplay.Spells;
 /// <summary>Element → <see cref="ShieldCast"/> blocks.</summary>
 public static class ShieldRules
@@ -41,9 +42,9 @@ public static class ShieldRules
         {
             PureShield shield = cast switch
             {
-                CastType.Force  => new(ShieldShape.Disc,   ShieldRadius, 800f, -3.5f),
-                CastType.Area   => new(ShieldShape.Sphere, ShieldRadius, 1000f, 0f),
-                CastType.Weapon => new(ShieldShape.Wall,   ShieldRadius, 800f, 7.5f),
+                CastType.Force  => new(ShieldShape.Disc,   ShieldRadius, ShieldEffect.DiscHitPoints, -ShieldEffect.DiscBack),
+                CastType.Area   => new(ShieldShape.Sphere, ShieldRadius, ShieldEffect.SphereHitPoints, 0f),
+                CastType.Weapon => new(ShieldShape.Wall,   ShieldRadius, ShieldEffect.WallHitPoints, ShieldEffect.WallAhead),
                 _ => throw new ArgumentOutOfRangeException(nameof(cast), cast, "not a shield cast"),
             };
             return shield;
@@ -55,7 +56,7 @@ public static class ShieldRules
 
         // Arcane or life makes mines instead of barriers, unless earth or ice is present.
         if (solidBase is 0 && (element & (Elements.Arcane | Elements.Life)) is not 0)
-            return new Mines(layout, lines, LineStep, MineArcCentreBack, 0.5f, 3f, 30f);
+            return new Mines(layout, lines, LineStep, SpellMine.MineRadius, SpellMine.Fuse, SpellMine.BlastRadius, SpellMine.OwnerRange);
 
         bool solid = (solidBase & (Elements.Earth | Elements.Ice)) is not 0;
         // ArcCentreBack is 2 only for an arc with none of these elements.
@@ -82,15 +83,15 @@ public static class ShieldRules
     private static ShieldCast? Self(Spell spell, Elements others)
     {
         if (others is 0)
-            return new Bubble(500f, ShieldDecayPerSecond);
+            return new Bubble(SelfShield.BubbleHitPoints, SelfShield.BubbleDecayPerSecond);
         if ((others & (Elements.Earth | Elements.Ice)) is not 0)
         {
             // Earth decides Hp and FlatReduction even when ice is also present; Earth 1 and Ice 1
             // give Speed 0.8.
             bool earth = (others & Elements.Earth) is not 0;
             return new Armour(
-                Hp: earth ? 1500 : 900,
-                Mass: 1001f,
+                Hp: earth ? SelfShield.EarthArmourHitPoints : SelfShield.IceArmourHitPoints,
+                Mass: SelfShield.ArmourMass,
                 Speed: 0.9f - (BarrierChainInterval * spell.Earth + 0.025f * spell.Ice),
                 FlatReduction: earth ? 10 : 70,
                 DamageFactor: 1f - (0.05f * spell.Ice + 0.15f * spell.Earth),
