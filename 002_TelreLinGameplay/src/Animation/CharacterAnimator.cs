@@ -43,10 +43,8 @@ public sealed class CharacterAnimator
                 if (!ended[i])
                     actions[i].Stop(owner);
         actions = incoming;
-        var wasStarted = new bool[incoming.Count];
-        var wasEnded = new bool[incoming.Count];
-        started = wasStarted;
-        ended = wasEnded;
+        started = new bool[incoming.Count];
+        ended = new bool[incoming.Count];
     }
 
     private void ClearMarks()

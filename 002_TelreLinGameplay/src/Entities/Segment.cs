@@ -30,59 +30,49 @@ public readonly record struct Segment(Vector3 Origin, Vector3 Delta)
         var squaredLengthA = a.Delta.LengthSquared();
         var squaredLengthB = b.Delta.LengthSquared();
         var alongB = Vector3.Dot(a.Delta, b.Delta);
-        var span = squaredLengthB;
-        var alongA = squaredLengthA;
         var beside = Vector3.Dot(a.Delta, offset);
         var betweenAxes = Vector3.Dot(b.Delta, offset);
-        var reach = beside;
-        var far = betweenAxes;
         const float None = 1e-12f;
 
         // Both runs are points, so the distance is just between the origins.
-        if (alongA <= None && span <= None)
+        if (squaredLengthA <= None && squaredLengthB <= None)
         {
             s = 0f;
             t = 0f;
         }
         else
         {
-            float clamped;
-            if (alongA <= None)
+            if (squaredLengthA <= None)
             {
                 // Run a is a point, so it is projected onto b. Point (0,0,0) against b from
                 // (-1,1,0) with delta (2,0,0) gives t = 2/4 = 0.5, at (0,1,0), distance squared 1.
-                clamped = Math.Clamp(far / span, 0f, 1f);
                 s = 0f;
-                t = clamped;
+                t = Math.Clamp(betweenAxes / squaredLengthB, 0f, 1f);
             }
-            else if (span <= None)
+            else if (squaredLengthB <= None)
             {
                 // Run b is a point, so b's origin is projected onto a.
-                clamped = Math.Clamp(-reach / alongA, 0f, 1f);
-                s = clamped;
+                s = Math.Clamp(-beside / squaredLengthA, 0f, 1f);
                 t = 0f;
             }
             else
             {
-                var angle = alongA * span - alongB * alongB;
+                var angle = squaredLengthA * squaredLengthB - alongB * alongB;
                 // The determinant is zero when the runs are parallel; s = 0 is then used and t
                 // follows from it.
-                s = angle > None ? Math.Clamp((alongB * far - reach * span) / angle, 0f, 1f) : 0f;
-                t = (alongB * s + far) / span;
+                s = angle > None ? Math.Clamp((alongB * betweenAxes - beside * squaredLengthB) / angle, 0f, 1f) : 0f;
+                t = (alongB * s + betweenAxes) / squaredLengthB;
                 // If t falls outside 0-1 it is pinned to the nearer end, and s is recomputed as
                 // that end's projection onto a.
                 if (t < 0f)
                 {
-                    clamped = Math.Clamp(-reach / alongA, 0f, 1f);
-                    s = clamped;
+                    s = Math.Clamp(-beside / squaredLengthA, 0f, 1f);
                     t = 0f;
                 }
                 else if (t > 1f)
                 {
-                    clamped = Math.Clamp((alongB - reach) / alongA, 0f, 1f);
-                    var @base = 1f;
-                    t = @base;
-                    s = clamped;
+                    t = 1f;
+                    s = Math.Clamp((alongB - beside) / squaredLengthA, 0f, 1f);
                 }
             }
         }

@@ -262,7 +262,7 @@ public sealed class Liquid : IMeshSurface
         float cos = MathF.Cos(delta);
 
         // A yaw of 0 points along +Z.
-        float cos2 = cos, yaw = MathF.Atan2(direction.X, direction.Z);
+        float yaw = MathF.Atan2(direction.X, direction.Z);
 
 
         // Carried to the directions of the rays of the fan, having undone the transform of the liquid earlier.
@@ -300,7 +300,7 @@ public sealed class Liquid : IMeshSurface
 
                 // A corner exactly at the centre has no direction, so it is taken by every ray
                 // that reaches it without dividing by zero.
-                if (distance > far || distance > 0f && Vector2.Dot(relative / distance, span) < cos2)
+                if (distance > far || distance > 0f && Vector2.Dot(relative / distance, span) < cos)
                 {
                     continue;
                 }

@@ -155,7 +155,7 @@ public sealed class ShieldEffect : SpellEffect
         // Rules other than Mines or Barriers lay nothing.
         switch (ShieldRules.For(Spell, cast))
         {
-            case Mines mines:
+            case Mines:
                 // Here cast is the parameter holding the cast type, not the field.
                 ShieldLayouts.LayMines(caster, Spell, cast);
                 break;
@@ -215,20 +215,19 @@ public static class ShieldLayouts
         float step = 2f * MathF.PI / count;
         // outward is radius long only when facing has unit length.
         Vector3 outward = facing * radius;
+        // The two edges land on either side of the slot at each one's angle.
         Vector3 a = Vector3.Transform(outward, ShieldChain.Yaw(step / 2f));
         Vector3 b = Vector3.Transform(outward, ShieldChain.Yaw(-step / 2f));
 
-        // The two edges land on either side of the slot at each one's angle.
-        Vector3 firstPoint = a, secondPoint = b;
         // This is the stride between neighbouring slots, 2·radius·sin(step/2); radius 4 with 12
         // slots gives about 2.07.
-        Vector3 chord = firstPoint - secondPoint;
+        Vector3 chord = a - b;
 
         // Chain A turns by +step and chain B by −step, so they walk round in opposite directions.
         // Normalize needs a non-zero radius.
-        return new RingStart(centre + firstPoint, Vector3.Normalize(firstPoint),
+        return new RingStart(centre + a, Vector3.Normalize(a),
             new ChainStep(chord, ShieldChain.Yaw(step), range, chord.Length()),
-            centre + secondPoint, Vector3.Normalize(secondPoint),
+            centre + b, Vector3.Normalize(b),
             new ChainStep(-chord, ShieldChain.Yaw(-step), range, chord.Length()), chord.Length());
     }
 

@@ -128,11 +128,10 @@ public sealed class GreaseSpray : Entity, IMagickEffect
         // 4 - 2.5 = 1.5.
         float crossed = MathF.Floor(arrived / Lifetime * Fields);
         float now = MathF.Floor(ttl / Lifetime * Fields);
-        float span = crossed;
         // Fields land 1.5 short of where the spray stopped. A reach of 1.5 or less drops none, and
         // now >= 0 rules out the final crossing below zero.
         reach -= Short;
-        if (now < span && now >= 0.0f && reach > 0.0f)
+        if (now < crossed && now >= 0.0f && reach > 0.0f)
         {
             // The probe starts 2 above the spray line and casts 4 down to find the floor. With no
             // floor hit, no field is made.
