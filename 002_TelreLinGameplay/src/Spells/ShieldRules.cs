@@ -71,7 +71,7 @@ public static class ShieldRules
             Armor: solid ? (int)(BarrierDecayPerSecond * spell.Ice) : 0,
             DecayPerSecond: BarrierDecayPerSecond,
             SegmentRadius: solid ? BarrierSpawnHitFactor : BarrierShakeMax,
-            ArcCentreBack: (float)(layout is BarrierLayout.Arc && inert ? 2 : 0),
+            ArcCentreBack: layout is BarrierLayout.Arc && inert ? 2 : 0,
             RingRadius: spell.Shield + 3f,
             LineCount: lines,
             LineStep: LineStep);
