@@ -1,458 +1,272 @@
-using System;
-using System.Linq;
 using System.Numerics;
-using TelreLin.Gameplay.AI;
 using TelreLin.Gameplay.AI.Fuzzy;
 using TelreLin.Gameplay.Characters;
-using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Entities;
-using TelreLin.Gameplay.Items;
+using TelreLin.Gameplay.Spells;
 using TelreLin.Physics;
 
 namespace TelreLin.Gameplay.AI;
 
-/// <summary>
-/// The ability of an npc to attack the player.
-/// </summary>
-public sealed class MeleeBehaviour : NpcAbility
+/// <summary>An ability's runtime form: what it is worth to each agent and how the agent uses it.</summary>
+public abstract class NpcAbility
 {
-    public MeleeBehaviour(MeleeAbility template, int index)
-        : base(template, index)
+    /// <param name="template">The shared template this instance reads its weighing and its properties from.</param>
+    /// <param name="index">Position in the mind's ability collection, which is how cooldowns are kept.</param>
+    protected NpcAbility(AbilityTemplate template, int index)
     {
+        // A null template is rejected here, so Template is never null afterwards.
+        Template = template ?? throw new ArgumentNullException(nameof(template));
+        Index = index;
     }
 
-    private MeleeAbility Melee => (MeleeAbility)Template;
+    public AbilityTemplate Template { get; }
 
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
+    /// <summary>Position in the mind's ability collection — how its cooldown is kept.</summary>
+    public int Index { get; }
+
+    /// <summary>The runtime ability for a template, from the template's own kind.</summary>
+    public static NpcAbility For(AbilityTemplate template, int index) => template switch
     {
-        return FuzzyMath.DistanceExponential(args.Distance, Melee.MinRange, Melee.MaxRange);
+        CastSpellAbility spell => new CastSpellBehaviour(spell, index),
+        MeleeAbility melee => new MeleeBehaviour(melee, index),
+        RangedAbility ranged => new RangedBehaviour(ranged, index),
+        BlockAbility block => new BlockBehaviour(block, index),
+        DashAbility dash => new DashBehaviour(dash, index),
+        JumpAbility jump => new JumpBehaviour(jump, index),
+        ElementStealAbility steal => new ElementStealBehaviour(steal, index),
+        RemoveStatusAbility remove => new RemoveStatusBehaviour(remove, index),
+        SpecialAbilityAbility special => new SpecialAbilityBehaviour(special, index),
+        GripAbility { FromBehind: true } grip => new GripFromBehindBehaviour(grip, index),
+        GripAbility grip => new PickUpBehaviour(grip, index),
+        ThrowGripAbility throws => new ThrowGripBehaviour(throws, index),
+        GripActionAbility action => new GripActionBehaviour(action, index),
+        _ => new PendingAbility(template, index),
+    };
+
+    /// <summary>The animation the avatar plays when a variant is picked at random.</summary>
+    protected string Pick(Agent agent) =>
+        Template.Animations[(int)(agent.Owner.NextRandom() * Template.Animations.Count) % Template.Animations.Count];
+
+    /// <summary>What this ability is worth against the target, or a sentinel low value when it cannot be used now.</summary>
+    public float Desirability(Agent agent, in FuzzyArguments args)
+    {
+        // Usefulness and cooldown are checked before any weight, so a template expression can
+        // never revive a blocked ability.
+        if (!IsUseful(agent, args) || agent.Cooldown(Index) > 0f)
+            return float.MinValue;
+
+        // When the template has a desire expression, it replaces the ability's own weighing
+        // entirely.
+        return Template.Desire is { } expression ? expression.Value(args) : OwnDesirability(agent, args);
     }
 
-    /// <summary>
-    /// Never chosen while the owner is gripping something.
-    /// </summary>
-    public override bool IsUseful(Agent agent) => !agent.Owner.IsGripping;
+    /// <summary>Whether the ability can be used against the weighed target; by default the standing rule alone.</summary>
+    protected virtual bool IsUseful(Agent agent, in FuzzyArguments args) => IsUseful(agent);
 
-    public override float MinRange(Agent agent) => Melee.MinRange;
+    /// <summary>Whether the ability can be used at all right now — each entry's own standing rule, on the self state alone.</summary>
+    public virtual bool IsUseful(Agent agent) => true;
 
-    public override float MaxRange(Agent agent) => Melee.MaxRange;
-
-    public override float Arc(Agent agent) => Melee.Arc;
-
-    protected override bool Act(Agent agent)
+    /// <summary>Where to point the stick while positioning or waiting — at the target, flattened to the ground.</summary>
+    public virtual Vector3 DesiredDirection(Agent agent)
     {
-        string file = this.Pick(agent);
-        agent.Owner.PlayAttack(file, Melee.Rotate);
-        return true;
-    }
-}
-
-/// <summary>
-/// Attacks the player from range.
-/// </summary>
-public sealed class RangedBehaviour : NpcAbility
-{
-    public RangedBehaviour(RangedAbility template, int index)
-        : base(template, index)
-    {
+        // With no target, the difference is zero and the current facing is returned.
+        var difference = agent.CurrentTarget?.Position - agent.Owner.Position ?? Vector3.Zero;
+        difference.Y = 0f;
+        return difference.LengthSquared() > 1e-12f ? Vector3.Normalize(difference) : agent.Owner.Body.Facing;
     }
 
-    public RangedAbility Ranged => (RangedAbility)Template;
-
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
-    {
-        return FuzzyMath.DistanceExponential(args.Distance, Ranged.MinRange, Ranged.MaxRange);
-    }
-
-    public override float MinRange(Agent agent) => Ranged.MinRange;
-
-    public override float MaxRange(Agent agent) => Ranged.MaxRange;
-
-    public override float Arc(Agent agent) => Ranged.Arc;
-
-    protected override bool Act(Agent agent)
-    {
-        Character owner = agent.Owner;
-        Entity? target = agent.CurrentTarget;
-        // Assumes the caller only acts with a current target set.
-        Vector3 direction = target!.Position - owner.Position;
-        // The owner turns toward the target before the direction is shortened below.
-        owner.Body.WantedDirection = direction;
-        // Cos of the elevation shortens the line for the ally check; at elevation 0 it keeps full
-        // length.
-        direction *= MathF.Cos(Ranged.Elevation);
-        // The query is centred halfway along that line and reaches MaxRange from there.
-        if (owner.Manager?
-            .Query(owner.Position + direction * 0.5f, Ranged.MaxRange, false, false)
-            .OfType<Character>() is { } targets)
-        {
-            foreach (Character other in targets)
-            {
-                // Any other character sharing a faction bit within 0.75 of the line blocks the
-                // shot, and the ability reports it did not act.
-                if (!ReferenceEquals(other, owner)
-                    && (other.Factions & owner.Factions) != 0
-                    && other.SegmentIntersect(new Segment(owner.Position, direction), 0.75f))
-                {
-                    return false;
-                }
-            }
-        }
-
-        foreach (int slot in Ranged.Weapons)
-        {
-            if (owner.HeldItem(slot) is { } item)
-            {
-                // Each held weapon listed by the ability is told which ability and target it is
-                // shooting for.
-                item.AimedBy = (Ranged, target);
-            }
-        }
-
-        string file = this.Pick(agent);
-        owner.PlayAttack(file, true);
-        return true;
-    }
-
-    public override bool ChooseAttackAngle(Agent agent, out Vector3 offset)
+    /// <summary>Picks a spot at weapon distance from the target with a clear line from it, into <paramref name="offset"/>.</summary>
+    public virtual bool ChooseAttackAngle(Agent agent, out Vector3 offset)
     {
         offset = Vector3.Zero;
         if (agent.CurrentTarget is not { } target)
-        {
             return false;
-        }
 
-        // Aims for the middle of the range: MinRange 4 and MaxRange 10 give a radius of 7.
-        float radius = (Ranged.MinRange + Ranged.MaxRange) * 0.5f;
-        Vector3 center = agent.Owner.Position - target.Position;
-        center.Y = 0;
-        // With the owner directly over the target there is no horizontal direction to start from.
-        if (center.LengthSquared() <= 1e-6f)
-        {
+        // Range min 2, max 6 and target radius 1 give a distance of 5.
+        float distance = (MinRange(agent) + MaxRange(agent)) * 0.5f + target.Radius;
+        var outward = agent.Owner.Position - target.Position;
+        outward.Y = 0f;
+        // An agent standing on the target's spot has no outward direction.
+        if (outward.LengthSquared() <= 1e-6f)
             return false;
-        }
 
-        center = Vector3.Normalize(center) * radius;
-        // The share of the offset that must be clear: elevation 0 gives 0.5, π/4 gives 0.25, π/2
-        // gives 0.
-        float maxLength = (1 - Ranged.Elevation / (MathF.PI / 2)) * 0.5f;
+        outward = Vector3.Normalize(outward) * distance;
         for (int i = 0; i < 3; i++)
         {
-            // Swings the owner's side of the circle by a random angle about the vertical axis.
-            float angle = (float)agent.Owner.NextRandom() * MathF.PI - MathF.PI / 2;
-            Vector3 offs = Vector3.Transform(
-                center,
-                Quaternion.CreateFromAxisAngle(Vector3.UnitY, angle)
-            );
-            PhysicsWorld world = agent.Owner.World;
-            // Checks both ends of the line, from the target outward and from the chosen point back
-            // inward. The middle part is not cast against.
-            if (!world.CastSegment(target.Position, target.Position + offs * maxLength, null, true).HasValue
-                && !world.CastSegment(
-                    target.Position + offs,
-                    target.Position + offs - offs * maxLength,
-                    null,
-                    true
-                ).HasValue)
+            // The turn lies within ±π/2, so the spot stays on the agent's side of the target.
+            float turn = (float)agent.Owner.NextRandom() * MathF.PI - MathF.PI * 0.5f;
+            var candidate = Vector3.Transform(outward, Quaternion.CreateFromAxisAngle(Vector3.UnitY, turn));
+            // The first of three tries with a clear segment from the target wins. The offset is
+            // relative to the target's position.
+            if (agent.Owner.World.CastSegment(target.Position, target.Position + candidate, null, true) is null)
             {
-                offset = offs;
+                offset = candidate;
                 return true;
             }
         }
 
-        // After three blocked tries it gives up, and offset stays zero.
+        // After three blocked tries, the offset is left at zero.
         return false;
     }
-}
 
-/// <summary>
-/// The ability of an npc block an attack.
-/// </summary>
-public sealed class BlockBehaviour : NpcAbility
-{
-    public BlockBehaviour(BlockAbility template, int index)
-        : base(template, index)
+    /// <summary>Per-step upkeep while this ability is the chosen one — chanting spells, mostly.</summary>
+    public virtual void Update(Agent agent, float dt)
     {
     }
 
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
+    /// <summary>Starts the ability; <see langword="false"/> when it has nothing to act on now.</summary>
+    public bool Execute(Agent agent)
     {
-        // The lowest float, so this never scores above another ability on distance.
-        return float.MinValue;
+        // Only a few kinds act without an animation of their own.
+        bool played = (Template.Animations.Count > 0
+            || this is SpecialAbilityBehaviour or BlockBehaviour or JumpBehaviour or GripFromBehindBehaviour) && Act(agent);
+        // BusyAbility is set only when Act did something. The attack state then holds the avatar
+        // until the ability is no longer busy.
+        if (played)
+            agent.BusyAbility = this;
+        return played;
     }
 
-    public override float MinRange(Agent agent) => 0;
-
-    public override float MaxRange(Agent agent) => float.MaxValue;
-
-    public override float Arc(Agent agent) => ((BlockAbility)Template).Arc;
-
-    protected override bool Act(Agent agent)
-    {
-        agent.Block();
-        return true;
-    }
-}
-
-/// <summary>
-/// The ability of an npc to do a dash attack.
-/// </summary>
-public sealed class DashBehaviour : NpcAbility
-{
-    public DashBehaviour(DashAbility template, int index)
-        : base(template, index)
-    {
-    }
-
-    private DashAbility Dash => (DashAbility)Template;
-
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
-    {
-        return FuzzyMath.DistanceExponential(args.Distance, Dash.MinRange, Dash.MaxRange);
-    }
-
-    public override bool IsUseful(Agent agent) => !agent.Owner.IsGripping;
-
-    public override float MinRange(Agent agent) => Dash.MinRange;
-
-    public override float MaxRange(Agent agent) => Dash.MaxRange;
-
-    public override float Arc(Agent agent) => Dash.Arc;
-
-    protected override bool Act(Agent agent)
-    {
-        Character owner = agent.Owner;
-        // The attack and the dash animation come from two separate picks, so they may differ.
-        owner.NextAttackAnimation = this.Pick(agent);
-        // The dash attack keeps its heading rather than turning during the attack.
-        owner.AllowAttackRotate = false;
-        owner.Dashing = true;
-        owner.NextDashAnimation = Pick(agent);
-        return true;
-    }
-}
-
-/// <summary>
-/// The ability of an npc to do a jump attack.
-/// </summary>
-public sealed class JumpBehaviour : NpcAbility
-{
-    public JumpBehaviour(JumpAbility template, int index)
-        : base(template, index)
-    {
-    }
-
-    private JumpAbility Jump => (JumpAbility)Template;
-
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
-    {
-        // Wanted whenever the target is a player, never otherwise.
-        return args.Target is Character { IsPlayer: true } ? float.MaxValue : float.MinValue;
-    }
-
-    public override float MinRange(Agent agent) => Jump.MinRange;
-
-    public override float MaxRange(Agent agent) => Jump.MaxRange;
-
-    public override float Arc(Agent agent) => Jump.Angle;
-
-    public override bool InRange(Agent agent)
+    /// <summary>Whether the target is within this ability's range window.</summary>
+    public virtual bool InRange(Agent agent)
     {
         if (agent.CurrentTarget is not { } target)
-        {
             return false;
-        }
 
-        // Squared distances avoid a square root: MinRange 3 and MaxRange 8 accept 9 to 64.
-        float distance = Vector3.DistanceSquared(agent.Owner.Position, target.Position);
-        float min = Jump.MinRange * Jump.MinRange;
-        float max = Jump.MaxRange * Jump.MaxRange;
-        return distance >= min && distance <= max;
+        // Max 3 with radii 0.5 and 1 gives a reach of 4.5. Min 2 with target radius 1 gives an
+        // inner gap of 1, floored at 0.
+        float reach = MaxRange(agent) + agent.Owner.Radius + target.Radius;
+        float innerGap = MathF.Max(MinRange(agent) - target.Radius, 0f);
+        // Positions are compared flattened and squared, so height is ignored and no square root is
+        // needed.
+        float distanceSquared = Vector3.DistanceSquared(agent.Owner.Position with { Y = 0 }, target.Position with { Y = 0 });
+        return distanceSquared <= reach * reach && distanceSquared >= innerGap * innerGap;
     }
 
-    protected override bool Act(Agent agent)
+    /// <summary>Whether the agent is facing close enough to the target to strike.</summary>
+    public virtual bool FacingTarget(Agent agent)
     {
-        Entity target = agent.CurrentTarget!;
-        Vector3 targetPosition = target.Position;
-        // A moving target is led by half a second of its velocity.
-        if (target.Velocity.LengthSquared() > float.Epsilon)
-        {
-            targetPosition += target.Velocity * 0.5f;
-        }
-
-        Vector3 delta = targetPosition - agent.Owner.Position;
-        float magnitude = delta.Length();
-        // A target on the owner's own position has no direction, so there is no jump.
-        if (magnitude < float.Epsilon)
-        {
+        if (agent.CurrentTarget is not { } target)
             return false;
-        }
 
-        // Overshoots by 10%, then stays within the range even if the template has min and max
-        // swapped. With range 3 to 8, a distance of 5 gives 5.5 and a distance of 9 gives 8.
-        float realMagnitude = float.Clamp(
-            magnitude * 1.1f,
-            float.Min(Jump.MinRange, Jump.MaxRange),
-            float.Max(Jump.MinRange, Jump.MaxRange)
-        );
-        return agent.Owner.Jump(delta / magnitude * realMagnitude, Jump.Elevation);
+        var bearing = target.Position - agent.Owner.Position;
+        bearing.Y = 0f;
+        float distance = bearing.Length();
+        // Standing on the target's spot counts as facing it.
+        if (distance < 1e-6f)
+            return true;
+
+        // The clamp keeps rounding from pushing the dot product outside Acos's range, which would
+        // give NaN.
+        float angle = MathF.Acos(Math.Clamp(Vector3.Dot(agent.Owner.Body.Facing, bearing / distance), -1f, 1f));
+        return angle < Arc(agent);
     }
+
+    protected abstract float OwnDesirability(Agent agent, in FuzzyArguments args);
+    public abstract float MinRange(Agent agent);
+    public abstract float MaxRange(Agent agent);
+    public abstract float Arc(Agent agent);
+
+    /// <summary>The ability itself — animation, cast or block — returning whether it did something.</summary>
+    protected abstract bool Act(Agent agent);
 }
 
-/// <summary>
-/// The ability of an npc to steal elements from the player.
-/// </summary>
-public sealed class ElementStealBehaviour : NpcAbility
+/// <summary>An ability whose script has not been ported, standing in for it on the NPCs that declare it.</summary>
+internal sealed class PendingAbility(AbilityTemplate template, int index) : NpcAbility(template, index)
 {
-    public ElementStealBehaviour(ElementStealAbility template, int index)
-        : base(template, index)
-    {
-    }
-
-    private ElementStealAbility Steal => (ElementStealAbility)Template;
-
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
-    {
-        return float.MinValue;
-    }
-
-    public override float MinRange(Agent agent) => 0;
-
-    public override float MaxRange(Agent agent) => Steal.Range;
-
     /// <summary>
-    /// An angle of zero means every direction.
+    /// Never useful, so Desirability always returns the sentinel and this ability is never
+    /// preferred.
     /// </summary>
-    public override float Arc(Agent agent) => Steal.Angle == 0 ? MathF.Tau : Steal.Angle;
+    protected override bool IsUseful(Agent agent, in FuzzyArguments args) => false;
+    protected override float OwnDesirability(Agent agent, in FuzzyArguments args) => float.MinValue;
 
-    public override Vector3 DesiredDirection(Agent agent) => agent.Owner.Body.Facing;
+    public override float MinRange(Agent agent) => 0f;
+    public override float MaxRange(Agent agent) => 0f;
+    public override float Arc(Agent agent) => 0f;
+    protected override bool Act(Agent agent) => false;
+}
 
-    protected override bool Act(Agent agent)
+/// <summary>Chants a spell one element per step, and releases it once the avatar has the word in hand.</summary>
+public class CastSpellBehaviour(CastSpellAbility template, int index) : NpcAbility(template, index)
+{
+    public CastSpellAbility Spell => (CastSpellAbility)Template;
+
+    public override void Update(Agent agent, float dt)
     {
-        Character owner = agent.Owner;
-        if (Template.Animations.Count == 0)
-        {
-            return false;
-        }
+        var owner = agent.Owner;
 
-        string file = Template.Animations[0];
-        // While the steal animation is queued as the next attack, nothing more is done.
-        if (owner.NextAttackAnimation == file)
+        // Chant while the word is incomplete and the target is close enough.
+        if (!ReferenceEquals(agent.BusyAbility, agent.NextAbility) && owner.CurrentSpell is null && agent.ChantCooldown < 0
+            && owner.SpellQueue.Count < Spell.Elements.Count && !owner.Attacking
+            && agent.CurrentTarget is { } target
+            && Vector3.DistanceSquared(owner.Position, target.Position) <= Spell.MaxRange * Spell.MaxRange * 1.25f * 1.25f)
         {
-            return false;
-        }
+            // Each conjure resets the chant cooldown, so at most one element is added per
+            // ChantSpeed. Chanting starts within 1.25× max range: 8 gives 10.
+            agent.ChantCooldown = Spell.ChantSpeed;
 
-        // The first call only starts the animation and reports false. The steal happens on a later
-        // call, once the animation is playing.
-        if (owner.CurrentAnimation != file)
-        {
-            owner.PlayAttack(file, false);
-            return false;
-        }
-
-        // With no angle, every character in range that shares no faction and has spells queued
-        // loses its queue. Otherwise only the current target does.
-        if (Steal.Angle == 0)
-        {
-            if (owner.Manager?.Query(owner.Position, Steal.Range, true, false) is { } query)
+            // A weapon word is conjured whole; any other one element at a time.
+            if (Spell.CastType == CastType.Weapon)
             {
-                foreach (Character target in query.OfType<Character>())
-                {
-                    if (target.SpellQueue.Count > 0 && (target.Factions & owner.Factions) == 0)
-                    {
-                        target.ClearQueue();
-                    }
-                }
+                foreach (var element in Spell.Elements)
+                    owner.Conjure(element);
+            }
+            else
+            {
+                // The queue length indexes the next element: with 2 queued, Elements[2] is
+                // conjured. The condition keeps the index in range.
+                owner.Conjure(Spell.Elements[owner.SpellQueue.Count]);
             }
         }
-        else if (agent.CurrentTarget is Character player)
+    }
+
+    /// <summary>
+    /// A spell aimed at its own caster keeps the current facing.
+    /// </summary>
+    public override Vector3 DesiredDirection(Agent agent) =>
+        ReferenceEquals(agent.CurrentTarget, agent.Owner) ? agent.Owner.Body.Facing : base.DesiredDirection(agent);
+
+    /// <summary>Whether the queued word is exactly this spell, so it can be reused rather than recast.</summary>
+    public bool Matches(ElementQueue queue)
+    {
+        // Only the overlap is compared, so an empty or shorter queue that agrees so far matches.
+        // Any shared element flag counts.
+        int count = Math.Min(Spell.Elements.Count, queue.Count);
+        for (int i = 0; i < count; i++)
         {
-            player.ClearQueue();
+            if ((Spell.Elements[i] & queue.Entries[i].Element) == 0)
+                return false;
         }
 
         return true;
     }
-}
 
-/// <summary>
-/// The ability of an npc to remove status effects from itself.
-/// </summary>
-public sealed class RemoveStatusBehaviour : NpcAbility
-{
-    public RemoveStatusBehaviour(RemoveStatusAbility template, int index)
-        : base(template, index)
-    {
-    }
+    /// <summary>
+    /// Its own weight is zero. A template expression, when set, takes over.
+    /// </summary>
+    protected override float OwnDesirability(Agent agent, in FuzzyArguments args) => 0f;
 
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
-    {
-        return float.MinValue;
-    }
-
-    public override bool IsUseful(Agent agent)
-    {
-        // Not useful while one of its own animations is playing, so it is not restarted midway.
-        return !Template.Animations.Contains(agent.Owner.CurrentAnimation);
-    }
-
-    public override float MinRange(Agent agent) => 0;
-
-    public override float MaxRange(Agent agent) => float.MaxValue;
-
-    public override float Arc(Agent agent) => MathF.PI;
-
-    public override Vector3 DesiredDirection(Agent agent) => agent.Owner.Body.Facing;
+    public override float MinRange(Agent agent) => Spell.MinRange;
+    public override float MaxRange(Agent agent) => Spell.MaxRange;
+    public override float Arc(Agent agent) => Spell.Arc;
 
     protected override bool Act(Agent agent)
     {
-        agent.Owner.PlayAttack(Pick(agent), false);
-        return true;
-    }
-}
+        // Released once the whole word is queued and no attack is playing.
+        var owner = agent.Owner;
+        // Nothing is released while this ability is already busy, the word is short, or an attack
+        // is playing.
+        bool arming = !ReferenceEquals(agent.BusyAbility, agent.NextAbility)
+            && owner.SpellQueue.Count >= Spell.Elements.Count && !owner.Attacking;
+        if (!arming)
+            return false;
 
-/// <summary>
-/// The ability of an npc to fire a special ability.
-/// </summary>
-public sealed class SpecialAbilityBehaviour : NpcAbility
-{
-    public SpecialAbilityBehaviour(SpecialAbilityAbility template, int index)
-        : base(template, index)
-    {
-    }
-
-    private SpecialAbilityAbility Special => (SpecialAbilityAbility)Template;
-
-    protected override float OwnDesirability(Agent agent, in FuzzyArguments args)
-    {
-        return FuzzyMath.DistanceExponential(args.Distance, Special.MinRange, Special.MaxRange);
-    }
-
-    public override bool IsUseful(Agent agent)
-    {
-        // Useful only when an item is held in that slot and its special is ready; an empty slot
-        // counts as not ready.
-        return agent.Owner.HeldItem(Special.Weapon)?.IsSpecialReady ?? false;
-    }
-
-    public override float MinRange(Agent agent) => Special.MinRange;
-
-    public override float MaxRange(Agent agent) => Special.MaxRange;
-
-    public override float Arc(Agent agent) => Special.Angle;
-
-    protected override bool Act(Agent agent)
-    {
-        // With no animations the special fires at once; otherwise it waits for an animation to be
-        // played.
-        if (Template.Animations.Count == 0)
-        {
-            agent.Owner.UseSpecialAbility(Special.Weapon);
-        }
-        else
-        {
-            agent.Owner.PlayAttack(Pick(agent), false);
-        }
-
+        owner.SpellPower = Spell.Power;
+        owner.CastType = Spell.CastType;
+        // Releasing resets the chant cooldown, so the next word waits a full ChantSpeed.
+        agent.ChantCooldown = Spell.ChantSpeed;
+        owner.PlayAttack(Pick(agent), true);
         return true;
     }
 }

@@ -1,46 +1,89 @@
-using System;
-using System.Collections.Generic;
 using System.Numerics;
-
-using TelreLin.Gameplay.Characters;
-using TelreLin.Gameplay.Combat;
-using TelreLin.Physics.Characters;
+using System.Runtime.CompilerServices;
 
 namespace TelreLin.Gameplay.Buffs;
 
 /// <summary>
-/// An aura giving targets a timed buff.
+///     Something an entity wears for a while: its effect, its time to live and its look. Two buffs are
+///     equal only when they are the same instance.
 /// </summary>
-/// <param name="Buff">The buff given to the targets.</param>
-public sealed record BuffAura(
-    AuraTarget Target,
-    float Ttl,
-    float Radius,
-    Buff Buff,
-    IReadOnlyList<string>? TargetTypes = null,
-    Factions TargetFaction = Factions.None,
-    BuffVisual Visual = BuffVisual.None,
-    Vector3 Color = default,
-    string Effect = "")
-    : Aura(Target, Ttl, Radius, TargetTypes, TargetFaction, Visual, Color, Effect) {
-    public override void Validate() {
-        base.Validate();
-        ArgumentNullException.ThrowIfNull(Buff);
-        // The base rules are checked first, then the buff's own rules.
-        Buff.Validate();
+public abstract record Buff
+{
+    /// <summary>
+    /// Stores values without checking them; callers run Validate before use.
+    /// </summary>
+    protected Buff(float Ttl, BuffVisual Visual = BuffVisual.None, Vector3 Color = default, string Effect = "")
+    {
+        this.Ttl = Ttl;
+        this.Visual = Visual;
+        this.Color = Color;
+        this.Effect = Effect;
+    }
+
+    /// <summary>How long the buff lasts, in seconds.</summary>
+    public float Ttl { get; init; }
+
+    /// <summary>How the wearer is drawn while this is on them; <see cref="BuffVisual.None" /> for no mark.</summary>
+    public BuffVisual Visual { get; init; }
+
+    /// <summary>The mark's tint.</summary>
+    public Vector3 Color { get; init; }
+
+    /// <summary>The effect laid over the wearer; empty for none.</summary>
+    public string Effect { get; init; }
+
+    /// <summary>Checks the buff holds usable values.</summary>
+    public virtual void Validate()
+    {
+        // Only NaN and the infinities are refused; a zero or negative Ttl passes.
+        Check(Ttl, nameof(Ttl));
+        // Effect may be empty but not null. The non-nullable type does not stop an init or
+        // with-expression from setting null.
+        ArgumentNullException.ThrowIfNull(Effect);
+
+        // A cast such as (BuffVisual)99 compiles, so values outside the enum are caught here.
+        if (!Enum.IsDefined(Visual))
+        {
+            throw new ArgumentOutOfRangeException(nameof(Visual), Visual, "unknown look");
+        }
+    }
+
+    /// <summary>Refuses any value arithmetic would poison.</summary>
+    protected static void Check(float value, string name)
+    {
+        // float.IsFinite is false for NaN and both infinities. Either would spread through every
+        // sum or product it joins.
+        if (!float.IsFinite(value))
+        {
+            throw new ArgumentOutOfRangeException(name, value, "must be finite");
+        }
+    }
+
+    /// <summary>Refuses a damage scaling that would produce invalid numbers.</summary>
+    protected static void Check(Combat.DamageEntry damage, string name)
+    {
+        Check(damage.Amount, name);
+        Check(damage.Magnitude, name);
+    }
+
+    /// <summary>Buffs compare by identity, not by value.</summary>
+    public virtual bool Equals(Buff? other)
+    {
+        // Identity equality: two buffs built from the same values stay distinct, including as set
+        // or dictionary keys.
+        return ReferenceEquals(this, other);
+    }
+
+    /// <inheritdoc />
+    public override int GetHashCode()
+    {
+        // Must agree with Equals, so the identity hash is used and the fields are ignored.
+        return RuntimeHelpers.GetHashCode(this);
+    }
+
+    /// <summary>Splits the buff into its parts.</summary>
+    public void Deconstruct(out float Ttl, out BuffVisual Visual, out Vector3 Color, out string Effect)
+    {
+        (Ttl, Visual, Color, Effect) = (this.Ttl, this.Visual, this.Color, this.Effect);
     }
 }
-
-/// <summary>
-/// An aura bending the path of projectiles and effects away from its source.
-/// </summary>
-/// <param name="Strength">How hard the source pushes.</param>
-public sealed record DeflectAura(
-    AuraTarget Target,
-    float Ttl,
-    float Radius,
-    float Strength,
-    BuffVisual Visual = BuffVisual.None,
-    Vector3 Color = default,
-    string Effect = "")
-    : Aura(Target, Ttl, Radius, null, Factions.None, Visual, Color, Effect);
