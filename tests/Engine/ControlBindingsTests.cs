@@ -1,5 +1,7 @@
 using Microsoft.Xna.Framework.Input;
+using TelreLin.Engine.Hud;
 using TelreLin.Engine.Input;
+using TelreLin.Engine.Scripting;
 using Xunit;
 
 namespace TelreLin.Tests.Engine;
@@ -55,5 +57,15 @@ public class ControlBindingsTests
         Assert.True(frame.IsPressed(ControllerFunction.A));
         Assert.True(frame.IsPressed(ControllerFunction.Attack));
         Assert.Throws<ArgumentOutOfRangeException>(() => bindings[(ControllerFunction)99]);
+    }
+
+    [Fact]
+    public void TheConjureHintShowsTheKeysOfItsThreeElements()
+    {
+        var pieces = new List<ClipPiece>();
+        HintClips.Pieces(HintAnimations.Conjure, 0f, false, HintClips.Letters(new ControlBindings(), text => text), pieces);
+
+        // Lightning, arcane and fire, on their default keys.
+        Assert.Equal("ASF", new string(pieces.Select(p => p.Letter).ToArray()));
     }
 }

@@ -134,6 +134,17 @@ public class AgentTests : IDisposable
     }
 
     [Fact]
+    public void AZombieGripPlaysItsPickupBeforeItsHold()
+    {
+        var grip = NpcAbility.For(new GripAbility(0, AbilityTarget.Enemy, FuzzyExpression.Parse("1"), ["pickup", "hold"],
+            0, 3, 1, 200, "", FromBehind: false, Zombie: true), 0);
+        agent.AddTarget(wizard, grip);
+
+        Assert.True(grip.Execute(agent));
+        Assert.Equal("pickup", goblin.NextAttackAnimation);
+    }
+
+    [Fact]
     public void AnAlarmedAgentPutsItsIdleCharacterIntoTheAlarmState()
     {
         using var level = new SpellLevel();

@@ -37,6 +37,28 @@ public class SkeletonTests
         AssertNear(new Vector3(0, 1, -2), Vector3.Transform(Vector3.UnitX, pose.ToMatrix()));
     }
 
+    [Fact]
+    public void AQueuedFadeFollowsItsFadeButAStartDropsIt()
+    {
+        AnimationClip idle = new("idle", 1f), walk = new("walk", 1f), run = new("run", 1f), cast = new("cast", 1f);
+        var clock = new AnimationClock();
+        clock.Start(idle, true);
+        clock.CrossFade(walk, 0.5f, true);
+        clock.CrossFade(run, 0.5f, true);
+        clock.Update(0.3f);
+        Assert.Same(walk, clock.Clip);
+        Assert.Same(run, clock.CrossFadeClip);
+
+        // Queued behind the fade to run, then dropped by the start that stops that fade.
+        clock.CrossFade(idle, 0.5f, true);
+        clock.Start(cast, false);
+        clock.CrossFade(walk, 0.1f, true);
+        clock.Update(0.2f);
+
+        Assert.Same(walk, clock.Clip);
+        Assert.False(clock.IsCrossFading);
+    }
+
     static void AssertNear(Vector3 expected, Vector3 actual) =>
         Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, got {actual}");
 }

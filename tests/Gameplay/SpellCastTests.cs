@@ -1,5 +1,6 @@
 using System.Numerics;
 using TelreLin.Gameplay.Characters;
+using TelreLin.Gameplay.Combat;
 using TelreLin.Gameplay.Items;
 using TelreLin.Gameplay.Spells;
 using TelreLin.Gameplay.Spells.Effects;
@@ -177,5 +178,21 @@ public class SpellCastTests
         level.Run(40);
 
         Assert.True(caster.HitPoints < caster.MaxHitPoints);
+    }
+
+    [Fact]
+    public void A_blast_falls_off_with_the_distance_to_the_edge_of_the_one_it_strikes()
+    {
+        using var level = new SpellLevel();
+        var caster = level.Spawn(SpellLevel.Wizard, new Vector3(0, 0, 20));
+        var goblin = level.Spawn(SpellLevel.Goblin, new Vector3(3, 0, 0));
+        level.Manager.RebuildGrid();
+
+        Blasts.Full(level.Manager, level.World.Physics, caster, caster, 6f, Vector3.Zero,
+            [new DamageEntry(AttackProperties.Damage, Elements.Earth, 100, 1)]);
+
+        // The edge stands 3 less the goblin's radius from the blast.
+        float share = BlastRules.Falloff(3f - goblin.Radius, 6f);
+        Assert.Equal(goblin.MaxHitPoints - 100 * share, goblin.HitPoints, 2);
     }
 }

@@ -64,8 +64,9 @@ public sealed class PickUpBehaviour(GripAbility template, int index) : NpcAbilit
             // The drop animation is set only on the first call, before the pickup plays.
             if (!engaging)
                 owner.DropAnimation = Grip.DropAnimation;
-            // This picks the hold at index 1, or index 0 when there is only one animation.
-            owner.PlayAttack(animations[Math.Min(1, animations.Count - 1)], allowRotate: false);
+            // The first call plays the pickup; once it holds the victim, the hold at index 1, or
+            // index 0 when there is only one animation.
+            owner.PlayAttack(animations[engaging ? Math.Min(1, animations.Count - 1) : 0], allowRotate: false);
             return true;
         }
 

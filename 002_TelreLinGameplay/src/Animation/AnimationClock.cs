@@ -107,7 +107,7 @@ public sealed class AnimationClock
     public float NormalizedTime => Clip is null ? 0f : Time / Clip.Duration;
 
     /// <summary>
-    /// Plays <paramref name="clip"/> from the start; stops any crossfade.
+    /// Plays <paramref name="clip"/> from the start; stops any crossfade and drops its queue.
     /// </summary>
     /// <param name="clip">The clip to play.</param>
     /// <param name="loop">Whether it restarts at its end.</param>
@@ -126,6 +126,7 @@ public sealed class AnimationClock
         HasFinished = false;
         // Ending a fade here reports no CrossfadeFinished event.
         IsCrossFading = false;
+        queued = null;
     }
 
     /// <summary>
@@ -273,13 +274,14 @@ public sealed class AnimationClock
         CrossFadeTime = 0f;
         CrossFadeDuration = 0f;
 
+        // Taken before Start, which drops the queue.
+        var follow = queued;
         Start(fadeClip!, fadeLoops);
 
         // This must come after Start, which clears IsCrossFading, so the queued call begins a new
         // fade instead of being queued again.
-        if (queued is { } next)
+        if (follow is { } next)
         {
-            queued = null;
             // The queued entry stores no loop flag, so it reuses fadeLoops.
             CrossFade(next.Clip, next.Fade, fadeLoops);
         }

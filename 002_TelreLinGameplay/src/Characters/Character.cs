@@ -2640,7 +2640,7 @@ public sealed class Character : Entity
     #region movement
 
     /// <summary>Sets the direction the character moves in; without <paramref name="walk"/> it
-    /// moves only while the wish is far enough, and not while panicking or feared.</summary>
+    /// only turns toward the wish, while that is far enough, and not while panicking or feared.</summary>
     public void Steer(Vector3 toward, bool walk)
     {
         if (IsInEvent || !float.IsFinite(toward.X + toward.Y + toward.Z))
@@ -2658,6 +2658,7 @@ public sealed class Character : Entity
         var direction = distance2 > 1e-6f ? toward / MathF.Sqrt(distance2) : toward;
         if (!walk)
         {
+            // Setting the movement makes its direction the wanted one, which the stop below keeps.
             if (!IsPanicking && !IsFeared && distance2 > ZapTime)
                 Body.Movement = direction;
             direction = Vector3.Zero;

@@ -44,6 +44,9 @@ public sealed class Dispenser : Entity
     private readonly Vector3 position;
 
     private float timer;
+    // What the creatures let out are told; a dispenser that is never activated sends them to attack.
+    private Order order = Order.Attack;
+    private ReactTo reactTo;
 
     /// <summary>
     /// Creates a dispenser for a level, with a kinematic collision capsule at its place.
@@ -147,9 +150,10 @@ public sealed class Dispenser : Entity
     public PhysicsBody Body => body;
 
     /// <summary>
-    /// Begins letting creatures out.
+    /// Begins letting creatures out, with the order they are given and what they react to.
     /// </summary>
-    public void Activate() => IsActive = true;
+    public void Activate(Order order = Order.Attack, ReactTo reactTo = ReactTo.None) =>
+        (IsActive, this.order, this.reactTo) = (true, order, reactTo);
 
     /// <summary>
     /// Brings it down - what taking its strength from it does.
@@ -255,9 +259,9 @@ public sealed class Dispenser : Entity
 
                 creature.Body.Face(Facing);
 
-                // It is sent to attack.
+                // It is given the dispenser's order.
 
-                creature.Mind?.Give(new GiveOrderSpec(Order.Attack), false);
+                creature.Mind?.Give(new GiveOrderSpec(order, reactTo), false);
 
                 creature.GoToAnimation("spawn", 0.001f);
             }

@@ -347,7 +347,8 @@ namespace TelreLin.Gameplay.Spells
                 var from = new Segment(at, entity.Position - at);
 
                 // Pull the end to the body's surface, so the wall test stops there.
-                if (entity.Entry(from) is { } fraction)
+                var surface = entity.Entry(from);
+                if (surface is { } fraction)
                 {
                     // When Entry gives nothing, the segment still runs to the body's centre.
                     from = @from with { Delta = from.Delta * fraction };
@@ -360,9 +361,10 @@ namespace TelreLin.Gameplay.Spells
                     continue;
                 }
 
-                // Goes negative for a body overlapping the point; it is clamped to zero before
-                // falloff.
-                var distance = from.Delta.Length() - entity.Radius;
+                // A segment pulled to the surface already measures to the edge; one still at the
+                // centre takes the radius off, and goes negative for a body overlapping the point,
+                // so it is clamped to zero before falloff.
+                var distance = from.Delta.Length() - (surface is null ? entity.Radius : 0.0f);
 
                 // Tested on the surface distance, so a body counts when its edge, not its centre,
                 // is within the radius.

@@ -22,7 +22,7 @@ public static class HintClips
     public const float StickReach = 18f;
 
     /// The order of the conjure elements in the letters string that `Letters` builds and `Pieces` reads
-    public static readonly IReadOnlyList<Elements> LetterOrder = [Elements.Earth, Elements.Fire, Elements.Lightning, Elements.Water];
+    public static readonly IReadOnlyList<Elements> LetterOrder = [Elements.Earth, Elements.Fire, Elements.Lightning, Elements.Water, Elements.Arcane];
 
     /// The mouse and its buttons — one filmstrip frame each
     static readonly Rectangle Mouse = new( 0, 0, Strip, Strip );

@@ -123,7 +123,7 @@ public sealed class ActivateDispenserAction : ScriptAction {
 	public Dispensers Type { get; set; }
 
 	/// <summary>The order summoned enemies are given.</summary>
-	public TelreLin.Gameplay.AI.Order Order { get; set; }
+	public TelreLin.Gameplay.AI.Order Order { get; set; } = TelreLin.Gameplay.AI.Order.Attack;
 
 	/// <summary>What the enemies the dispenser feeds out are made to react to.</summary>
 	public TelreLin.Gameplay.AI.ReactTo ReactTo { get; set; }
@@ -133,7 +133,7 @@ public sealed class ActivateDispenserAction : ScriptAction {
 		// ignored.
 		if(this.Id.Length > 0) {
 			if(this.Scene.World.Entities.FindByUniqueId(Hash(this.Id)) is Dispenser found)
-				found.Activate();
+				found.Activate(this.Order, this.ReactTo);
 		}
 	}
 }

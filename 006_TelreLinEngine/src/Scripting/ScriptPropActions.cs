@@ -24,8 +24,9 @@ public sealed class SpawnAnimPropAction : ScriptAction {
 
 		// Skipped while the last prop is alive and still held by an entity manager.
 		if(this.last is not null && !this.last.IsDead && this.last.Manager is not null) return;
-		// Also skipped once physics is disposed, while it is stepping, or at 512 entities.
-		if(world.Physics.IsDisposed || world.Physics.IsStepping
+		// Also skipped on a peer that is not the host, once physics is disposed, while it is
+		// stepping, or at 512 entities.
+		if(!this.Scene.IsHost || world.Physics.IsDisposed || world.Physics.IsStepping
 		   || world.Entities.Entities.Count >= EntityManager.Capacity)
 			return;
 

@@ -39,9 +39,9 @@ public sealed class SpawnPhysAction : ScriptAction
     protected override void Execute()
     {
         var w = Scene.World;
-        // The 512-entity cap is checked before anything is created; every run makes a new prop,
-        // nothing is reused.
-        if (w.Physics.IsDisposed || w.Physics.IsStepping || w.Entities.Entities.Count >= EntityManager.Capacity)
+        // Only the host spawns. The 512-entity cap is checked before anything is created; every
+        // run makes a new prop, nothing is reused.
+        if (!Scene.IsHost || w.Physics.IsDisposed || w.Physics.IsStepping || w.Entities.Entities.Count >= EntityManager.Capacity)
         {
             return;
         }
